@@ -1,0 +1,10 @@
+namespace Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model
+{
+	/// <summary>
+	/// Carries only the scan identifier.
+	/// </summary>
+	public sealed class WorkspaceScan
+	{
+		public string? Id { get; set; }
+	}
+}

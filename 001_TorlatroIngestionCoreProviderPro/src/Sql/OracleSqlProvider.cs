@@ -1,0 +1,85 @@
+using System.Data.Common;
+using System.Text;
+using System.Threading;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Oracle.ManagedDataAccess.Client;
+
+namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
+{
+    /// <summary>
+    /// Oracle connector; in Oracle a schema plays the part of a database, so the option source is
+    /// "sql.schemas".
+    /// </summary>
+    public sealed class OracleSqlProvider : SqlAbstractProvider<OracleConnection, OracleDataReader, OracleTransaction>,
+        IProvideOptions
+    {
+        private readonly OracleProviderConnectionOptions _connectionOptions;
+        public const string Key = "core_oracle";
+        public const string Version = "1.0.0";
+
+        // Schema names holding at least one table (all_tables reaches every schema the
+        // connection user may read), minus the Oracle-maintained system schemas ALL_USERS flags.
+        public const string ListOptionsSql =
+            "SELECT DISTINCT t.OWNER FROM ALL_TABLES t JOIN ALL_USERS u ON u.USERNAME = t.OWNER " +
+            "WHERE u.ORACLE_MAINTAINED = 'N' ORDER BY t.OWNER";
+
+        public OracleSqlProvider(OracleProviderConnectionOptions connectionOptions, DatabaseProviderSettings settings)
+        {
+            _connectionOptions = connectionOptions;
+            Settings = settings;
+        }
+
+        public override DatabaseProviderSettings Settings { get; }
+
+        public IReadOnlyCollection<string> OptionSources => new[] { "sql.schemas" };
+
+        public Task<IReadOnlyList<ProviderOption>> GetOptions(string source,
+            IReadOnlyDictionary<string, string> parameters, CancellationToken ct)
+            => GetNameOptions(source, "sql.schemas", ListOptionsSql, ct);
+
+        protected override async Task<OracleConnection> OpenConnection(CancellationToken ct)
+        {
+            var connectionStringBuilder = new StringBuilder();
+            var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
+            foreach (var connectionStringProperty in connectionStringProperties)
+                connectionStringBuilder.Append($"{connectionStringProperty.Key} = {connectionStringProperty.Value};");
+
+            var connection = new OracleConnection(connectionStringBuilder.ToString());
+
+            try
+            {
+                await connection.OpenAsync(ct);
+            }
+            catch (Exception innerException)
+            {
+                throw new Exception(
+                    $"Cannot open connection to Oracle: {innerException.Message} {innerException.InnerException?.Message} {innerException.InnerException?.InnerException?.Message}");
+            }
+
+            return connection;
+        }
+
+        protected override System.Data.Common.DbCommand CreateCommand()
+        {
+            var command = Connection.CreateCommand();
+            command.CommandTimeout = _connectionOptions.QueryTimeoutSec;
+            // With no size configured, -1 asks ODP.NET to fetch the whole LONG value at once along
+            // with the row.
+            command.InitialLONGFetchSize = _connectionOptions.InitialLongFetchSize ?? -1;
+
+            return command;
+        }
+
+        /// <summary>
+        /// Writes the name into the shared options object as ServiceName, then reconnects; this
+        /// only takes effect when DataSource is empty and SID is empty, because those win when the
+        /// connection string is built.
+        /// </summary>
+        public override async Task ChangeDatabase(string databaseName)
+        {
+            await Close();
+            _connectionOptions.ServiceName = databaseName;
+            await Open();
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Torlatro.Ingestion.Core.Crypto;
+
+public sealed record CredentialEncryptionSettings(string? MasterKey);

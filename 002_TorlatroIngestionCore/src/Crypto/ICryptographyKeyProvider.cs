@@ -1,0 +1,9 @@
+namespace Torlatro.Ingestion.Core.Crypto;
+
+/// <summary>
+/// Supplies key material to the crypto services as a string.
+/// </summary>
+public interface ICryptographyKeyProvider
+{
+    string Get();
+}

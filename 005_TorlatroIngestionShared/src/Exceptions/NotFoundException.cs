@@ -1,0 +1,8 @@
+namespace Torlatro.Ingestion.Shared.Exceptions;
+
+/// <summary>
+/// A null message falls back to the default text instead of an empty one.
+/// </summary>
+public sealed class NotFoundException(string? message = null, Dictionary<string, string>? parameters = null) : ExceptionBase(message ?? "Not found", parameters)
+{
+}
