@@ -16,7 +16,7 @@ namespace Torlatro.Ingestion.Shared.Logging
 
         public IIngestionLogger Get(int ingestionId)
         {
-            IIngestionLogger SingleInstanceFactory() => _factory(ingestionId);
+            IIngestionLogger SingleInstanceFactory(int _) => _factory(ingestionId);
 
             // GetOrAdd can run the factory more than once under contention, but only one logger
             // per ingestion id is stored and returned.

@@ -3,11 +3,6 @@ using System.IO.Compression;
 
 namespace Torlatro.Ingestion.Shared.Security;
 
-/// <summary>Outcome of a bounded <see cref="BoundedZipExtractor.ExtractAsync"/>.</summary>
-/// <param name="Entries">Extracted files, directories excluded.</param>
-/// <param name="TotalBytes">Cumulative inflated size of the extracted files.</param>
-public readonly record struct ExtractionSummary(int Entries, long TotalBytes);
-
 /// <summary>
 /// Inline-drain zip extractor. Iterates one central directory entry at a time, copies each through a
 /// size- and ratio-capped write stream into a root-contained destination, and then moves to the next
@@ -116,7 +111,7 @@ public static class BoundedZipExtractor
             string destination = PathContainment.Resolve(destinationDirectory, entry.FullName);
 
             // Directory entries only create their folder. Nothing is opened or metered for them,
-            // so they add nothing to Entries or TotalBytes.
+            // so they add nothing to Entries or Bytes.
             if (IsDirectory(entry))
             {
                 Directory.CreateDirectory(destination);
