@@ -155,7 +155,7 @@ public sealed class EventStoreSubscriptionManager(
 
         if (FindHandler(types, streamEvent.GetType(), typeof(IEventPartitionBarrier<>)) is { } barrier)
         {
-            var prefix = InvokeHandler<string>(barrier, nameof(IEventPartitionBarrier<object>.BarrierPrefix),
+            var prefix = InvokeHandler<string>(barrier, nameof(IEventPartitionBarrier<IEvent>.BarrierPrefix),
                 streamEvent, metadata);
             // Events sharing a barrier prefix wait here until the dispatcher reports that prefix
             // is clear, then run inline after the concurrent work that was admitted before them.
@@ -270,7 +270,7 @@ public sealed class EventStoreSubscriptionManager(
             var instance = scope.ServiceProvider.GetRequiredService(handler.Handler);
 
             return await (Task<DispatchDescriptor>)handler.Interface
-                .GetMethod(nameof(IConcurrentEventHandler<object>.Describe))!
+                .GetMethod(nameof(IConcurrentEventHandler<IEvent>.Describe))!
                 .Invoke(instance, [streamEvent, ct])!;
         }
         catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
@@ -280,7 +280,7 @@ public sealed class EventStoreSubscriptionManager(
 
             // Heavy is the safe default: it serializes through the dispatcher.
             return new DispatchDescriptor(
-                InvokeHandler<string>(handler, nameof(IConcurrentEventHandler<object>.PartitionKey), streamEvent, metadata),
+                InvokeHandler<string>(handler, nameof(IConcurrentEventHandler<IEvent>.PartitionKey), streamEvent, metadata),
                 DispatchCost.Heavy);
         }
     }
@@ -360,7 +360,7 @@ public sealed class EventStoreSubscriptionManager(
         }
     }
 
-    async Task<(StreamSubscriptionResult StreamSubscription, ulong? LastProcessed)> ISubscriptionClient.SubscribeToStream(EventStoreSubscription subscription, CancellationToken setupToken, CancellationToken lifetimeToken)
+    async Task<(EventStoreClient.StreamSubscriptionResult Subscription, ulong? LastEventNumber)> ISubscriptionClient.SubscribeToStream(EventStoreSubscription subscription, CancellationToken setupToken, CancellationToken lifetimeToken)
     {
         // setupToken bounds the checkpoint load and the semaphore wait;
         // lifetimeToken keeps the subscription running afterwards.
@@ -404,10 +404,10 @@ public sealed class EventStoreSubscriptionManager(
         EventStoreDeadline.Run(async token =>
         {
             await eventStoreClientFactory.Get(subscription.Partition).ReadStreamAsync(Direction.Forwards, subscription.StreamName,
-                streamPosition: StreamPosition.Start,
+                revision: StreamPosition.Start,
                 maxCount: 1,
                 resolveLinkTos: false,
-                credentials: subscription.Options.Credentials,
+                userCredentials: subscription.Options.Credentials,
                 cancellationToken: token).ReadState;
         },
         _operationTimeout,

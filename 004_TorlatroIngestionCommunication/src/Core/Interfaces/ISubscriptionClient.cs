@@ -17,7 +17,7 @@ public interface ISubscriptionClient
     ///     together with the start position taken from a stored checkpoint, or <c>null</c> when
     ///     there is none.
     /// </summary>
-    Task<(EventStore.Client.EventStoreClient.StreamSubscriptionResult, ulong?)> SubscribeToStream(
+    Task<(EventStore.Client.EventStoreClient.StreamSubscriptionResult Subscription, ulong? LastEventNumber)> SubscribeToStream(
         EventStoreSubscription subscription, CancellationToken setupToken, CancellationToken lifetimeToken);
 
     /// <summary>
