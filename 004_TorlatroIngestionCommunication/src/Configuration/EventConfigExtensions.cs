@@ -2,11 +2,13 @@ using System.Reflection;
 using Torlatro.Ingestion.Communication.Core;
 using Torlatro.Ingestion.Communication.Core.Interfaces;
 using Torlatro.Ingestion.Communication.Core.Publisher;
+using Torlatro.Ingestion.Communication.Core.Publisher.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 using Torlatro.Ingestion.Shared;
+using Torlatro.Ingestion.Shared.Services;
 
 namespace Torlatro.Ingestion.Communication.Configuration;
 
@@ -29,8 +31,12 @@ public static class EventConfigExtensions
         services.TryAddSingleton<IEventStoreClientFactory, EventStoreClientFactory>();
         services.TryAddSingleton<IEventBus, EventBus>();
         services.TryAddSingleton<IEventSubscriptionManager, EventStoreSubscriptionManager>();
+        services.TryAddSingleton<ISubscriptionCheckpointStore, EventStoreSubscriptionCheckpointStore>();
         services.TryAddSingleton<IEventStoreMetadataManager, EventStoreMetadataManager>();
         services.TryAddSingleton<IEventPublisher, PersistentEventPublisher>();
+        services.TryAddSingleton<ITimeService, TimeService>();
+        services.TryAddSingleton<IEventStorageService>(s => new FileEventStorageService(
+            s.GetRequiredService<ITimeService>(), configuration.GetValue<string>("WorkingFolder")!));
         services.TryAddSingleton<IEventStreamNameResolver, DefaultEventStreamResolver>();
 
         services.TryAddSingleton<IConcurrencyLimitProvider, SingleSlotLimitProvider>();
