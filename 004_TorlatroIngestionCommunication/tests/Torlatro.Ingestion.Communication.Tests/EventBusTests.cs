@@ -5,6 +5,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Communication.Configuration;
+using Torlatro.Ingestion.Communication.Core;
 using Torlatro.Ingestion.Communication.Core.Interfaces;
 using Torlatro.Ingestion.Communication.Core.Subscription;
 
@@ -18,7 +19,13 @@ public sealed class Inbox
     public ConcurrentQueue<string> Received { get; } = new();
     public int Attempts;
     public Exception? Failure { get; set; }
-    public TaskCompletionSource<string> Arrived { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    public SemaphoreSlim Arrived { get; } = new(0);
+
+    public async Task<string> Next()
+    {
+        Assert.True(await Arrived.WaitAsync(TimeSpan.FromSeconds(30)));
+        return Received.Last();
+    }
 }
 
 public sealed class RecordingHandler(Inbox inbox) : IEventHandler<BusTestEvent>
@@ -29,15 +36,13 @@ public sealed class RecordingHandler(Inbox inbox) : IEventHandler<BusTestEvent>
         if (inbox.Failure is not null)
             throw inbox.Failure;
         inbox.Received.Enqueue(ev.Text);
-        inbox.Arrived.TrySetResult(ev.Text);
+        inbox.Arrived.Release();
         return Task.CompletedTask;
     }
 }
 
 public sealed class EventBusTests : IDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
-
     private readonly string _connectionString = $"esdb://bus-{Guid.NewGuid():N}:2113?tls=false";
     private readonly string _workingFolder = Directory.CreateTempSubdirectory().FullName;
 
@@ -68,15 +73,17 @@ public sealed class EventBusTests : IDisposable
     }
 
     [Fact]
-    public async Task PublishedEventReachesSubscribedHandler()
+    public async Task PublishedEventsReachSubscribedHandlerStoredThenLive()
     {
         var inbox = new Inbox();
         await using var provider = Build(inbox);
+        var publisher = provider.GetRequiredService<IEventPublisher>();
+        await publisher.Publish("orders", new BusTestEvent("stored"));
         var manager = await Subscribe(provider);
 
-        await provider.GetRequiredService<IEventPublisher>().Publish("orders", new BusTestEvent("first"));
-
-        Assert.Equal("first", await inbox.Arrived.Task.WaitAsync(Wait));
+        Assert.Equal("stored", await inbox.Next());
+        await publisher.Publish("orders", new BusTestEvent("live"));
+        Assert.Equal("live", await inbox.Next());
         await manager.Stop();
     }
 
@@ -88,7 +95,7 @@ public sealed class EventBusTests : IDisposable
         {
             var manager = await Subscribe(provider);
             await provider.GetRequiredService<IEventPublisher>().Publish("orders", new BusTestEvent("handled"));
-            await before.Arrived.Task.WaitAsync(Wait);
+            await before.Next();
             await manager.Stop();
             await provider.GetRequiredService<IEventPublisher>().Publish("orders", new BusTestEvent("missed"));
         }
@@ -97,7 +104,7 @@ public sealed class EventBusTests : IDisposable
         await using (var provider = Build(after))
         {
             var manager = await Subscribe(provider);
-            Assert.Equal("missed", await after.Arrived.Task.WaitAsync(Wait));
+            Assert.Equal("missed", await after.Next());
             await manager.Stop();
         }
 
@@ -113,7 +120,7 @@ public sealed class EventBusTests : IDisposable
         await provider.GetRequiredService<IEventPublisher>().Publish("orders", new BusTestEvent("poison"));
 
         var client = provider.GetRequiredService<IEventStoreClientFactory>().Get();
-        var deadline = DateTime.UtcNow + Wait;
+        var deadline = DateTime.UtcNow.AddSeconds(30);
         List<ResolvedEvent> deadLetters;
         do
         {
@@ -142,5 +149,49 @@ public sealed class EventBusTests : IDisposable
         Assert.Equal("ingestion_cloud.orders", stored["StreamName"]!.ToString());
         Assert.Equal("bus_test_event", stored["EventType"]!.ToString());
         Assert.Contains("offline", stored["JsonData"]!.ToString());
+    }
+
+    [Fact]
+    public async Task RetriedAppendOfTheSameEventIsStoredOnce()
+    {
+        await using var provider = Build(new Inbox());
+        var client = provider.GetRequiredService<IEventStoreClientFactory>().Get();
+        var eventData = EventConverter.ToJsonEventData(new BusTestEvent("once"), null);
+
+        await client.AppendToStreamAsync("retried", StreamState.Any, [eventData]);
+        await client.AppendToStreamAsync("retried", StreamState.Any, [eventData]);
+
+        Assert.Single(await client.ReadStreamAsync(Direction.Forwards, "retried", StreamPosition.Start).ToListAsync());
+    }
+
+    [Fact]
+    public async Task CheckpointStoreKeepsOnlyTheLatestPosition()
+    {
+        await using var provider = Build(new Inbox());
+        var store = provider.GetRequiredService<ISubscriptionCheckpointStore>();
+        var client = provider.GetRequiredService<IEventStoreClientFactory>().Get();
+
+        Assert.Null(await store.Load("reader", "orders"));
+        await Assert.ThrowsAnyAsync<Exception>(() => client.AppendToStreamAsync("ingestion_cloud.reader.checkpoint",
+            StreamState.StreamExists, [EventConverter.ToJsonEventData(new BusTestEvent("early"), null)]));
+        await store.Store("reader", 5);
+        await store.Store("reader", 7);
+
+        Assert.Equal(7ul, await store.Load("reader", "orders"));
+        Assert.Single(await client.ReadStreamAsync(Direction.Forwards, "ingestion_cloud.reader.checkpoint", StreamPosition.Start).ToListAsync());
+    }
+
+    [Fact]
+    public async Task RepositoryReadsBackwardsNewestFirst()
+    {
+        await using var provider = Build(new Inbox());
+        await provider.GetRequiredService<IEventPublisher>().Publish("history",
+            [new BusTestEvent("a"), new BusTestEvent("b"), new BusTestEvent("c")]);
+        var repository = new EventStoreRepository(provider.GetRequiredService<IEventStoreClientFactory>().Get());
+
+        var events = await repository.ReadAllEvents<BusTestEvent>("ingestion_cloud.history",
+            new ReadEventsOptions { Backwards = true, MaxCount = 2 });
+
+        Assert.Equal(["c", "b"], events.Select(e => e.Text));
     }
 }
