@@ -14,5 +14,5 @@ public static class SsrfGuard
     /// An empty allow list means the policy alone decides, with no per-tenant exceptions.
     /// </summary>
     public static Task ValidateAsync(string url, CancellationToken ct = default) =>
-        SsrfInspector.ValidateAsync(url, SsrfPolicy.OpenTenantPolicy, SsrfAllowList.Empty, ct);
+        SsrfInspector.ValidateAsync(url, SsrfPolicy.LENIENT, SsrfAllowList.Empty, ct);
 }
