@@ -71,12 +71,12 @@ internal static class UpgradeApplyCommand
 
         var result = await workflow.RunAsync(
             new ApplyRequest(
-                Staging: Path.GetFullPath(options.Staging),
-                PackageFileName: options.Package,
+                StagingFolder: Path.GetFullPath(options.Staging),
+                Package: options.Package,
                 Sha1: NoneToNull(options.Sha1),
-                Build: NoneToNull(options.Build),
+                NewBuild: NoneToNull(options.Build),
                 OldBuild: options.OldBuild ?? "unknown",
-                ParentProcessId: options.ParentPid,
+                ParentPid: options.ParentPid,
                 WaitSeconds: options.Wait,
                 Force: options.Force),
             CancellationToken.None);

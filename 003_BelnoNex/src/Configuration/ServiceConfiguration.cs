@@ -6,7 +6,6 @@ using Torlatro.Ingestion.Core.Provider.Providers;
 using Torlatro.Ingestion.Shared.Common;
 using Torlatro.Ingestion.Shared.Environment;
 using Torlatro.Ingestion.Shared.Query;
-using Torlatro.Ingestion.Shared.RetryPolicy;
 using Torlatro.Ingestion.Shared.Security;
 using Torlatro.Ingestion.Shared.Services;
 using Torlatro.Ingestion.Shared.Storage;

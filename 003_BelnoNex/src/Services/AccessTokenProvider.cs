@@ -83,6 +83,9 @@ public sealed class AccessTokenProvider : IAccessTokenProvider
             $"Access-token request failed ({(int)response.StatusCode}): {result?.Message ?? response.ReasonPhrase}");
     }
 
+    /// <summary>The request body of <c>generate-access-token</c>: the configured Ingestion API Token.</summary>
+    private sealed record AuthRequest(string? ApiToken);
+
     /// <summary>The response shape of <c>generate-access-token</c>.</summary>
     private sealed class AuthResult
     {

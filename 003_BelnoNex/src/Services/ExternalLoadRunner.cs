@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using BelnoNex.Extensions;
 using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Operation;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
@@ -55,7 +54,7 @@ internal sealed class ExternalLoadRunner
         // The UTC timestamp, e.g. "20240131235959", becomes the run key that names both the
         // archive and the run log.
         var all = _timeService.GetUtcNow().ToString("yyyyMMddHHmmss");
-        var ok = await InnerRun(operation, new ExternalLoadInput(_externalLoadConfiguration, Ingestion.Shared.Enums.IngestionFormatType.FromName(_externalLoadConfiguration.DataSource.Format), all), restart);
+        var ok = await InnerRun(operation, new ExternalLoadInput(_externalLoadConfiguration, Torlatro.Ingestion.Shared.Enums.IngestionFormatType.FromName(_externalLoadConfiguration.DataSource.Format), all), restart);
 
         if (ok)
         {

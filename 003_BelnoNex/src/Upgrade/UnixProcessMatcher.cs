@@ -44,7 +44,7 @@ internal static class UnixProcessMatcher
 
     /// <summary>True for a process worth inspecting — the apphost itself or dotnet, which can run it.</summary>
     public static bool LooksLikeRuntime(string? name) =>
-        name is not null && (name.StartsWith("TorlatroIntegrati", StringComparison.Ordinal)
+        name is not null && (name.StartsWith("BelnoNex", StringComparison.Ordinal)
                              || name.StartsWith("dotnet", StringComparison.Ordinal));
 
     /// <summary>

@@ -263,7 +263,7 @@ internal sealed class UpgradeApplyWorkflow
             {
                 // The manifest has no backup file, so the only recovery is to restore it by hand.
                 failures.Add(new UnrestoredFile(InstalledPackage.PathIn(_context.InstallFolder),
-                    Backup: null));
+                    Aside: null));
             }
         }
 
@@ -286,7 +286,7 @@ internal sealed class UpgradeApplyWorkflow
         {
             // _marker is set here, because RunAsync returns before Execute when writing the marker
             // fails.
-            var failed = _marker! with { State = UpgradeMarker.Failed, Unrestored = failures };
+            var failed = _marker! with { State = UpgradeMarker.FailedState, Unrestored = failures };
             failed.Write(_context.InstallFolder);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
