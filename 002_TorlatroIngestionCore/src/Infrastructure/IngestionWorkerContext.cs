@@ -31,7 +31,7 @@ public sealed class IngestionWorkerContext : DbContext
         // is not used.
         if (!optionsBuilder.IsConfigured)
         {
-            optionsBuilder.ConfigureSqlServer(_connectionString);
+            optionsBuilder.ConfigureSqlServer(_connectionString, false);
         }
     }
 

@@ -1,6 +1,5 @@
 using Torlatro.Ingestion.Communication.Events.Model;
 using Torlatro.Ingestion.Core.Infrastructure;
-using Torlatro.Ingestion.Core.Model.Extensions;
 using Torlatro.Ingestion.Core.Model.Meta;
 using Torlatro.Ingestion.Core.Model.Meta.Base;
 using Torlatro.Ingestion.Shared.Extensions;

@@ -20,9 +20,9 @@ public interface ITenantConfigurationService
     Task<ResultVm> Update(string tenantName, TenantUpdateIM input);
     Task<ResultVm> Update(int tenantId, TenantUpdateIM input);
     /// <summary>
-    /// Version is given as a minor and patch number pair.
+    /// Version is given as a major and minor number pair.
     /// </summary>
-    Task<ResultVm> UpdateVersion(TenantInfo tenant, (int MinorVersion, int PatchVersion) version);
+    Task<ResultVm> UpdateVersion(TenantInfo tenant, (int Major, int Minor) version);
 
     /// <summary>
     /// SetInactive and Deactivate are separate operations even though both take only a name.

@@ -1,11 +1,9 @@
 using Torlatro.Ingestion.Core.Model.Connection;
 using Torlatro.Ingestion.Core.Model.Meta;
-using Torlatro.Ingestion.Core.Model.MetaConfig;
 using Torlatro.Ingestion.Core.Model.Procedures;
 using Torlatro.Ingestion.Core.Repositories.Interfaces;
 using Torlatro.Ingestion.Core.Services;
 using Torlatro.Ingestion.Shared.Common;
-using Torlatro.Ingestion.Shared.Contracts.MetaConfig;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
@@ -100,13 +98,11 @@ public sealed class ConnectionRepository<TContext> : RepositoryBase<Connection, 
 
     public async Task<IReadOnlyCollection<string>> GetConnectedDataSourceWorkers(int tenantId, Guid connectionGuid)
     {
-        // One name is returned per data source configuration, so the same worker can appear more
-        // than once.
+        // One name is returned per data source, so the same worker can appear more than once.
         return await QueryTenant(tenantId)
             .Where(x => x.Uuid == connectionGuid)
-            .SelectMany(x => x.DataSourceSet)
-            .SelectMany(x => x.DataSourceConfigurationSet)
-            .Select(x => x.DataSystem.Name)
+            .SelectMany(x => x.DataSources)
+            .Select(x => x.Worker.Ident)
             .ToListAsync();
     }
 

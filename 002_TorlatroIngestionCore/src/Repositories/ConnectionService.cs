@@ -1,11 +1,8 @@
-using Torlatro.Ingestion.Communication.Events.Contracts;
 using Torlatro.Ingestion.Communication.Events.Publisher;
 using Torlatro.Ingestion.Core.Model.Connection;
 using Torlatro.Ingestion.Core.Repositories.Interfaces;
 using Torlatro.Ingestion.Core.Services;
 using Torlatro.Ingestion.Shared.Common;
-using Torlatro.Ingestion.Shared.Contracts.MetaConfig;
-using Torlatro.Ingestion.Shared.Contracts.MetaConfig.Dtos;
 
 namespace Torlatro.Ingestion.Core.Repositories;
 

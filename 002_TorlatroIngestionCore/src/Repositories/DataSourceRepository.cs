@@ -53,7 +53,7 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
     {
         var list = await QueryAllTenants()
             .Where(x => x.DataSourceState.EnumKey == DataSourceStateEnum.Active.Name
-                        && x.DataSourceVersion.RuntimeType.EnumKey == RuntimeTypeEnum.Cloud.Name)
+                        && x.RuntimeType.EnumKey == RuntimeTypeEnum.CloudBased.Name)
             .Select(DataSourceMapping.AsSchedulingVM)
             .ToListAsync();
 
@@ -65,7 +65,7 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
         // Same filter as the unscoped overload, narrowed to one tenant by its UUID.
         var list = await QueryAllTenants()
             .Where(x => x.DataSourceState.EnumKey == DataSourceStateEnum.Active.Name 
-                        && x.DataSourceVersion.RuntimeType.EnumKey == RuntimeTypeEnum.Cloud.Name 
+                        && x.RuntimeType.EnumKey == RuntimeTypeEnum.CloudBased.Name 
                         && x.Tenant.Uuid == tenantGuid)
             .Select(DataSourceMapping.AsSchedulingVM)
             .ToListAsync();
@@ -79,9 +79,9 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
         // Distinct collapses sources that share a provider, so each identifier appears once.
         return await QueryAllTenants()
             .Where(x => x.DataSourceState.EnumKey == DataSourceStateEnum.Active.Name
-                        && x.DataSourceVersion.RuntimeType.EnumKey == RuntimeTypeEnum.Cloud.Name
+                        && x.RuntimeType.EnumKey == RuntimeTypeEnum.CloudBased.Name
                         && x.Tenant.Uuid == tenantGuid)
-            .Select(x => x.DataSourceVersion.TechnologyProvider.Identifier)
+            .Select(x => x.DataSourceVersion.DataSourceType.CProvider.EnumKey)
             .Distinct()
             .ToListAsync();
     }
@@ -191,7 +191,7 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
             cDataSourceVersion.Version,
             DataSourceStateEnum.Active.Name,
             input.RuntimeTypeEnum.Name,
-            IsEditable: true,
+            generateStores: true,
             input.Format,
             workerIdent,
             input.Schedule,
@@ -228,7 +228,7 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
             dataSourceVersion.Version,
             DataSourceStateEnum.Active.Name,
             input.RuntimeType,
-            IsEditable: true,
+            generateStores: true,
             input.Format,
             workerIdent,
             input.Schedule,
@@ -338,7 +338,7 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
             .AsNoTracking()
             .Where(x => x.TenantId == tenantId)
             .Where(x => x.Worker != null)
-            .Select(x => x.Worker.Identifier)
+            .Select(x => x.Worker.Ident)
             .Distinct()
             .ToListAsync();
 

@@ -152,14 +152,14 @@ public sealed class DataSourceService : IDataSourceService
             // Self-hosted: persist a restart request for the source's own runtime.
             var requestedAt = TruncateToMilliseconds(_timeService.GetUtcNow());
             await _dataSourceRepository.RequestRestart(dataSourceGuid, tenant.Id, tenant.Ident, requestedAt);
-            return new DataSourceRestartVm(requestedAt, WillOccur: true);
+            return new DataSourceRestartVm(requestedAt, PendingUntilRuntimeRuns: true);
         }
 
         // Cloud-scanned: publish a restart event the cloud Worker consumes.
         await _ingestionEventPublisher.PublishDataSourceRestartRequest(dataSource.Uuid);
-        // No stored request time exists for cloud restarts, so WillOccur is false and RequestedAt
-        // null.
-        return new DataSourceRestartVm(RequestedAt: null, WillOccur: false);
+        // No stored request time exists for cloud restarts, so PendingUntilRuntimeRuns is false and
+        // RestartRequestedAt null.
+        return new DataSourceRestartVm(RestartRequestedAt: null, PendingUntilRuntimeRuns: false);
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public sealed class EnrollmentTokenRepository<TContext>(TContext db, ITenantCont
     /// TryConsume.
     /// </summary>
     public Task<EnrollmentToken> GetByHash(string tokenHash)
-        => Query(idempotent: true).FirstOrDefaultAsync(x => x.TokenHash == tokenHash);
+        => Query(true).FirstOrDefaultAsync(x => x.TokenHash == tokenHash);
 
     /// <summary>
     /// Returns 1 for the one caller that consumed the token. It returns 0 when the token is
@@ -45,7 +45,7 @@ public sealed class EnrollmentTokenRepository<TContext>(TContext db, ITenantCont
         // Conditional mark-used: SET Consumed = now WHERE hash AND unconsumed AND
         // unexpired, issued as a single UPDATE statement.  The returned row count tells
         // whether this call consumed the token.
-        return await Query(idempotent: false)
+        return await Query()
             .Where(x => x.TokenHash == tokenHash && x.Consumed == null && x.Expires > nowUtc)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.Consumed, nowUtc));
     }
@@ -56,7 +56,7 @@ public sealed class EnrollmentTokenRepository<TContext>(TContext db, ITenantCont
     /// </summary>
     public async Task WriteConsumeResult(int enrollmentTokenId, Guid createdTenantUuid, string nonceHash)
     {
-        await Query(idempotent: false)
+        await Query()
             .Where(x => x.EnrollmentTokenId == enrollmentTokenId)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(x => x.CreatedTenantUuid, createdTenantUuid)

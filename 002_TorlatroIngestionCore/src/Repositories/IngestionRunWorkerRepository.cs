@@ -61,7 +61,7 @@ public sealed class IngestionRunWorkerRepository : RepositoryBase<IngestionRun, 
                     .ExecuteUpdateAsync(x => x.SetProperty(e => e.IngestionStateId, state.Value));
     }
     
-    public async Task<IngestionEvent?> GetEvent(int ingestionId, IngestionEventType ingestionEventType, bool throwIfNotFound = false)
+    public async Task<IngestionEvent?> GetEvent(int ingestionId, Shared.Enums.IngestionEventType ingestionEventType, bool throwIfNotFound = false)
     {
         var ingestionEvent = await Db.IngestionEvents
             .Where(x => x.IngestionId == ingestionId)

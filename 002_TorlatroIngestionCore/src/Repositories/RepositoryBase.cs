@@ -1,6 +1,8 @@
 using Torlatro.Ingestion.Core.Infrastructure;
 using Torlatro.Ingestion.Core.Model;
+using Torlatro.Ingestion.Core.Model.Meta;
 using Torlatro.Ingestion.Shared.Common;
+using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -23,7 +25,40 @@ public abstract class RepositoryBase<T, TContext>
     /// </summary>
     private static readonly bool IsTenantOwned = typeof(ITenantOwned).IsAssignableFrom(typeof(T));
 
+    /// <summary>
+    /// State column and its Active value for the entities QueryActive filters; null for others.
+    /// </summary>
+    private static readonly (string Column, int Active)? ActiveState =
+        typeof(T) == typeof(DataSource) ? (nameof(DataSource.DataSourceStateId), DataSourceStateEnum.Active.Value)
+        : typeof(T) == typeof(Connection) ? (nameof(Connection.ConnectionStateId), ConnectionStateEnum.Active.Value)
+        : null;
+
     protected DbSet<T> DbSet => Db.Set<T>();
+
+    /// <summary>
+    /// Tenant-owned rows are limited to the current tenant unless useTenant is false; other
+    /// entities are not filtered. Tracked unless asNoTracking is set.
+    /// </summary>
+    protected IQueryable<T> Query(bool asNoTracking = false, bool useTenant = true)
+    {
+        IQueryable<T> query = asNoTracking ? DbSet.AsNoTracking() : DbSet;
+        if (useTenant && IsTenantOwned)
+        {
+            var tenantId = _tenant.Current.Id;
+            query = query.Where(x => EF.Property<int>(x, nameof(ITenantOwned.TenantId)) == tenantId);
+        }
+
+        return query;
+    }
+
+    /// <summary>
+    /// Query limited to rows in the Active state.
+    /// </summary>
+    protected IQueryable<T> QueryActive(bool asNoTracking = false, bool useTenant = true)
+    {
+        var (column, active) = ActiveState!.Value;
+        return Query(asNoTracking, useTenant).Where(x => EF.Property<int>(x, column) == active);
+    }
 
     /// <summary>
     /// Applies no tenant filter; callers that need tenant scoping must filter themselves. Untracked

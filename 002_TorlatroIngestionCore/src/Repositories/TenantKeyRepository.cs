@@ -72,7 +72,7 @@ public sealed class TenantKeyRepository<TContext> :
     {
         // Runs directly in the database without loading entities, so it returns the affected row
         // count (0 or more) rather than touching tracked state.
-        return Query(tracking: false)
+        return Query(true)
             .Where(x => x.TenantId == tenantId)
             .Where(x => x.KeyVersion == keyVersion)
             .ExecuteUpdateAsync(s => s.SetProperty(x => x.WrappedKey, wrapped));

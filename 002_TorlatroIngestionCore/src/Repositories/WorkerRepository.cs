@@ -39,12 +39,12 @@ public sealed class WorkerRepository<TContext>(
     /// The count is projected in the query, so data sources are counted by the database rather than
     /// loaded.
     /// </summary>
-    public async Task<IReadOnlyCollection<(int WorkerId, int Count)>> GetDataSourceCountPerWorker()
+    public async Task<IReadOnlyCollection<(int DataSourceCount, int WorkerId)>> GetDataSourceCountPerWorker()
     {
         var result = await Query()
             .Select(x => new {x.WorkerId, Count = x.DataSources.Count})
             .ToListAsync();
 
-        return result.Select(x => (x.WorkerId, x.Count)).ToList();
+        return result.Select(x => (x.Count, x.WorkerId)).ToList();
     }
 }

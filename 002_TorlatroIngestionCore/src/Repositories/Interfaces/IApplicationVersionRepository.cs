@@ -8,5 +8,5 @@ public interface IApplicationVersionRepository
     /// The version is a pair of numbers. This throws by default when the version is missing; it
     /// returns null only when throwIfNotFound is false.
     /// </summary>
-    Task<ApplicationVersion?> Get((int, int) version, bool throwIfNotFound = true);
+    Task<ApplicationVersion?> Get((int Major, int Minor) version, bool throwIfNotFound = true);
 }

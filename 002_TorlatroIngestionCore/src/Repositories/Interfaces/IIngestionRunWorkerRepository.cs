@@ -13,7 +13,7 @@ public interface IIngestionRunWorkerRepository
     /// <summary>
     /// Returns null when missing unless throwIfNotFound is true.
     /// </summary>
-    Task<IngestionEvent?> GetEvent(int ingestionId, IngestionEventType ingestionEventType, bool throwIfNotFound = false);
+    Task<IngestionEvent?> GetEvent(int ingestionId, Shared.Enums.IngestionEventType ingestionEventType, bool throwIfNotFound = false);
     /// <summary>
     /// FindByReferenceId and GetByReferenceId differ in nullability: only Find is declared
     /// nullable.
