@@ -41,7 +41,7 @@ public static class HttpResponseExtensions
         throw new HttpRequestException(
             $"{apiName} API request to '{LogSafeUri.Describe(response.RequestMessage?.RequestUri)}' failed with " +
             $"[{(int)response.StatusCode}] {response.ReasonPhrase}.",
-            statusCode: response.StatusCode);
+            inner: null, statusCode: response.StatusCode);
     }
 
     /// <summary>

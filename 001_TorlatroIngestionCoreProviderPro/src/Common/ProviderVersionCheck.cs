@@ -1,5 +1,3 @@
-using Torlatro.Ingestion.Sdk.Models;
-
 namespace Torlatro.Ingestion.Core.Provider.Providers.Common;
 
 /// <summary>

@@ -101,9 +101,12 @@ public static class TenantPatternValidator
             switch (kind)
             {
                 case TenantPatternKind.SqlLike:
+                case TenantPatternKind.PowerBiWorkspaceExpression:
+                case TenantPatternKind.Lenient:
                     TenantPattern.CompileSqlLike(pattern);
                     break;
                 case TenantPatternKind.Glob:
+                case TenantPatternKind.Wildcard:
                     TenantPattern.CompileGlob(pattern);
                     break;
                 default:

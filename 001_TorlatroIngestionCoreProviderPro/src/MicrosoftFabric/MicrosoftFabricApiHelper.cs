@@ -361,7 +361,7 @@ public static class MicrosoftFabricApiHelper {
             // ContinueWalking ends the walk, and ThrowIfStopped decides whether that stop is an
             // error or a normal end.
             var verdict = guard.Next(itemCount, continuation);
-            if (verdict != PageVerdict.ContinueWalking) {
+            if (verdict != PageVerdict.Continue) {
                 await ingestionLog.ThrowIfStopped(guard, verdict);
                 break;
             }
@@ -392,7 +392,7 @@ public static class MicrosoftFabricApiHelper {
                 guard = new PaginationGuard(endpoint, fingerprint, null, emptyPageEnds: true);
             else {
                 var verdict = guard.Next(batch.Count, fingerprint);
-                if (verdict != PageVerdict.ContinueWalking) {
+                if (verdict != PageVerdict.Continue) {
                     await ingestionLog.ThrowIfStopped(guard, verdict);
                     break;
                 }
@@ -424,7 +424,7 @@ public static class MicrosoftFabricApiHelper {
             // for both. A null page result from fetchPage stops the walk at once.
             var next = string.IsNullOrEmpty(page.Value.ContinuationToken) ? null : page.Value.ContinuationToken;
             var verdict = guard.Next(page.Value.Count, next);
-            if (verdict != PageVerdict.ContinueWalking) {
+            if (verdict != PageVerdict.Continue) {
                 await ingestionLog.ThrowIfStopped(guard, verdict);
                 break;
             }

@@ -82,7 +82,7 @@ internal sealed class ExternalLoadRunner
             input.Queries = result.Queries ?? Array.Empty<IngestionQueryVm>();
 
             // Only a major mismatch aborts; any other compatibility result proceeds.
-            if (_externalLoadConfiguration.General.CheckProviderVersion && ProviderVersionCheck.Evaluate(input.ProviderKey, result.ProviderVersion) == ProviderVersionCompatibility.MajorMismatch)
+            if (_externalLoadConfiguration.General.CheckProviderVersion && ProviderVersionCheck.Evaluate(input.ProviderKey, result.ProviderVersion) == ProviderVersionCompatibility.MISMATCH)
             {
                 _logger.LogError(
                     "Aborting ingestion for data source {@DataSource}: local provider version {LocalVersion} does not match cloud " +

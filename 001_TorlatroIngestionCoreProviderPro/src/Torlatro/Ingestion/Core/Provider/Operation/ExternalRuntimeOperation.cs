@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Shared.Enums;
-using Torlatro.Ingestion.Shared.Extension;
 using Torlatro.Ingestion.Shared.Query;
 using Torlatro.Ingestion.Shared.Security;
 using Torlatro.Ingestion.Shared.Storage;
@@ -102,9 +101,9 @@ public sealed class ExternalRuntimeOperation : IIngestionOperation
                 Statistics = result.QueryStatistics,
                 Results = result.Paths.Select(x => new MessageTypeMetadata.MessageTypeResult
                 {
-                    BatchPosition = x.Position,
+                    BatchPosition = x.RunId,
                     FileName = Path.GetFileName(x.Path),
-                    IngestionDataType = x.IngestionDataType.Name
+                    IngestionDataType = x.DataType.Name
                 }).ToList()
             });
         }

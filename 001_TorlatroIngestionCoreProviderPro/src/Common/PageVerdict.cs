@@ -1,0 +1,9 @@
+namespace Torlatro.Ingestion.Core.Provider.Providers.Common;
+
+public enum PageVerdict
+{
+    Continue,
+    Exhausted,
+    Repeated,
+    OffHost
+}
