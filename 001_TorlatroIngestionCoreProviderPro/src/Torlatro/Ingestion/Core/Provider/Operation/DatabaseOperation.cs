@@ -212,7 +212,7 @@ public sealed class DatabaseOperation : IIngestionOperation
             if (query is not null)
             {
                 // Deleted-only results report NoRowsScanned because no query ran for them.
-                var outputPaths = info.DiffDeletedPaths.Select(x => (x.version, x.path, IngestionDataType.Deleted));
+                var outputPaths = info.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
 
                 await _progressWriter.Channel.Writer
                     .WriteAsync(new QueryResult(query.MessageType, outputPaths.ToList(), QueryStatistics.NoRowsScanned));

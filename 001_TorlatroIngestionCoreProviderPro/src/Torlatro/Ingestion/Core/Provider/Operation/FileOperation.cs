@@ -77,7 +77,7 @@ public sealed class FileOperation : IIngestionOperation
                 // statistics writer, so counts do not carry over between queries.
                 options.PayloadCounter = payloadCounter;
 
-                var statisticsWriter = new StatisticsWriter(payloadCounter, isDiff: true);
+                var statisticsWriter = new StatisticsWriter(payloadCounter, true);
                 var hashFileInfo = diffTypeFileManager.GetFileInfo(query);
                 var fileWriter = OutputWriterFactory.CreateJsonLiteDiffWriter(hashFileInfo, options);
 
@@ -120,8 +120,8 @@ public sealed class FileOperation : IIngestionOperation
             var statistic = statistics[query.MessageType];
 
             // Added paths are listed before deleted paths in each query result.
-            var added = info.DiffAddedPaths.Select(x => (x.Position, x.Path, IngestionDataType.Added));
-            var deleted = info.DiffDeletedPaths.Select(x => (x.Position, x.Path, IngestionDataType.Deleted));
+            var added = info.DiffAddedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
+            var deleted = info.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
 
             await progressWriter.Channel.Writer.WriteAsync(new QueryResult(query.MessageType, added.Concat(deleted).ToList(), statistic));
         }

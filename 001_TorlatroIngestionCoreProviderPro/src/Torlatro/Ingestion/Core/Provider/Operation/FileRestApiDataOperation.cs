@@ -5,7 +5,6 @@ using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers;
-using Torlatro.Ingestion.Core.Provider.Utilities;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Query;
 using Newtonsoft.Json;
@@ -159,8 +158,8 @@ public sealed class FileRestApiDataOperation : IIngestionOperation
                 // Throws if a saved entry's query was skipped for lack of a result, since no
                 // statistics were added for its message type.
                 var statisticInfo = statistics[query.MessageType];
-                var diff1 = info.DiffAddedPaths.Select(x => (x.Order, x.MessageType, IngestionDataType.Added));
-                var diff2 = info.DiffDeletedPaths.Select(x => (x.Order, x.MessageType, IngestionDataType.Deleted));
+                var diff1 = info.DiffAddedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
+                var diff2 = info.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
                 await progressWriter.Channel.Writer.WriteAsync(new QueryResult(query.MessageType, diff1.Concat(diff2).ToList(), statisticInfo));
             }
         }

@@ -1,6 +1,5 @@
 using System.Collections;
 using Torlatro.Ingestion.Core.Provider.Interface;
-using Torlatro.Ingestion.Core.Provider.Operation.DataProcessing.Diff;
 using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers;

@@ -179,7 +179,7 @@ public sealed class SapHanaOperation : IIngestionOperation
                 // writer is created; otherwise payload sizes from one query would add into
                 // another's statistics.
                 options.PayloadCounter = payloadCounter;
-                var statWriter = new StatisticsWriter(payloadCounter, writeStatistics: true);
+                var statWriter = new StatisticsWriter(payloadCounter, true);
 
                 // Execute the query
                 var commandText = provider.ProcessTransformation(query);
