@@ -48,7 +48,7 @@ public sealed class AirflowDagAstAnalyzer
             // starts.
             tokenStream.Fill();
 
-            var nesting = PythonNestingGuard.Measure(source, tokenStream.GetTokens());
+            var nesting = PythonNestingGuard.Measure(source, tokenStream.GetTokens().ToList());
             if (nesting.Exceeds(_maxNestingDepth))
             {
                 _logger.LogWarning(
@@ -130,7 +130,7 @@ public sealed class AirflowDagAstAnalyzer
             var fromKey = MapKey(raw.FromKey);
             var toKey = MapKey(raw.ToKey);
 
-            var dedupKey = (fromKey, toKey, raw.EdgeKind, raw.IsConditional, raw.ConditionExpression, raw.BranchLabel, raw.IsDynamic);
+            var dedupKey = (fromKey, toKey, raw.EdgeType, raw.IsConditional, raw.ConditionalCondition, raw.ConditionalBranch, raw.IsDynamic);
             if (!seen.Add(dedupKey))
             {
                 continue;
@@ -140,10 +140,10 @@ public sealed class AirflowDagAstAnalyzer
             {
                 FromObjectKey = fromKey,
                 ToObjectKey = toKey,
-                EdgeKind = raw.EdgeKind,
+                EdgeKind = raw.EdgeType,
                 IsConditional = raw.IsConditional,
-                ConditionExpression = raw.ConditionExpression,
-                BranchLabel = raw.BranchLabel,
+                ConditionExpression = raw.ConditionalCondition,
+                BranchLabel = raw.ConditionalBranch,
                 IsDynamic = raw.IsDynamic,
                 SourceLine = raw.SourceLine
             });

@@ -6,10 +6,10 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Airflow.Parsing;
 internal sealed record LineageEdgeInternal(
     string FromKey,
     string ToKey,
-    string EdgeKind,
+    string EdgeType,
     bool IsConditional = false,
-    string? ConditionExpression = null,
-    string? BranchLabel = null,
+    string? ConditionalCondition = null,
+    string? ConditionalBranch = null,
     bool IsDynamic = false,
     int? SourceLine = null
 );

@@ -10,6 +10,12 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Airflow.Parsing;
 /// </summary>
 internal sealed class ParseDepthExceededException : ParseCanceledException
 {
+    public ParseDepthExceededException(int depth, int limit)
+    {
+        Depth = depth;
+        Limit = limit;
+    }
+
     public int Depth { get; }
     public int Limit { get; }
 }
