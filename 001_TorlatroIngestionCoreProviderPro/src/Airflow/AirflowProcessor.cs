@@ -371,9 +371,9 @@ public sealed class AirflowProcessor
             {
                 UniqueId = uniqueId,
                 ParentKey = instanceKey,
-                ConnectionId = connId,
+                ConnId = connId,
                 Name = connId,
-                ConnectionType = item["conn_type"]?.ToString(),
+                ConnType = item["conn_type"]?.ToString(),
                 Host = item["host"]?.ToString(),
                 Port = item.Value<int?>("port"),
                 Schema = item["schema"]?.ToString(),

@@ -1,7 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using Torlatro.Ingestion.Core.Provider.Providers.Airflow.Extractors;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Shared;
 using Microsoft.Extensions.Logging;

@@ -234,7 +234,7 @@ public sealed class DbtProvider : IJsonQueryProvider
         // A blank or whitespace pattern turns filtering off, and every item on every page is kept.
         var regex = string.IsNullOrWhiteSpace(regexp) ? null : TenantPattern.Compile(regexp);
 
-        var guard = new PaginationGuard(endpoint, initialCursor: "0", logProgress: true);
+        var guard = new PaginationGuard(endpoint, "0");
         var offset = 0;
         while (true)
         {

@@ -33,7 +33,7 @@ public sealed class KeboolaConnectionOptions : ConnectionOptionsBase
     /// <c>*.&lt;region&gt;.keboola.com</c> for the new platform), so this is a per-connection setting.
     /// A trailing slash and a trailing <c>/v2/storage</c> are tolerated and normalised.
     /// </summary>
-    public string? ApiUrl { get; init; }
+    public string ApiUrl { get; init; } = "https://connection.keboola.com";
 
     /// <summary>
     /// Keboola Management API v2 host (Jobs API) — defaults to <see cref="ApiUrl"/> when unset, but on the

@@ -175,7 +175,7 @@ public sealed class KeboolaProvider(
         {
             // Project ids are turned to strings and each configured token is used as given; the
             // earlier check guarantees none is blank.
-            tokens.AddRange(connectionOptions.Projects!.Select(project => (project.Id.ToString(), () => Task.FromResult(project.Token))));
+            tokens.AddRange(connectionOptions.Projects!.Select<KeboolaConnectionOptions.ProjectToken, (string, Func<Task<string>>)>(project => (project.Id.ToString(), () => Task.FromResult(project.Token))));
         }
 
         foreach (var (project, tokenProvider) in tokens)
@@ -488,8 +488,8 @@ public sealed class KeboolaProvider(
             return GetRestUrl(api, connectionOptions.JobsUrl, queryParams);
         }
 
-        // Callers receive an empty URL rather than an exception when no jobs endpoint is set.
-        return string.Empty;
+        // Without a jobs endpoint the jobs API is asked on the API URL.
+        return GetApiUrl(api, queryParams);
     }
 
     internal static string GetRestUrl(string api, string url, IEnumerable<(string, object)>? queryParams = null)

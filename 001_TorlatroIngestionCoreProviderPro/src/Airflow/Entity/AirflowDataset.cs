@@ -11,6 +11,12 @@ public sealed class AirflowDataset : IRowable
     public string? Uri { get; init; }
     public string? Name { get; init; }
     public string? Extra { get; init; }
+    public string? Fingerprint { get; init; }
+    public string? UriHash { get; init; }
+    public string? Description { get; init; }
+    public string? Owners { get; init; }
+    public string? Group { get; init; }
+    public bool? IsOrphaned { get; init; }
     public string? CreatedAt { get; init; }
     public string? UpdatedAt { get; init; }
 
