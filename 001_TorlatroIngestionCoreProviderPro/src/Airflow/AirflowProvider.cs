@@ -51,7 +51,7 @@ public sealed class AirflowProvider : IJsonLiteProvider {
             $"Cannot connect to Airflow API. Tried both v1 and v2 endpoints.");
     }
 
-    public async Task<IReadOnlyCollection<(string file, string endToken)>> FetchDataFromApis(string workingFolder) {
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder) {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);
 

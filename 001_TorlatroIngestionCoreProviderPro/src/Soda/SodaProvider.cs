@@ -81,7 +81,7 @@ public sealed class SodaProvider(
     /// Fetches the checks and the dataset inventory into OUT files in
     /// <paramref name="workingFolder"/>.
     /// </summary>
-    public async Task<IReadOnlyCollection<(string key, string fullFilename)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);

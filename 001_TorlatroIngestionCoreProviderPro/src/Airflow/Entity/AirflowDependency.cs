@@ -7,6 +7,8 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Airflow.Entity;
 /// </summary>
 public sealed class AirflowDependency : IRowable
 {
+    public string UniqueId => $"{FromObjectKey}→{ToObjectKey}";
+
     public string FromObjectKey { get; init; }
     public string ToObjectKey { get; init; }
 
