@@ -1,0 +1,293 @@
+using System.Net;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.Airflow;
+using Torlatro.Ingestion.Core.Provider.Providers.Dbt;
+using Torlatro.Ingestion.Core.Provider.Providers.Keboola;
+using Torlatro.Ingestion.Core.Provider.Providers.Soda;
+using Torlatro.Ingestion.Shared.Logging;
+
+namespace Torlatro.Ingestion.Core.Provider.Tests;
+
+public sealed class AirflowDbtKeboolaSodaTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("airflow-dbt-keboola-soda-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    // ── Airflow DAG source analysis ──────────────────────────────────────────
+
+    private const string Host = "203.0.113.10";
+
+    private static IReadOnlyList<(string From, string To, string? Kind, string? Condition, string? Branch)> Analyze(
+        string source, IReadOnlyList<CustomOperatorLineageRule>? rules = null, int maxNestingDepth = 100) =>
+        new AirflowDagAstAnalyzer(Host, rules ?? [], NullLogger.Instance, maxNestingDepth)
+            .Analyze("dag", source)
+            .Select(e => (e.FromObjectKey, e.ToObjectKey, e.EdgeKind, e.ConditionExpression, e.BranchLabel))
+            .ToList();
+
+    private static string DatasetKey(string uri) =>
+        $"dataset|{Host}|{Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(uri)))[..12].ToLowerInvariant()}";
+
+    [Fact]
+    public void WithDagBlock_BranchTriggerAndSensor_GiveConditionalEdges()
+    {
+        var edges = Analyze("""
+            from airflow import DAG
+
+            TARGET = "downstream"
+
+            with DAG("etl") as dag:
+                def choose(**context):
+                    if context["rows"] > 100:
+                        return "big"
+                    else:
+                        return "small"
+
+                branch = BranchPythonOperator(task_id="branch", python_callable=choose)
+                if TARGET == "downstream":
+                    trigger = TriggerDagRunOperator(task_id="trigger", trigger_dag_id=TARGET)
+                wait = ExternalTaskSensor(task_id="wait", external_dag_id="upstream", external_task_id="done")
+            """);
+
+        Assert.Equal(
+        [
+            ($"task|{Host}|etl|branch", $"task|{Host}|etl|big", "branch", "context[\"rows\"] > 100", "if"),
+            ($"task|{Host}|etl|branch", $"task|{Host}|etl|small", "branch", "context[\"rows\"] > 100", "else"),
+            ($"task|{Host}|etl|trigger", $"dag|{Host}|downstream", "trigger_dag", "TARGET == \"downstream\"", "if"),
+            ($"task|{Host}|etl|wait", $"task|{Host}|upstream|done", "external_task_sensor", null, null),
+        ], edges);
+    }
+
+    [Fact]
+    public void DagDecoratorAndOperators_ReadDatasetsOfInletsAndOutlets()
+    {
+        var edges = Analyze("""
+            RAW = Dataset("s3://bucket/raw.csv")
+            CLEAN = Dataset(uri="s3://bucket/clean.csv", extra={"ns": "s3://lake/", "name": "clean"})
+            ALL = [RAW, CLEAN]
+
+            @dag(dag_id="flow")
+            def flow():
+                @task(inlets=[RAW], outlets=[Dataset("s3://bucket/out.csv")])
+                def step():
+                    return 1
+
+                copy = BashOperator(task_id="copy", inlets=[d for d in ALL], outlets=(CLEAN,))
+                step() >> copy
+
+            flow()
+            """);
+
+        Assert.Equal(
+        [
+            (DatasetKey("s3://bucket/raw.csv"), $"task|{Host}|flow|copy", "inlet", null, null),
+            (DatasetKey("s3://lake/clean"), $"task|{Host}|flow|copy", "inlet", null, null),
+            ($"task|{Host}|flow|copy", DatasetKey("s3://lake/clean"), "outlet", null, null),
+            (DatasetKey("s3://bucket/raw.csv"), $"task|{Host}|flow|step", "inlet", null, null),
+            ($"task|{Host}|flow|step", DatasetKey("s3://bucket/out.csv"), "outlet", null, null),
+        ], edges);
+    }
+
+    [Fact]
+    public void CustomOperatorRule_FollowsDotPathThroughNestedCall()
+    {
+        var rule = new CustomOperatorLineageRule { ClassName = "CopyTable", InletKwargs = ["source.tables"], OutletKwargs = ["target"] };
+
+        var edges = Analyze("""
+            SRC = Dataset("postgres://db/raw")
+
+            with DAG(dag_id="copy"):
+                CopyTable(task_id="cp", source=TableSpec(tables=[SRC]), target=Dataset("s3://bucket/out"))
+            """, [rule]);
+
+        Assert.Equal(
+        [
+            (DatasetKey("postgres://db/raw"), $"task|{Host}|copy|cp", "custom_operator_inlet", null, null),
+            ($"task|{Host}|copy|cp", DatasetKey("s3://bucket/out"), "custom_operator_outlet", null, null),
+        ], edges);
+    }
+
+    [Fact]
+    public void SourcePastNestingLimit_OrBroken_GivesNoEdges()
+    {
+        var source = """
+            with DAG("deep"):
+                t = BashOperator(task_id="t", bash_command=str(((("x")))))
+                w = ExternalTaskSensor(task_id="w", external_dag_id="up"
+            """;
+
+        Assert.Single(Analyze(source + ")", maxNestingDepth: 5));
+        Assert.Empty(Analyze(source + ")", maxNestingDepth: 4));
+        Assert.Empty(Analyze(source + "\n"));
+    }
+
+    // ── Providers over HTTP served in the test process ───────────────────────
+
+    [Fact]
+    public async Task Airflow_FetchDataFromApis_WritesRestEntitiesAndSourceLineage()
+    {
+        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/v2/version" => Json("""{"version": "3.0.1"}"""),
+            "/api/v2/connections" => Json("""{"connections": [{"connection_id": "pg", "conn_type": "postgres", "host": "db", "port": 5432}]}"""),
+            "/api/v2/variables" => Json("""{"variables": [{"key": "env", "is_encrypted": false}]}"""),
+            "/api/v2/pools" => Json("""{"pools": [{"name": "default_pool", "slots": 128}]}"""),
+            "/api/v2/datasets" => Json("""{"datasets": []}"""),
+            "/api/v2/assets" => Json("""{"assets": [{"uri": "s3://bucket/raw.csv", "producing_tasks": [{"dag_id": "etl", "task_id": "load"}]}]}"""),
+            "/api/v2/dags" => Json("""{"dags": [{"dag_id": "etl", "is_paused": false}]}"""),
+            "/api/v2/dags/etl/tasks" => Json("""{"tasks": [{"task_id": "load", "downstream_task_ids": ["report"]}, {"task_id": "report"}]}"""),
+            "/api/v2/dagSources/etl" => Json(new JObject
+            {
+                ["content"] = """
+                    with DAG("etl"):
+                        report = BashOperator(task_id="report", inlets=[Dataset("s3://bucket/raw.csv")])
+                        if True:
+                            go = TriggerDagRunOperator(task_id="go", trigger_dag_id="next")
+                    """
+            }.ToString()),
+            _ => null
+        });
+        var provider = new AirflowProvider(NullLoggerFactory.Instance, new Factory(handler),
+            new AirflowConnectionOptions { Hostname = $"http://{Host}", Username = "", Password = "", ApiToken = "secret" },
+            AirflowSettings.Default);
+
+        var files = (await provider.FetchDataFromApis(_folder)).ToDictionary(f => f.MessageType, f => f.FilePath);
+
+        Assert.All(handler.Requests, r => Assert.Equal("Bearer secret", r.Headers.Authorization!.ToString()));
+        Assert.Equal($"[\"airflow|{Host}\",\"{Host}\",\"{Host}\",\"3.0.1\"]", Rows(files["core_airflow_instance"])[0].ToString(Newtonsoft.Json.Formatting.None));
+        Assert.Equal($"connection|{Host}|pg", (string)Rows(files["core_airflow_connection"])[0][0]!);
+        Assert.Equal("postgres", (string)Rows(files["core_airflow_connection"])[0][4]!);
+        Assert.Equal(2, Rows(files["core_airflow_task"]).Count);
+        var dataset = DatasetKey("s3://bucket/raw.csv");
+        Assert.Equal([$"task|{Host}|etl|load>{dataset}", $"{dataset}>task|{Host}|etl|report"], Edges(files["core_airflow_data_lineage"]));
+        Assert.Equal([$"task|{Host}|etl|load>task|{Host}|etl|report"], Edges(files["core_airflow_task_dependency"]));
+        Assert.Equal([$"task|{Host}|etl|go>dag|{Host}|next"], Edges(files["core_airflow_conditional_lineage"]));
+    }
+
+    [Fact]
+    public async Task Dbt_ListsPagedProjectsThenAsksGraphqlPerJob()
+    {
+        var handler = new RouteHandler(request =>
+        {
+            var query = request.RequestUri!.Query;
+            return request.RequestUri.AbsolutePath switch
+            {
+                "/api/v3/accounts/7/projects/" when query.Contains("offset=0") =>
+                    Json("""{"data": [{"id": 1, "name": "sales"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}"""),
+                "/api/v3/accounts/7/projects/" when query.Contains("offset=1") =>
+                    Json("""{"data": [{"id": 2, "name": "hr"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}"""),
+                "/api/v3/accounts/7/projects/1/environments/" when query.Contains("deployment_type=production") =>
+                    Json("""{"data": [{"id": 10, "name": "prod"}]}"""),
+                "/api/v2/accounts/7/jobs/" when query.Contains("environment_id=10") =>
+                    Json("""{"data": [{"id": 100, "name": "nightly"}, {"id": 101, "name": "hourly"}]}"""),
+                "/graphql" => Json(new JObject { ["data"] = JObject.Parse(request.Content!.ReadAsStringAsync().Result)["variables"] }.ToString()),
+                _ => null
+            };
+        });
+        var provider = new DbtProvider(new Factory(handler),
+            new DbtConnectionOptions { ApiUrl = $"http://{Host}", GraphqlUrl = $"http://{Host}", AuthToken = "tok" },
+            new DbtProviderSettings { AccountId = "7", ProjectFilterRegexp = "^sales$", ScanOnlyProductionDeploymentType = true },
+            new EmptyIngestionLogger());
+
+        var lists = new List<(string Type, JToken Items)>();
+        await foreach (var item in provider.FetchProviderSpecific())
+        {
+            lists.Add(item);
+        }
+        var answers = new List<JToken>();
+        await foreach (var answer in provider.FetchQuery("query Job($jobId: BigInt!) { job(id: $jobId) { id } }"))
+        {
+            answers.Add(answer);
+        }
+
+        Assert.Equal(["core_dbt_api_projects", "core_dbt_api_environments", "core_dbt_api_jobs"], lists.Select(l => l.Type));
+        Assert.Equal(["sales"], lists[0].Items.Select(p => (string)p["name"]!));
+        Assert.Equal(["nightly", "hourly"], lists[2].Items.Select(j => (string)j["name"]!));
+        Assert.Equal(["100", "101"], answers.Select(a => (string)a["data"]!["jobId"]!));
+        Assert.All(handler.Requests, r => Assert.Equal("Bearer tok", r.Headers.Authorization!.ToString()));
+    }
+
+    [Fact]
+    public async Task Keboola_ListsProjectStorage_AndAsksJobsOnApiUrlWithoutJobsUrl()
+    {
+        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/v2/storage/dev-branches" => Json("""[{"id": 1, "name": "main"}]"""),
+            "/v2/storage/buckets" => Json("""[{"id": "in.c-crm"}]"""),
+            "/v2/storage/buckets/in.c-crm/tables" => Json("""[{"id": "in.c-crm.accounts"}]"""),
+            "/v2/storage/branch/default/components" => Json("""[{"id": "ex-db", "configurations": [{"id": "55"}]}]"""),
+            "/v2/storage/branch/default/components/ex-db/configs/55/versions" => Json("""[{"version": 1}]"""),
+            "/search/jobs" => Json("""[{"id": "900"}]"""),
+            _ => null
+        });
+        var provider = new KeboolaProvider(NullLogger<KeboolaProvider>.Instance, new Factory(handler),
+            new KeboolaConnectionOptions { ApiUrl = $"http://{Host}", Projects = [new KeboolaConnectionOptions.ProjectToken(3, "crm", "ptok")] },
+            new KeboolaProviderSettings());
+
+        var items = new List<(string Type, JToken Item)>();
+        await foreach (var item in provider.FetchProviderSpecific())
+        {
+            items.Add(item);
+        }
+
+        Assert.Equal(
+            ["core_keboola_branch", "core_keboola_bucket", "core_keboola_table", "core_keboola_component", "core_keboola_version", "core_keboola_job"],
+            items.Select(i => i.Type));
+        Assert.Equal("in.c-crm", (string)items[2].Item["bucketId"]!);
+        Assert.Equal("in.c-crm.accounts", (string)items[2].Item["content"]![0]!["id"]!);
+        Assert.Equal("900", (string)items[5].Item["content"]![0]!["id"]!);
+        Assert.All(handler.Requests, r => Assert.Equal("ptok", r.Headers.GetValues("x-storageapi-token").Single()));
+    }
+
+    [Fact]
+    public async Task Soda_FetchDataFromApis_WritesChecksOfDatasets()
+    {
+        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/v1/test-login" => Json("""{"organisationName": "Acme"}"""),
+            "/api/v1/datasources" => Json("""{"content": [{"id": "s1", "name": "wh", "type": "postgres"}], "last": true}"""),
+            "/api/v1/datasets" => Json("""{"content": [{"id": "d1", "name": "orders", "datasetQualifiedName": "wh/public/orders", "datasource": {"name": "wh"}, "checks": 1}], "last": true}"""),
+            "/api/v1/contracts" => Json("""{"content": [], "last": true}"""),
+            "/api/v1/checks" => Json("""{"content": [{"id": "c1", "name": "orders not empty", "definition": "checks for orders:\n  - row_count > 0", "evaluationStatus": "fail", "datasets": [{"id": "d1"}]}], "last": true}"""),
+            "/api/v1/checks/c1/results" => Json("""{"content": [], "last": true}"""),
+            _ => null
+        });
+        var provider = new SodaProvider(NullLoggerFactory.Instance, new Factory(handler),
+            new SodaConnectionOptions { ApiKeyId = "id", ApiKeySecret = "secret", BaseUrl = $"http://{Host}", InstanceName = "acme" },
+            new SodaSettings { ScanColumns = "none" });
+
+        var files = (await provider.FetchDataFromApis(_folder)).ToDictionary(f => f.MessageType, f => f.FilePath);
+
+        var check = Rows(files["core_soda_check"]).Single();
+        Assert.Equal("chk|acme|c1", (string)check[0]!);
+        Assert.Equal("dset|acme|wh|public/orders", (string)check[1]!);
+        Assert.Contains(Rows(files["core_soda_relation"]), r => (string)r[0]! == "dset|acme|wh|public/orders" && (string)r[1]! == "chk|acme|c1");
+        Assert.All(handler.Requests, r => Assert.Equal("Basic", r.Headers.Authorization!.Scheme));
+    }
+
+    private static JArray Rows(string path) => JArray.Parse(File.ReadAllText(path));
+
+    private static IEnumerable<string> Edges(string path) => Rows(path).Select(r => $"{r[0]}>{r[1]}");
+
+    private static HttpResponseMessage Json(string body) =>
+        new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    /// <summary>Answers requests in the test process; an unknown path gets 404.</summary>
+    private sealed class RouteHandler(Func<HttpRequestMessage, HttpResponseMessage?> route) : HttpMessageHandler
+    {
+        public List<HttpRequestMessage> Requests { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Requests.Add(request);
+            return Task.FromResult(route(request) ?? new HttpResponseMessage(HttpStatusCode.NotFound));
+        }
+    }
+
+    private sealed class Factory(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, disposeHandler: false);
+    }
+}
