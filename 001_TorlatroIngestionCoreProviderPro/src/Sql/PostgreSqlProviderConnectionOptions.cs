@@ -42,10 +42,9 @@ public sealed class PostgreSqlProviderConnectionOptions : ConnectionOptionsBase,
 
         properties.AddNotNull("host", host);
 
-        // Trusted connection sends no user id or password, even when they are set.
-        if (TrustedConnection)
-            properties.AddNotNull("Trusted_connection", "true");
-        else
+        // Trusted connection sends no user id or password, even when they are set; Npgsql has no
+        // keyword for it and signs in with the process's integrated (GSS/SSPI) identity.
+        if (!TrustedConnection)
         {
             properties.AddNotNull("User Id", User);
             properties.AddNotNull("Password", Password);

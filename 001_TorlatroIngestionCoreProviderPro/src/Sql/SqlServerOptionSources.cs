@@ -27,11 +27,11 @@ internal static class SqlServerOptionSources
         // whatever the access flag says.
         if (!string.Equals(stateDesc, OnlineState, StringComparison.OrdinalIgnoreCase))
         {
-            return SqlOptionSources.ToOption(name, NotOnlineReason, stateDesc, browseOnly: false);
+            return SqlOptionSources.ToOption(name, NotOnlineReason, stateDesc, hasChildren: false);
         }
 
         // Only an explicit 0 denies access; a null access flag still counts as browsable.
-        return hasAccess == 0 ? SqlOptionSources.ToOption(name, NoAccessReason, null, browseOnly: false) : SqlOptionSources.ToOption(name, null, null, browseOnly: true);
+        return hasAccess == 0 ? SqlOptionSources.ToOption(name, NoAccessReason, null, hasChildren: false) : SqlOptionSources.ToOption(name, null, null, hasChildren: true);
     }
 
     public const string Schemas = "sqlserver.schemas";

@@ -1,6 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Shared;
-using Torlatro.Ingestion.Shared.String;
 
 // ReSharper disable once CheckNamespace
 namespace Torlatro.Ingestion.Core.Provider.Providers.Sql;
