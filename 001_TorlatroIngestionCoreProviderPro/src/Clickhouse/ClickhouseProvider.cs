@@ -5,15 +5,13 @@ using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Dbt;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
-using Torlatro.Ingestion.Sdk.Context;
-using Torlatro.Ingestion.Sdk.Models;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.Clickhouse;
 
 public class ClickhouseProvider(
     ClickhouseProviderConnectionOptions connectionOptions,
     DatabaseProviderSettings settings)
-    : IDbDataProvider
+    : IDbDataProvider, IProvideOptions, IAsyncDisposable
 {
     public const string Key = "core_clickhouse";
 

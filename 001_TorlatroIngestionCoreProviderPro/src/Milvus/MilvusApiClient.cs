@@ -64,7 +64,7 @@ internal sealed class MilvusApiClient
             {
                 // Built fresh on each attempt because a request message cannot be sent twice; the
                 // finally block disposes it.
-                request = new HttpRequestMessage(HttpMethod.Post, BaseUrl + path)
+                request = new HttpRequestMessage(HttpMethod.Post, $"{BaseUrl}/v2/vectordb/{path}")
                 {
                     Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body, BodyOptions),
                         System.Text.Encoding.UTF8,

@@ -195,7 +195,7 @@ internal static class MilvusJson
     public static string JDump(object v) => Truthy(v) ? Dump(v, true, false) : null;
 
     /// <summary>json.dumps over the value model: ", " item separator, ": " key separator (the json.dumps defaults).</summary>
-    public static string Dump(object v, bool sortKeys, bool ensureAscii)
+    public static string Dump(object v, bool sortKeys = false, bool ensureAscii = false)
     {
         var sb = new System.Text.StringBuilder();
         Write(sb, v, sortKeys, ensureAscii);

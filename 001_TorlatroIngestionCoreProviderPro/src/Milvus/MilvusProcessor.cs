@@ -6,7 +6,6 @@ using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Milvus.Entity;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.Milvus;
@@ -623,7 +622,7 @@ internal sealed class MilvusProcessor
             }
         }
         // Strings are kept as they are; other scalars become their JSON text.
-        return value is string s ? s : MilvusJson.Dump(value, pretty: true);
+        return value is string s ? s : MilvusJson.Dump(value);
     }
 
     // Function params whose key looks like a secret are masked.

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Web;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using MongoDB.Driver.Core.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
