@@ -56,9 +56,10 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             }
 
             result.AddNotNull("Data Source", dataSource);
-            // With a trusted connection, User and Password are left out.
+            // With a trusted connection, User and Password are left out; ODP.NET takes "/" as the
+            // user for operating-system authentication.
             if (TrustedConnection)
-                result.AddNotNull("Trusted_connection", "true");
+                result.AddNotNull("User Id", "/");
             else
             {
                 result.AddNotNull("User Id", User);
