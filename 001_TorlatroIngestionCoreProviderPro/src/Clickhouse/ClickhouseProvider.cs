@@ -215,7 +215,7 @@ public class ClickhouseProvider(
         // options are not picked up by this instance.
         if (_dataSource == null)
         {
-            var settings = new ClickHouseClientSettings(SetConnectionString());
+            var settings = new ClickHouseClientSettings(SetConnectionString()) { HttpClient = HttpClientOverride };
             _dataSource = new ClickHouseDataSource(settings);
         }
 
@@ -278,6 +278,9 @@ public class ClickhouseProvider(
         _connection = null;
         return Task.CompletedTask;
     }
+
+    /// <summary>Replaces the driver's HTTP client, for tests.</summary>
+    internal HttpClient? HttpClientOverride { get; init; }
 
     public async ValueTask DisposeAsync()
     {

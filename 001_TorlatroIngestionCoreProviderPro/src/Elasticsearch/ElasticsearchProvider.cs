@@ -345,6 +345,9 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
         };
     }
 
+    /// <summary>Replaces the transport's request invoker, for tests.</summary>
+    internal IRequestInvoker RequestInvokerOverride { get; init; }
+
     /// <summary>
     /// Builds the endpoint URI from connection options.
     /// </summary>
@@ -369,7 +372,9 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
     /// </summary>
     private ElasticsearchClientSettings CreateClientSettings(Uri uri)
     {
-        var settings = new ElasticsearchClientSettings(uri);
+        var settings = RequestInvokerOverride is null
+            ? new ElasticsearchClientSettings(uri)
+            : new ElasticsearchClientSettings(new SingleNodePool(uri), RequestInvokerOverride);
 
         if (!string.IsNullOrWhiteSpace(_connectionOptions.ApiKey))
         {

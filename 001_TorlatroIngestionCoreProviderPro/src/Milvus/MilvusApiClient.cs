@@ -94,7 +94,11 @@ internal sealed class MilvusApiClient
                     Warn($"Milvus: a POST to {path} was redirected to {RedirectTarget(request.RequestUri, response.RequestMessage.RequestUri)}; " +
                          "check the url and any proxy in front of the server.");
                 var text = await response.Content.ReadAsStringAsync(ct);
-                return MilvusJson.Parse(text);
+                // Milvus wraps every answer as {"code": 0, "data": ...}; a non-zero code is a failure without an HTTP status.
+                var reply = MilvusJson.Parse(text) as PyDict;
+                if (reply?.Get("code") is long code && code != 0)
+                    throw new MilvusApiException($"{path}: Milvus error {code}: {MilvusJson.PyStr(reply.Get("message"))}");
+                return reply?.Get("data");
             }
             catch (Exception e) when (e is MilvusApiException or MilvusScanException or OperationCanceledException)
             {
