@@ -86,7 +86,7 @@ internal static class MilvusJson
         raw.IndexOfAny(['.', 'e', 'E']) >= 0
             ? double.Parse(raw, NumberStyles.Float, CultureInfo.InvariantCulture)
             : long.TryParse(raw, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var l)
-                ? l
+                ? (object)l
                 : BigInteger.Parse(raw, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
 
     /// <summary>Python truthiness: <c>null</c>, <c>false</c>, 0, <c>0.0</c>, empty string, list and object are false, the rest true.</summary>
