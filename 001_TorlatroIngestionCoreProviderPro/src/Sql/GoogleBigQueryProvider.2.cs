@@ -18,7 +18,6 @@ using Google.Cloud.BigQuery.V2;
 using Google.Cloud.DataCatalog.Lineage.V1;
 using Torlatro.Ingestion.Core.Provider.Operation;
 using Microsoft.Extensions.Logging;
-using Torlatro.Ingestion.Core.Runtime;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.Sql;
 
@@ -650,5 +649,148 @@ public sealed partial class GoogleBigQueryProvider : IProvider
 
         return " Could not be read there: " +
                string.Join("; ", refused.Select(r => $"{GoogleBigQueryRegionSetting.Qualifier(r.Key)} ({r.Value})")) + ".";
+    }
+
+    /// <summary>" Could not be read: …" over every project with a refused location; empty when there is none.</summary>
+    private string RefusedAnywhere()
+    {
+        if (_refusedLocations.Count == 0)
+        {
+            return "";
+        }
+
+        return " Could not be read: " + string.Join("; ", _refusedLocations
+            .OrderBy(p => p.Key, StringComparer.Ordinal)
+            .Select(p => $"{p.Key} in " + string.Join(", ", p.Value.Select(r => $"{GoogleBigQueryRegionSetting.Qualifier(r.Key)} ({r.Value})")))) + ".";
+    }
+
+    /// <summary>The locations of the datasets this run scans, in ordinal order.</summary>
+    private IReadOnlyList<string> LocationsInUse()
+    {
+        return _datasetLocations
+            .Where(d => _scannedScope.Contains(d.Key))
+            .Select(d => d.Value)
+            .Distinct(StringComparer.Ordinal)
+            .Order(StringComparer.Ordinal)
+            .ToList();
+    }
+
+    /// <summary>
+    /// The start-of-run lines of a multi-location scan: the datasets listed per location, and the datasets left
+    /// out because their names cannot be addressed in a query.
+    /// </summary>
+    internal IReadOnlyList<string> DescribeRegions()
+    {
+        if (!MultiLocation)
+        {
+            return [];
+        }
+
+        var notes = new List<string>
+        {
+            $"Google BigQuery: 'Region' is '{Settings.Region}'; datasets listed per location: " +
+            (_datasetsPerLocation.Count == 0
+                ? "none"
+                : string.Join(", ", _datasetsPerLocation.OrderBy(l => l.Key, StringComparer.Ordinal).Select(l => $"{l.Key} {l.Value}"))) + "."
+        };
+        if (_unaddressableDatasets.Count > 0)
+        {
+            notes.Add($"Google BigQuery: {_unaddressableDatasets.Count} dataset(s) were left out because their name contains '.', " +
+                      $"which cannot be addressed in a query: [{string.Join(", ", _unaddressableDatasets)}].");
+        }
+
+        return notes;
+    }
+
+    /// <summary>
+    /// Warnings for the locations a project refused and the datasets whose location could not be read; they are
+    /// not scanned.
+    /// </summary>
+    internal IReadOnlyList<string> DescribeUnreadableRegions()
+    {
+        var warnings = new List<string>();
+        foreach (var (project, refused) in _refusedLocations.OrderBy(p => p.Key, StringComparer.Ordinal))
+        {
+            warnings.Add($"Google BigQuery: project '{project}' could not be read in " +
+                         string.Join("; ", refused.Select(r => $"{GoogleBigQueryRegionSetting.Qualifier(r.Key)} ({r.Value})")) +
+                         ". Its datasets there are not scanned. Grant roles/bigquery.metadataViewer there, or remove the location from 'Region'.");
+        }
+
+        if (_unlocatedDatasets.Count > 0)
+        {
+            warnings.Add($"Google BigQuery: the location of {_unlocatedDatasets.Count} dataset(s) could not be read, so they are not scanned: " +
+                         string.Join("; ", _unlocatedDatasets.OrderBy(d => d.Key, StringComparer.Ordinal).Select(d => $"{d.Key} ({d.Value})")) + ".");
+        }
+
+        return warnings;
+    }
+
+    /// <summary>
+    /// The datasets projects.list-side listing found in <paramref name="project"/>, every location together;
+    /// null when the project was not listed that way (a single-location scan counts in SQL).
+    /// </summary>
+    internal int? ListedDatasetCount(string project)
+    {
+        if (!_listedProjects.Contains(project))
+        {
+            return null;
+        }
+
+        return _datasetLocations.Keys.Count(scope => SplitScope(scope).Project == project);
+    }
+
+    /// <summary>
+    /// The datasets of <paramref name="previousSources"/> that this run still selects but did not list, and that
+    /// datasets.get does not confirm gone: each is kept with the reason.
+    /// </summary>
+    internal async Task<IReadOnlyList<string>> DatasetsNotConfirmedGone(IEnumerable<string> previousSources, CancellationToken ct)
+    {
+        _notConfirmedGone.Clear();
+        var scannedProjects = _scannedProjects.ToHashSet(StringComparer.Ordinal);
+        foreach (var source in previousSources)
+        {
+            var dot = source.LastIndexOf('.');
+            if (dot <= 0 || _scannedScope.Contains(source))
+            {
+                continue;
+            }
+
+            var (project, dataset) = SplitScope(source);
+            // Only a dataset the settings still select can be missing; one dropped from 'Datasets' or
+            // from the projects is meant to go.
+            var selected = _bareFilters.Count == 0 && _pins.Count == 0 || _bareFilters.Contains(dataset) || _pins.Contains(source);
+            if (!scannedProjects.Contains(project) || !selected)
+            {
+                continue;
+            }
+
+            try
+            {
+                var location = await LocateDataset(project, dataset, ct);
+                if (location is null)
+                {
+                    continue;
+                }
+
+                _notConfirmedGone[source] = _unlocatedDatasets.GetValueOrDefault(source)
+                    ?? (MultiLocation && GoogleBigQueryRegionSetting.Normalize(location) is { } region && RegionSetting.Mode == GoogleBigQueryRegionMode.List && !RegionSetting.Locations.Contains(region)
+                        ? $"it is in location '{location}', which 'Region' does not list"
+                        : $"it still exists (location '{location}') but was not listed");
+            }
+            catch (GoogleApiException e) when (IsRefusal(e))
+            {
+                _notConfirmedGone[source] = AccessErrorReason(e);
+            }
+        }
+
+        return _notConfirmedGone.Keys.Order(StringComparer.Ordinal).ToList();
+    }
+
+    internal string DescribeNotConfirmedGone(IReadOnlyList<string> datasets)
+    {
+        return $"Google BigQuery: dataset(s) [{string.Join(", ", datasets)}] were scanned by the previous run and are still selected, " +
+               $"but this scan did not list them ({string.Join("; ", datasets.Select(d => $"{d}: {_notConfirmedGone.GetValueOrDefault(d)}"))}). " +
+               "The scan was stopped before anything was removed: this diff ingestion would delete every object scanned from them. " +
+               "Restore access, list their location in 'Region' (or set it to 'auto'), or remove them from 'Datasets' to accept the deletion.";
     }
 }

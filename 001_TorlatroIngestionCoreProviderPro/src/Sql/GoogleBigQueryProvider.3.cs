@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using Google.Apis.Auth.OAuth2;
 using Google.Cloud.DataCatalog.Lineage.V1;
 using Grpc.Core;
@@ -10,6 +11,23 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql;
 
 public sealed partial class GoogleBigQueryProvider : IProvider
 {
+    /// <summary>
+    /// The lineage edges of the collected objects, read from the Data Lineage API with the connection's service
+    /// account key.
+    /// </summary>
+    internal async Task<GoogleBigQueryLineageResult> GetLineageEdges(
+        IReadOnlyDictionary<string, string> fqnToObjectKey,
+        IReadOnlySet<string> columnObjectKeys,
+        Func<GoogleBigQueryLineageProgress, Task>? progress = null,
+        CancellationToken ct = default)
+    {
+        var credential = BuildCredential(_connectionOptions.GetConnectionStringProperties()["ServiceAccountKey"]!)
+            .CreateScoped("https://www.googleapis.com/auth/cloud-platform");
+        var client = await new LineageClientBuilder { Endpoint = LineageEndpoint.ToString(), GoogleCredential = credential }.BuildAsync(ct);
+        return await CollectLineageEdges(new GrpcBigQueryLineageApi(client, LineageCallSettings), fqnToObjectKey, columnObjectKeys,
+            LineageMaxConcurrency, LineageBreakerThreshold, ct, progress: progress);
+    }
+
     internal async Task<GoogleBigQueryLineageResult> CollectLineageEdges(
         IBigQueryLineageApi api,
         IReadOnlyDictionary<string, string> fqnToObjectKey,
@@ -21,7 +39,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
         Func<GoogleBigQueryLineageProgress, Task>? progress = null,
         TimeSpan? progressInterval = null)
     {
-        quota ??= new LineageQuotaGate(LineageQuotaInitialDelay, LineageQuotaMaxDelay);
+        quota ??= new LineageQuotaGate(LineageQuotaInitialDelay, LineageQuotaMaxDelay, LineageQuotaMaxAttempts);
 
         var entities = fqnToObjectKey.Keys.ToList();
         var probes = new EntityProbe[entities.Count];
@@ -38,7 +56,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
             {
                 // Each probe goes to its own slot by index, so parallel workers never share a
                 // write and the later pass sees the probes in entity order.
-                probes[index] = await ProbeEntity(api, entities[index], breaker, quota, ct);
+                probes[index] = await ProbeEntityAsync(api, entities[index], breaker, quota, ct);
                 await reporter.Probed(probes[index].Links);
             });
 
@@ -128,7 +146,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
                 // Projects whose breaker opened during the table pass get no column requests.
                 if (names.Count == 0 || breaker.IsOpen(project)) continue;
                 var (failures, lastStatus, projectError, incomplete, colTransport) =
-                    await AddColumnEdges(api, project, location, names, fqnToObjectKey, columnObjectKeys, seen, rows, breaker, quota, ct);
+                    await SearchLinkProcessesAsync(api, fqnToObjectKey, columnObjectKeys, seen, rows, project, location, names, breaker, quota, ct);
                 columnPassFailures += failures;
                 transportFailedEntities += colTransport;
                 // The column pass reports only its last status, so all of that project's transport
@@ -473,5 +491,284 @@ public sealed partial class GoogleBigQueryProvider : IProvider
             rows.AddRange(await GetRepositoriesActions(http, projectId, jsonList, listing, failures, warnings, ct));
         }
         return rows;
+    }
+
+    /// <summary>
+    /// The Dataform models of <paramref name="projects"/> in <see cref="DataformLocations()"/>. After
+    /// <see cref="DataformUnreachableThreshold"/> projects in a row failed before the API answered, the endpoint
+    /// counts as unreachable and the remaining projects are not tried. With a <paramref name="scope"/>, a model of a
+    /// Dataform-only project whose target dataset is not scanned is skipped.
+    /// </summary>
+    internal async Task<GoogleBigQueryDataformResult> CollectDataformActions(
+        HttpClient http,
+        IReadOnlyList<string> projects,
+        GoogleBigQueryDataformScope? scope,
+        CancellationToken ct = default)
+    {
+        var locations = DataformLocations();
+        var listing = new DataformListing();
+        var failures = new List<GoogleBigQueryDataformFailure>();
+        var warnings = new List<string>();
+        var notTried = new List<string>();
+        var rows = new List<object[]>();
+        var unreachableInARow = 0;
+        foreach (var project in projects)
+        {
+            if (unreachableInARow >= DataformUnreachableThreshold)
+            {
+                notTried.Add(project);
+                continue;
+            }
+
+            try
+            {
+                rows.AddRange(await GetDataformActionsForProject(http, project, locations, listing, failures, warnings, ct));
+                unreachableInARow = 0;
+            }
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested)
+            {
+                failures.Add(new GoogleBigQueryDataformFailure(project, UriUserInfo.Scrub(exception.Message), true));
+                unreachableInARow++;
+            }
+        }
+
+        var outOfScope = 0;
+        string? outOfScopeSample = null;
+        if (scope is not null)
+        {
+            rows = rows.Where(row =>
+            {
+                if (!scope.Projects.Contains((string)row[DataformRepositoryProjectColumn]) || scope.ScannedDatasets.Contains(TargetDatasetOf(row)))
+                    return true;
+                outOfScope++;
+                outOfScopeSample ??= TargetOf(row);
+                return false;
+            }).ToList();
+        }
+
+        return new GoogleBigQueryDataformResult(rows, failures, notTried, notTried.Count > 0, warnings)
+        {
+            OutOfScopeSkipped = outOfScope,
+            OutOfScopeSample = outOfScopeSample,
+            Locations = locations,
+            ProjectsQueried = projects.Count - notTried.Count,
+            ProjectsListed = listing.ProjectsListed.Count,
+            RepositoriesByLocation = listing.RepositoriesByLocation(),
+            ProjectsWithRepositories = listing.ProjectsWithRepositories(),
+            Diagnostics = listing.Diagnostics
+        };
+    }
+
+    /// <summary>
+    /// The repositories of one project in one location. Locations the API reports unreachable are recorded as a
+    /// failure of the project.
+    /// </summary>
+    private async Task<List<JObject>> ListRepositories(
+        HttpClient http, string projectId, string location, List<GoogleBigQueryDataformFailure> failures, CancellationToken ct)
+    {
+        var url = $"{DataformBase}/projects/{Uri.EscapeDataString(projectId)}/locations/{Uri.EscapeDataString(location)}/repositories?pageSize=1000";
+        var unreachable = new List<string>();
+        var (repositories, truncated) = await ReadPages(http, url, "repositories", DataformMaxPages, null, ct,
+            page => unreachable.AddRange((page["unreachable"] as JArray ?? []).Select(u => (string?)u).OfType<string>()));
+        if (truncated)
+            throw DataformHttpException.Paging(url, $"more than {DataformMaxPages} pages of repositories, stopped reading");
+        if (unreachable.Count > 0)
+            failures.Add(new GoogleBigQueryDataformFailure(projectId, $"locations not reachable: {string.Join(", ", unreachable)}",
+                false, null, true, null, unreachable));
+        return repositories;
+    }
+
+    /// <summary>
+    /// The model rows of the listed repositories: each repository's released compilation, else the newest
+    /// compilation of its Git branch, queried for its actions. A repository that fails is recorded and skipped.
+    /// </summary>
+    private async Task<List<object[]>> GetRepositoriesActions(
+        HttpClient http,
+        string projectId,
+        IReadOnlyList<JObject> repositories,
+        DataformListing listing,
+        List<GoogleBigQueryDataformFailure> failures,
+        List<string> warnings,
+        CancellationToken ct)
+    {
+        var rows = new List<object[]>();
+        foreach (var repository in repositories)
+        {
+            if ((string?)repository["name"] is not { Length: > 0 } name)
+                continue;
+            listing.Add(name);
+
+            // BigQuery Studio code assets are stored as repositories but never hold models.
+            if ((string?)repository["labels"]?[StudioAssetLabel] is { } assetType)
+            {
+                listing.Diagnostics.Record(GoogleBigQueryDataformRepositoryOutcome.StudioAsset, name, assetType);
+                if (!KnownStudioAssetTypes.Contains(assetType))
+                    warnings.Add($"Dataform: repository '{name}' is a BigQuery Studio asset of unknown type '{assetType}'; it was not read.");
+                continue;
+            }
+
+            try
+            {
+                var search = new CompilationSearch();
+                var compilation = await FindCompilationResult(http, name, search, ct);
+                listing.Diagnostics.ReleaseConfigs(name, search.HasReleaseConfig, search.FromReleaseConfig);
+                if (compilation is null)
+                {
+                    listing.Diagnostics.Record(search.NoResultOutcome, name);
+                    continue;
+                }
+
+                var url = $"{DataformBase}/{compilation}:query?pageSize=1000";
+                var (actions, truncated) = await ReadPages(http, url, "compilationResultActions", DataformMaxPages, null, ct);
+                if (truncated)
+                    throw DataformHttpException.Paging(url, $"more than {DataformMaxPages} pages of actions, stopped reading");
+
+                var models = 0;
+                foreach (var action in actions)
+                {
+                    if (DataformRow(projectId, name, compilation, action) is { } row)
+                    {
+                        rows.Add(row);
+                        models++;
+                    }
+                    else
+                    {
+                        listing.Diagnostics.SkippedAction(name, NonRelationActionTypes.FirstOrDefault(t => action[t] != null) ?? "unknown");
+                    }
+                }
+
+                listing.Diagnostics.Record(models > 0
+                    ? GoogleBigQueryDataformRepositoryOutcome.Models
+                    : GoogleBigQueryDataformRepositoryOutcome.NoRelationActions, name);
+            }
+            catch (DataformHttpException exception)
+            {
+                failures.Add(exception.ToFailure(projectId, name));
+            }
+        }
+
+        return rows;
+    }
+
+    /// <summary>
+    /// The compilation result to read: the released compilation of a release configuration, else the newest
+    /// compilation of the Git branch without errors; null when there is none.
+    /// </summary>
+    private async Task<string?> FindCompilationResult(HttpClient http, string repository, CompilationSearch search, CancellationToken ct)
+    {
+        var (configs, _) = await ReadPages(http, $"{DataformBase}/{repository}/releaseConfigs?pageSize=100", "releaseConfigs",
+            CompilationResultFallbackMaxPages, null, ct);
+        search.HasReleaseConfig = configs.Count > 0;
+        if (configs.Select(c => (string?)c["releaseCompilationResult"]).FirstOrDefault(r => !string.IsNullOrEmpty(r)) is { } released)
+        {
+            search.FromReleaseConfig = true;
+            return released;
+        }
+
+        static bool Usable(JObject c) => string.IsNullOrEmpty((string?)c["workspace"])
+                                         && !((c["compilationErrors"] as JArray)?.Count > 0);
+        var (results, _) = await ReadPages(http, $"{DataformBase}/{repository}/compilationResults?pageSize=100&orderBy=createTime%20desc",
+            "compilationResults", CompilationResultSearchMaxPages, page => page.Any(Usable), ct);
+        search.Saw(results);
+        return (string?)results.FirstOrDefault(Usable)?["name"];
+    }
+
+    /// <summary>
+    /// One model row of a compiled action: a table, view or incremental table, or an operations action that writes
+    /// a table; null for any other action.
+    /// </summary>
+    private static object[]? DataformRow(string projectId, string repository, string compilation, JObject action)
+    {
+        string relationType;
+        string definition;
+        if (action["relation"] is JObject relation)
+        {
+            relationType = (string?)relation["relationType"] ?? "TABLE";
+            definition = (string?)relation["selectQuery"] ?? "";
+        }
+        else if (action["operations"] is JObject operations)
+        {
+            definition = string.Join(";\n", (operations["queries"] as JArray ?? []).Select(q => (string?)q));
+            if ((bool?)operations["hasOutput"] != true && !WrittenTable.IsMatch(definition))
+                return null;
+            relationType = OperationsRelationType;
+        }
+        else
+        {
+            return null;
+        }
+
+        var target = action["target"] as JObject;
+        var (database, schema, name) = ((string?)target?["database"], (string?)target?["schema"], (string?)target?["name"]);
+        if (string.IsNullOrEmpty(database) || string.IsNullOrEmpty(schema) || string.IsNullOrEmpty(name))
+            return null;
+
+        var dependencies = new JArray((action["relation"]?["dependencyTargets"] ?? action["operations"]?["dependencyTargets"] ?? action["dependencyTargets"] ?? new JArray())
+            .OfType<JObject>()
+            .Select(d => $"{(string?)d["database"] ?? database}.{(string?)d["schema"] ?? schema}.{(string?)d["name"]}"));
+        var row = new object[DataformRowWidth];
+        row[0] = database + ObjectKeySeparator + schema + ObjectKeySeparator + name + "|#|df";
+        row[1] = database + ObjectKeySeparator + schema + "|#|s";
+        row[2] = name;
+        row[3] = (string?)action["filePath"] ?? "";
+        row[4] = (action["relation"]?["tags"] ?? action["operations"]?["tags"] ?? new JArray()).ToString(Newtonsoft.Json.Formatting.None);
+        row[DataformRelationTypeColumn] = relationType;
+        row[DataformTargetColumn] = $"{database}.{schema}.{name}";
+        row[DataformDependenciesColumn] = dependencies.ToString(Newtonsoft.Json.Formatting.None);
+        row[8] = (string?)(action["relation"]?["relationDescriptor"]?["description"]) ?? "";
+        row[9] = compilation;
+        row[DataformDefinitionColumn] = definition;
+        row[DataformRepositoryProjectColumn] = projectId;
+        row[DataformRepositoryColumn] = repository;
+        return row;
+    }
+
+    /// <summary>
+    /// Table-level lineage edges from the dependencies the Dataform models declare: from each dependency to the
+    /// model's target, and from an operations model's target to each further table its statements write.
+    /// Only ends that are collected objects give an edge.
+    /// </summary>
+    internal static GoogleBigQueryDataformEdges DataformDependencyEdges(
+        IReadOnlyList<object[]> dataformRows, IReadOnlyDictionary<string, string> fqnToObjectKey)
+    {
+        var rows = new List<object[]>();
+        var seen = new HashSet<(string, string)>();
+        int unscannedTargets = 0, dependencies = 0, unscannedDependencies = 0, secondTargets = 0;
+        foreach (var row in dataformRows)
+        {
+            var target = (string)row[DataformTargetColumn];
+            var declared = JArray.Parse((string)row[DataformDependenciesColumn]).Select(d => (string)d!).ToList();
+            dependencies += declared.Count;
+            if (!fqnToObjectKey.TryGetValue(target, out var child))
+            {
+                unscannedTargets++;
+                unscannedDependencies += declared.Count;
+                continue;
+            }
+
+            foreach (var dependency in declared)
+            {
+                if (!fqnToObjectKey.TryGetValue(dependency, out var parent))
+                    unscannedDependencies++;
+                else if (parent != child && seen.Add((parent, child)))
+                    rows.Add([parent, child]);
+            }
+
+            if ((string)row[DataformRelationTypeColumn] != OperationsRelationType)
+                continue;
+            foreach (Match written in WrittenTable.Matches((string)row[DataformDefinitionColumn]))
+            {
+                if (fqnToObjectKey.TryGetValue(written.Groups[1].Value, out var second) && second != child && seen.Add((child, second)))
+                {
+                    rows.Add([child, second]);
+                    secondTargets++;
+                }
+            }
+        }
+
+        return new GoogleBigQueryDataformEdges(rows, dataformRows.Count, unscannedTargets, dependencies, unscannedDependencies)
+        {
+            SecondTargets = secondTargets
+        };
     }
 }

@@ -10,7 +10,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
     using Google.Api.Gax.Grpc;
     using Google.Cloud.BigQuery.V2;
     using Google.Cloud.DataCatalog.Lineage.V1;
-    using Grpc.Core;
+    using global::Grpc.Core;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
 

@@ -64,7 +64,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
             {
                 // The call runs under breaker.Token, not ct, so tripping the breaker cancels calls
                 // already in flight.
-                var found = await quota.RunAsync<List<string>>(token => api.BatchSearchLinkProcessesAsync(request, token), breaker.Token);
+                var found = await quota.RunAsync<List<string>>(token => api.BatchSearchLinkProcessesAsync(request, token).Select(p => p.Process).ToListAsync(token).AsTask(), breaker.Token);
                 // Different links can share a process; the set makes each process collect once.
                 processes.UnionWith(found);
                 breaker.RecordSuccess(project);
@@ -106,7 +106,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
 
             try
             {
-                await quota.RunAsync<bool>(token => CollectProcessLineageAsync(api, process, fqnToObjectKey, columnObjectKeys, seen, rows, token), breaker.Token);
+                await quota.RunAsync<bool>(async token => { await AddProcessColumnEdges(api, process, fqnToObjectKey, columnObjectKeys, seen, rows, token); return true; }, breaker.Token);
                 breaker.RecordSuccess(project);
             }
             catch (RpcException ex) when (!ct.IsCancellationRequested)
@@ -165,7 +165,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
 
             try
             {
-                var links = await quota.RunAsync<List<Link>>(token => api.SearchLinksAsync(request, token), breaker.Token);
+                var links = await quota.RunAsync<List<Link>>(token => api.SearchLinksAsync(request, token).ToListAsync(token).AsTask(), breaker.Token);
                 probe.Links.AddRange(links);
                 breaker.RecordSuccess(project);
             }

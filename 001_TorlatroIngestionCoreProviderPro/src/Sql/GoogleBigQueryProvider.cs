@@ -1,7 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Operation;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Providers.Sql.Types;
-using Torlatro.Ingestion.Core.Provider.Providers.Sql.Utils;
 using Google;
 using Google.Api.Gax;
 using Google.Cloud.BigQuery.V2;
@@ -116,7 +114,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
     /// locations: a region-scoped <c>INFORMATION_SCHEMA</c> view answers for one region only, so
     /// every metadata request is repointed instead of being addressed once up front.
     /// </summary>
-    private bool MultiLocation => RegionSetting.Mode != GoogleBigQueryRegionMode.Location;
+    private bool MultiLocation => RegionSetting.Mode != GoogleBigQueryRegionMode.Single;
 
     private readonly GoogleBigQueryProviderConnectionOptions _connectionOptions;
     private BigQueryClient? _client;

@@ -6,7 +6,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql;
 
 internal static class SettingsJsonConverter
 {
-    internal static T GetValue<T>(JObject jObject, JObject optional, JTokenType type, string key, T defaultValue)
+    internal static T GetValue<T>(this JObject jObject, JObject optional, JTokenType type, string key, T defaultValue)
     {
         // Keys match without regard to case, and a value of the wrong JSON type counts as absent.
         if (jObject.TryGetValue(key, StringComparison.OrdinalIgnoreCase, out var value) && value.Type == type)
@@ -20,7 +20,7 @@ internal static class SettingsJsonConverter
         return optional == null ? defaultValue : GetValue(optional, null, type, key, defaultValue);
     }
 
-    internal static JObject GetOptionalToken(JObject jObject, string propertyName)
+    internal static JObject GetOptionalToken(this JObject jObject, string propertyName)
     {
         var property = jObject.Property(propertyName);
 
@@ -36,7 +36,7 @@ internal static class SettingsJsonConverter
     /// an array returns its non-null strings, a string is split on ',' and ';', and any other
     /// token returns <paramref name="defaultValue"/>.
     /// </summary>
-    internal static string[] GetArray(JObject jObject, JObject optional, string key, string[] defaultValue)
+    internal static string[] GetArray(this JObject jObject, JObject optional, string key, string[] defaultValue)
     {
         if (jObject.TryGetValue(key, StringComparison.OrdinalIgnoreCase, out var jToken))
         {
