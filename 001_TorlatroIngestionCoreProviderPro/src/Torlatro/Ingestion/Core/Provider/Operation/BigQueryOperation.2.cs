@@ -1,16 +1,11 @@
 using System.Collections.Frozen;
 using System.Collections.Immutable;
 using System.Data;
-using Torlatro.Ingestion.Core.Base.Exceptions;
-using Torlatro.Ingestion.Core.Provider.Exceptions;
 using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
-using Torlatro.Ingestion.Shared.ExecutionEvents;
 using Torlatro.Ingestion.Shared.Query;
-using Torlatro.Ingestion.Shared.Core.Enumerators;
-using Torlatro.Ingestion.Shared.Core.Extensions;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Logging;
 using Torlatro.Ingestion.Shared.Security;
@@ -22,7 +17,6 @@ using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using static Grpc.Core.StatusCode;
-using Torlatro.Ingestion.Core.Provider.Configuration;
 
 namespace Torlatro.Ingestion.Core.Provider.Operation;
 
@@ -140,7 +134,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         }
         catch (Exception e)
         {
-            await LogIngestion(SeverityEnum.Error, IngestionLog.QueryFailed(e, dependencyQuery.MessageType, dependencyQuery.Source, dependencyQuery.Key));
+            await LogIngestion(SeverityEnum.Error, IngestionLog.QueryFailed(e, dependencyQuery.MessageType, dependencyQuery.Source, dependencyQuery.Key, null));
             throw;
         }
     }

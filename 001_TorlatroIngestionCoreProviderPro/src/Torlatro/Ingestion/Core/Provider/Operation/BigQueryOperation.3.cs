@@ -1,4 +1,3 @@
-using Torlatro.Ingestion.Core.Provider.Base;
 using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
 using Torlatro.Ingestion.Shared.Enums;
@@ -37,7 +36,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         {
             parts.Add(
                 $"Dataform could not be read in [{string.Join("; ",
-                    access.Select(f => $"{DataformScopeDescription(f)}: {f.Error}"))}]: the Dataform API (dataform.googleapis.com) "
+                    access.Select(f => $"{DescribeDataformFailure(f)}: {f.Error}"))}]: the Dataform API (dataform.googleapis.com) "
                 + "is not enabled there or the service account has no access. Grant roles/dataform.viewer to load its Dataform models; if "
                 + "Dataform is not used there, ignore this.");
         }
@@ -46,7 +45,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         if (other.Count > 0)
         {
             parts.Add($"Dataform models could not be read for {other.Count} project(s)/repositor(ies) "
-                      + $"[{string.Join("; ", other.Select(f => $"{DataformScopeDescription(f)}: {f.Error}"))}]; models from the other projects were loaded.");
+                      + $"[{string.Join("; ", other.Select(f => $"{DescribeDataformFailure(f)}: {f.Error}"))}]; models from the other projects were loaded.");
         }
 
         // Warnings follow the failures, and all parts are joined with single spaces into one line.

@@ -1,6 +1,5 @@
 using System.Collections;
 using Torlatro.Ingestion.Core.Provider.Interface;
-using Torlatro.Ingestion.Core.Provider.Model;
 using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers;
@@ -426,7 +425,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         }
         catch (Exception ex)
         {
-            await LogIngestion(SeverityEnum.Error, IngestionLog.QueryFailed(ex, dataformQuery.MessageType, dataformQuery.Source, dataformQuery.Key));
+            await LogIngestion(SeverityEnum.Error, IngestionLog.QueryFailed(ex, dataformQuery.MessageType, dataformQuery.Source, dataformQuery.Key, null));
             // The failure is recorded in the ingestion log and then rethrown, so the caller still
             // sees it.
             throw;

@@ -7,11 +7,8 @@ using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
-using Torlatro.Ingestion.Core.Provider.Services;
-using Torlatro.Ingestion.Core.Provider.Services.Retry;
 using Torlatro.Ingestion.Core.Services;
 using Torlatro.Ingestion.Shared;
-using Torlatro.Ingestion.Shared.Configuration;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Extensions;
 using Torlatro.Ingestion.Shared.Logging;
@@ -50,7 +47,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         // through a statistics writer.
         await _progressWriter.Channel.Writer.WriteAsync(new QueryResult(
             query.MessageType,
-            info.OutputPaths.Select(x => (x.Id, x.Location, IngestionDataType.Full)).ToList(),
+            info.OutputPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Full)).ToList(),
             QueryStatistics.Empty));
     }
 
@@ -129,10 +126,10 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         // The match pattern recorded with each repository: the previous scan's patterns with whatever this scan
         // learned (RecordDataformPatternProjects).
         RecordDataformPatternProjects(fileInfo,
-            provider.DataformPatternProjects(withRepositories, unconfirmed, ReadDataformPatternProjects(fileInfo.LastOutputPath).Patterns));
+            provider.DataformPatternProjects(withRepositories, unconfirmed, ReadDataformPatternProjects(fileInfo.LastOutputPath).Projects));
 
-        var added = fileInfo.DiffAddedPaths.Select(x => (x.Id, x.Location, IngestionDataType.Added));
-        var deleted = fileInfo.DiffDeletedPaths.Select(x => (x.Id, x.Location, IngestionDataType.Deleted));
+        var added = fileInfo.DiffAddedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
+        var deleted = fileInfo.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
 
         await _progressWriter.Channel.Writer.WriteAsync(new QueryResult(
             query.MessageType,
@@ -170,7 +167,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
             // access relies on that pairing. A transient failure is still written empty in a full
             // ingestion; it is only recorded as CarriedOver.
             RecordDegrade(run, query.MessageType, query.Source, failure!.Message, BqmlModelsAdvice(failure),
-                transient ? DegradeOutcome.CarriedOver : DegradeOutcome.Empty);
+                transient ? DegradeOutcome.MissingUntilNextRun : DegradeOutcome.Empty);
             await EmitEmptyFull(query, fileManager, options, run);
             return;
         }
@@ -190,7 +187,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         await LogBqmlModelsDone(query, statWriter.RowCount, statistics);
         await Emit(new QueryResult(
             query.MessageType,
-            info.OutputPaths.Select(x => (x.Id, x.Location, IngestionDataType.Full)).ToList(),
+            info.OutputPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Full)).ToList(),
             statistics), run);
     }
 
@@ -236,8 +233,8 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         var statistics = statWriter.Get(0L);
         await LogBqmlModelsDone(query, statWriter.RowCount, statistics);
 
-        var added = fileInfo.DiffAddedPaths.Select(x => (x.Id, x.Location, IngestionDataType.Added));
-        var deleted = fileInfo.DiffDeletedPaths.Select(x => (x.Id, x.Location, IngestionDataType.Deleted));
+        var added = fileInfo.DiffAddedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
+        var deleted = fileInfo.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
         await Emit(new QueryResult(query.MessageType, added.Concat(deleted).ToList(), statistics), run);
     }
 
@@ -273,9 +270,9 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         var carry = await CarryOverPreviousDiff(query, diffTypeFileManager, options, keys, run, capped);
         // Only a successful carry-over returns Kept; otherwise the reason it failed (cap reached
         // or no previous scan) becomes the outcome recorded with the empty diff.
-        return carry == CarryOver.Carried
+        return carry == CarryOver.Kept
             ? DegradeOutcome.Kept
-            : await EmitEmptyDiffAs(carry == CarryOver.CapReached ? DegradeOutcome.CapReached : DegradeOutcome.NoPreviousScan,
+            : await EmitEmptyDiffAs(carry == CarryOver.CapReached ? DegradeOutcome.NoLongerKept : DegradeOutcome.NotKept,
                 query, diffTypeFileManager, options, run);
     }
 

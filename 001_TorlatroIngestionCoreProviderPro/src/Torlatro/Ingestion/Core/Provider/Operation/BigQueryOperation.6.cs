@@ -4,15 +4,12 @@ using Torlatro.Ingestion.Core.Provider.Operation.FileManager;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
 using Torlatro.Ingestion.Shared.Enums;
-using Torlatro.Ingestion.Shared.Ingestion;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Providers;
 using Torlatro.Ingestion.Shared.Query;
 using Torlatro.Ingestion.Shared.Security;
 using Google;
 using Google.Cloud.BigQuery.V2;
 using Microsoft.Extensions.Logging;
-using Torlatro.Ingestion.Core.Provider.Providers.Sql.Builders;
 
 namespace Torlatro.Ingestion.Core.Provider.Operation;
 
@@ -172,7 +169,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         GoogleBigQueryProvider provider,
         QueryRequest query,
         IReadOnlyCollection<JsonMetadataColumn> metadata) =>
-        IsProjectMessageType(query.MessageType) && provider.RegionSetting.Mode != RegionMode.AllRegion
+        IsProjectMessageType(query.MessageType) && provider.RegionSetting.Mode != GoogleBigQueryRegionMode.Auto
             ? metadata.FirstOrDefault(c => string.Equals(c.ColumnName, DatasetCountField, StringComparison.OrdinalIgnoreCase))?.ColumnId
             : null;
 
@@ -287,8 +284,8 @@ public sealed partial class BigQueryOperation : IIngestionOperation
                     // added and deleted file.
                     await ReleaseFailedWriter(fileWriter,
                         () => [fileInfo.OutputPath, fileInfo.HashPath,
-                            .. fileInfo.DiffAddedPaths.Select(x => x.Path),
-                            .. fileInfo.DiffDeletedPaths.Select(x => x.Path)],
+                            .. fileInfo.DiffAddedPaths.Select(x => x.Item2),
+                            .. fileInfo.DiffDeletedPaths.Select(x => x.Item2)],
                         query, quickFailure);
                     // The original failure is rethrown unchanged so the outer catches can still
                     // sort it as optional, dataset-local or global; only a failure to close
@@ -311,9 +308,9 @@ public sealed partial class BigQueryOperation : IIngestionOperation
                     query.MessageType, query.Source, statWriter.RowCount,
                     (stats.EndTime - stats.StartTime).ToString("g")));
                 var addedRecordFamilies = fileInfo.DiffAddedPaths
-                    .Select(x => (x.DataStructureFileId, x.Path, IngestionDataType.Added));
+                    .Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
                 var deletedRecordFamilies = fileInfo.DiffDeletedPaths
-                    .Select(x => (x.DataStructureFileId, x.Path, IngestionDataType.Deleted));
+                    .Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
                 await Emit(new QueryResult(query.MessageType,
                     addedRecordFamilies.Concat(deletedRecordFamilies).ToList(), stats), run);
                 _logger.LogInformation("Data source {DataSource}: Query finished {Database}, {MessageType}, {Count}",

@@ -245,7 +245,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
                 }
                 catch (Exception ex)
                 {
-                    await ReleaseFailedWriter(fileWriter, () => info.OutputPaths.Select(x => x.FilePath), query, ex);
+                    await ReleaseFailedWriter(fileWriter, () => info.OutputPaths.Select(x => x.Item2), query, ex);
 
                     throw;
                 }
@@ -266,7 +266,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
                 _logger.LogInformation("Data source {DataSource}: query finished {Database}, {MessageType}, {Count}, {Duration}", query.Identifier, query.Source, query.MessageType, statWriter.RowCount, (statistics.EndTime - statistics.StartTime).ToString("g"));
 
                 await Emit(new QueryResult(query.MessageType,
-                                           info.OutputPaths.Select(x => (x.Group, x.FilePath, IngestionDataType.Full)).ToList(),
+                                           info.OutputPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Full)).ToList(),
                                            statWriter.Get(0)),
                            run);
             }

@@ -149,8 +149,8 @@ namespace Torlatro.Ingestion.Core.Provider.Operation
 
                 // With a lookup keyed by Source, queries[dataset] gives an empty sequence for a
                 // dataset that has no queries, instead of throwing.
-                var queries = input.Queries
-                    .SelectMany(x => x.Builder.GetQueries(x.AdditionalProperties, x.Classifications, provider.Settings))
+                var queries = datasets
+                    .SelectMany(d => input.Queries.OrderBy(x => x.ProcessingOrder).Select(x => new QueryRequest(input, x, d)))
                     .ToLookup(x => x.Source);
 
 
@@ -222,7 +222,7 @@ namespace Torlatro.Ingestion.Core.Provider.Operation
 
                 // Reconstruct the deleted objects from the captured info file and emit a
                 // Deleted result per message type.
-                string messageType = MessageTypeOfInfoKey(info.Key);
+                string messageType = AfterLastHash(info.Key);
                 // The message type is matched case-insensitively. When no registered query has
                 // that type, its deleted paths are not reported.
                 var query = queries.SelectMany(x => x).FirstOrDefault(x =>
