@@ -55,6 +55,31 @@ public class BigQueryTests
             provider.ProcessTransformation(query, "sales-eu.dw"));
     }
 
+    private static Google.GoogleApiException ApiError(HttpStatusCode status, string reason) =>
+        new("bigquery", reason)
+        {
+            HttpStatusCode = status,
+            Error = new Google.Apis.Requests.RequestError { Code = (int)status, Message = reason, Errors = [new Google.Apis.Requests.SingleError { Reason = reason }] }
+        };
+
+    [Fact]
+    public async Task A_query_is_tried_again_on_a_temporary_error_but_not_on_an_exceeded_quota()
+    {
+        var provider = Provider("europe-west3", ["p"]);
+        provider.QueryRetryDelay = TimeSpan.Zero;
+        var retries = new List<int>();
+        provider.QueryRetrying = (attempt, _, _) => retries.Add(attempt);
+        var failures = new Queue<Google.GoogleApiException>([ApiError(HttpStatusCode.ServiceUnavailable, "backendError"), ApiError(HttpStatusCode.TooManyRequests, "rateLimitExceeded")]);
+        provider.QueryRunner = _ => failures.TryDequeue(out var failure) ? Task.FromException<BigQueryResults>(failure) : Task.FromResult(SchemaNames("ds"));
+
+        Assert.Single(await provider.RunQuery("SELECT 1"));
+        Assert.Equal([1, 2], retries);
+
+        provider.QueryRunner = _ => Task.FromException<BigQueryResults>(ApiError(HttpStatusCode.Forbidden, "quotaExceeded"));
+        await Assert.ThrowsAsync<Google.GoogleApiException>(() => provider.RunQuery("SELECT 1"));
+        Assert.Equal([1, 2], retries);
+    }
+
     [Fact]
     public void A_pattern_that_selects_no_project_stops_the_scan_and_literals_ignore_exclusions()
     {
