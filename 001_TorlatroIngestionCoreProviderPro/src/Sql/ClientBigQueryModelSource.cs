@@ -21,7 +21,7 @@ internal sealed class ClientBigQueryModelSource : IBigQueryModelSource
 	}
 
 	// The client returns its own projections; we read the model resource, the only part a row needs.
-	public async IAsyncEnumerable<Model> ListModelsAsync(
+	public async IAsyncEnumerable<Google.Apis.Bigquery.v2.Data.Model> ListModelsAsync(
 		string projectId, string datasetId, [EnumeratorCancellation] CancellationToken ct)
 	{
 		// Cancellation goes through WithCancellation since the client call here takes no token of
