@@ -28,12 +28,13 @@ public sealed class SnowflakeSqlProvider : SqlAbstractProvider<SnowflakeDbConnec
     public async Task<IReadOnlyList<ProviderOption>> GetOptions(string source,
         IReadOnlyDictionary<string, string> parameters, CancellationToken ct)
     {
-        if (source != SnowflakeOptionSources.Databases && source != SnowflakeOptionSources.Schemas)
-            throw new NotFoundException($"Unknown option source '{source}'");
-
         if (source == SnowflakeOptionSources.Databases)
             return SnowflakeOptionSources.ToDatabaseOptions(await ListNames(SnowflakeOptionSources.ShowDatabasesSql, ct));
 
+        if (source != SnowflakeOptionSources.Schemas)
+            throw new NotFoundException($"Unknown option source '{source}'");
+
+        // SHOW SCHEMAS names its database, so the listing needs no database switch.
         var database = SqlOptionSources.RequireDatabase(parameters);
         return SnowflakeOptionSources.ToSchemaOptions(database, await ListNames(SnowflakeOptionSources.ShowSchemasSql(database), ct));
     }
