@@ -1,6 +1,7 @@
 using Amazon.S3;
 using Amazon.S3.Model;
 using Torlatro.Ingestion.Core.Provider.Providers.Amazon_S3.Entity;
+using Torlatro.Ingestion.Core.Provider.Providers.Amazon_S3.Descriptor;
 using Torlatro.Ingestion.Shared.Common;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

@@ -31,7 +31,7 @@ public class AmazonS3Provider(
     /// </summary>
     private readonly Dictionary<string, IAmazonS3> _clients = new();
 
-    public async Task<IReadOnlyCollection<(string Hash, string FilePath)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);

@@ -643,7 +643,7 @@ public sealed class KafkaProcessor : IDisposable
         return (offsets, failures);
     }
 
-    private async Task<Dictionary<string, string>> TryFetchBrokerDefaults(Metadata metadata)
+    private async Task<Dictionary<string, string>> TryFetchBrokerDefaults(Confluent.Kafka.Metadata metadata)
     {
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
         var brokerId = _controllerId ?? ExtractControllerId(metadata);
@@ -763,7 +763,7 @@ public sealed class KafkaProcessor : IDisposable
         return totalLag;
     }
 
-    private static int? ExtractControllerId(Metadata metadata)
+    private static int? ExtractControllerId(Confluent.Kafka.Metadata metadata)
     {
         // A negative OriginatingBrokerId is treated as "not determined".
         return metadata.OriginatingBrokerId >= 0 ? metadata.OriginatingBrokerId : null;

@@ -31,7 +31,7 @@ public sealed class KafkaProvider : IJsonLiteProvider
         await processor.TestConnection(_connectionOptions, ct);
     }
 
-    public async Task<IReadOnlyCollection<(string etlKey, string json)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outputFolder = Path.Combine(workingFolder, "out");
         // The output subfolder must exist before the processor writes into it; CreateDirectory

@@ -87,7 +87,7 @@ public sealed class OpenApiProvider(
         }
     }
 
-    public async Task<IReadOnlyCollection<(string fileName, string filePath)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         // The same URL check runs again here because this method can be called without
         // TestConnection first.

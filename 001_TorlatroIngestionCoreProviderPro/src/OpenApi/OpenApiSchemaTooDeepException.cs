@@ -11,5 +11,11 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.OpenApi;
 /// </summary>
 internal sealed class OpenApiSchemaTooDeepException : Exception
 {
+    public OpenApiSchemaTooDeepException(string schemaKey)
+        : base($"Schema '{schemaKey}' nests deeper than {OpenApiProcessor.MaxSchemaDepth} levels; its references are skipped.")
+    {
+        SchemaKey = schemaKey;
+    }
+
     public string SchemaKey { get; }
 }
