@@ -101,9 +101,9 @@ public class AmazonS3Processor
                 if (location is null) continue;
 
 
-                // S3 reports no location constraint for buckets in us-east-1, so a missing value
-                // is read as that region.
-                string awsRegion = location.Location?.Value ?? "us-east-1";
+                // S3 reports no location constraint for buckets in us-east-1 (the SDK gives an
+                // empty value), so a missing or empty value is read as that region.
+                string awsRegion = string.IsNullOrEmpty(location.Location?.Value) ? "us-east-1" : location.Location.Value;
                 // Buckets outside the configured regions are skipped before any metadata or object
                 // calls are made for them.
                 if (!_options.AwsRegions.Contains(awsRegion)) continue;

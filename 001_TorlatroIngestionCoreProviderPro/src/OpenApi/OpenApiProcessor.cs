@@ -27,7 +27,7 @@ public sealed class OpenApiProcessor(ILogger<OpenApiProcessor> logger, string ou
     /// Inline nesting allowed below one schema before its walk gives up; a $ref ends a branch, so
     /// cycles through references never reach this limit.
     /// </summary>
-    internal const int MaxSchemaDepth = 32;
+    internal const int MaxSchemaDepth = 20;
 
     private readonly List<SwaggerOpenApiRelation> _relations = [];
     private readonly HashSet<(string From, string To, string Name)> _seenRelations = [];
@@ -44,7 +44,7 @@ public sealed class OpenApiProcessor(ILogger<OpenApiProcessor> logger, string ou
         var openApi = read.OpenApiDocument;
         if (openApi?.Info is null)
         {
-            throw new InvalidDataException("The document is not an OpenAPI 2 or 3 description.");
+            throw new InvalidDataException($"The document is not an OpenAPI 2 or 3 description: {string.Join("; ", read.OpenApiDiagnostic.Errors)}");
         }
 
         var info = new SwaggerOpenApiInfo
