@@ -310,7 +310,8 @@ public sealed class ConfluentKafkaProcessor
             case "PROTOBUF":
                 var messages = new Stack<(string Name, int Depth)>();
                 var depth = 0;
-                foreach (var line in schema.Split('\n'))
+                // One statement per line, so one-line messages read like spread-out ones.
+                foreach (var line in schema.Replace("{", "{\n").Replace("}", "\n}\n").Replace(";", ";\n").Split('\n'))
                 {
                     var message = ProtobufMessage.Match(line);
                     if (message.Success)
@@ -334,9 +335,9 @@ public sealed class ConfluentKafkaProcessor
             var path = prefix + (string)field["name"]!;
             var type = field["type"]!;
             // A union with "null" is an optional field; its other branch gives the type.
-            var nullable = type is JArray union && union.Any(t => (string?)t == "null");
+            var nullable = type is JArray union && union.Any(t => t is JValue { Value: "null" });
             if (type is JArray branches)
-                type = branches.FirstOrDefault(t => (string?)t != "null") ?? type;
+                type = branches.FirstOrDefault(t => t is not JValue { Value: "null" }) ?? type;
             var typeName = type.Type == JTokenType.String ? (string?)type : (string?)type["type"];
             fields.Add((path, typeName, nullable, field["default"]?.ToString(Formatting.None), (string?)field["doc"]));
             if (typeName == "record")
