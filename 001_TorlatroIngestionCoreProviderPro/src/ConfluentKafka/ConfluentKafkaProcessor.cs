@@ -75,7 +75,7 @@ public sealed class ConfluentKafkaProcessor
         if (IsSet(_options.SchemaApi, _options.SchemaApiKey))
             await Section("Schema Registry", () => ScanSchemas(ct));
         if (IsSet(_options.CloudApiKey, _options.EnvironmentId))
-            await Section("connectors", () => ScanConnectors(_options.ClusterId ?? clusterId, ct));
+            await Section("connectors", () => ScanConnectors(clusterId, ct));
         if (IsSet(_options.KsqldbApi, _options.KsqldbApiKey))
             await Section("ksqlDB", () => ScanKsqldb(ct));
         if (IsSet(_options.FlinkRestBase, _options.FlinkApiKey, _options.FlinkOrganizationId, _options.EnvironmentId))
