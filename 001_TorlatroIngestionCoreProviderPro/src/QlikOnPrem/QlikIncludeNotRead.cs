@@ -1,4 +1,3 @@
-using Torlatro.Ingestion.Core.Base.Localization;
 using Newtonsoft.Json.Linq;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;

@@ -245,7 +245,7 @@ internal sealed class QlikIncludeTextSource
         var (file, reason) = Address(path);
         if (file is null)
         {
-            stats.Count("path " + path, QlikIncludeTextFile.Unusable(reason!), retried: false);
+            stats.Count("path " + path, QlikIncludeTextFile.Unusable(reason!), fromCache: false);
             return QlikIncludeFetch.NotRead;
         }
 
@@ -253,7 +253,7 @@ internal sealed class QlikIncludeTextSource
             _files[file] = got = QlikIncludeTextFile.Unusable("round cap");
 
         // A file sent in an earlier call counts as retried.
-        stats.Count("lib " + file, got, retried: _sent.Contains(file) && !freshThisCall.Contains(file));
+        stats.Count("lib " + file, got, fromCache: _sent.Contains(file) && !freshThisCall.Contains(file));
         return got.Text is null ? QlikIncludeFetch.NotRead : QlikIncludeFetch.Text(got.Text);
     }
 

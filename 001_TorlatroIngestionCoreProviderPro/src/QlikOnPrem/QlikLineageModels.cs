@@ -2,21 +2,6 @@ using System.Linq;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
 
-/// <summary>Kind of a load source referenced by a QVD table in a reload script.</summary>
-internal enum QlikSourceKind
-{
-    /// <summary>A QVD file or an in-app table reference (not external lineage).</summary>
-    QvdOrInternal,
-    /// <summary>A load from an ODBC/OLE-DB connection.</summary>
-    OdbcOleDb,
-    /// <summary>A raw file (CSV/TXT) loaded from a folder connection.</summary>
-    AnyFiles,
-    /// <summary>SQLX(tag) / SQLBULK(tag) ... SELECT ... FROM db.schema.table.</summary>
-    SqlxBulk,
-    /// <summary>SUB SQLX(tag,...) - SQL embedded with references substituted.</summary>
-    SubSqlx,
-}
-
 /// <summary>
 /// A resolved upstream system reference for a load step.
 /// Carries the resolved connection name or file path
@@ -31,7 +16,7 @@ internal sealed record QlikLineageRef(
     string? Table)
 {
     /// <summary>True for references that produce cross-system (external) lineage.</summary>
-    public bool IsExternal => Kind is QlikSourceKind.OdbcOleDb or QlikSourceKind.AnyFiles or QlikSourceKind.SqlxBulk;
+    public bool IsExternal => Kind is QlikSourceKind.LibConnection or QlikSourceKind.LibFile or QlikSourceKind.FilePath;
 
     /// <summary>Compact human-readable name of the source for diagnostics/UI.</summary>
     public string QualifiedName

@@ -179,7 +179,7 @@ public partial class QlikSenseOnPremProcessor
             await WaitForEngineCapacity(ct);
             _logger.LogInformation("  Processing app: {AppName} ({AppId})", app.Name, app.Id);
 
-            var metadata = await ScanAppOrSkipDenied(app, () => GetAppMetadata(app, ct), deniedApps, ct, memorySkippedApps);
+            var metadata = await ScanAppOrSkipDenied(app, () => ReadAppMetadata(app, ct), deniedApps, ct, memorySkippedApps);
             // Null means the app was denied or skipped for memory and was recorded in one of the
             // lists. The memory-skip check runs on every skip so it can act on how many apps are
             // left.
@@ -187,7 +187,7 @@ public partial class QlikSenseOnPremProcessor
 
             // Includes the engine refused are read as text and spliced into the script before it is used below.
             if (includeText != null && metadata.Includes.Refused > 0 && metadata.RawScript != null)
-                metadata = await ReadIncludesAsText(metadata, includeText, appIncludeText, ct);
+                metadata = await ResolveIncludeTextAsync(includeText, metadata, appIncludeText, ct);
 
             app.HasScript = metadata.App.HasScript;
             // A null from the engine keeps the value QRS already gave.
@@ -474,7 +474,7 @@ public partial class QlikSenseOnPremProcessor
 
         // The relation file is saved last, after chart, master item and source edges have all been
         // appended.
-        result.Add(SaveEntity(relations.Select(r => (object[])[r.sourceTechnicalId, r.targetTechnicalId, r.relationType]).ToList(), QlikSenseOnPremEntityKey.Relation));
+        result.Add(SaveEntity(relations.Select(r => (object[])[r.Item1, r.Item2, r.Item3]).ToList(), QlikSenseOnPremEntityKey.Relation));
 
         _logger.LogInformation(
             "Computed {Chart} field-used-in-{Target}, {Master} master item and {Source} data-source relations over {Tables} source tables " +

@@ -37,7 +37,7 @@ public partial class QlikSenseOnPremProcessor
             NameHealth("field", fields, f => f.Name),
             NameHealth("master_measure", measures, m => m.Name),
             NameHealth("master_dimension", dimensions, d => d.Name),
-            NameHealth("variable", variables, v => v.Name),
+            NameHealth("variable", variables, v => v.VariableName),
             NameHealth("bookmark", bookmarks, b => b.Title),
             NameHealth("script_section", scriptSections, s => s.Name),
             NameHealth("source_table", sourceTables, t => t.Name)
@@ -64,9 +64,9 @@ public partial class QlikSenseOnPremProcessor
             warning: substituted + truncated > 0);
 
         // The sum is taken in long so that many large sections cannot overflow int.
-        var scriptChars = scriptSections.Sum(s => (long)s.Content.Length);
+        var scriptChars = scriptSections.Sum(s => (long)s.Text.Length);
         // Max throws on an empty sequence, hence the zero guard.
-        var longest = scriptSections.Count == 0 ? 0 : scriptSections.Max(s => s.Content.Length);
+        var longest = scriptSections.Count == 0 ? 0 : scriptSections.Max(s => s.Text.Length);
         await SummaryLine(
             $"script: {scriptSections.Count} sections, longest {longest} chars, {scriptChars} chars total | " +
             $"emitScriptSections={_settings.EmitScriptSections}");

@@ -32,9 +32,9 @@ public partial class QlikSenseOnPremProcessor
         if (!_settings.ReadQvdHeaders)
         {
             if (_settings.ReadProducerScripts)
-                await SummaryLine("producer scripts: readProducerScripts=true is ignored - it segments QVD headers, and readQvdHeaders is off", isWarning: true);
+                await SummaryLine("producer scripts: readProducerScripts=true is ignored - it segments QVD headers, and readQvdHeaders is off", warning: true);
             if (_settings.DrawWriterApps)
-                await SummaryLine("writer apps: drawWriterApps=true is ignored - it follows QVD headers, and readQvdHeaders is off", isWarning: true);
+                await SummaryLine("writer apps: drawWriterApps=true is ignored - it follows QVD headers, and readQvdHeaders is off", warning: true);
             return;
         }
 
@@ -177,10 +177,10 @@ public partial class QlikSenseOnPremProcessor
     internal async Task ReportQvdHeaderPass(QlikQvdHeaderStats stats, int cap, QlikProducerScriptPass? producers)
     {
         await SummaryLine(QvdHeaderSummary(stats, cap, producers != null),
-            isWarning: QvdHeaderSummaryIsWarning(stats));
+            warning: QvdHeaderSummaryIsWarning(stats));
         if (producers != null)
         {
-            await SummaryLine(producers.Summary(), isWarning: producers.SummaryIsWarning);
+            await SummaryLine(producers.Summary(), warning: producers.SummaryIsWarning);
             var variableSummary = producers.VariableSummary();
             if (variableSummary != null) await SummaryLine(variableSummary);
         }

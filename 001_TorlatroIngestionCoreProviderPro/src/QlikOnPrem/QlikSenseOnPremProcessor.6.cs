@@ -123,6 +123,19 @@ public partial class QlikSenseOnPremProcessor
         }
     }
 
+    // An include the engine read is kept by its path, so the text pass can reuse it.
+    private async Task<string?> ReadIncludeFileAsync(EngineWebSocketClient engine, int appHandle, string appId, string path,
+        Dictionary<string, string> contents, CancellationToken ct)
+    {
+        var text = await FetchIncludeFile(engine, appHandle, appId, path, ct);
+        if (text != null)
+        {
+            contents[path] = text;
+        }
+
+        return text;
+    }
+
     private async Task<string?> FetchIncludeFile(EngineWebSocketClient engine, int appHandle, string appId, string path, CancellationToken ct)
     {
         try
@@ -376,6 +389,19 @@ public partial class QlikSenseOnPremProcessor
         }
 
         return relations;
+    }
+
+    // One master item -> field edge per field, each pair once.
+    private static void AddMasterItemRelations(string itemId, IEnumerable<string> fieldIds,
+        HashSet<(string, string)> edges, List<(string, string, string)> relations)
+    {
+        foreach (var fieldId in fieldIds)
+        {
+            if (edges.Add((itemId, fieldId)))
+            {
+                relations.Add((itemId, fieldId, QlikSenseOnPremRelation.HasDataSource));
+            }
+        }
     }
 
     internal static bool ContainsFieldReference(string expression, string fieldName)

@@ -423,7 +423,7 @@ public partial class QlikSenseOnPremProcessor
                         _diagnostics.ReferencedConnections.Add(parsed.ConnectionName.ToLowerInvariant());
                     }
 
-                    if (parsed.Kind is QlikSourceKind.File or QlikSourceKind.QvdFile)
+                    if (parsed.Kind is QlikSourceKind.FilePath or QlikSourceKind.LibFile)
                     {
                         // The file stem is taken from the path, or from the table when the path is
                         // absent.

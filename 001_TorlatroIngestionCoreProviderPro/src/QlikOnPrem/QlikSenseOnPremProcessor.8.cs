@@ -111,13 +111,12 @@ public partial class QlikSenseOnPremProcessor
             .OrderBy(x => x, StringComparer.Ordinal)
             .ToList();
 
-        // The summary reaches the ingestion log only when some file source comes from outside the
-        // scan; otherwise it stays on the console and in the report.
+        // The summary is a warning only when some file source comes from outside the scan.
         await SummaryLine(
             $"upstream: {fileCount} file sources read, {producedHere} produced by an app in this scan, " +
             $"{fileCount - producedHere} produced by an app OUTSIDE it (this scan writes {writtenFiles.Count} files) " +
             $"| {databaseCount} database sources, whose upstream is the database scanner",
-            toIngestionLog: fileCount - producedHere > 0);
+            warning: fileCount - producedHere > 0);
 
         // The names go to the log as well - the summary line counts them, and a
         // count nobody can copy is not actionable.
@@ -150,17 +149,17 @@ public partial class QlikSenseOnPremProcessor
 
         var (parented, synthic) = CountSourceParents(sourceTables);
 
-        // Sent to the ingestion log only when at least one source lacks a real connection.
+        // A warning only when at least one source lacks a real connection.
         await SummaryLine(
             $"source parents: {parented}/{sourceTables.Count} sources have a real connection " +
             $"({synthic} adopted by the synthetic one) - a source without a parent " +
             "is absent from the default hierarchy and from the lineage graph",
-            toIngestionLog: parented < sourceTables.Count);
+            warning: parented < sourceTables.Count);
 
         await SummaryLine(
             $"connections: {dataConnections.Count} in the estate, {database.Count} to a database, " +
             $"{used.Count} used by the scanned apps | unused by vendor: {Distribution(byVendor, database.Count)}",
-            toIngestionLog: false);
+            warning: false);
 
         // One remark per vendor: which connections the scanned apps do not use.
         foreach (var vendor in byVendor.Keys.OrderBy(x => x, StringComparer.Ordinal))

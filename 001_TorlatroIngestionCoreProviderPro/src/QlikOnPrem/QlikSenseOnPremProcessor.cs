@@ -1,6 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem.Entity;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Qlik;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Collections.Concurrent;

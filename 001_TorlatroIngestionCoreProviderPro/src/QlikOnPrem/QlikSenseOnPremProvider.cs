@@ -19,7 +19,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem
         private readonly QlikSenseOnPremSettings _settings = settings;
         private readonly IIngestionLogger _ingestionLogger = ingestionLogger ?? new EmptyIngestionLogger();
 
-        public async Task<IReadOnlyCollection<(string EntityKey, string PayloadJsonLines)>> FetchDataFromApis(string workingFolder)
+        public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
         {
             // The QRS address is checked before any folder is created or request made.
             await SsrfGuard.ValidateAsync(GetQrsBaseUrl());

@@ -2521,7 +2521,7 @@ internal static class QlikSenseOnPremScriptParser
                             Result.UnresolvedSources++;
                             Result.Loads.Add(new QlikScriptLoad([], true, false));
                         }
-                        else if (source.Kind is QlikSourceKind.File or QlikSourceKind.Qvd)
+                        else if (source.Kind is QlikSourceKind.FilePath or QlikSourceKind.LibFile)
                         {
                             sources.Add(source);
                             Result.Loads.Add(new QlikScriptLoad([source], false, false));

@@ -146,7 +146,7 @@ internal sealed class QlikWriterAppHop
             {
                 // lineageRead is true only for a writer whose lineage was not read before, so an
                 // already-read writer gets its qvd->app edge without being read again.
-                builder.AddWriterAppLineage(header, appId, lineageRead: !scanned, dataConnections, Stats);
+                builder.AddWriterAppLineage(header, appId, drawSources: !scanned, dataConnections, Stats);
             }
         }
     }

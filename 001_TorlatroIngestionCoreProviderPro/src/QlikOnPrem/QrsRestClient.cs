@@ -7,6 +7,8 @@ using Torlatro.Ingestion.Shared;
 using Torlatro.Ingestion.Shared.Logging;
 using Torlatro.Ingestion.Shared.Security;
 
+using Microsoft.Extensions.Logging;
+
 using Newtonsoft.Json.Linq;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
