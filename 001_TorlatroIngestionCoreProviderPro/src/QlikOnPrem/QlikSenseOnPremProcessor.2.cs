@@ -18,11 +18,14 @@ public partial class QlikSenseOnPremProcessor
     /// replace them later. The run throws when QRS returns apps but none survive parsing, so an
     /// empty snapshot is never returned.
     /// </summary>
+    // Test seam: the QRS client the run reads the repository through.
+    internal Func<QrsRestClient>? QrsConnector { get; init; }
+
     public async Task<IReadOnlyCollection<(string fileName, string jsonContent)>> Process(CancellationToken ct = default)
     {
         var result = new List<(string fileName, string jsonContent)>();
 
-        using var qrs = new QrsRestClient(_loggerFactory, _connectionOptions);
+        using var qrs = QrsConnector?.Invoke() ?? new QrsRestClient(_loggerFactory, _connectionOptions);
 
         // One engine REST client per run, shared by every app session and the discovery pass.
         var ownedEngineRest = EngineRest == null && NeedsEngineRest

@@ -74,6 +74,15 @@ public sealed class QrsRestClient : IDisposable
         _client.Timeout = ProviderHttpTimeouts.PerAttempt;
     }
 
+    // Test seam: the requests go to the given handler; the address and headers are built as above.
+    internal QrsRestClient(ILoggerFactory loggerFactory, QlikSenseOnPremConnectionOptions options, HttpMessageHandler handler)
+        : this(loggerFactory, options)
+    {
+        _client.Dispose();
+        _client = new HttpClient(handler);
+        _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+    }
+
     private static string GenerateXrfKey() => RandomNumberGenerator.GetHexString(16);
 
     private async Task<JToken> GetAsync(string endpoint, CancellationToken ct = default)

@@ -1,0 +1,189 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
+
+namespace Torlatro.Ingestion.Core.Provider.Tests;
+
+public class QlikOnPremTests
+{
+    private const string AppId = "0f3c2a7e-1b2d-4c5e-8f90-123456789abc";
+    private const string Host = "203.0.113.10";
+
+    // The include sets the folder variable the STORE path is built from.
+    private const string Script =
+        "///$tab Main\r\n" +
+        "$(Include=lib://Scripts/common.qvs);\r\n" +
+        "LIB CONNECT TO 'Sales DB';\r\n" +
+        "Customers:\r\n" +
+        "SQL SELECT id, name FROM sales.dbo.Customers;\r\n" +
+        "STORE Customers INTO [$(vFolder)Customers.qvd] (qvd);\r\n" +
+        "///$tab Orders\r\n" +
+        "Orders:\r\n" +
+        "LOAD id, amount FROM [lib://Data/Orders.qvd] (qvd);\r\n";
+
+    private sealed class QrsHandler : HttpMessageHandler
+    {
+        public List<string> Paths { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Paths.Add(request.RequestUri!.AbsolutePath);
+            Assert.Equal(request.Headers.GetValues("X-Qlik-Xrfkey").Single(),
+                System.Web.HttpUtility.ParseQueryString(request.RequestUri.Query)["xrfkey"]);
+            var body = request.RequestUri.AbsolutePath switch
+            {
+                "/qrs/stream/full" => """[{"id":"s-1","name":"Sales","owner":{"id":"u-1","name":"Ann"}}]""",
+                "/qrs/app/full" => $$"""[{"id":"{{AppId}}","name":"Sales app","stream":{"id":"s-1","name":"Sales"},"published":true}]""",
+                "/qrs/dataconnection/full" => """
+                    [{"id":"dc-1","name":"Sales DB","type":"OLEDB","connectionstring":"Provider=SQLOLEDB.1;Data Source=sqlhost;Initial Catalog=sales;"},
+                     {"id":"dc-2","name":"Data","type":"folder","connectionstring":"C:\\QlikData\\"},
+                     {"id":"dc-3","name":"Scripts","type":"folder","connectionstring":"C:\\QlikScripts\\"}]
+                    """,
+                _ => null
+            };
+            return Task.FromResult(body is null
+                ? new HttpResponseMessage(HttpStatusCode.NotFound)
+                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
+        }
+    }
+
+    // Answers the engine's JSON-RPC calls for one app over a WebSocket on loopback.
+    private static async Task ServeEngine(WebSocket socket, List<string> methods)
+    {
+        var objects = new Dictionary<int, JToken>();
+        var buffer = new byte[1 << 16];
+        while (socket.State == WebSocketState.Open)
+        {
+            using var message = new MemoryStream();
+            WebSocketReceiveResult received;
+            do
+            {
+                received = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                if (received.MessageType == WebSocketMessageType.Close)
+                {
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                    return;
+                }
+                message.Write(buffer, 0, received.Count);
+            } while (!received.EndOfMessage);
+
+            var request = JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
+            var method = request["method"]!.ToString();
+            methods.Add(method);
+            var parameters = request["params"];
+            JToken result = method switch
+            {
+                "OpenDoc" => JObject.Parse("""{"qReturn":{"qHandle":1}}"""),
+                "GetAppLayout" => JObject.Parse("""{"qLayout":{"qHasScript":true}}"""),
+                "GetScript" => new JObject { ["qScript"] = Script },
+                "GetIncludeFileContent" => new JObject { ["qContent"] = "SET vFolder = lib://Data/;" },
+                "GetLineage" => JObject.Parse("""
+                    {"qLineage":[{"qDiscriminator":"Sales DB","qStatement":"SQL SELECT id, name FROM sales.dbo.Customers"},
+                                 {"qDiscriminator":"lib://Data/Orders.qvd"}]}
+                    """),
+                "GetTablesAndKeys" => JObject.Parse("""
+                    {"qtr":[{"qName":"Customers","qNoOfRows":2,"qFields":[{"qName":"id","qKeyType":"PRIMARY_KEY"},{"qName":"name","qKeyType":"NOT_KEY"}]},
+                            {"qName":"Orders","qNoOfRows":3,"qFields":[{"qName":"id","qKeyType":"PRIMARY_KEY"},{"qName":"amount","qKeyType":"NOT_KEY","qTags":["$numeric"]}]}]}
+                    """),
+                "CreateSessionObject" or "GetObject" => Open(objects, parameters![0]!),
+                "GetLayout" => Layout(objects[request["handle"]!.Value<int>()]),
+                "GetProperties" => JObject.Parse("""
+                    {"qProp":{"qMetaDef":{"title":"Revenue"},"qHyperCubeDef":{
+                      "qDimensions":[{"qDef":{"qFieldDefs":["name"]}}],
+                      "qMeasures":[{"qDef":{"qDef":"Sum(amount)"}}]}}}
+                    """),
+                _ => throw new InvalidOperationException("unexpected engine call " + method)
+            };
+            var reply = new JObject { ["jsonrpc"] = "2.0", ["id"] = request["id"], ["result"] = result };
+            await socket.SendAsync(Encoding.UTF8.GetBytes(reply.ToString()), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        static JToken Open(Dictionary<int, JToken> objects, JToken definition)
+        {
+            var handle = objects.Count + 2;
+            objects[handle] = definition;
+            return new JObject { ["qReturn"] = new JObject { ["qHandle"] = handle } };
+        }
+
+        static JToken Layout(JToken definition) => definition["qInfo"]?["qType"]?.ToString() switch
+        {
+            "SheetList" => JObject.Parse("""
+                {"qLayout":{"qAppObjectList":{"qItems":[{"qInfo":{"qId":"sh-1"},"qMeta":{"title":"Overview","published":true},
+                  "qData":{"cells":[{"name":"ch-1","type":"barchart"}],"rank":1}}]}}}
+                """),
+            "MeasureList" => JObject.Parse("""
+                {"qLayout":{"qMeasureList":{"qItems":[{"qInfo":{"qId":"m-1"},"qMeta":{"title":"Revenue"},"qData":{"expression":"Sum(amount)"}}]}}}
+                """),
+            "DimensionList" => JObject.Parse("""{"qLayout":{"qDimensionList":{"qItems":[]}}}"""),
+            "VariableList" => JObject.Parse("""
+                {"qLayout":{"qVariableList":{"qItems":[{"qName":"vFolder","qDefinition":"lib://Data/","qIsScriptCreated":true}]}}}
+                """),
+            "BookmarkList" => JObject.Parse("""{"qLayout":{"qBookmarkList":{"qItems":[]}}}"""),
+            _ => throw new InvalidOperationException("unexpected object " + definition)
+        };
+    }
+
+    private static List<object?[]> Rows(string outFolder, string entity) =>
+        JsonConvert.DeserializeObject<List<object?[]>>(File.ReadAllText(Path.Combine(outFolder, entity + ".json")))!;
+
+    [Fact]
+    public async Task Scan_reads_the_repository_and_the_engine_into_out_rows_with_script_lineage()
+    {
+        var outFolder = Directory.CreateTempSubdirectory("qlik-onprem").FullName;
+        var options = new QlikSenseOnPremConnectionOptions { Host = Host };
+        var qrs = new QrsHandler();
+        var methods = new List<string>();
+        var servers = new List<Task>();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+
+        var processor = new QlikSenseOnPremProcessor(outFolder, NullLoggerFactory.Instance, options,
+            new QlikSenseOnPremSettings { DataModelSource = QlikSenseOnPremSettings.DataModelSourceEngine, EngineRetryCount = 0 })
+        {
+            QrsConnector = () => new QrsRestClient(NullLoggerFactory.Instance, options, qrs),
+            AppEngineConnector = async (appId, ct) =>
+            {
+                var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, ct);
+                var served = await listener.AcceptTcpClientAsync(ct);
+                servers.Add(ServeEngine(WebSocket.CreateFromStream(served.GetStream(), new WebSocketCreationOptions { IsServer = true }), methods));
+                return new EngineWebSocketClient(options, appId,
+                    WebSocket.CreateFromStream(client.GetStream(), new WebSocketCreationOptions { IsServer = false }));
+            }
+        };
+
+        var files = await processor.Process();
+        await Task.WhenAll(servers);
+
+        Assert.Equal(["/qrs/stream/full", "/qrs/app/full", "/qrs/dataconnection/full"], qrs.Paths);
+        Assert.Contains("GetIncludeFileContent", methods);
+        Assert.Equal(14, files.Count);
+
+        var sources = Rows(outFolder, "core_qlik_sense_enterprise_source_table");
+        var database = Assert.Single(sources, s => (string?)s[3] == "LibConnection");
+        Assert.Equal("dc-1", database[1]);
+        Assert.Equal(["sqlserver", "sqlhost", "sales", "dbo", "Customers", "SALES|DBO|CUSTOMERS"], database[4..10]);
+        // The QVD the app reads and the QVD its STORE writes, the latter named through the included variable.
+        var files2 = sources.Where(s => (string?)s[3] == "LibFile").ToList();
+        Assert.Equal(["Customers.qvd", "Orders.qvd"], files2.Select(s => (string?)s[8]).Order());
+        Assert.All(files2, s => Assert.Equal("dc-2", s[1]));
+
+        var relations = Rows(outFolder, "core_qlik_sense_enterprise_relation").Select(r => ((string?)r[0], (string?)r[1], (string?)r[2])).ToList();
+        var databaseKey = (string?)database[0];
+        var storedKey = (string?)files2.Single(s => (string?)s[8] == "Customers.qvd")[0];
+        Assert.Contains((AppId, databaseKey, "core_hasDataSource"), relations);
+        Assert.Contains(($"{AppId}-Customers", databaseKey, "core_hasDataSource"), relations);
+        Assert.Contains((storedKey, $"{AppId}-Customers", "core_hasDataSource"), relations);
+        Assert.Contains(($"{AppId}-Customers-name", $"{AppId}-ch-1", "core_qlik_sense_enterprise_field_used_in_chart"), relations);
+        Assert.Contains(($"{AppId}-m-1", $"{AppId}-Orders-amount", "core_hasDataSource"), relations);
+
+        var sections = Rows(outFolder, "core_qlik_sense_enterprise_script_section");
+        Assert.Equal(["Main", "Orders"], sections.Select(s => (string?)s[3]));
+        Assert.Equal("Yes", Rows(outFolder, "core_qlik_sense_enterprise_variable").Single()[5]);
+    }
+}
