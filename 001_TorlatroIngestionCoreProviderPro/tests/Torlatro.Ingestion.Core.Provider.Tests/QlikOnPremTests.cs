@@ -186,4 +186,98 @@ public class QlikOnPremTests
         Assert.Equal(["Main", "Orders"], sections.Select(s => (string?)s[3]));
         Assert.Equal("Yes", Rows(outFolder, "core_qlik_sense_enterprise_variable").Single()[5]);
     }
+
+    [Theory]
+    [InlineData("lib://Data/Sub/Orders.qvd (qvd)", null, "LibFile", "Data", "Sub/Orders.qvd", null, null, "Orders.qvd")]
+    [InlineData("{LIB CONNECT TO 'Sales DB';}", "SQL SELECT * FROM dw.dbo.Orders", "LibConnection", "Sales DB", null, "dw", "dbo", "Orders")]
+    [InlineData(@"\\srv\share\x.csv", null, "FilePath", null, @"\\srv\share\x.csv", null, null, "x.csv")]
+    [InlineData("RESIDENT Temp;", null, "Resident", null, null, null, null, "Temp")]
+    [InlineData("Sales DB (corp_ann)", null, "Unknown", null, null, null, null, null)]
+    public void Parse_classifies_a_lineage_discriminator(string discriminator, string? statement, string kind,
+        string? connection, string? path, string? database, string? schema, string? table)
+    {
+        var parsed = QlikSenseOnPremLineage.Parse(discriminator, statement);
+
+        Assert.Equal((kind, connection, path, database, schema, table),
+            (parsed.Kind.ToString(), parsed.ConnectionName, parsed.Path, parsed.Database, parsed.Schema, parsed.Table));
+    }
+
+    [Theory]
+    [InlineData("Provider=SQLOLEDB.1;Data Source=sqlhost;Initial Catalog=sales;", "OLEDB", "sqlserver", "sqlhost", "sales", false)]
+    [InlineData("Provider=OraOLEDB.Oracle;Data Source=PRODTNS;", "OLEDB", "oracle", null, "PRODTNS", true)]
+    [InlineData("Driver={Oracle in OraClient};DBQ=dbhost:1521/SALESSVC;", "ODBC", "oracle", "dbhost", "SALESSVC", true)]
+    [InlineData("CUSTOM CONNECT TO \"provider=QvOdbcConnectorPackage.exe;driver=postgres;host=pg1;port=5432;db=shop;\"", "QvOdbcConnectorPackage.exe", "postgresql", "pg1", "shop", false)]
+    [InlineData(@"C:\QlikData\", "folder", "folder", null, null, false)]
+    public void ParseConnectionString_reads_system_host_and_database(string connectionString, string type,
+        string system, string? host, string? database, bool fromAlias)
+    {
+        var target = QlikSenseOnPremLineage.ParseConnectionString(connectionString, type);
+
+        Assert.Equal(new QlikConnectionTarget(system, host, database, fromAlias), target);
+        Assert.Equal(fromAlias ? null : database, target.IdentityDatabase);
+    }
+
+    [Fact]
+    public void AllTablesOf_reads_from_and_join_lists_without_ctes_literals_or_files()
+    {
+        var tables = QlikSenseOnPremLineage.AllTablesOf(
+            "WITH recent AS (SELECT * FROM dbo.Orders WHERE note <> 'FROM x') " +
+            "SELECT r.id FROM recent r, dbo.Regions AS g JOIN [sales].dbo.\"Customers\" c ON c.id = r.cid");
+
+        Assert.Equal([(null, "dbo", "Orders"), (null, "dbo", "Regions"), ("sales", "dbo", "Customers")], tables!);
+        Assert.Empty(QlikSenseOnPremLineage.AllTablesOf("SQL DELETE FROM dbo.Orders")!);
+        Assert.Empty(QlikSenseOnPremLineage.AllTablesOf("LOAD * FROM [lib://Data/a.qvd] (qvd)")!);
+        Assert.Null(QlikSenseOnPremLineage.AllTablesPastVariables("SELECT * FROM dbo.$(vTable)"));
+        Assert.Equal([(null, "dbo", "T")], QlikSenseOnPremLineage.AllTablesPastVariables("SELECT * FROM dbo.T WHERE d > $(vDate)")!);
+    }
+
+    [Fact]
+    public void File_paths_lose_their_format_spec_but_keep_variables_and_match_tables_by_stem()
+    {
+        Assert.Equal("lib://Data/Orders.qvd", QlikSenseOnPremLineage.StripFileSpec("lib://Data/Orders.qvd(txt, utf8, embedded labels)"));
+        Assert.Equal("lib://Data/$(vFile)", QlikSenseOnPremLineage.StripFileSpec("lib://Data/$(vFile)"));
+        Assert.Equal("orders", QlikSenseOnPremLineage.FileStemKey(@"C:\x\Orders.QVD"));
+        Assert.Equal(QlikSenseOnPremLineage.FileStemKey("Orders"), QlikSenseOnPremLineage.FileStemKey("[lib://Data/Sub/orders.qvd] (qvd)"));
+        Assert.Equal(["vPath", "vFile", "vPath"], QlikSenseOnPremLineage.UnresolvedVariableNames("$(vPath)/$(vFile).qvd $(vPath)"));
+    }
+
+    [Fact]
+    public void Settings_keep_their_defaults_where_the_json_holds_a_placeholder()
+    {
+        var settings = JsonConvert.DeserializeObject<QlikSenseOnPremSettings>(
+            """{"MaxApps":"<max apps>","EmitCharts":"{{emit}}","EngineRetryCount":"5","ReadQvdHeaders":true}""")!;
+
+        Assert.Equal((0, true, 5, true), (settings.MaxApps, settings.EmitCharts, settings.EngineRetryCount, settings.ReadQvdHeaders));
+    }
+
+    [Fact]
+    public async Task Producer_pass_reads_each_writer_once_and_skips_scanned_unknown_and_refused_apps()
+    {
+        const string writer = "11111111-2222-3333-4444-555555555555";
+        const string refusing = "66666666-7777-8888-9999-000000000000";
+        const string unknown = "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeeee";
+        var reads = new List<string>();
+        var pass = new QlikProducerScriptPass(0, 0, [AppId], [AppId, writer, refusing], [],
+            (appId, _) =>
+            {
+                reads.Add(appId);
+                return appId == refusing
+                    ? throw new QlikEngineRequestException("OpenDoc", JObject.Parse("""{"code":5}"""))
+                    : Task.FromResult("T: LOAD * INLINE [a\n1]; STORE T INTO [lib://Data/t.qvd] (qvd);");
+            }, null, null, null, new Dictionary<string, string>());
+        QlikQvdHeader Header(string key, string? creator) => new() { SourceKey = key, CreatorDoc = creator };
+
+        await pass.SegmentAsync(new QlikSourceLineageBuilder(),
+        [
+            Header("a", $@"C:\Apps\{writer.ToUpperInvariant()}"), Header("b", writer), Header("c", AppId),
+            Header("d", unknown), Header("e", "Sales.qvw"), Header("f", null), Header("g", refusing)
+        ], [], CancellationToken.None);
+
+        Assert.Equal([writer, refusing], reads);
+        var stats = pass.Stats;
+        Assert.Equal((1, 1, 1, 1, 2, 1), (stats.SkippedInScope, stats.SkippedUnknownApp, stats.CreatorNotAnApp,
+            stats.WithoutCreator, stats.DistinctApps, stats.Opened));
+        Assert.Equal(1, stats.Denied["OpenDoc"]);
+        Assert.True(pass.SummaryIsWarning);
+    }
 }
