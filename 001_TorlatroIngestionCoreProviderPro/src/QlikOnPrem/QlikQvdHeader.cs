@@ -4,7 +4,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
 internal sealed record QlikQvdHeaderRequest(string SourceKey, string? LibPath);
 
 /// <summary>One LineageInfo entry of a QVD header; STORE entries name the file written.</summary>
-internal sealed record QlikQvdLineageEntry(string Discriminator, string? Statement);
+internal sealed record QlikQvdLineageEntry(string? Discriminator, string? Statement);
 
 /// <summary>What a QVD header told about the file: the app that wrote it and the loads that fed it, in order.</summary>
 internal sealed class QlikQvdHeader

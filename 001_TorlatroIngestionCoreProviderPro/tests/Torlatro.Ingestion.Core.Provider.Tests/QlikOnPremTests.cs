@@ -26,7 +26,7 @@ public class QlikOnPremTests
         "Orders:\r\n" +
         "LOAD id, amount FROM [lib://Data/Orders.qvd] (qvd);\r\n";
 
-    private sealed class QrsHandler : HttpMessageHandler
+    private sealed class QrsHandler(string otherApps = "") : HttpMessageHandler
     {
         public List<string> Paths { get; } = [];
 
@@ -38,7 +38,7 @@ public class QlikOnPremTests
             var body = request.RequestUri.AbsolutePath switch
             {
                 "/qrs/stream/full" => """[{"id":"s-1","name":"Sales","owner":{"id":"u-1","name":"Ann"}}]""",
-                "/qrs/app/full" => $$"""[{"id":"{{AppId}}","name":"Sales app","stream":{"id":"s-1","name":"Sales"},"published":true}]""",
+                "/qrs/app/full" => $$"""[{"id":"{{AppId}}","name":"Sales app","stream":{"id":"s-1","name":"Sales"},"published":true}{{otherApps}}]""",
                 "/qrs/dataconnection/full" => """
                     [{"id":"dc-1","name":"Sales DB","type":"OLEDB","connectionstring":"Provider=SQLOLEDB.1;Data Source=sqlhost;Initial Catalog=sales;"},
                      {"id":"dc-2","name":"Data","type":"folder","connectionstring":"C:\\QlikData\\"},
@@ -53,7 +53,7 @@ public class QlikOnPremTests
     }
 
     // Answers the engine's JSON-RPC calls for one app over a WebSocket on loopback.
-    private static async Task ServeEngine(WebSocket socket, List<string> methods)
+    private static async Task ServeEngine(WebSocket socket, List<string> methods, string script, string lineage)
     {
         var objects = new Dictionary<int, JToken>();
         var buffer = new byte[1 << 16];
@@ -80,12 +80,9 @@ public class QlikOnPremTests
             {
                 "OpenDoc" => JObject.Parse("""{"qReturn":{"qHandle":1}}"""),
                 "GetAppLayout" => JObject.Parse("""{"qLayout":{"qHasScript":true}}"""),
-                "GetScript" => new JObject { ["qScript"] = Script },
+                "GetScript" => new JObject { ["qScript"] = script },
                 "GetIncludeFileContent" => new JObject { ["qContent"] = "SET vFolder = lib://Data/;" },
-                "GetLineage" => JObject.Parse("""
-                    {"qLineage":[{"qDiscriminator":"Sales DB","qStatement":"SQL SELECT id, name FROM sales.dbo.Customers"},
-                                 {"qDiscriminator":"lib://Data/Orders.qvd"}]}
-                    """),
+                "GetLineage" => new JObject { ["qLineage"] = JArray.Parse(lineage) },
                 "GetTablesAndKeys" => JObject.Parse("""
                     {"qtr":[{"qName":"Customers","qNoOfRows":2,"qFields":[{"qName":"id","qKeyType":"PRIMARY_KEY"},{"qName":"name","qKeyType":"NOT_KEY"}]},
                             {"qName":"Orders","qNoOfRows":3,"qFields":[{"qName":"id","qKeyType":"PRIMARY_KEY"},{"qName":"amount","qKeyType":"NOT_KEY","qTags":["$numeric"]}]}]}
@@ -128,6 +125,32 @@ public class QlikOnPremTests
         };
     }
 
+    private static QlikSenseOnPremProcessor Scanner(string outFolder, QlikSenseOnPremSettings settings, QrsHandler qrs,
+        string script, string lineage, List<string> methods, List<Task> servers,
+        QlikQvdHeaderSession.Connector? headers = null, Func<string, CancellationToken, Task<string>>? writers = null)
+    {
+        var options = new QlikSenseOnPremConnectionOptions { Host = Host };
+        return new QlikSenseOnPremProcessor(outFolder, NullLoggerFactory.Instance, options, settings)
+        {
+            QrsConnector = () => new QrsRestClient(NullLoggerFactory.Instance, options, qrs),
+            HeaderSessionConnector = headers,
+            WriterSession = writers,
+            AppEngineConnector = async (appId, ct) =>
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, ct);
+                var served = await listener.AcceptTcpClientAsync(ct);
+                listener.Stop();
+                servers.Add(ServeEngine(WebSocket.CreateFromStream(served.GetStream(), new WebSocketCreationOptions { IsServer = true }),
+                    methods, script, lineage));
+                return new EngineWebSocketClient(options, appId,
+                    WebSocket.CreateFromStream(client.GetStream(), new WebSocketCreationOptions { IsServer = false }));
+            }
+        };
+    }
+
     private static List<object?[]> Rows(string outFolder, string entity) =>
         JsonConvert.DeserializeObject<List<object?[]>>(File.ReadAllText(Path.Combine(outFolder, entity + ".json")))!;
 
@@ -135,27 +158,15 @@ public class QlikOnPremTests
     public async Task Scan_reads_the_repository_and_the_engine_into_out_rows_with_script_lineage()
     {
         var outFolder = Directory.CreateTempSubdirectory("qlik-onprem").FullName;
-        var options = new QlikSenseOnPremConnectionOptions { Host = Host };
         var qrs = new QrsHandler();
         var methods = new List<string>();
         var servers = new List<Task>();
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-
-        var processor = new QlikSenseOnPremProcessor(outFolder, NullLoggerFactory.Instance, options,
-            new QlikSenseOnPremSettings { DataModelSource = QlikSenseOnPremSettings.DataModelSourceEngine, EngineRetryCount = 0 })
-        {
-            QrsConnector = () => new QrsRestClient(NullLoggerFactory.Instance, options, qrs),
-            AppEngineConnector = async (appId, ct) =>
-            {
-                var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, ct);
-                var served = await listener.AcceptTcpClientAsync(ct);
-                servers.Add(ServeEngine(WebSocket.CreateFromStream(served.GetStream(), new WebSocketCreationOptions { IsServer = true }), methods));
-                return new EngineWebSocketClient(options, appId,
-                    WebSocket.CreateFromStream(client.GetStream(), new WebSocketCreationOptions { IsServer = false }));
-            }
-        };
+        var processor = Scanner(outFolder,
+            new QlikSenseOnPremSettings { DataModelSource = QlikSenseOnPremSettings.DataModelSourceEngine, EngineRetryCount = 0 },
+            qrs, Script, """
+                [{"qDiscriminator":"Sales DB","qStatement":"SQL SELECT id, name FROM sales.dbo.Customers"},
+                 {"qDiscriminator":"lib://Data/Orders.qvd"}]
+                """, methods, servers);
 
         var files = await processor.Process();
         await Task.WhenAll(servers);
@@ -185,6 +196,71 @@ public class QlikOnPremTests
         var sections = Rows(outFolder, "core_qlik_sense_enterprise_script_section");
         Assert.Equal(["Main", "Orders"], sections.Select(s => (string?)s[3]));
         Assert.Equal("Yes", Rows(outFolder, "core_qlik_sense_enterprise_variable").Single()[5]);
+    }
+
+    [Fact]
+    public async Task Qvd_header_read_in_a_session_app_is_segmented_by_its_writer_script()
+    {
+        const string writer = "11111111-2222-3333-4444-555555555555";
+        var outFolder = Directory.CreateTempSubdirectory("qlik-onprem").FullName;
+        var paths = new Dictionary<int, string>();
+        var readScripts = new List<string>();
+
+        // The header lists both loads of the writer's reload but no STORE, so the header alone cannot tell which fed the file.
+        Task<JToken?> Session(string method, JToken? parameters, int handle, CancellationToken ct)
+        {
+            if (method == "SetScript")
+                foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(parameters!["qScript"]!.ToString(),
+                             @"LOAD (\d+) AS qvd_hid, CreatorDoc FROM \[([^\]]+)\]"))
+                    paths[int.Parse(m.Groups[1].Value)] = m.Groups[2].Value;
+            static JObject Row(params object[] cells) => new()
+            {
+                ["qValue"] = new JArray(cells.Select(c => c is int n ? new JObject { ["qNum"] = n, ["qText"] = n.ToString() } : new JObject { ["qText"] = c.ToString() }))
+            };
+            return Task.FromResult<JToken?>(method switch
+            {
+                "CreateSessionApp" => JObject.Parse("""{"qReturn":{"qHandle":5}}"""),
+                "DoReload" => JObject.Parse("""{"qReturn":true}"""),
+                "GetTableData" when paths.Single(p => p.Value == "lib://Data/Customers.qvd").Key is var id => new JObject
+                {
+                    ["qData"] = parameters!["qTableName"]!.ToString() switch
+                    {
+                        "TorlatroQvdHeader" => new JArray(Row(id, $@"C:\Apps\{writer}")),
+                        "TorlatroQvdLineage" => new JArray(Row(id, 1, "Sales DB"), Row(id, 2, "Sales DB")),
+                        "TorlatroQvdStatement" => new JArray(Row(id, 1, "SQL SELECT * FROM sales.dbo.Customers"), Row(id, 2, "SQL SELECT * FROM sales.dbo.Regions")),
+                        _ => new JArray()
+                    }
+                },
+                _ => new JObject()
+            });
+        }
+
+        var servers = new List<Task>();
+        var processor = Scanner(outFolder,
+            new QlikSenseOnPremSettings
+            {
+                DataModelSource = QlikSenseOnPremSettings.DataModelSourceEngine, EngineRetryCount = 0, EmitScriptSections = false,
+                ReadQvdHeaders = true, ReadProducerScripts = true, ApplicationIds = [AppId]
+            },
+            new QrsHandler($$""",{"id":"{{writer}}","name":"Writer"}"""),
+            "Orders: LOAD * FROM [lib://Data/Customers.qvd] (qvd);", """[{"qDiscriminator":"lib://Data/Customers.qvd"}]""",
+            [], servers,
+            _ => Task.FromResult<(Func<string, JToken?, int, CancellationToken, Task<JToken?>>, Func<Task>)>((Session, () => Task.CompletedTask)),
+            (appId, _) =>
+            {
+                readScripts.Add(appId);
+                return Task.FromResult("LIB CONNECT TO 'Sales DB';\nC: SQL SELECT * FROM sales.dbo.Customers;\n" +
+                                       "R: SQL SELECT * FROM sales.dbo.Regions;\nSTORE C INTO [lib://Data/Customers.qvd] (qvd);\n");
+            });
+
+        await processor.Process();
+        await Task.WhenAll(servers);
+
+        Assert.Equal([writer], readScripts);
+        var sources = Rows(outFolder, "core_qlik_sense_enterprise_source_table");
+        var qvd = (string?)sources.Single(s => (string?)s[8] == "Customers.qvd")[0];
+        var customers = (string?)Assert.Single(sources, s => (string?)s[3] == "LibConnection")[0];
+        Assert.Contains([qvd, customers, "core_hasDataSource"], Rows(outFolder, "core_qlik_sense_enterprise_relation"));
     }
 
     [Theory]
