@@ -559,7 +559,7 @@ internal static class QlikSenseOnPremLineage
         var text = $"{driver} {provider} {connectionType}".ToLowerInvariant();
         if (text.Contains("sqlserver") || text.Contains("sql server") || text.Contains("sqloledb") || text.Contains("sqlncli")
             || text.Contains("msoledbsql") || text.Contains("mssql") || text.Contains("azure sql")) return "sqlserver";
-        if (text.Contains("ora")) return "oracle";
+        if (text.Contains("oracle") || text.Contains("oraoledb")) return "oracle";
         if (text.Contains("postgre")) return "postgresql";
         if (text.Contains("mysql") || text.Contains("maria")) return "mysql";
         if (text.Contains("snowflake")) return "snowflake";
