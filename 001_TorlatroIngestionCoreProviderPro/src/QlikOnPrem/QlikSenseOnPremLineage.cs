@@ -61,6 +61,9 @@ internal static class QlikSenseOnPremLineage
     public static QlikLineageRef Parse(string? discriminator, string? statement)
     {
         var text = Bare(discriminator);
+        // A STORE entry names what the reload wrote, not a source it read.
+        if (QlikQvdHeaderReader.IsStore(text))
+            return new QlikLineageRef(QlikSourceKind.Unknown, null, null, null, null, null);
         if (text.Length == 0)
             return WithStatementTable(new QlikLineageRef(QlikSourceKind.Unknown, null, null, null, null, null), statement);
 
