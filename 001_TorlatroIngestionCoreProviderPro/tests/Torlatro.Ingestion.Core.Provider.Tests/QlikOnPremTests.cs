@@ -180,13 +180,13 @@ public class QlikOnPremTests
         Assert.Equal("dc-1", database[1]);
         Assert.Equal(["sqlserver", "sqlhost", "sales", "dbo", "Customers", "SALES|DBO|CUSTOMERS"], database[4..10]);
         // The QVD the app reads and the QVD its STORE writes, the latter named through the included variable.
-        var files2 = sources.Where(s => (string?)s[3] == "LibFile").ToList();
-        Assert.Equal(["Customers.qvd", "Orders.qvd"], files2.Select(s => (string?)s[8]).Order());
-        Assert.All(files2, s => Assert.Equal("dc-2", s[1]));
+        var qvds = sources.Where(s => (string?)s[3] == "LibFile").ToList();
+        Assert.Equal(["Customers.qvd", "Orders.qvd"], qvds.Select(s => (string?)s[8]).Order());
+        Assert.All(qvds, s => Assert.Equal("dc-2", s[1]));
 
         var relations = Rows(outFolder, "core_qlik_sense_enterprise_relation").Select(r => ((string?)r[0], (string?)r[1], (string?)r[2])).ToList();
         var databaseKey = (string?)database[0];
-        var storedKey = (string?)files2.Single(s => (string?)s[8] == "Customers.qvd")[0];
+        var storedKey = (string?)qvds.Single(s => (string?)s[8] == "Customers.qvd")[0];
         Assert.Contains((AppId, databaseKey, "core_hasDataSource"), relations);
         Assert.Contains(($"{AppId}-Customers", databaseKey, "core_hasDataSource"), relations);
         Assert.Contains((storedKey, $"{AppId}-Customers", "core_hasDataSource"), relations);
