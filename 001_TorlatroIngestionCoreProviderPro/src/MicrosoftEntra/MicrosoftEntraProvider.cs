@@ -18,7 +18,7 @@ using Newtonsoft.Json.Serialization;
 using System.Net.Http.Headers;
 using DirectoryObject = Microsoft.Graph.Models.DirectoryObject;
 
-public class MicrosoftEntraProvider : IJsonQueryProvider
+public class MicrosoftEntraProvider : IJsonQueryProvider, IDisposable
 {
     /// <summary>
     /// This is the page size requested for the top-level group, user, application and service

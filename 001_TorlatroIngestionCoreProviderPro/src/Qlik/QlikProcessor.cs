@@ -1,6 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik.Entity;
 using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Processor;
-using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Processor.Data;
 using Torlatro.Ingestion.Shared.Logging;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;

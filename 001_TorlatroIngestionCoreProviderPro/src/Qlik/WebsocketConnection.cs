@@ -1,6 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Shared;
-using Torlatro.Ingestion.Shared.Config.Settings;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using System;

@@ -216,7 +216,7 @@ internal sealed class VisehubApiClient
     /// <summary>
     /// Issue the GET and classify the outcome with <see cref="ParseBody"/>.
     /// </summary>
-    public async Task<JToken?> FetchAsync(string path, (string Key, long Value)? param, CancellationToken ct)
+    public async Task<JToken?> FetchAsync(string path, (string Key, long Value)? param = null, CancellationToken ct = default)
     {
         var (status, body) = await GetRawAsync(path, param, ct);
         return ParseBody(VisehubScope.RequestId(path, param), status, body);

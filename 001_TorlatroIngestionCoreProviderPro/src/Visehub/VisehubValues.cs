@@ -93,7 +93,7 @@ internal static class VisehubValues
     /// A whitespace-only string is returned as it is; only null and "" become null. Objects and
     /// arrays become spaced JSON text.
     /// </summary>
-    public static string? Text(JToken? v)
+    public static string? Text(this JToken? v)
     {
         if (IsNone(v))
         {
@@ -114,7 +114,7 @@ internal static class VisehubValues
         }
     }
 
-    public static object? Num(JToken? v)
+    public static object? Num(this JToken? v)
     {
         if (IsNone(v))
         {
@@ -182,7 +182,7 @@ internal static class VisehubValues
         };
     }
 
-    public static long? RefId(JToken? v)
+    public static long? RefId(this JToken? v)
     {
         // A dict is unwrapped to its "id" once; a nested dict under "id" then falls to the default
         // case and gives null.
@@ -220,7 +220,7 @@ internal static class VisehubValues
     /// <summary>
     /// Rows without a usable id sort or group under -1.
     /// </summary>
-    public static long IdKey(JToken? row)
+    public static long IdKey(this JToken? row)
     {
         if (row is not JObject obj)
         {
@@ -299,7 +299,7 @@ internal static class VisehubValues
             && char.IsAsciiDigit(s[8]) && char.IsAsciiDigit(s[9]);
     }
 
-    public static string? NormDesc(JToken? v)
+    public static string? NormDesc(this JToken? v)
     {
         if (IsNone(v))
         {

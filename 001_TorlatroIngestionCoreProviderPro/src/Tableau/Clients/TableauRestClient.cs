@@ -209,7 +209,7 @@ public sealed class TableauRestClient
         int pageCount = (int)Math.Ceiling(totalAvailable / pageSize);
 
         // Page-based, so the guard tracks page numbers starting at 1 instead of cursors.
-        var guard = new PaginationGuard(queryName, "1", isPageBased: true);
+        var guard = new PaginationGuard(queryName, "1");
         int previousNodes = Items(parsedResp, itemsPath).Count();
 
         // Page 1 was already fetched above; the loop asks for pages 2 onwards and writes them with

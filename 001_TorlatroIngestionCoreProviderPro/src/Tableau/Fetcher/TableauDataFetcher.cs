@@ -54,7 +54,7 @@ public sealed class TableauDataFetcher
     /// </summary>
     private HttpClient GetClient(TableauCredentials? tc)
     {
-        var httpClient = _httpFactory.GetClient();
+        var httpClient = _httpFactory.GetClient(null, null);
         if (tc != null)
         {
             httpClient.DefaultRequestHeaders.Add("X-Tableau-Auth", tc.Token);

@@ -13,7 +13,7 @@ public static class TableauUtils
     /// Walks a path of property names (strings) and array indexes (ints). Returns null as soon as a
     /// step is missing or an index is outside the array, instead of throwing.
     /// </summary>
-    public static JToken? ApplyJsonPath(JToken? root, IEnumerable<object> path)
+    public static JToken? ApplyJsonPath(this JToken? root, IEnumerable<object> path)
     {
         var current = root;
         foreach (var item in path)
