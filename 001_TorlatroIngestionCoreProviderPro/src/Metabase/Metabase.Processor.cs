@@ -594,6 +594,4 @@ public partial class MetabaseProcessor
                 return $"<{token.Type.ToString().ToLowerInvariant()}>";
         }
     }
-
-    private sealed partial record CompileOutcome(string Sql, IReadOnlyList<string> Failures);
 }

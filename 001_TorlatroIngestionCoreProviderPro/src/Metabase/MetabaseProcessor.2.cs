@@ -20,7 +20,7 @@ public partial class MetabaseProcessor
 
         foreach (JToken item in processDbResponse["data"] ?? new JArray())
         {
-            MetabaseDatabase? processedDb = await ProcessDatabase((JObject)item);
+            MetabaseDatabase? processedDb = await GetMetabaseDataBaseObject((JObject)item);
             // Databases for which ProcessDatabase returns null are left out of the result.
             if (processedDb != null) finalDatabases.Add(processedDb);
         }
@@ -267,6 +267,10 @@ public partial class MetabaseProcessor
                 $"(IgnoreEmptyPersonalCollections)");
         return kept;
     }
+
+    // A personal collection names its owner by a positive user id.
+    private static bool LooksLikePersonalOwnerId(string? ownerId) =>
+        int.TryParse(ownerId, out var id) && id > 0;
 
     /// <summary>
     /// Dashboard discovery. GET /api/dashboard is tried first; if that request fails,

@@ -115,7 +115,7 @@ public partial class MetabaseProcessor
             await ReportCompileFailure(card, rawCard, outcome.Failures, failedCount);
         }
 
-        await ReportSqlCaptureSummary(cards.Count, nativeCount, compiledCount, failedCount, skippedCount);
+        await LogSqlCaptureSummary(cards.Count, nativeCount, compiledCount, failedCount, skippedCount);
     }
 
     private async Task ReportCompileFailure(MetabaseCard card, JObject rawCard, IReadOnlyList<string> failures, int failedSoFar)

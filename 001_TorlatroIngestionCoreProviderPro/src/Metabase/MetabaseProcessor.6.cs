@@ -1,4 +1,3 @@
-using Torlatro.Ingestion.Core.Enums;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase.Entity;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -266,6 +265,28 @@ public partial class MetabaseProcessor
         await CaptureCardSql(cardsWithPayload);
 
         return processedCards;
+    }
+
+    /// <summary>
+    /// Applies the verified filter of the card's type and tallies eligible and kept cards per type.
+    /// A card the filter would drop is kept when it inherits verification from its dashboard.
+    /// </summary>
+    private bool ShouldIngestCard(string type, string cardId, string? moderatedStatus, bool inheritVerification,
+        ref CardVerificationCounters counters)
+    {
+        if (!FiltersVerificationOf(type)) return true;
+
+        var verified = IsVerified(moderatedStatus, cardId, SearchVerifiedCardIds);
+        var kept = verified || inheritVerification;
+        switch (type)
+        {
+            case ModelCardType: counters.ModelEligible++; if (kept) counters.ModelKept++; break;
+            case MetricCardType: counters.MetricEligible++; if (kept) counters.MetricKept++; break;
+            default: counters.QuestionEligible++; if (kept) counters.QuestionKept++; break;
+        }
+
+        if (kept && !verified) counters.KeptByDashboardInheritance++;
+        return kept;
     }
 
     /// <summary>

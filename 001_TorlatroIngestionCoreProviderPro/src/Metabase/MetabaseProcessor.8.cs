@@ -9,7 +9,6 @@ using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase.Entity;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Utils;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

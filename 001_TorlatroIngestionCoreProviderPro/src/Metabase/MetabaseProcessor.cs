@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase.Entity;
 using Torlatro.Ingestion.Shared;
-using Torlatro.Ingestion.Shared.Dtos;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Logging;
 using System.Net.Http.Headers;
@@ -137,16 +136,16 @@ public partial class MetabaseProcessor
             ? null
             : Torlatro.Ingestion.Shared.Security.TenantPattern.Compile(settings.CollectionsFilterRegexp);
 
-        var collections = await ProcessCollections(collectionsRegex);
+        var collections = await FetchCollections(collectionsRegex);
 
         _logger.LogInformation("Processing dashboards");
 
-        var dashboards = await ProcessDashboards();
+        var dashboards = await FetchDashboards();
 
         _logger.LogInformation("Processing cards");
 
         var cardColumns = new List<MetabaseCardColumn>();
-        var cards = await ProcessCards(relations, cardColumns);
+        var cards = await CollectCardsAsync(relations, cardColumns);
 
         // This must run after cards and dashboards are processed, because deciding whether a
         // personal collection is empty depends on both.

@@ -27,6 +27,8 @@ public class MetabaseCollection : IRowable
 
     public int? PersonalOwnerId { get; init; }
 
+    public string? OwnerIdentifier => PersonalOwnerId?.ToString();
+
     /// <summary>
     /// Non-null by contract; callers must supply a value even for root collections.
     /// </summary>

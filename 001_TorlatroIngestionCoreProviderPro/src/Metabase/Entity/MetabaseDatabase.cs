@@ -11,61 +11,61 @@ public class MetabaseDatabase : IRowable
 {
     public string UniqueId { get; init; } = null!;
 
-    public string Name { get; init; } = null!;
+    public string Name { get; set; } = null!;
 
-    public string? Description { get; init; }
+    public string? Description { get; set; }
 
-    public string Engine { get; init; } = null!;
+    public string Engine { get; set; } = null!;
 
-    public bool IsSample { get; init; }
+    public bool IsSample { get; set; }
 
-    public bool? IsFullSync { get; init; }
+    public bool? IsFullSync { get; set; }
 
-    public string? Timezone { get; init; }
+    public string? Timezone { get; set; }
 
-    public bool? AutoRunQueries { get; init; }
+    public bool? AutoRunQueries { get; set; }
 
-    public bool UploadsEnabled { get; init; }
+    public bool UploadsEnabled { get; set; }
 
-    public int? CreatorId { get; init; }
+    public int? CreatorId { get; set; }
 
-    public DateTime? CreatedAt { get; init; }
+    public DateTime? CreatedAt { get; set; }
 
-    public DateTime? UpdatedAt { get; init; }
+    public DateTime? UpdatedAt { get; set; }
 
-    public string? InitialSyncStatus { get; init; }
+    public string? InitialSyncStatus { get; set; }
 
-    public string? MetadataSyncSchedule { get; init; }
+    public string? MetadataSyncSchedule { get; set; }
 
-    public string? CacheFieldValuesSchedule { get; init; }
+    public string? CacheFieldValuesSchedule { get; set; }
 
     /// <summary>Inferred from connection details JSON. Null when the option isn't set or details JSON is empty.</summary>
-    public string? DbmsFlavor { get; init; }
+    public string? DbmsFlavor { get; set; }
 
     /// <summary>Inferred from connection details JSON.</summary>
-    public string? DbmsVersion { get; init; }
+    public string? DbmsVersion { get; set; }
 
     /// <summary>
     /// Host, Port, DbName and SslEnabled come from the connection details, so they are empty when
     /// those details are absent.
     /// </summary>
-    public string? Host { get; init; }
+    public string? Host { get; set; }
 
     /// <summary>TCP port parsed from details JSON; null when absent or not a number.</summary>
-    public int? Port { get; init; }
+    public int? Port { get; set; }
 
-    public string? DbName { get; init; }
+    public string? DbName { get; set; }
 
     /// <summary>
     /// Non-nullable, so absent details are uploaded as false.
     /// </summary>
-    public bool SslEnabled { get; init; }
+    public bool SslEnabled { get; set; }
 
-    public string? Caveats { get; init; }
+    public string? Caveats { get; set; }
 
-    public string? PointsOfInterest { get; init; }
+    public string? PointsOfInterest { get; set; }
 
-    public string? Url { get; init; }
+    public string? Url { get; set; }
 
     /// <summary>
     /// Metabase build version — stamped on database rows by the source after ingest; null when unknown.
