@@ -1,7 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.AnalyticalServerData;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model.AnalyticalServerData;
 using Torlatro.Ingestion.Shared.Security;
 using Microsoft.AnalysisServices;
 using Microsoft.Extensions.Logging;
@@ -123,7 +123,7 @@ public sealed class MicrosoftFabricAnalyticServerProvider
         // An unreadable or over-limit archive yields null and leaves the data source without a
         // mashup.
         if (mashup is not null)
-            ds.Mashup = new Model.AnalyticalServerData.Mashup
+            ds.Mashup = new Mashup
             {
                 Package = mashup.Package,
                 Formulas = mashup.Formulas,

@@ -4,7 +4,7 @@ using System.Text;
 using System.Web;
 using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Exceptions;
 using Torlatro.Ingestion.Shared.Extensions;

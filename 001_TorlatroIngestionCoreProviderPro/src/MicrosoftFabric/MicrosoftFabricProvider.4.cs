@@ -211,16 +211,16 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         // placed in root.
         if (_setting.DownloadTablesForLakehouses && root.TryGetValue("lakehouses", out var lakehousesToken) && lakehousesToken is JArray lakehousesArray)
         {
-            await FetchLakehouseTables(lakehousesArray, workspaceId);
+            await AttachLakehousesContentAsync(lakehousesArray, workspaceId);
         }
 
         if (root.TryGetValue("lakehouses", out var lhToken) && lhToken is JArray lakehouses)
-            await ScanLakehouseSqlMetadata(lakehouses);
+            await GetSqlMetadataAsync(lakehouses);
         if (root.TryGetValue("sqlDatabases", out var sqlDbToken) && sqlDbToken is JArray sqlDatabases)
-            await ScanSqlDatabasesMetadata(sqlDatabases);
+            await GetSqlDatabaseMetadataAsync(sqlDatabases);
 
         if (root.TryGetValue("warehouses", out var warehouseToken) && warehouseToken is JArray warehouses)
-            await ScanWarehouseCatalogs(warehouses);
+            await CreateAndExecuteMetadataQueryAsync(warehouses);
 
         return root;
     }

@@ -69,6 +69,39 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvideOptio
     }
 
     /// <summary>
+    /// Lists the items of one type in a workspace. A 400 carrying the documented errorCode for a
+    /// principal type the listing does not support gives an empty array and the structured reason;
+    /// any other failure is logged with its status, recorded in the ingestion log and propagated.
+    /// </summary>
+    internal static async Task<(JArray items, JToken? error)> FetchPerTypeListingAsync(HttpClient http, string workspaceId,
+                                                                                     string typeName, ILogger logger, ProviderIngestionLog ingestionLog)
+    {
+        var url = $"{FabricApi}/workspaces/{workspaceId}/{typeName}";
+        try
+        {
+            return (await MicrosoftFabricApiHelper.FetchArrayAsync(http, url, new[] { "value", "data", "items" }, logger, ingestionLog), null);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.BadRequest)
+        {
+            var error = await ReadUnsupportedListingError(http, url, PrincipalTypeNotSupportedErrorCode);
+            if (error == null)
+            {
+                await FailListing(logger, ingestionLog, ex, $"Workspace {workspaceId}: listing {typeName}");
+                throw;
+            }
+
+            logger.LogInformation("Workspace {WorkspaceId}: the Fabric API does not list {TypeName} for this principal type.",
+                workspaceId, typeName);
+            return (new JArray(), new JObject { ["error"] = error, ["statusCode"] = 400 });
+        }
+        catch (HttpRequestException ex)
+        {
+            await FailListing(logger, ingestionLog, ex, $"Workspace {workspaceId}: listing {typeName}");
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Re-requests a listing URL once via <see cref="MicrosoftFabricApiHelper.SendRequestAsync"/> and
     /// returns the body when — and only when — the failure carries the exact documented errorCode.
     /// </summary>

@@ -328,7 +328,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvider, IP
 
 	/// <summary>
 	/// This does the same work as GetSqlMetadataAsync, but takes the connection string directly
-	/// from properties and uses the shared queries in QueryHelper, so any change to the inline
+	/// from properties and uses the shared queries in MicrosoftFabricApiHelper, so any change to the inline
 	/// lakehouse SQL has to be matched there.
 	/// </summary>
 	private async Task GetSqlDatabaseMetadataAsync(JArray sqlDbsArray)
@@ -378,7 +378,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvider, IP
 
 				var databaseRowsMetadata = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetDatabaseSql);
+					"SELECT DB_ID() [db_id], DB_NAME() [name]");
 
 				var databaseMetadata = new JObject();
 
@@ -397,35 +397,35 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvider, IP
 
 				databaseMetadata["schemas"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetSchemasSql);
+					MicrosoftFabricApiHelper.SqlSchemasQuery);
 
 				databaseMetadata["tables"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetTablesSql);
+					MicrosoftFabricApiHelper.SqlTablesQuery);
 
 				databaseMetadata["tableColumns"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetTableColumnsSql);
+					MicrosoftFabricApiHelper.SqlTableColumnsQuery);
 
 				databaseMetadata["views"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetViewsSql);
+					MicrosoftFabricApiHelper.SqlViewsQuery);
 
 				databaseMetadata["viewColumns"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetViewColumnsSql);
+					MicrosoftFabricApiHelper.SqlViewColumnsQuery);
 
 				databaseMetadata["procedures"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetProceduresSql);
+					MicrosoftFabricApiHelper.SqlProceduresQuery);
 
 				databaseMetadata["functions"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetFunctionsSql);
+					MicrosoftFabricApiHelper.SqlFunctionsQuery);
 
 				databaseMetadata["dependencies"] = await MicrosoftFabricApiHelper.QueryRowsAsync(
 					connectionStringDatabase,
-					QueryHelper.MicrosoftFabricSchemas.GetDependenciesSql);
+					MicrosoftFabricApiHelper.SqlDependenciesQuery);
 
 				sqlDatabase["objects"] = new JArray { databaseMetadata };
 			}

@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 using Azure;
 using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.AnalyticalServerData;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.LineageData;
 using Torlatro.Ingestion.Core.Provider.Utils;

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model.AnalyticalServerData;
 using System.Collections.Generic;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.AnalyticalServerData
