@@ -77,7 +77,7 @@ public sealed class AzureDataFactoryProvider : IJsonProvider
                 sleepDurationProvider: retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)));
     }
 
-    public async IAsyncEnumerable<(string EventType, JToken Data)> FetchData()
+    public async IAsyncEnumerable<(string Key, JToken Data)> FetchData()
     {
         // This is captured once, before any request, so every factory and every page of a run
         // query shares the same upper bound of lastUpdatedBefore.

@@ -262,7 +262,7 @@ public class MetabaseProvider(
         }
     }
 
-    public async Task<IReadOnlyCollection<(string Key, string Value)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
-using Torlatro.Ingestion.Core.Provider.Extensions;
 using Microsoft.Extensions.Logging;
-using Torlatro.Ingestion.Core.Provider.Models;
-using Torlatro.Ingestion.Core.Provider.Models.Settings;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Shared.Models.Settings;
 using Microsoft.PowerBI.Api;
 using Microsoft.PowerBI.Api.Models;
 using Newtonsoft.Json.Linq;

@@ -1,10 +1,4 @@
-using Torlatro.Ingestion.Core.Provider.Exceptions;
-using Torlatro.Ingestion.Core.Provider.Extensions;
-using Torlatro.Ingestion.Core.Provider.Helpers;
-using Torlatro.Ingestion.Core.Provider.Models.API;
-using Torlatro.Ingestion.Core.Provider.Models.Metadata;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Services;
 using Torlatro.Ingestion.Shared.Extensions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;

@@ -1,16 +1,7 @@
 using System.IO.Compression;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using Torlatro.Ingestion.Core.DataProcessor;
-using Torlatro.Ingestion.Core.Extensions;
-using Torlatro.Ingestion.Core.Provider.Exceptions;
-using Torlatro.Ingestion.Core.Provider.Extensions;
-using Torlatro.Ingestion.Core.Provider.OAuth;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Providers.Common.Models;
-using Torlatro.Ingestion.Core.Provider.Providers.File;
-using Torlatro.Ingestion.Core.Provider.Settings;
-using Torlatro.Ingestion.Core.Provider.Streaming;
 using Torlatro.Ingestion.Core.Provider.Utils;
 using Torlatro.Ingestion.Shared.Extensions;
 using Torlatro.Ingestion.Shared.Security;

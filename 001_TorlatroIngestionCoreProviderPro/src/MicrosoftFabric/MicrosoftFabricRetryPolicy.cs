@@ -1,4 +1,3 @@
-using Torlatro.Ingestion.Core.Provider.Settings;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 

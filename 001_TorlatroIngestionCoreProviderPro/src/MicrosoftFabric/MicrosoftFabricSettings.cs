@@ -1,5 +1,4 @@
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
-using Torlatro.Ingestion.Core.Provider.Security;
 using Torlatro.Ingestion.Shared.Security;
 using Newtonsoft.Json;
 using Torlatro.Ingestion.Shared.Serialization;

@@ -1,15 +1,12 @@
 namespace Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 
 /// <summary>
-/// Values of the WorkspaceTypes setting, written in lowercase, and the workspace types the lineage
-/// pass leaves out. Constants, so they can be used in patterns.
+/// Values of the WorkspaceTypes setting, written in lowercase.
 /// </summary>
 public static class MicrosoftFabricWorkspaceType
 {
     public const string Standard = "standard";
     public const string Premium = "premium";
-    public const string AdminWorkspace = "AdminWorkspace";
-    public const string AppWorkspace = "AppWorkspace";
 }
 
 /// <summary>

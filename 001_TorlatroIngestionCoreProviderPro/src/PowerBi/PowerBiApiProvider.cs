@@ -82,7 +82,7 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
 
     private static readonly TimeSpan ScanStatusPollInterval = TimeSpan.FromMilliseconds(200);
 
-    public async IAsyncEnumerable<(string messageType, JToken data)> FetchData()
+    public async IAsyncEnumerable<(string Key, JToken Data)> FetchData()
     {
         var workspaces = await GetWorkspaces(_setting);
 

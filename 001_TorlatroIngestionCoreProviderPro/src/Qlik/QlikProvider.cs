@@ -35,7 +35,7 @@ public sealed class QlikProvider : IJsonLiteProvider
     /// Checks the configured host as an https URL before any request, then writes all output under
     /// an "out" folder inside the working folder, creating it if absent.
     /// </summary>
-    public async Task<IReadOnlyCollection<(string EntityName, string Path)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         await SsrfGuard.ValidateAsync("https://" + _connectionOptions.Host);
         var outPath = Path.Combine(workingFolder, "out");

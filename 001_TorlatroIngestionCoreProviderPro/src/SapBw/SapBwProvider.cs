@@ -141,7 +141,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.SapBw
             }
         }
 
-        public Task<IReadOnlyCollection<(string Name, string Path)>> FetchDataFromApis(string workingFolder)
+        public Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
         {
             // Output always goes into an "out" subfolder; CreateDirectory does nothing if the
             // folder already exists.

@@ -49,7 +49,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.SsasTabular
             return Task.CompletedTask;
         }
 
-        public async IAsyncEnumerable<(string ResultKey, JToken Data)> FetchData()
+        public async IAsyncEnumerable<(string Key, JToken Data)> FetchData()
         {
             // Checked before any connection is made, so a misspelled level fails fast instead of
             // silently falling through both branches.

@@ -23,7 +23,7 @@ public sealed class TableauProvider(
     private readonly TableauProviderSettings _providerSettings = providerSettings;
     private readonly IIngestionLogger _ingestionLogger = ingestionLogger;
 
-    public async Task<IReadOnlyCollection<(string ResFilePath, string DwoFilePath)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         // Runs before any folder is created or any login happens, so a host that fails validation
         // leaves nothing behind on disk.

@@ -63,7 +63,7 @@ public sealed class VisehubProvider : IJsonLiteProvider
         }
     }
 
-    public async Task<IReadOnlyCollection<(string key, string file)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         // The processor writes its output files here; CreateDirectory does nothing if the folder

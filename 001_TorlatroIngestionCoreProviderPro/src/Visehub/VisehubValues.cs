@@ -500,7 +500,7 @@ internal static class VisehubValues
         }
     }
 
-    public static string NumText(object? n)
+    public static string NumText(this object? n)
     {
         return n switch
         {
