@@ -1,5 +1,8 @@
+using System.Net;
+using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
 
@@ -10,6 +13,36 @@ public sealed class BiProvidersTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("bi-tests-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>
+    /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body,
+    /// and returns the JSON to send (null answers 404).
+    /// </summary>
+    private sealed class Served(Func<string, string?, string?> route) : HttpMessageHandler
+    {
+        public List<string> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
+            var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
+            lock (Requests) Requests.Add(key);
+            var json = route(key, body);
+            return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
+            {
+                Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json"),
+                RequestMessage = request,
+            };
+        }
+    }
+
+    private const string TokenJson = """{"token_type":"Bearer","expires_in":3600,"ext_expires_in":3600,"access_token":"token-1"}""";
+
+    /// <summary>The sign-in service's answers: instance discovery and the client-credentials token.</summary>
+    private static string? SignIn(string key) =>
+        key.Contains("/discovery/instance") ? """{"tenant_discovery_endpoint":"https://login.microsoftonline.com/tenant-1/v2.0/.well-known/openid-configuration","api-version":"1.1","metadata":[{"preferred_network":"login.microsoftonline.com","preferred_cache":"login.windows.net","aliases":["login.microsoftonline.com","login.windows.net"]}]}"""
+        : key.Contains("/oauth2/v2.0/token") ? TokenJson
+        : null;
 
     private static void Table(string dir, string name, string[] fields, params string[][] rows) =>
         File.WriteAllText(Path.Combine(dir, name + ".json"), new JObject
@@ -93,5 +126,51 @@ public sealed class BiProvidersTests : IDisposable
         var provider = Ssas("ssas-server-c", new SsasTabularSettings { IncludedDatabases = ["Sales"], ExcludedDatabases = ["Other"] });
 
         await Assert.ThrowsAsync<Exception>(async () => { await foreach (var _ in provider.FetchData()) { } });
+    }
+
+    private sealed class EntraClients(HttpMessageHandler handler) : IEntraHttpClientFactory
+    {
+        public HttpClient Create(MicrosoftEntraConnectionOptions options) => new(handler, false);
+    }
+
+    [Fact]
+    public async Task Entra_emits_memberships_groups_users_applications_and_service_principals()
+    {
+        var served = new Served((key, _) => SignIn(key) ?? (key switch
+        {
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members/graph.servicePrincipal") =>
+                """{"value":[{"id":"sp1","displayName":"Robot","appId":"app-1"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members") =>
+                """{"value":[{"@odata.type":"#microsoft.graph.user","id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/appRoleAssignments") =>
+                """{"value":[{"id":"ra1","resourceId":"22222222-2222-2222-2222-222222222222","appRoleId":"00000000-0000-0000-0000-000000000000"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals/22222222-2222-2222-2222-222222222222") =>
+                """{"id":"22222222-2222-2222-2222-222222222222","displayName":"Reporting","appId":"app-2","accountEnabled":true}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g2/") => """{"value":[]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups?$skiptoken=p2") => """{"value":[{"id":"g2","displayName":"Builders"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") =>
+                """{"value":[{"id":"g1","displayName":"Analysts"}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/groups?$skiptoken=p2"}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/users") => """{"value":[{"id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/applications") => """{"value":[{"id":"a1","displayName":"App"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals") => """{"value":[{"id":"sp1","displayName":"Robot"}]}""",
+            _ => null,
+        }));
+        using var provider = new MicrosoftEntraProvider(
+            new MicrosoftEntraConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
+            new MicrosoftEntraSettings(), NullLogger<MicrosoftEntraProvider>.Instance, new EntraClients(served));
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
+
+        Assert.Equal(
+            ["core_microsoft_entra_membership_api", "core_microsoft_entra_group_api", "core_microsoft_entra_user_api",
+             "core_microsoft_entra_application_api", "core_microsoft_entra_service_principal_api"],
+            results.Select(r => r.Key));
+        // Both pages of groups are read; the first group's members and assigned application come along.
+        Assert.Equal(2, results[1].Data.Count());
+        var membership = results[0].Data.ToString();
+        Assert.Contains("u1", membership);
+        Assert.Contains("app-1", membership);
+        Assert.Contains("Reporting", membership);
     }
 }
