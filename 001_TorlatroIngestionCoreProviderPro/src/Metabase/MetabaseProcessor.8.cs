@@ -9,7 +9,6 @@ using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase.Entity;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Utils;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -263,7 +262,7 @@ public class MetabaseProvider(
         }
     }
 
-    public async Task<IReadOnlyCollection<(string Key, string Value)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);

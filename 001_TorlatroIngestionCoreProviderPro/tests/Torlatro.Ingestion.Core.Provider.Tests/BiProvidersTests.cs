@@ -1,0 +1,176 @@
+using System.Net;
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
+using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+
+namespace Torlatro.Ingestion.Core.Provider.Tests;
+
+public sealed class BiProvidersTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("bi-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>
+    /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body,
+    /// and returns the JSON to send (null answers 404).
+    /// </summary>
+    private sealed class Served(Func<string, string?, string?> route) : HttpMessageHandler
+    {
+        public List<string> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
+            var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
+            lock (Requests) Requests.Add(key);
+            var json = route(key, body);
+            return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
+            {
+                Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json"),
+                RequestMessage = request,
+            };
+        }
+    }
+
+    private const string TokenJson = """{"token_type":"Bearer","expires_in":3600,"ext_expires_in":3600,"access_token":"token-1"}""";
+
+    /// <summary>The sign-in service's answers: instance discovery and the client-credentials token.</summary>
+    private static string? SignIn(string key) =>
+        key.Contains("/discovery/instance") ? """{"tenant_discovery_endpoint":"https://login.microsoftonline.com/tenant-1/v2.0/.well-known/openid-configuration","api-version":"1.1","metadata":[{"preferred_network":"login.microsoftonline.com","preferred_cache":"login.windows.net","aliases":["login.microsoftonline.com","login.windows.net"]}]}"""
+        : key.Contains("/oauth2/v2.0/token") ? TokenJson
+        : null;
+
+    private static void Table(string dir, string name, string[] fields, params string[][] rows) =>
+        File.WriteAllText(Path.Combine(dir, name + ".json"), new JObject
+        {
+            ["fields"] = new JArray(fields.Select(f => new JObject { ["name"] = f, ["length"] = 30 })),
+            ["rows"] = new JArray(rows.Select(r => new JArray(r.Cast<object>().ToArray()))),
+        }.ToString());
+
+    private const string EmptyTables =
+        "RSDCUBE INFOCUBE CUBETYPE INFOAREA OBJVERS;RSDODSO ODSOBJECT INFOAREA OBJVERS;RSDIOBJ IOBJNM IOBJTP OBJVERS;" +
+        "RSDCUBEIOBJ INFOCUBE IOBJNM OBJVERS;RSDODSOIOBJ ODSOBJECT IOBJNM OBJVERS;RSDS DATASOURCE LOGSYS OBJVERS;" +
+        "RSTRAN TRANID SOURCETYPE SOURCENAME TARGETTYPE TARGETNAME OBJVERS;RSBKDTP DTP SRCTLOGO SRC TGTTLOGO TGT UPDMODE OBJVERS;" +
+        "RSRREPDIR COMPID COMPUID INFOCUBE COMPTYPE OBJVERS";
+
+    [Fact]
+    public async Task SapBw_fixture_mode_writes_the_objects_of_the_fixture_tables()
+    {
+        var fixtures = Directory.CreateDirectory(Path.Combine(_dir, "fixtures")).FullName;
+        Table(fixtures, "RSDAREA", ["INFOAREA", "INFOAREA_P", "OBJVERS"], ["ZSALES", "", "A"], ["ZSUB", "ZSALES", "A"], ["ZOLD", "", "M"]);
+        Table(fixtures, "RSDAREAT", ["INFOAREA", "TXTLG", "LANGU", "OBJVERS"], ["ZSALES", "Sales", "E", "A"]);
+        // The other directory tables the scan reads, empty: a classic BW system (no RSOADSO)
+        // with nothing else defined.
+        foreach (var table in EmptyTables.Split(';'))
+        {
+            var parts = table.Split(' ');
+            Table(fixtures, parts[0], parts[1..]);
+        }
+        var provider = new SapBwProvider(NullLoggerFactory.Instance, new SapBwConnectionOptions { Mode = "fixture", FixturePath = fixtures }, SapBwSettings.Default);
+
+        await provider.TestConnection(CancellationToken.None);
+        var files = await provider.FetchDataFromApis(Path.Combine(_dir, "work"));
+
+        var areas = JArray.Parse(File.ReadAllText(files.Single(f => f.MessageType == "core_sap_bw_infoarea").FilePath));
+        Assert.Equal(2, areas.Count);
+        Assert.Contains(areas, a => (string?)a[0] == "ZSUB|#|ia" && (string?)a[1] == "ZSALES|#|ia");
+        Assert.Contains(areas, a => (string?)a[0] == "ZSALES|#|ia" && a.ToString().Contains("Sales"));
+    }
+
+    private static SsasTabularProvider Ssas(string dataSource, SsasTabularSettings settings) =>
+        new(new SsasTabularConnectionOptions { DataSource = dataSource }, settings, NullLogger<SsasTabularProvider>.Instance);
+
+    private static void SsasDatabases(string dataSource, params string[] names)
+    {
+        var server = new Microsoft.AnalysisServices.Tabular.Server();
+        server.Connect($"Data Source={dataSource}");
+        foreach (var name in names)
+        {
+            server.Databases.Add(new Microsoft.AnalysisServices.Tabular.Database { Name = name });
+        }
+    }
+
+    [Fact]
+    public async Task SsasTabular_scripts_each_database_the_server_lists_less_the_excluded()
+    {
+        SsasDatabases("ssas-server-a", "Sales", "Finance", "Scratch");
+        var provider = Ssas("ssas-server-a", new SsasTabularSettings { ExcludedDatabases = ["Scratch"] });
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchData()) results.Add(result);
+
+        Assert.All(results, r => Assert.Equal("core_ssas_tabular_api_model", r.Key));
+        Assert.Equal(["Sales", "Finance"], results.Select(r => (string?)r.Data["database"]!["name"]));
+    }
+
+    [Fact]
+    public async Task SsasTabular_database_mode_skips_an_included_database_the_server_lacks()
+    {
+        SsasDatabases("ssas-server-b", "Sales");
+        var provider = Ssas("ssas-server-b", new SsasTabularSettings { PermissionLevel = "database", IncludedDatabases = ["Missing", "Sales"] });
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchData()) results.Add(result);
+
+        Assert.Equal("Sales", (string?)Assert.Single(results).Data["database"]!["name"]);
+    }
+
+    [Fact]
+    public async Task SsasTabular_refuses_included_and_excluded_databases_together()
+    {
+        SsasDatabases("ssas-server-c", "Sales");
+        var provider = Ssas("ssas-server-c", new SsasTabularSettings { IncludedDatabases = ["Sales"], ExcludedDatabases = ["Other"] });
+
+        await Assert.ThrowsAsync<Exception>(async () => { await foreach (var _ in provider.FetchData()) { } });
+    }
+
+    private sealed class EntraClients(HttpMessageHandler handler) : IEntraHttpClientFactory
+    {
+        public HttpClient Create(MicrosoftEntraConnectionOptions options) => new(handler, false);
+    }
+
+    [Fact]
+    public async Task Entra_emits_memberships_groups_users_applications_and_service_principals()
+    {
+        var served = new Served((key, _) => SignIn(key) ?? (key switch
+        {
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members/graph.servicePrincipal") =>
+                """{"value":[{"id":"sp1","displayName":"Robot","appId":"app-1"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members") =>
+                """{"value":[{"@odata.type":"#microsoft.graph.user","id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/appRoleAssignments") =>
+                """{"value":[{"id":"ra1","resourceId":"22222222-2222-2222-2222-222222222222","appRoleId":"00000000-0000-0000-0000-000000000000"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals/22222222-2222-2222-2222-222222222222") =>
+                """{"id":"22222222-2222-2222-2222-222222222222","displayName":"Reporting","appId":"app-2","accountEnabled":true}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g2/") => """{"value":[]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups?$skiptoken=p2") => """{"value":[{"id":"g2","displayName":"Builders"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") =>
+                """{"value":[{"id":"g1","displayName":"Analysts"}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/groups?$skiptoken=p2"}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/users") => """{"value":[{"id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/applications") => """{"value":[{"id":"a1","displayName":"App"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals") => """{"value":[{"id":"sp1","displayName":"Robot"}]}""",
+            _ => null,
+        }));
+        using var provider = new MicrosoftEntraProvider(
+            new MicrosoftEntraConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
+            new MicrosoftEntraSettings(), NullLogger<MicrosoftEntraProvider>.Instance, new EntraClients(served));
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
+
+        Assert.Equal(
+            ["core_microsoft_entra_membership_api", "core_microsoft_entra_group_api", "core_microsoft_entra_user_api",
+             "core_microsoft_entra_application_api", "core_microsoft_entra_service_principal_api"],
+            results.Select(r => r.Key));
+        // Both pages of groups are read; the first group's members and assigned application come along.
+        Assert.Equal(2, results[1].Data.Count());
+        var membership = results[0].Data.ToString();
+        Assert.Contains("u1", membership);
+        Assert.Contains("app-1", membership);
+        Assert.Contains("Reporting", membership);
+    }
+}
