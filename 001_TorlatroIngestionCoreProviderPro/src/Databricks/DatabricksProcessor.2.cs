@@ -24,7 +24,7 @@ public sealed partial class DatabricksProcessor
     private IReadOnlyList<string> _resolvedCatalogs = Array.Empty<string>();
     private IReadOnlyDictionary<string, QueryRequest> _packageQueries =
         new Dictionary<string, QueryRequest>(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string, string)> _skipped = new();
+    private readonly List<(string MessageType, string Why)> _skipped = new();
 
     /// <summary>
     /// Waits go through this delegate, so they can be replaced without real delays.
@@ -75,7 +75,7 @@ public sealed partial class DatabricksProcessor
             await gate.WaitAsync();
             try
             {
-                results[i] = await GetTableForConstraints(t.Catalog, t.Schema, t.Table);
+                results[i] = await GetTableOutcome(t.Catalog, t.Schema, t.Table);
             }
             finally
             {

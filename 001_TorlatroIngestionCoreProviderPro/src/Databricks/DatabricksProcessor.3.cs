@@ -1,9 +1,5 @@
 using Torlatro.Ingestion.Core.Provider.Providers.Databricks.Entity;
-using Torlatro.Ingestion.Core.Provider.Providers.Databricks.Models;
 using Torlatro.Ingestion.Shared.Common;
-using Torlatro.Ingestion.Shared.Connection;
-using Torlatro.Ingestion.Shared.Crawler;
-using Torlatro.Ingestion.Shared.Entity.Package;
 using Torlatro.Ingestion.Shared.Query;
 using Microsoft.Extensions.Logging;
 
@@ -137,7 +133,7 @@ public sealed partial class DatabricksProcessor
 
         if (_pendingConstraints is { } pc)
         {
-            result.Add(SaveConstraints(pc.Rows, pc.ConstraintKeyColumnNames));
+            result.Add(SaveConstraints(pc.Rows, pc.Columns));
         }
 
         if (_pendingNotebookRows is { } pendingNotebookRows)
@@ -152,7 +148,7 @@ public sealed partial class DatabricksProcessor
 
         if (_pendingJobNotebook is { } pendingJobNotebook)
         {
-            result.Add(SaveJobNotebookLinks(pendingJobNotebook.NotebookColumn, pendingJobNotebook.Rows));
+            result.Add(SaveJobNotebookLinks(pendingJobNotebook.Item1, pendingJobNotebook.Item2));
         }
 
         LogNotebookFallbackSummary();
@@ -253,7 +249,7 @@ public sealed partial class DatabricksProcessor
 
         if (!_settings.ScanGenieSpaces || !await RunOptional(DatabricksEntityKey.GenieSpace, async () =>
             {
-                var (spaces, samples) = await ScanGenieSpaces();
+                var (spaces, samples) = await FetchGenie();
                 result.Add(SaveAndTrack(
                     spaces.Select(x => x.ToRow()).ToList(),
                     DatabricksEntityKey.GenieSpace,

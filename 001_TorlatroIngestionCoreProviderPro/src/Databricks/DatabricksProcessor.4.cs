@@ -27,6 +27,10 @@ public sealed partial class DatabricksProcessor
             _logger.LogInformation("Scan finished. Switched off in the data source settings: {Off}.", Statics(off));
     }
 
+    // "message type (reason)" per skipped scan; the switched-off ones are listed by name only.
+    private static string Statics(List<(string MessageType, string Why)> skipped) =>
+        string.Join(", ", skipped.Select(s => s.Why == "switched off" ? s.MessageType : $"{s.MessageType} ({s.Why})"));
+
     private object[] BuildMetastoreRow() => new object[]
     {
         $"mst:{_metastoreId}", // UniqueId

@@ -2,18 +2,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Torlatro.Ingestion.Core.DwsMessage;
-using Torlatro.Ingestion.Core.DwsMessage.Attributes;
-using Torlatro.Ingestion.Core.Provider.DataProvider.Config;
-using Torlatro.Ingestion.Core.Provider.GeneralDb;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Databricks.Entity;
-using Torlatro.Ingestion.Core.Provider.Providers.Databricks.Entity.Result;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Query;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
-using Attribute = Torlatro.Ingestion.Core.DwsMessage.Attribute;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.Databricks;
 

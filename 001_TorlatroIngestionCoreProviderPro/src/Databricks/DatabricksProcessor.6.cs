@@ -212,8 +212,8 @@ public sealed partial class DatabricksProcessor
             else
                 yield return new DatabricksDependency
                 {
-                    FromObjectKey = UpgradeEndpoint(edge.FromObjectKey, edge.FromNotebookKey),
-                    ToObjectKey = UpgradeEndpoint(edge.ToObjectKey, edge.ToNotebookKey)
+                    FromObjectKey = EndpointOf(edge.FromObjectKey, edge.FromNotebookKey),
+                    ToObjectKey = EndpointOf(edge.ToObjectKey, edge.ToNotebookKey)
                 };
         }
     }
@@ -446,7 +446,7 @@ LEFT JOIN jobs ON jobs.workspace_id = runs.workspace_id AND jobs.job_id = runs.j
                 await RunNameSource("system.access.audit", nameof(DatabricksSettings.NotebookNamesFromAudit), () => NamesFromAudit(ids, Info));
 
             if (_settings.NotebookNamesFromJobs)
-                await RunNameSource("Jobs / Workspace API", nameof(DatabricksSettings.NotebookNamesFromJobs), () => NamesFromJobs(ids, Info));
+                await RunNameSource("Jobs / Workspace API", nameof(DatabricksSettings.NotebookNamesFromJobs), () => NamesFromJobs(ids, found, Info));
 
             if (_settings.NotebookNamesFromQueryHistory)
             {

@@ -1,10 +1,6 @@
 using System.Runtime.CompilerServices;
 using Torlatro.Ingestion.Core;
-using Torlatro.Ingestion.Core.Provider.Providers.Databricks.System.Tables;
 using Torlatro.Ingestion.Shared.Common;
-using Torlatro.Ingestion.Shared.Esp.SourceApi;
-using Torlatro.Ingestion.Shared.Esp.SourceApi.External;
-using Torlatro.Ingestion.Shared.Tools.Common;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 

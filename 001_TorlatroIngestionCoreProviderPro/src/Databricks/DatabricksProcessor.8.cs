@@ -181,13 +181,6 @@ public sealed partial class DatabricksProcessor
         @"(?<keep>'(?:[^'\\]|\\.)*'|""(?:[^""\\]|\\.)*""|`[^`]*`|--[^\r\n]*|/\*.*?\*/)|(?<![\w.$`])system\.access\.(?<table>table_lineage|column_lineage)(?![\w$`])",
         RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
 
-    /// <summary>
-    /// Returns null for message types that have no checkbox, meaning they cannot be switched off
-    /// here.
-    /// </summary>
-    private static string CheckboxFor(string messageType) =>
-        CheckboxByMessageType.TryGetValue(messageType, out var label) ? label : null;
-
     internal sealed record RestConstraint(string Key, string ParentKey, string Name, string Type);
 
     /// <summary>
@@ -228,6 +221,12 @@ public sealed partial class DatabricksProcessor
         /// </summary>
         public string SqlOrThrow() => Sql ??
             throw new DatabricksLineageSourceException(Error);
+    }
+
+    // The column a dependency found by ResolveColumnDependency points to.
+    private struct ColumnCreationAssets
+    {
+        public string colKey;
     }
 
     internal sealed class NotebookNameInfo

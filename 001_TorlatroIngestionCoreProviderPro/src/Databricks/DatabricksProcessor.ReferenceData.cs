@@ -228,6 +228,18 @@ public sealed partial class DatabricksProcessor
         return rows;
     }
 
+    // A stopped warehouse starts on its first statement: SELECT 1 waits for it up to WarehouseStartupTimeout,
+    // so the scan's statements do not spend their own timeout on the start.
+    private async Task WarmUpWarehouse()
+    {
+        var data = await SubmitAndPollAsync("SELECT 1", "INLINE", WarehouseStartupTimeout);
+        var state = data.SelectToken("status.state")?.ToString();
+        if (state != "SUCCEEDED")
+            throw new TimeoutException(
+                $"SQL warehouse {_opts.WarehouseId} did not run SELECT 1 within {WarehouseStartupTimeout.TotalMinutes:0} min " +
+                $"(state={state}): {data.SelectToken("status.error.message")}");
+    }
+
     private async Task<JObject> SubmitAndPollAsync(string sql, string disposition, TimeSpan? timeout = null)
     {
         var submitBody = new JObject
@@ -494,7 +506,7 @@ public sealed partial class DatabricksProcessor
     }
 
     private async Task<(int Status, JObject? Body)> RestGet(
-        string path, Dictionary<string, string>? queryParams = null, bool logFailure = true)
+        string path, Dictionary<string, string>? queryParams = null, bool failOnError = true)
     {
         string url = _hostname + path;
         if (queryParams?.Count > 0)
@@ -508,7 +520,7 @@ public sealed partial class DatabricksProcessor
         // The body is read even on failure so the caller gets the error payload, for example an
         // error_code used by IsFeatureNotAvailable.
         var raw = await resp.Content.ReadAsStringAsync();
-        if (!resp.IsSuccessStatusCode && logFailure)
+        if (!resp.IsSuccessStatusCode && failOnError)
         {
             var detail = string.IsNullOrWhiteSpace(raw) ? "(empty body)"
                 : raw.Length > 400 ? raw[..400] + "..." : raw;

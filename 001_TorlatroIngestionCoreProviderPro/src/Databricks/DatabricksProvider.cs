@@ -152,7 +152,7 @@ public sealed class DatabricksProvider : IJsonLiteQueryProvider, IProvideOptions
         }
     }
 
-    public async Task<IReadOnlyCollection<(string Name, string Data)>> FetchDataFromApis(string workingFolder)
+    public async Task<IReadOnlyCollection<(string MessageType, string FilePath)>> FetchDataFromApis(string workingFolder)
     {
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);

@@ -3,7 +3,7 @@ using Torlatro.Ingestion.Core.Provider.Providers.Common;
 namespace Torlatro.Ingestion.Core.Provider.Providers.DatabricksOld
 {
     /// <param name="ApiUrl">Databricks Discover has no support for proxy settings so it currently also ignores them</param>
-    public sealed record DatabricksOldConnectionOptions : ConnectionOptionsBase
+    public sealed class DatabricksOldConnectionOptions : ConnectionOptionsBase
     {
         /// <summary>
         /// Defaults to empty rather than null, as do ClientId, Secret and AuthToken; the proxy

@@ -101,10 +101,10 @@ public sealed class HiveProvider :
 
         try
         {
-            await client.OpenAsync(cancellationToken: cancellationToken);
+            await client.OpenAsync(cancellationToken);
             // A trivial metastore query forces the session through to an executing state, so a passing test
             // means the server not only accepted the transport and the credentials but will answer.
-            await client.QueryAsync("SHOW DATABASES", cancellationToken: cancellationToken);
+            await client.QueryAsync("SHOW DATABASES", cancellationToken);
         }
         catch (Exception ex)
         {

@@ -2,13 +2,13 @@ namespace Apache.Hive.Service.Rpc.Thrift
 {
   using System.Collections.Generic;
   using System.Linq;
-  using Thrift.Protocol;
-  using Thrift.Protocol.Entities;
-  using Thrift.Protocol.Utilities;
-  using Thrift.Transport;
-  using Thrift.Transport.Client;
-  using Thrift.Transport.Server;
-  using Thrift.Processor;
+  using global::Thrift.Protocol;
+  using global::Thrift.Protocol.Entities;
+  using global::Thrift.Protocol.Utilities;
+  using global::Thrift.Transport;
+  using global::Thrift.Transport.Client;
+  using global::Thrift.Transport.Server;
+  using global::Thrift.Processor;
 
   /// <summary>
   /// Content-based equality, hashing and copying for the collection types the wire structs hold.
