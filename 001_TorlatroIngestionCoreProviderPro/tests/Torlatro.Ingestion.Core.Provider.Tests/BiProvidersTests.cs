@@ -2,9 +2,12 @@ using System.Net;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -172,5 +175,35 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Contains("u1", membership);
         Assert.Contains("app-1", membership);
         Assert.Contains("Reporting", membership);
+    }
+
+    private static QlikRestConnector Qlik(Served served) =>
+        new(NullLoggerFactory.Instance, new QlikConnectionOptions { Host = "203.0.113.20", Token = "key-1" }, QlikProviderSettings.Default,
+            null, new EmptyIngestionLogger(), new HttpClient(served));
+
+    [Fact]
+    public async Task Qlik_lists_spaces_over_every_page()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            "GET 203.0.113.20/api/v1/spaces?" => """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"/api/v1/spaces?next=p2"}}}""",
+            "GET 203.0.113.20/api/v1/spaces?next=p2" => """{"data":[{"id":"s2","name":"Sales"}],"links":{}}""",
+            _ => null,
+        });
+
+        var spaces = await Qlik(served).GetSpaces();
+
+        Assert.Equal(["Finance", "Sales"], spaces.Select(x => x.Name));
+    }
+
+    [Fact]
+    public async Task Qlik_does_not_follow_a_next_page_on_another_host()
+    {
+        var served = new Served((key, _) => key.StartsWith("GET 203.0.113.20/api/v1/spaces")
+            ? """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"https://198.51.100.7/api/v1/spaces?next=p2"}}}"""
+            : null);
+
+        await Assert.ThrowsAsync<PaginationStoppedException>(() => Qlik(served).GetSpaces());
+        Assert.DoesNotContain(served.Requests, r => r.Contains("198.51.100.7"));
     }
 }
