@@ -3,6 +3,7 @@ using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
@@ -205,5 +206,54 @@ public sealed class BiProvidersTests : IDisposable
 
         await Assert.ThrowsAsync<PaginationStoppedException>(() => Qlik(served).GetSpaces());
         Assert.DoesNotContain(served.Requests, r => r.Contains("198.51.100.7"));
+    }
+
+    private sealed class Clients(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, false);
+    }
+
+    /// <summary>A Metabase with one database, one collection, one dashboard and two questions; card 7 is verified.</summary>
+    private static Served MetabaseServer() => new((key, _) => key switch
+    {
+        _ when key.StartsWith("GET 203.0.113.30/api/search?verified=true") => """{"data":[{"id":7,"model":"card"}],"total":1}""",
+        "GET 203.0.113.30/api/database" => """{"data":[{"id":1,"name":"Warehouse"}]}""",
+        "GET 203.0.113.30/api/database/1/metadata" =>
+            """{"id":1,"name":"Warehouse","engine":"postgres","tables":[{"id":10,"name":"orders","schema":"public","fields":[{"id":100,"name":"amount","base_type":"type/Decimal"}]}]}""",
+        "GET 203.0.113.30/api/collection" => """[{"id":5,"name":"Finance","location":"/"}]""",
+        "GET 203.0.113.30/api/dashboard" => """[{"id":3,"name":"Board","collection_id":5}]""",
+        "GET 203.0.113.30/api/dashboard/3" => """{"id":3,"name":"Board","collection_id":5,"dashcards":[{"id":30,"card_id":7,"card":{"id":7}}]}""",
+        "GET 203.0.113.30/api/card" =>
+            """[{"id":7,"name":"Revenue","type":"question","collection_id":5,"database_id":1,"table_id":10},{"id":8,"name":"Draft","type":"question","collection_id":5,"database_id":1}]""",
+        _ => "[]",
+    });
+
+    private async Task<Dictionary<string, JArray>> Metabase(MetabaseSettings settings)
+    {
+        var provider = new MetabaseProvider(NullLoggerFactory.Instance, new Clients(MetabaseServer()),
+            new MetabaseConnectionOptions { Hostname = "http://203.0.113.30", ApiKey = "key-1" }, settings);
+        var files = await provider.FetchDataFromApis(_dir);
+        return files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+    }
+
+    [Fact]
+    public async Task Metabase_writes_the_catalogue_it_is_served()
+    {
+        var output = await Metabase(MetabaseSettings.Default);
+
+        Assert.Equal("database|1", output["core_metabase_database"].Single()[0]);
+        Assert.Equal("table|10", output["core_metabase_table"].Single()[0]);
+        Assert.Equal("field|100", output["core_metabase_field"].Single()[0]);
+        Assert.Equal("dashboard|3", output["core_metabase_dashboard"].Single()[0]);
+        Assert.Equal(["collection_card|7", "collection_card|8"], output["core_metabase_collection_card"].Select(r => (string?)r[0]));
+        Assert.Contains(output["core_metabase_relation"], r => (string?)r[0] == "collection_card|7" && (string?)r[2] == "table|10");
+    }
+
+    [Fact]
+    public async Task Metabase_keeps_only_verified_questions_when_asked()
+    {
+        var output = await Metabase(new MetabaseSettings { OnlyVerifiedQuestions = true });
+
+        Assert.Equal("collection_card|7", output["core_metabase_collection_card"].Single()[0]);
     }
 }
