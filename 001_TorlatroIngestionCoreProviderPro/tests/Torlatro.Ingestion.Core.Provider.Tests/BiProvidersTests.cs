@@ -8,6 +8,7 @@ using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+using Torlatro.Ingestion.Core.Provider.Providers.Visehub;
 using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
@@ -255,5 +256,40 @@ public sealed class BiProvidersTests : IDisposable
         var output = await Metabase(new MetabaseSettings { OnlyVerifiedQuestions = true });
 
         Assert.Equal("collection_card|7", output["core_metabase_collection_card"].Single()[0]);
+    }
+
+    /// <summary>A DMW site "main" with one client, the given visible SAP objects and no validations yet.</summary>
+    private static VisehubProvider Visehub(string sapObjects) => new(NullLoggerFactory.Instance, new Clients(new Served((key, _) => key switch
+        {
+            "POST 203.0.113.40/cas/token" => """{"access_token":"token-1","expires_in":300}""",
+            "GET 203.0.113.40/main/api/reports/sites/" => """[{"id":1,"domain":"main","name":"Main site","system":"S4"}]""",
+            "GET 203.0.113.40/main/api/reports/clients/" => """[{"id":9,"name":"Acme"}]""",
+            "GET 203.0.113.40/main/api/manager/sap_object_list/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/object_list/sap_object/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/scorecard/" => """{"objects":[],"meta":{"total_count":0}}""",
+            "GET 203.0.113.40/main/api/reports/validation_rules/catalog/" => """{"rules":[],"total":0}""",
+            "GET 203.0.113.40/main/api/reports/progress/" => """{"x_axis":[1700000000],"y_axis":[{"sap_object":11,"number_invalid_rows":[4]}]}""",
+            _ when key.StartsWith("GET 203.0.113.40/main/api/") => "[]",
+            _ => null,
+        })),
+        new VisehubConnectionOptions { Host = "http://203.0.113.40", ApiKey = "refresh-1" }, new VisehubSettings());
+
+    [Fact]
+    public async Task Visehub_writes_the_site_and_its_sap_objects()
+    {
+        var files = await Visehub("""[{"id":11,"name":"Material"},{"id":12,"name":"Customer"}]""").FetchDataFromApis(_dir);
+        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+
+        Assert.Equal("site:main", output["core_visehub_dmw_site"].Single()[0]);
+        var objects = output["core_visehub_dmw_sap_object"];
+        Assert.Equal(["sapobj:main|11", "sapobj:main|12"], objects.Select(r => (string?)r[0]));
+        // The invalid-row trend of the progress report lands on its SAP object.
+        Assert.Contains("2023-11-14", objects[0].ToString());
+    }
+
+    [Fact]
+    public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()
+    {
+        await Assert.ThrowsAsync<VisehubScanException>(() => Visehub("[]").FetchDataFromApis(_dir));
     }
 }
