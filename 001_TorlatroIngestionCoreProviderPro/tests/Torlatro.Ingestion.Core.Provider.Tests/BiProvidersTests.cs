@@ -2,9 +2,14 @@ using System.Net;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+using Torlatro.Ingestion.Core.Provider.Providers.Visehub;
+using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -172,5 +177,119 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Contains("u1", membership);
         Assert.Contains("app-1", membership);
         Assert.Contains("Reporting", membership);
+    }
+
+    private static QlikRestConnector Qlik(Served served) =>
+        new(NullLoggerFactory.Instance, new QlikConnectionOptions { Host = "203.0.113.20", Token = "key-1" }, QlikProviderSettings.Default,
+            null, new EmptyIngestionLogger(), new HttpClient(served));
+
+    [Fact]
+    public async Task Qlik_lists_spaces_over_every_page()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            "GET 203.0.113.20/api/v1/spaces?" => """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"/api/v1/spaces?next=p2"}}}""",
+            "GET 203.0.113.20/api/v1/spaces?next=p2" => """{"data":[{"id":"s2","name":"Sales"}],"links":{}}""",
+            _ => null,
+        });
+
+        var spaces = await Qlik(served).GetSpaces();
+
+        Assert.Equal(["Finance", "Sales"], spaces.Select(x => x.Name));
+    }
+
+    [Fact]
+    public async Task Qlik_does_not_follow_a_next_page_on_another_host()
+    {
+        var served = new Served((key, _) => key.StartsWith("GET 203.0.113.20/api/v1/spaces")
+            ? """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"https://198.51.100.7/api/v1/spaces?next=p2"}}}"""
+            : null);
+
+        await Assert.ThrowsAsync<PaginationStoppedException>(() => Qlik(served).GetSpaces());
+        Assert.DoesNotContain(served.Requests, r => r.Contains("198.51.100.7"));
+    }
+
+    private sealed class Clients(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, false);
+    }
+
+    /// <summary>A Metabase with one database, one collection, one dashboard and two questions; card 7 is verified.</summary>
+    private static Served MetabaseServer() => new((key, _) => key switch
+    {
+        _ when key.StartsWith("GET 203.0.113.30/api/search?verified=true") => """{"data":[{"id":7,"model":"card"}],"total":1}""",
+        "GET 203.0.113.30/api/database" => """{"data":[{"id":1,"name":"Warehouse"}]}""",
+        "GET 203.0.113.30/api/database/1/metadata" =>
+            """{"id":1,"name":"Warehouse","engine":"postgres","tables":[{"id":10,"name":"orders","schema":"public","fields":[{"id":100,"name":"amount","base_type":"type/Decimal"}]}]}""",
+        "GET 203.0.113.30/api/collection" => """[{"id":5,"name":"Finance","location":"/"}]""",
+        "GET 203.0.113.30/api/dashboard" => """[{"id":3,"name":"Board","collection_id":5}]""",
+        "GET 203.0.113.30/api/dashboard/3" => """{"id":3,"name":"Board","collection_id":5,"dashcards":[{"id":30,"card_id":7,"card":{"id":7}}]}""",
+        "GET 203.0.113.30/api/card" =>
+            """[{"id":7,"name":"Revenue","type":"question","collection_id":5,"database_id":1,"table_id":10},{"id":8,"name":"Draft","type":"question","collection_id":5,"database_id":1}]""",
+        _ => "[]",
+    });
+
+    private async Task<Dictionary<string, JArray>> Metabase(MetabaseSettings settings)
+    {
+        var provider = new MetabaseProvider(NullLoggerFactory.Instance, new Clients(MetabaseServer()),
+            new MetabaseConnectionOptions { Hostname = "http://203.0.113.30", ApiKey = "key-1" }, settings);
+        var files = await provider.FetchDataFromApis(_dir);
+        return files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+    }
+
+    [Fact]
+    public async Task Metabase_writes_the_catalogue_it_is_served()
+    {
+        var output = await Metabase(MetabaseSettings.Default);
+
+        Assert.Equal("database|1", output["core_metabase_database"].Single()[0]);
+        Assert.Equal("table|10", output["core_metabase_table"].Single()[0]);
+        Assert.Equal("field|100", output["core_metabase_field"].Single()[0]);
+        Assert.Equal("dashboard|3", output["core_metabase_dashboard"].Single()[0]);
+        Assert.Equal(["collection_card|7", "collection_card|8"], output["core_metabase_collection_card"].Select(r => (string?)r[0]));
+        Assert.Contains(output["core_metabase_relation"], r => (string?)r[0] == "collection_card|7" && (string?)r[2] == "table|10");
+    }
+
+    [Fact]
+    public async Task Metabase_keeps_only_verified_questions_when_asked()
+    {
+        var output = await Metabase(new MetabaseSettings { OnlyVerifiedQuestions = true });
+
+        Assert.Equal("collection_card|7", output["core_metabase_collection_card"].Single()[0]);
+    }
+
+    /// <summary>A DMW site "main" with one client, the given visible SAP objects and no validations yet.</summary>
+    private static VisehubProvider Visehub(string sapObjects) => new(NullLoggerFactory.Instance, new Clients(new Served((key, _) => key switch
+        {
+            "POST 203.0.113.40/cas/token" => """{"access_token":"token-1","expires_in":300}""",
+            "GET 203.0.113.40/main/api/reports/sites/" => """[{"id":1,"domain":"main","name":"Main site","system":"S4"}]""",
+            "GET 203.0.113.40/main/api/reports/clients/" => """[{"id":9,"name":"Acme"}]""",
+            "GET 203.0.113.40/main/api/manager/sap_object_list/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/object_list/sap_object/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/scorecard/" => """{"objects":[],"meta":{"total_count":0}}""",
+            "GET 203.0.113.40/main/api/reports/validation_rules/catalog/" => """{"rules":[],"total":0}""",
+            "GET 203.0.113.40/main/api/reports/progress/" => """{"x_axis":[1700000000],"y_axis":[{"sap_object":11,"number_invalid_rows":[4]}]}""",
+            _ when key.StartsWith("GET 203.0.113.40/main/api/") => "[]",
+            _ => null,
+        })),
+        new VisehubConnectionOptions { Host = "http://203.0.113.40", ApiKey = "refresh-1" }, new VisehubSettings());
+
+    [Fact]
+    public async Task Visehub_writes_the_site_and_its_sap_objects()
+    {
+        var files = await Visehub("""[{"id":11,"name":"Material"},{"id":12,"name":"Customer"}]""").FetchDataFromApis(_dir);
+        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+
+        Assert.Equal("site:main", output["core_visehub_dmw_site"].Single()[0]);
+        var objects = output["core_visehub_dmw_sap_object"];
+        Assert.Equal(["sapobj:main|11", "sapobj:main|12"], objects.Select(r => (string?)r[0]));
+        // The invalid-row trend of the progress report lands on its SAP object.
+        Assert.Contains("2023-11-14", objects[0].ToString());
+    }
+
+    [Fact]
+    public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()
+    {
+        await Assert.ThrowsAsync<VisehubScanException>(() => Visehub("[]").FetchDataFromApis(_dir));
     }
 }
