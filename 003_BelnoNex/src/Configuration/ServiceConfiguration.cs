@@ -3,6 +3,7 @@ using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Interface;
 using Torlatro.Ingestion.Core.Provider.Operation;
 using Torlatro.Ingestion.Core.Provider.Providers;
+using Torlatro.Ingestion.Shared;
 using Torlatro.Ingestion.Shared.Common;
 using Torlatro.Ingestion.Shared.Environment;
 using Torlatro.Ingestion.Shared.Query;
