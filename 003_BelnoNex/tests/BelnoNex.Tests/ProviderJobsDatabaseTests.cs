@@ -1,0 +1,211 @@
+using System.IO.Compression;
+using BelnoNex.Commands;
+using BelnoNex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using MySqlConnector;
+using Neo4j.Driver;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Torlatro.Ingestion.Core.Provider.Operation;
+using Torlatro.Ingestion.Shared.Enums;
+using Torlatro.Ingestion.Shared.Query;
+
+namespace BelnoNex.Tests;
+
+/// <summary>
+/// The file and database provider keys run as <c>ingest -c config.json</c> runs them: the program's host, the
+/// operation OperationFactory gives for the key, its Run with the input built from the config, and the query
+/// results read from the progress channel.
+/// </summary>
+public sealed class ProviderJobsDatabaseTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("provider-jobs").FullName;
+    private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
+    private readonly List<Func<Task>> _cleanups = [];
+
+    public void Dispose()
+    {
+        foreach (var cleanup in _cleanups)
+            cleanup().GetAwaiter().GetResult();
+        Directory.Delete(_folder, true);
+    }
+
+    private async Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
+        params (string Key, string Query)[] messageTypes)
+    {
+        var configPath = Path.Combine(_folder, "config.json");
+        await File.WriteAllTextAsync(configPath, JsonConvert.SerializeObject(new
+        {
+            General = new { WorkingFolder = Path.Combine(_folder, "work"), ExtractOnly = true },
+            DataSource = new { ProviderKey = providerKey, Uuid = Guid.NewGuid(), Connection = connection, Settings = settings },
+            MessageTypes = messageTypes.Select(x => new { x.Key, x.Query }),
+        }));
+
+        using var host = IngestCommand.CreateHostBuilder(new IngestOptions { DataSourceConfigurationPath = configPath },
+            Program.LogFormat, _folder).Build();
+        await using var scope = host.Services.CreateAsyncScope();
+        var configuration = scope.ServiceProvider.GetRequiredService<ExternalLoadConfiguration>();
+        var operation = scope.ServiceProvider.GetRequiredService<OperationFactory>().GetOperation(configuration.DataSource.ProviderKey);
+        var progress = new OperationProgressWriter(scope.ServiceProvider.GetRequiredService<RuntimeIngestionLogger>());
+
+        var run = operation.Run(new ExternalLoadInput(configuration, IngestionFormatType.FromName(configuration.DataSource.Format), "20260101000000"), progress);
+        var results = new List<QueryResult>();
+        await foreach (var result in progress.Channel.Reader.ReadAllAsync())
+            results.Add(result);
+        await run;
+        return results;
+    }
+
+    // The rows of a result's files: gzip-compressed JSON arrays, as they go into the run archive.
+    private static string Rows(QueryResult result) =>
+        new JArray(result.Paths.Where(x => x.DataType != IngestionDataType.Deleted).SelectMany(x =>
+        {
+            using var reader = new StreamReader(new GZipStream(File.OpenRead(x.Path), CompressionMode.Decompress));
+            return JArray.Parse(reader.ReadToEnd());
+        })).ToString(Formatting.None);
+
+    [Theory]
+    [InlineData("core_csv", "orders.csv", "Id;Name\n1;Anna\n2;Ben\n", "{Name}, $1", """[["Anna","1"],["Ben","2"]]""")]
+    [InlineData("core_json", "orders.json", """[{"id":1,"name":"Anna"},{"id":2}]""", "{id}, {name}", """[[1,"Anna"],[2,null]]""")]
+    [InlineData("core_xml", "orders.xml", "<root><orders><item><id>1</id><name>Anna</name></item></orders></root>", "{id}, {name}", """[["1","Anna"]]""")]
+    public async Task FileKeysReadTheFileOfEachMessageTypeIntoAddedRows(string key, string file, string content, string query, string rows)
+    {
+        var source = Directory.CreateDirectory(Path.Combine(_folder, "source")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(source, file), content);
+
+        var results = await Ingest(key, new { FolderPath = source }, new { HasHeader = true }, ("orders", query));
+
+        var result = Assert.Single(results);
+        Assert.Equal("orders", result.MessageType);
+        Assert.Equal(IngestionDataType.Added, result.Paths.First().DataType);
+        Assert.Equal(rows, Rows(result));
+    }
+
+    private async Task<(NpgsqlConnectionStringBuilder Builder, string Schema)> CreatePgTable()
+    {
+        var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TEST_PG_CONNECTION"));
+        var schema = $"jobs_{_suffix}";
+        await using var connection = new NpgsqlConnection(builder.ConnectionString);
+        await connection.OpenAsync();
+        await using (var command = new NpgsqlCommand(
+                         $"CREATE SCHEMA {schema}; CREATE TABLE {schema}.orders (id int, name text); INSERT INTO {schema}.orders VALUES (1, 'Anna')",
+                         connection))
+            await command.ExecuteNonQueryAsync();
+
+        _cleanups.Add(async () =>
+        {
+            await using var cleanup = new NpgsqlConnection(builder.ConnectionString);
+            await cleanup.OpenAsync();
+            await using var drop = new NpgsqlCommand($"DROP SCHEMA {schema} CASCADE", cleanup);
+            await drop.ExecuteNonQueryAsync();
+        });
+        return (builder, schema);
+    }
+
+    [Theory]
+    [InlineData("core_postgresql", """[["1","Anna"]]""")]
+    [InlineData("core_amazon_redshift", """[[1,"Anna"]]""")]
+    public async Task PostgreSqlKeysRunTheQueriesInEachConfiguredDatabase(string key, string rows)
+    {
+        var (builder, schema) = await CreatePgTable();
+        var connection = new
+        {
+            Server = builder.Host, Port = builder.Port.ToString(), User = builder.Username, builder.Password, builder.Database,
+            OptionalSettings = new Dictionary<string, object> { ["SSL Mode"] = "Disable" },
+        };
+
+        var results = await Ingest(key, connection, new { Databases = new[] { builder.Database } },
+            ("orders", $"SELECT id, name FROM {schema}.orders"));
+
+        var result = Assert.Single(results);
+        Assert.Equal(("orders", IngestionDataType.Full, 1), (result.MessageType, result.Paths.Single().DataType, result.QueryStatistics.RowCount));
+        Assert.Equal(rows, Rows(result));
+    }
+
+    [Theory]
+    [InlineData("core_mysql")]
+    [InlineData("core_mariadb")]
+    public async Task MySqlFamilyRunsTheQueriesInEachConfiguredDatabase(string key)
+    {
+        var builder = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TEST_MARIADB_CONNECTION"));
+        var table = $"jobs_{_suffix}";
+        await using (var connection = new MySqlConnection(builder.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var command = new MySqlCommand($"CREATE TABLE {table} (id INT, name VARCHAR(10)); INSERT INTO {table} VALUES (1, 'Anna')", connection);
+            await command.ExecuteNonQueryAsync();
+        }
+        _cleanups.Add(async () =>
+        {
+            await using var cleanup = new MySqlConnection(builder.ConnectionString);
+            await cleanup.OpenAsync();
+            await using var drop = new MySqlCommand($"DROP TABLE {table}", cleanup);
+            await drop.ExecuteNonQueryAsync();
+        });
+
+        var results = await Ingest(key, new { builder.Server, Port = builder.Port.ToString(), User = builder.UserID, builder.Password, builder.Database },
+            new { Databases = new[] { builder.Database } }, ("orders", $"SELECT id, name FROM {table}"));
+
+        Assert.Equal("""[[1,"Anna"]]""", Rows(Assert.Single(results)));
+    }
+
+    [Fact]
+    public async Task VerticaRunsTheQueriesOnceOverItsClient()
+    {
+        var (builder, schema) = await CreatePgTable();
+
+        var results = await Ingest("core_vertica",
+            new { builder.Host, Port = builder.Port.ToString(), User = builder.Username, builder.Password, builder.Database },
+            new { Databases = new[] { "ignored" } }, ("orders", $"SELECT id, name FROM {schema}.orders"));
+
+        Assert.Equal("""[[1,"Anna"]]""", Rows(Assert.Single(results)));
+    }
+
+    [Fact]
+    public async Task SapHanaFillsTheConfiguredSchemasIntoTheQuery()
+    {
+        var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TEST_PG_CONNECTION"));
+
+        var results = await Ingest("core_sap_hana",
+            new { Server = builder.Host, Port = builder.Port.ToString(), UserName = builder.Username, builder.Password },
+            new { Schemas = new[] { "public", "O'Brien" } },
+            ("schemas", "SELECT nspname FROM pg_namespace WHERE nspname IN (__##SCHEMAS##__) ORDER BY 1"));
+
+        Assert.Equal("""[["public"]]""", Rows(Assert.Single(results)));
+    }
+
+    [Fact]
+    public async Task Neo4jRunsTheQueriesInEachConfiguredDatabase()
+    {
+        const string url = "bolt://203.0.113.10:7687";
+        var database = $"sales{_suffix}";
+        await using (var driver = GraphDatabase.Driver(url, AuthTokens.Basic("neo4j", "secret")))
+        await using (var session = driver.AsyncSession(x => x.WithDatabase(database)))
+            await session.RunAsync("CREATE (p:Person {name: 'Anna', age: 30}), (c:City {name: 'Brno'})");
+
+        var results = await Ingest("core_neo4j", new { Url = url, User = "neo4j", Password = "secret" },
+            new { Databases = new[] { database } }, ("people", "MATCH (p:Person) RETURN p.name, p.age"));
+
+        Assert.Equal("""[["Anna",30]]""", Rows(Assert.Single(results)));
+    }
+
+    // No server of these runs here: the run goes through the program's path and fails at the client's connection
+    // attempt to a closed loopback port.
+    [Theory]
+    [InlineData("core_sql_server", """{"Server":"127.0.0.1","Port":"1","User":"u","Password":"p","ConnectionTimeoutSec":2}""", "Cannot open connection to MsSql")]
+    [InlineData("core_ssrs", """{"Server":"127.0.0.1","Port":"1","User":"u","Password":"p","ConnectionTimeoutSec":2}""", "Cannot open connection to MsSql")]
+    [InlineData("core_azure_sql", """{"Server":"127.0.0.1","Port":"1","User":"u","Password":"p","ConnectionTimeoutSec":2}""", "Cannot open connection to MsSql")]
+    [InlineData("core_oracle", """{"Server":"127.0.0.1","Port":"1","SID":"ORCL","User":"u","Password":"p","ConnectionTimeoutSec":2}""", "Cannot open connection to Oracle")]
+    [InlineData("core_teradata", """{"Server":"127.0.0.1","Port":"1","User":"u","Password":"p","ConnectionTimeout":2}""", "Cannot open connection to Teradata")]
+    [InlineData("core_snowflake", """{"Account":"acme","User":"u","Password":"p","ConnectionTimeoutSec":2,"OptionalSettings":{"host":"127.0.0.1","port":1,"scheme":"http"}}""", "Cannot open connection to Snowflake")]
+    [InlineData("core_mongodb", """{"ConnectionString":"mongodb://127.0.0.1:1/?serverSelectionTimeoutMS=500&connectTimeoutMS=500"}""", "selecting a server")]
+    public async Task KeysWithoutAServerHereFailAtTheConnectionAttempt(string key, string connection, string failure)
+    {
+        var error = await Assert.ThrowsAnyAsync<Exception>(() =>
+            Ingest(key, JObject.Parse(connection), new { Databases = new[] { "sales" } }, ("tables", "SELECT 1")));
+
+        Assert.Contains(failure, error.Message);
+    }
+}
