@@ -1,4 +1,7 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using BelnoNex.Commands;
 using BelnoNex.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -189,6 +192,64 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
             new { Databases = new[] { database } }, ("people", "MATCH (p:Person) RETURN p.name, p.age"));
 
         Assert.Equal("""[["Anna",30]]""", Rows(Assert.Single(results)));
+    }
+
+    // The ClickHouse driver builds its own HTTP client and the provider does not pass its host through the SSRF guard,
+    // so the server is a loopback listener in this process: statements arrive gzip-compressed, rows go back as
+    // RowBinaryWithNamesAndTypes.
+    [Fact]
+    public async Task ClickHouseRunsTheQueriesInEachConfiguredDatabase()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var statements = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await server.GetContextAsync();
+                using (var body = new StreamReader(new GZipStream(context.Request.InputStream, CompressionMode.Decompress)))
+                    statements.Add(await body.ReadToEndAsync());
+                using var rows = new BinaryWriter(context.Response.OutputStream);
+                if (statements[^1].StartsWith("SELECT"))
+                {
+                    rows.Write7BitEncodedInt(2);
+                    rows.Write("name"); rows.Write("id"); rows.Write("String"); rows.Write("Int32");
+                    rows.Write("Anna"); rows.Write(1);
+                }
+            }
+        });
+
+        var results = await Ingest("core_clickhouse", new { Host = "http://127.0.0.1", Port = port.ToString(), Username = "u", Password = "p" },
+            new { Databases = new[] { "sales" } }, ("orders", "SELECT name, id FROM orders"));
+
+        Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
+        Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
+    }
+
+    // The BigQuery client's REST base is the public service, which no test reaches: the run goes through the
+    // program's path up to the first call, the credential's token request, sent here to a closed loopback port.
+    [Fact]
+    public async Task BigQueryRunsUpToTheTokenRequestOfItsClient()
+    {
+        using var key = RSA.Create(2048);
+        var serviceAccountKey = new
+        {
+            type = "service_account", project_id = "job-p", private_key_id = "k1", client_email = "ingest@job-p.iam.gserviceaccount.com",
+            private_key = key.ExportPkcs8PrivateKeyPem(), token_uri = "http://127.0.0.1:1/token",
+        };
+
+        var error = await Assert.ThrowsAnyAsync<Exception>(() => Ingest("core_google_bigquery",
+            new { ProjectId = "job-p", ServiceAccountKey = serviceAccountKey },
+            new { Region = "europe-west3", Projects = new[] { "job-p" } }, ("tables", "SELECT table_name FROM `_##DATASET##_`.INFORMATION_SCHEMA.TABLES")));
+
+        Assert.StartsWith("Cannot open connection to Google BigQuery", error.Message);
+        Assert.Contains("(127.0.0.1:1)", error.Message);
     }
 
     // No server of these runs here: the run goes through the program's path and fails at the client's connection
