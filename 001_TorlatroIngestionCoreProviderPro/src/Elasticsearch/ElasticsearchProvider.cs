@@ -34,10 +34,12 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
 
     public ElasticsearchProvider(
         ElasticsearchConnectionOptions connectionOptions,
-        DatabaseProviderSettings settings)
+        DatabaseProviderSettings settings,
+        IRequestInvoker requestInvoker = null)
     {
         _connectionOptions = connectionOptions;
         Settings = settings;
+        RequestInvokerOverride = requestInvoker;
     }
 
     /// <summary>
@@ -345,7 +347,7 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
         };
     }
 
-    /// <summary>Replaces the transport's request invoker, for tests.</summary>
+    /// <summary>Replaces the transport's request invoker, for tests (also taken from the container that builds the provider).</summary>
     internal IRequestInvoker RequestInvokerOverride { get; init; }
 
     /// <summary>

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using BelnoNex.Commands;
 using BelnoNex.Services;
+using Elastic.Transport;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MySqlConnector;
@@ -35,8 +36,11 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
+    private Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
+        params (string Key, string Query)[] messageTypes) => Ingest(providerKey, connection, settings, _ => { }, messageTypes);
+
     private async Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
-        params (string Key, string Query)[] messageTypes)
+        Action<IServiceCollection> services, params (string Key, string Query)[] messageTypes)
     {
         var configPath = Path.Combine(_folder, "config.json");
         await File.WriteAllTextAsync(configPath, JsonConvert.SerializeObject(new
@@ -47,7 +51,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         }));
 
         using var host = IngestCommand.CreateHostBuilder(new IngestOptions { DataSourceConfigurationPath = configPath },
-            Program.LogFormat, _folder).Build();
+            Program.LogFormat, _folder).ConfigureServices(services).Build();
         await using var scope = host.Services.CreateAsyncScope();
         var configuration = scope.ServiceProvider.GetRequiredService<ExternalLoadConfiguration>();
         var operation = scope.ServiceProvider.GetRequiredService<OperationFactory>().GetOperation(configuration.DataSource.ProviderKey);
@@ -230,6 +234,38 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
         Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
+    }
+
+    private sealed class ServedHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            answer(request);
+    }
+
+    [Fact]
+    public async Task ElasticsearchRunsTheQueriesOnEachConfiguredIndexOverSql()
+    {
+        var sent = new List<string>();
+        var handler = new ServedHandler(async request =>
+        {
+            using (var body = new StreamReader(new GZipStream(await request.Content!.ReadAsStreamAsync(), CompressionMode.Decompress)))
+                sent.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {JObject.Parse(await body.ReadToEndAsync())["query"]}");
+            var response = new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("""{"columns":[{"name":"name","type":"text"},{"name":"id","type":"long"}],"rows":[["Anna",1]]}""",
+                    System.Text.Encoding.UTF8, "application/json"),
+            };
+            response.Headers.Add("X-Elastic-Product", "Elasticsearch");
+            return response;
+        });
+
+        var results = await Ingest("core_elasticsearch", new { Url = "https://203.0.113.10:9200", ApiKey = "k" },
+            new { Databases = new[] { "orders" } },
+            services => services.AddSingleton<IRequestInvoker>(new HttpRequestInvoker((_, _) => handler)),
+            ("orders", "SELECT name, id WHERE id > 0"));
+
+        Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
+        Assert.Equal("""POST /_sql SELECT name, id FROM "orders" WHERE id > 0""", Assert.Single(sent));
     }
 
     // The BigQuery client's REST base is the public service, which no test reaches: the run goes through the
