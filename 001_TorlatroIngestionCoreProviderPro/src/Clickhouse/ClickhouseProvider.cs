@@ -10,7 +10,8 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Clickhouse;
 
 public class ClickhouseProvider(
     ClickhouseProviderConnectionOptions connectionOptions,
-    DatabaseProviderSettings settings)
+    DatabaseProviderSettings settings,
+    HttpClient? httpClient = null)
     : IDbDataProvider, IProvideOptions, IAsyncDisposable
 {
     public const string Key = "core_clickhouse";
@@ -279,8 +280,8 @@ public class ClickhouseProvider(
         return Task.CompletedTask;
     }
 
-    /// <summary>Replaces the driver's HTTP client, for tests.</summary>
-    internal HttpClient? HttpClientOverride { get; init; }
+    /// <summary>Replaces the driver's HTTP client, for tests (also taken from the container that builds the provider).</summary>
+    internal HttpClient? HttpClientOverride { get; init; } = httpClient;
 
     public async ValueTask DisposeAsync()
     {

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using BelnoNex.Commands;
 using BelnoNex.Services;
@@ -198,44 +197,6 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Assert.Equal("""[["Anna",30]]""", Rows(Assert.Single(results)));
     }
 
-    // The ClickHouse driver builds its own HTTP client and the provider does not pass its host through the SSRF guard,
-    // so the server is a loopback listener in this process: statements arrive gzip-compressed, rows go back as
-    // RowBinaryWithNamesAndTypes.
-    [Fact]
-    public async Task ClickHouseRunsTheQueriesInEachConfiguredDatabase()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var statements = new List<string>();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var context = await server.GetContextAsync();
-                using (var body = new StreamReader(new GZipStream(context.Request.InputStream, CompressionMode.Decompress)))
-                    statements.Add(await body.ReadToEndAsync());
-                using var rows = new BinaryWriter(context.Response.OutputStream);
-                if (statements[^1].StartsWith("SELECT"))
-                {
-                    rows.Write7BitEncodedInt(2);
-                    rows.Write("name"); rows.Write("id"); rows.Write("String"); rows.Write("Int32");
-                    rows.Write("Anna"); rows.Write(1);
-                }
-            }
-        });
-
-        var results = await Ingest("core_clickhouse", new { Host = "http://127.0.0.1", Port = port.ToString(), Username = "u", Password = "p" },
-            new { Databases = new[] { "sales" } }, ("orders", "SELECT name, id FROM orders"));
-
-        Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
-        Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
-    }
-
     private sealed class ServedHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
@@ -266,6 +227,34 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
         Assert.Equal("""POST /_sql SELECT name, id FROM "orders" WHERE id > 0""", Assert.Single(sent));
+    }
+
+    [Fact]
+    public async Task ClickHouseRunsTheQueriesInEachConfiguredDatabase()
+    {
+        var statements = new List<string>();
+        var handler = new ServedHandler(async request =>
+        {
+            using (var body = new StreamReader(new GZipStream(await request.Content!.ReadAsStreamAsync(), CompressionMode.Decompress)))
+                statements.Add(await body.ReadToEndAsync());
+            // Rows go back as RowBinaryWithNamesAndTypes: column count, names, types, then the values.
+            var rows = new MemoryStream();
+            await using (var writer = new BinaryWriter(rows, System.Text.Encoding.UTF8, true))
+                if (statements[^1].StartsWith("SELECT"))
+                {
+                    writer.Write7BitEncodedInt(2);
+                    writer.Write("name"); writer.Write("id"); writer.Write("String"); writer.Write("Int32");
+                    writer.Write("Anna"); writer.Write(1);
+                }
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(rows.ToArray()) };
+        });
+
+        var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
+            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)),
+            ("orders", "SELECT name, id FROM orders"));
+
+        Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
+        Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
     }
 
     // The BigQuery client's REST base is the public service, which no test reaches: the run goes through the
