@@ -27,6 +27,8 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     private readonly string _folder = Directory.CreateTempSubdirectory("provider-jobs").FullName;
     private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
     private readonly List<Func<Task>> _cleanups = [];
+    private readonly Guid _uuid = Guid.NewGuid();
+    private int _runs;
 
     public void Dispose()
     {
@@ -36,16 +38,16 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     }
 
     private Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
-        params (string Key, string Query)[] messageTypes) => Ingest(providerKey, connection, settings, _ => { }, messageTypes);
+        params (string Key, string Query)[] messageTypes) => Ingest(providerKey, connection, settings, _ => { }, "Full", messageTypes);
 
     private async Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
-        Action<IServiceCollection> services, params (string Key, string Query)[] messageTypes)
+        Action<IServiceCollection> services, string format, params (string Key, string Query)[] messageTypes)
     {
         var configPath = Path.Combine(_folder, "config.json");
         await File.WriteAllTextAsync(configPath, JsonConvert.SerializeObject(new
         {
             General = new { WorkingFolder = Path.Combine(_folder, "work"), ExtractOnly = true },
-            DataSource = new { ProviderKey = providerKey, Uuid = Guid.NewGuid(), Connection = connection, Settings = settings },
+            DataSource = new { ProviderKey = providerKey, Uuid = _uuid, Format = format, Connection = connection, Settings = settings },
             MessageTypes = messageTypes.Select(x => new { x.Key, x.Query }),
         }));
 
@@ -56,17 +58,19 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         var operation = scope.ServiceProvider.GetRequiredService<OperationFactory>().GetOperation(configuration.DataSource.ProviderKey);
         var progress = new OperationProgressWriter(scope.ServiceProvider.GetRequiredService<RuntimeIngestionLogger>());
 
-        var run = operation.Run(new ExternalLoadInput(configuration, IngestionFormatType.FromName(configuration.DataSource.Format), "20260101000000"), progress);
+        var run = operation.Run(new ExternalLoadInput(configuration, IngestionFormatType.FromName(configuration.DataSource.Format), $"2026010100000{_runs++}"), progress);
         var results = new List<QueryResult>();
         await foreach (var result in progress.Channel.Reader.ReadAllAsync())
             results.Add(result);
         await run;
+        await progress.Confirm();
         return results;
     }
 
-    // The rows of a result's files: gzip-compressed JSON arrays, as they go into the run archive.
-    private static string Rows(QueryResult result) =>
-        new JArray(result.Paths.Where(x => x.DataType != IngestionDataType.Deleted).SelectMany(x =>
+    // The rows of a result's files (gzip-compressed JSON arrays, as they go into the run archive), the deleted ones
+    // only when asked for.
+    private static string Rows(QueryResult result, IngestionDataType? only = null) =>
+        new JArray(result.Paths.Where(x => only is null ? x.DataType != IngestionDataType.Deleted : x.DataType == only).SelectMany(x =>
         {
             using var reader = new StreamReader(new GZipStream(File.OpenRead(x.Path), CompressionMode.Decompress));
             return JArray.Parse(reader.ReadToEnd());
@@ -128,6 +132,28 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         var result = Assert.Single(results);
         Assert.Equal(("orders", IngestionDataType.Full, 1), (result.MessageType, result.Paths.Single().DataType, result.QueryStatistics.RowCount));
         Assert.Equal(rows, Rows(result));
+    }
+
+    [Fact]
+    public async Task PostgreSqlDiffRunsReportTheRowsAddedAndDeletedSinceTheLastConfirmedRun()
+    {
+        var (builder, schema) = await CreatePgTable();
+        var connection = new { Server = builder.Host, Port = builder.Port.ToString(), User = builder.Username, builder.Password, builder.Database };
+        var settings = new { Databases = new[] { builder.Database } };
+        (string, string) query = ("orders", $"SELECT id, name FROM {schema}.orders");
+
+        var first = Assert.Single(await Ingest("core_postgresql", connection, settings, _ => { }, "Diff", query));
+        await using (var change = new NpgsqlConnection(builder.ConnectionString))
+        {
+            await change.OpenAsync();
+            await using var command = new NpgsqlCommand($"DELETE FROM {schema}.orders; INSERT INTO {schema}.orders VALUES (2, 'Ben')", change);
+            await command.ExecuteNonQueryAsync();
+        }
+        var second = Assert.Single(await Ingest("core_postgresql", connection, settings, _ => { }, "Diff", query));
+
+        Assert.Equal("""[["1","Anna"]]""", Rows(first, IngestionDataType.Added));
+        Assert.Equal("""[["2","Ben"]]""", Rows(second, IngestionDataType.Added));
+        Assert.Equal("""[["1","Anna"]]""", Rows(second, IngestionDataType.Deleted));
     }
 
     [Theory]
@@ -222,7 +248,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
 
         var results = await Ingest("core_elasticsearch", new { Url = "https://203.0.113.10:9200", ApiKey = "k" },
             new { Databases = new[] { "orders" } },
-            services => services.AddSingleton<IRequestInvoker>(new HttpRequestInvoker((_, _) => handler)),
+            services => services.AddSingleton<IRequestInvoker>(new HttpRequestInvoker((_, _) => handler)), "Full",
             ("orders", "SELECT name, id WHERE id > 0"));
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
@@ -250,7 +276,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         });
 
         var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
-            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)),
+            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)), "Full",
             ("orders", "SELECT name, id FROM orders"));
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
