@@ -44,11 +44,12 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Action<IServiceCollection> services, string format, params (string Key, string Query)[] messageTypes)
     {
         var configPath = Path.Combine(_folder, "config.json");
+        // A message type named master_* carries the scanMasterOnly option.
         await File.WriteAllTextAsync(configPath, JsonConvert.SerializeObject(new
         {
             General = new { WorkingFolder = Path.Combine(_folder, "work"), ExtractOnly = true },
             DataSource = new { ProviderKey = providerKey, Uuid = _uuid, Format = format, Connection = connection, Settings = settings },
-            MessageTypes = messageTypes.Select(x => new { x.Key, x.Query }),
+            MessageTypes = messageTypes.Select(x => new { x.Key, x.Query, Options = x.Key.StartsWith("master") ? new Dictionary<string, object> { ["scanMasterOnly"] = true } : null }),
         }));
 
         using var host = IngestCommand.CreateHostBuilder(new IngestOptions { DataSourceConfigurationPath = configPath },
@@ -132,6 +133,20 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         var result = Assert.Single(results);
         Assert.Equal(("orders", IngestionDataType.Full, 1), (result.MessageType, result.Paths.Single().DataType, result.QueryStatistics.RowCount));
         Assert.Equal(rows, Rows(result));
+    }
+
+    [Fact]
+    public async Task PostgreSqlScanMasterOnlyQueriesRunOnceAndTheRestInEveryDatabase()
+    {
+        var builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TEST_PG_CONNECTION"));
+        var connection = new { Server = builder.Host, Port = builder.Port.ToString(), User = builder.Username, builder.Password, builder.Database };
+
+        var results = await Ingest("core_postgresql", connection, new { Databases = new[] { builder.Database, "postgres" } },
+            ("databases", "SELECT current_database()"), ("master_users", "SELECT 'once'"));
+
+        Assert.Equal(["master_users", "databases", "databases"], results.Select(x => x.MessageType));
+        Assert.Equal(["[[\"once\"]]", $"[[\"{builder.Database}\"]]", "[[\"postgres\"]]"], results.Select(x => Rows(x)));
+        Assert.Equal(3, results.SelectMany(x => x.Paths).Select(x => x.Path).Distinct().Count());
     }
 
     [Fact]
