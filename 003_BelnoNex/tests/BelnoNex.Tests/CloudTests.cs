@@ -1,0 +1,234 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using BelnoNex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Shared.Services;
+
+namespace BelnoNex.Tests;
+
+/// <summary>The ingestion-cloud stand-in (stubs/IngestionCloud), started on 127.0.0.1 for the tests.</summary>
+public sealed class CloudStandIn : IDisposable
+{
+    public const string ApiToken = "test-api-token";
+
+    private readonly Process _process;
+
+    public CloudStandIn()
+    {
+        DataFolder = Harness.NewFolder();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+
+        var bin = new DirectoryInfo(AppContext.BaseDirectory);
+        var root = bin;
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "IngestionCloud")))
+        {
+            root = root.Parent!;
+        }
+
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[]
+                 {
+                     Path.Combine(root.FullName, "stubs", "IngestionCloud", "bin", bin.Parent!.Name, bin.Name, "IngestionCloud.dll"),
+                     "--urls", Url, "--ApiToken", ApiToken, "--DataFolder", DataFolder
+                 })
+        {
+            start.ArgumentList.Add(arg);
+        }
+
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, _) => { };
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+
+        using var probe = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                probe.GetAsync(Url + "/packages/none").GetAwaiter().GetResult();
+                break;
+            }
+            catch (HttpRequestException) when (i < 100)
+            {
+                Thread.Sleep(100);
+            }
+        }
+    }
+
+    public string Url { get; }
+
+    public string DataFolder { get; }
+
+    public void DataSource(Guid uuid, object dataSource) =>
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(DataFolder, "data-sources")).FullName, uuid + ".json"),
+            JObject.FromObject(dataSource).ToString());
+
+    /// <summary>The JSON inputs the stand-in stored under <paramref name="kind"/> for a data source.</summary>
+    public List<(string Path, JObject Input)> Received(string kind, Guid uuid)
+    {
+        var folder = Path.Combine(DataFolder, kind);
+        return !Directory.Exists(folder)
+            ? []
+            : Directory.GetFiles(folder, "*.json")
+                .Select(p => (p, JObject.Parse(File.ReadAllText(p))))
+                .Where(x => string.Equals((string?)(x.Item2["DataSourceGuid"] ?? x.Item2["dataSourceGuid"]), uuid.ToString(), StringComparison.OrdinalIgnoreCase))
+                .OrderBy(x => x.p)
+                .ToList();
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+        _process.Dispose();
+    }
+}
+
+[Collection("program")]
+public sealed class CloudTests : IClassFixture<CloudStandIn>
+{
+    private static readonly object[] OrderQueries = [new { messageType = "orders", query = "{id}, {name}", processingOrder = 0 }];
+
+    private readonly CloudStandIn _cloud;
+
+    public CloudTests(CloudStandIn cloud)
+    {
+        _cloud = cloud;
+    }
+
+    /// <summary>
+    /// Every client of the program gets the SSRF-guarded handler, which refuses loopback; the stand-in
+    /// runs on loopback, so the test's own registration gives the two cloud clients a plain handler.
+    /// </summary>
+    private static void ReachLoopbackCloud(IServiceCollection services)
+    {
+        services.AddHttpClient<IIngestionCloudServiceClient, IngestionCloudServiceClient>()
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
+        services.AddHttpClient<IAccessTokenProvider, AccessTokenProvider>()
+            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
+    }
+
+    private JObject CloudConfig(string folder, Guid uuid, string data)
+    {
+        var config = Harness.CsvConfig(folder, uuid, data, extractOnly: false);
+        config["IngestionCloud"] = JObject.FromObject(new { UrlAddress = _cloud.Url, ApiToken = CloudStandIn.ApiToken });
+        config["MessageTypes"] = new JArray();
+        return config;
+    }
+
+    [Fact]
+    public async Task IngestTakesTheQueriesFromTheCloudAndSendsTheArchive()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        _cloud.DataSource(uuid, new { queries = OrderQueries });
+
+        Assert.Equal(0, await Harness.Ingest(Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"))), services: ReachLoopbackCloud));
+
+        var zip = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
+        Assert.True(File.Exists(zip + ".uploaded"));
+        Assert.Equal([["1", "a"]], Harness.Rows(zip, "#added"));
+        var (path, input) = Assert.Single(_cloud.Received("uploads", uuid));
+        Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(path[..^".input.json".Length]));
+        // The first diff run is flagged as a restart.
+        Assert.True((bool)input["restart"]!);
+    }
+
+    [Fact]
+    public async Task FailingExtractionIsReportedWithItsLogTail()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        _cloud.DataSource(uuid, new { queries = new[] { new { messageType = "orders", query = "{missing}", processingOrder = 0 } } });
+
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"))), services: ReachLoopbackCloud));
+
+        var (path, input) = Assert.Single(_cloud.Received("run-failed", uuid));
+        Assert.StartsWith("Extraction failed", (string?)input["Reason"]);
+        Assert.Contains("started - format", File.ReadAllText(Path.ChangeExtension(path, ".log")));
+        // A partial archive is not kept.
+        Assert.Empty(Harness.Zips(folder, "core_csv", uuid));
+    }
+
+    [Fact]
+    public async Task RestartAskedByTheCloudSeedsAgainAndFlagsTheUpload()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        _cloud.DataSource(uuid, new { queries = OrderQueries });
+        var config = Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a")));
+        Assert.Equal(0, await Harness.Ingest(config, services: ReachLoopbackCloud));
+        var first = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
+
+        _cloud.DataSource(uuid, new { queries = OrderQueries, restartRequestedAt = "2026-01-02T03:04:05.000Z" });
+        await Task.Delay(1100);
+        Assert.Equal(0, await Harness.Ingest(config, services: ReachLoopbackCloud));
+
+        // The data-source folder was set aside, so the first archive went with it and all rows are new again.
+        var second = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
+        Assert.NotEqual(first, second);
+        Assert.Equal([["1", "a"]], Harness.Rows(second, "#added"));
+        var input = _cloud.Received("uploads", uuid).Last().Input;
+        Assert.True((bool)input["restart"]!);
+        Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), (DateTime)input["restartRequestedAt"]!);
+    }
+
+    [Fact]
+    public void UploadSendsNothingForAMissingFile()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        var config = Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a")));
+
+        var (exitCode, output) = Harness.Run("upload", "-c", config, "-p", Path.Combine(folder, "missing.zip"));
+
+        Assert.Equal(1, exitCode);
+        Assert.Contains("File not found", output);
+        Assert.Empty(_cloud.Received("uploads", uuid));
+    }
+
+    [Fact]
+    public async Task CronScheduleRunsImmediatelyThenAgainUntilCancelled()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        var config = Harness.CsvConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"));
+        config["General"]!["Cron"] = "*/5 * * * *";
+        config["General"]!["RunImmediately"] = true;
+        var clock = new SteppingClock();
+
+        using var host = Harness.Build(Harness.Write(folder, config), services: s => s.AddSingleton<ITimeService>(clock));
+        await host.StartAsync();
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!Directory.Exists(Harness.DataSourceFolder(folder, "core_csv", uuid)) || Harness.Zips(folder, "core_csv", uuid).Length < 2)
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the schedule did not run twice");
+            await Task.Delay(50);
+        }
+
+        await host.StopAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal(0, Environment.ExitCode);
+    }
+
+    /// <summary>A clock that moves ten minutes on at every reading, so the schedule's waits are already over.</summary>
+    private sealed class SteppingClock : ITimeService
+    {
+        private DateTime _now = new(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        private DateTime Next() => _now = _now.AddMinutes(10);
+
+        public DateTime GetUtcNow() => Next();
+        public DateTimeOffset GetOffsetNow() => new(Next());
+        public DateTime GetNow() => Next();
+        public DateOnly GetUtcToday() => DateOnly.FromDateTime(Next());
+        public DateTime GetZoneTimeNow(string timeZone) => Next();
+        public DateTime ConvertFromUtcToZoneTime(DateTime utcTime, string timeZone) => utcTime;
+    }
+}
