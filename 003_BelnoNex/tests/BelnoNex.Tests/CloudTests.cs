@@ -158,6 +158,40 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
     }
 
     [Fact]
+    public async Task ProviderVersionMismatchAbortsBeforeExtracting()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        _cloud.DataSource(uuid, new { queries = OrderQueries, providerVersion = "2.0.0" });
+        var config = CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"));
+        config["General"]!["CheckProviderVersion"] = true;
+
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config), services: ReachLoopbackCloud));
+
+        var (_, input) = Assert.Single(_cloud.Received("run-failed", uuid));
+        Assert.StartsWith("Provider version mismatch: local 1.0.0", (string?)input["Reason"]);
+        Assert.False(Directory.Exists(Harness.DataSourceFolder(folder, "core_csv", uuid)));
+    }
+
+    [Fact]
+    public async Task ArchiveIsKeptWhenTheUploadFails()
+    {
+        var folder = Harness.NewFolder();
+        var uuid = Guid.NewGuid();
+        var config = CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"));
+        // The queries are in the config, so the upload is the first call, and the cloud refuses the token.
+        config["MessageTypes"] = JArray.FromObject(new[] { new { Key = "orders", Query = "{id}, {name}" } });
+        config["IngestionCloud"]!["ApiToken"] = "not-the-token";
+
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config), services: ReachLoopbackCloud));
+
+        var zip = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
+        Assert.Equal([["1", "a"]], Harness.Rows(zip, "#added"));
+        Assert.False(File.Exists(zip + ".uploaded"));
+        Assert.Empty(_cloud.Received("uploads", uuid));
+    }
+
+    [Fact]
     public async Task RestartAskedByTheCloudSeedsAgainAndFlagsTheUpload()
     {
         var folder = Harness.NewFolder();

@@ -120,4 +120,25 @@ public sealed class UpgradeTests : IClassFixture<CloudStandIn>
         Assert.Empty(Directory.GetFiles(install, "*.old*"));
         Assert.False(File.Exists(InstalledPackage.PathIn(install)));
     }
+
+    [Fact]
+    public void AsideFilesOfAnEarlierSwapStayWhileAnUpgradeIsInProgress()
+    {
+        var folder = Harness.NewFolder();
+        string[] aside = ["BelnoNex.dll.old", "BelnoNex.dll.old-20260101000000", "appsettings.json.failed-20260101000000"];
+        foreach (var name in aside)
+        {
+            File.WriteAllText(Path.Combine(folder, name), name);
+        }
+
+        File.WriteAllText(Path.Combine(folder, "BelnoNex.dll"), "current");
+        File.WriteAllText(UpgradeMarker.PathIn(folder), "{}");
+
+        OldFileCleaner.Run(folder, Log.Logger);
+        Assert.All(aside, name => Assert.True(File.Exists(Path.Combine(folder, name))));
+
+        File.Delete(UpgradeMarker.PathIn(folder));
+        OldFileCleaner.Run(folder, Log.Logger);
+        Assert.Equal(["BelnoNex.dll"], Directory.GetFiles(folder).Select(Path.GetFileName));
+    }
 }
