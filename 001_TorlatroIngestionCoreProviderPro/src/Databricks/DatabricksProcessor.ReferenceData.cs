@@ -232,7 +232,7 @@ public sealed partial class DatabricksProcessor
     // so the scan's statements do not spend their own timeout on the start.
     private async Task WarmUpWarehouse()
     {
-        var data = await SubmitAndPollAsync("SELECT 1", "INLINE", WarehouseStartupTimeout);
+        var data = await SubmitAndPollAsync("SELECT 1", "EXTERNAL_LINKS", WarehouseStartupTimeout);
         var state = data.SelectToken("status.state")?.ToString();
         if (state != "SUCCEEDED")
             throw new TimeoutException(

@@ -290,6 +290,26 @@ public sealed class HiveDatabricksTests : IDisposable
         Assert.Contains("\"warehouse_id\":\"wh1\"", query);
     }
 
+    [Fact]
+    public async Task Databricks_catalog_options_follow_page_tokens_and_refuse_a_repeated_one()
+    {
+        HttpResponseMessage Page(string? token, bool loop) => token switch
+        {
+            null => Json(new { catalogs = new[] { new { name = "sales", browse_only = true } }, next_page_token = "p2" }),
+            _ => Json(new { catalogs = new[] { new { name = "hr", browse_only = false } }, next_page_token = loop ? "p2" : "" }),
+        };
+        DatabricksProvider Provider(bool loop) => new(NullLoggerFactory.Instance,
+            new Clients(new Served((request, _) => Page(request.RequestUri!.Query.Contains("page_token=p2") ? "p2" : null, loop))),
+            new TimeService(), new DatabricksConnectionOptions { Hostname = "203.0.113.10", AuthMode = "pat", PersonalAccessToken = "dapi-test" },
+            new DatabricksSettings());
+
+        var options = await Provider(false).GetOptions("databricks.catalogs", new Dictionary<string, string>(), default);
+
+        Assert.Equal(["hr", "sales"], options.Select(o => o.Value));
+        Assert.Equal("true", options[1].Attributes!["browseOnly"]);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Provider(true).GetOptions("databricks.catalogs", new Dictionary<string, string>(), default));
+    }
+
     private static byte[] ArrowStream(string[] columns, string[] values)
     {
         var batch = new RecordBatch.Builder();
