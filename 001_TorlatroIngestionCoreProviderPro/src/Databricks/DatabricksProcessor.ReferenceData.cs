@@ -235,9 +235,9 @@ public sealed partial class DatabricksProcessor
         var data = await SubmitAndPollAsync("SELECT 1", "EXTERNAL_LINKS", WarehouseStartupTimeout);
         var state = data.SelectToken("status.state")?.ToString();
         if (state != "SUCCEEDED")
-            throw new TimeoutException(
-                $"SQL warehouse {_opts.WarehouseId} did not run SELECT 1 within {WarehouseStartupTimeout.TotalMinutes:0} min " +
-                $"(state={state}): {data.SelectToken("status.error.message")}");
+            throw new InvalidOperationException(
+                $"SQL warehouse {_opts.WarehouseId} did not run SELECT 1 (state={state}, start-up limit " +
+                $"{WarehouseStartupTimeout.TotalMinutes:0} min): {data.SelectToken("status.error.message")}");
     }
 
     private async Task<JObject> SubmitAndPollAsync(string sql, string disposition, TimeSpan? timeout = null)

@@ -290,6 +290,41 @@ public sealed class HiveDatabricksTests : IDisposable
         Assert.Contains("\"warehouse_id\":\"wh1\"", query);
     }
 
+    private static readonly string[] DatabricksPackage =
+    [
+        "catalog", "schema", "table", "view", "materialized_view", "metric_view", "column_table", "column_view",
+        "materialized_view_column", "volume", "function", "tag", "column_mask", "row_filter", "data_classification",
+        "constraint", "warehouse", "job", "pipeline", "table_lineage", "column_lineage", "fk_relation",
+    ];
+
+    [Fact]
+    public async Task Databricks_scan_warms_the_warehouse_then_saves_the_package_rows_and_the_metastore()
+    {
+        var handler = new Served((request, body) => request.RequestUri!.AbsolutePath switch
+        {
+            "/api/2.1/unity-catalog/metastore_summary" => Json(new { metastore_id = "m1", name = "prod" }),
+            "/api/2.0/sql/statements" when body.Contains("information_schema.catalogs") =>
+                Json(Statement("s1", ["catalog_name"], 1, "https://203.0.113.20/links/catalogs")),
+            "/api/2.0/sql/statements" when body.Contains("-- core_databricks_v2_table\"") =>
+                Json(Statement("s2", ["object_key", "name"], 1, "https://203.0.113.20/links/tables")),
+            "/api/2.0/sql/statements" => Json(new { statement_id = "s0", status = new { state = "SUCCEEDED" }, manifest = new { total_chunk_count = 0 } }),
+            "/links/catalogs" => Json(new[] { new[] { "main" } }),
+            "/links/tables" => Json(new[] { new[] { "t:main.sales.orders", "orders" } }),
+            _ => Json(new { }),
+        });
+        var provider = new DatabricksProvider(NullLoggerFactory.Instance, new Clients(handler), new TimeService(),
+            new DatabricksConnectionOptions { Hostname = "203.0.113.10", AuthMode = "pat", PersonalAccessToken = "dapi-test", WarehouseId = "wh1", WorkspaceId = "42" },
+            new DatabricksSettings());
+        provider.SetQueries(DatabricksPackage.Select(k => Query("core_databricks_v2_" + k, "SELECT * FROM x -- core_databricks_v2_" + k)).ToList());
+
+        var files = (await provider.FetchDataFromApis(_folder)).ToDictionary(f => f.MessageType, f => f.FilePath);
+
+        var statements = handler.Requests.Where(r => r.StartsWith("POST /api/2.0/sql/statements")).ToList();
+        Assert.Contains("\"statement\":\"SELECT 1\"", statements[0]);
+        Assert.Contains("orders", File.ReadAllText(files["core_databricks_v2_table"]));
+        Assert.Contains("mst:m1", File.ReadAllText(files["core_databricks_v2_metastore"]));
+    }
+
     [Fact]
     public async Task Databricks_catalog_options_follow_page_tokens_and_refuse_a_repeated_one()
     {
