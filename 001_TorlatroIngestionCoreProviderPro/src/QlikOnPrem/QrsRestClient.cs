@@ -7,6 +7,8 @@ using Torlatro.Ingestion.Shared;
 using Torlatro.Ingestion.Shared.Logging;
 using Torlatro.Ingestion.Shared.Security;
 
+using Microsoft.Extensions.Logging;
+
 using Newtonsoft.Json.Linq;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
@@ -70,6 +72,15 @@ public sealed class QrsRestClient : IDisposable
         _client.DefaultRequestHeaders.Accept.Add(
             new MediaTypeWithQualityHeaderValue("application/json"));
         _client.Timeout = ProviderHttpTimeouts.PerAttempt;
+    }
+
+    // Test seam: the requests go to the given handler; the address and headers are built as above.
+    internal QrsRestClient(ILoggerFactory loggerFactory, QlikSenseOnPremConnectionOptions options, HttpMessageHandler handler)
+        : this(loggerFactory, options)
+    {
+        _client.Dispose();
+        _client = new HttpClient(handler);
+        _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
     }
 
     private static string GenerateXrfKey() => RandomNumberGenerator.GetHexString(16);
