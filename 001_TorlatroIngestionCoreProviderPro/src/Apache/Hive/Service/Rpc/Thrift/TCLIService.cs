@@ -810,7 +810,7 @@ namespace Apache.Hive.Service.Rpc.Thrift
     /// The client side of the service: each call sends "Name" with its request as argument 1 and reads the
     /// reply's result (field 0), or the TApplicationException the server sent instead.
     /// </summary>
-    public class Client : TBaseClient, IDisposable
+    public class Client : TBaseClient
     {
       public Client(TProtocol protocol) : this(protocol, protocol)
       {
