@@ -1,4 +1,7 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -8,8 +11,11 @@ using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+using Torlatro.Ingestion.Core.Provider.Providers.Tableau;
+using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Fetcher;
 using Torlatro.Ingestion.Core.Provider.Providers.Visehub;
 using Torlatro.Ingestion.Shared.Logging;
+using Torlatro.Ingestion.Shared.Security;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -291,5 +297,161 @@ public sealed class BiProvidersTests : IDisposable
     public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()
     {
         await Assert.ThrowsAsync<VisehubScanException>(() => Visehub("[]").FetchDataFromApis(_dir));
+    }
+
+    /// <summary>
+    /// For code that builds its client from ProxyHttpClientFactory's shared direct-connection
+    /// handler: while it lives, connections to the given documentation-range host go to a loopback
+    /// port where a plain HTTP/1.1 loop hands each request to the served routes. Connections to any
+    /// other host keep the guarded behaviour.
+    /// </summary>
+    private sealed class LoopbackHost : IDisposable
+    {
+        private static readonly ConcurrentDictionary<string, SocketsHttpHandler> Handlers =
+            (ConcurrentDictionary<string, SocketsHttpHandler>)typeof(ProxyHttpClientFactory)
+                .GetField("Handlers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly HttpMessageInvoker _served;
+        private readonly string _key = $"http|||False|{ProxyHttpClientFactory.SendDefaultProxyCredentials}";
+        private readonly SocketsHttpHandler? _previous;
+
+        public LoopbackHost(string host, HttpMessageHandler served)
+        {
+            _served = new HttpMessageInvoker(served);
+            _listener.Start();
+            _ = AcceptAsync();
+            var port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            var guarded = SsrfGuardedHttpHandler.Guard(new SocketsHttpHandler()).ConnectCallback!;
+            Handlers.TryGetValue(_key, out _previous);
+            Handlers[_key] = new SocketsHttpHandler
+            {
+                UseCookies = false,
+                ConnectCallback = async (context, ct) =>
+                {
+                    if (context.DnsEndPoint.Host != host) return await guarded(context, ct);
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, ct);
+                    return new NetworkStream(socket, ownsSocket: true);
+                },
+            };
+        }
+
+        public void Dispose()
+        {
+            if (_previous is null) Handlers.TryRemove(_key, out _);
+            else Handlers[_key] = _previous;
+            _listener.Stop();
+        }
+
+        private async Task AcceptAsync()
+        {
+            while (true)
+            {
+                TcpClient connection;
+                try { connection = await _listener.AcceptTcpClientAsync(); }
+                catch (Exception) { return; }
+                _ = ServeAsync(connection);
+            }
+        }
+
+        private async Task ServeAsync(TcpClient connection)
+        {
+            using var _ = connection;
+            var stream = connection.GetStream();
+            while (await ReadHeadAsync(stream) is { } head)
+            {
+                var lines = head.Split("\r\n");
+                var start = lines[0].Split(' ');
+                var headers = lines.Skip(1).Where(l => l.Contains(':'))
+                    .ToDictionary(l => l[..l.IndexOf(':')].Trim(), l => l[(l.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                var request = new HttpRequestMessage(new HttpMethod(start[0]), $"http://{headers["Host"]}{start[1]}");
+                if (headers.TryGetValue("Content-Length", out var length))
+                {
+                    var body = new byte[int.Parse(length)];
+                    await stream.ReadExactlyAsync(body);
+                    request.Content = new ByteArrayContent(body);
+                }
+
+                using var response = await _served.SendAsync(request, CancellationToken.None);
+                var content = await response.Content.ReadAsByteArrayAsync();
+                var status = $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\n\r\n";
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(status));
+                await stream.WriteAsync(content);
+            }
+        }
+
+        private static async Task<string?> ReadHeadAsync(Stream stream)
+        {
+            var head = new List<byte>();
+            var one = new byte[1];
+            while (!(head.Count >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n'))
+            {
+                if (await stream.ReadAsync(one) == 0) return null;
+                head.Add(one[0]);
+            }
+            return Encoding.ASCII.GetString(head.ToArray(), 0, head.Count - 4);
+        }
+    }
+
+    private static string Page(string connection, string nodes, bool more = false, string? cursor = null) =>
+        new JObject
+        {
+            ["data"] = new JObject
+            {
+                [connection] = new JObject
+                {
+                    ["nodes"] = JArray.Parse(nodes),
+                    ["pageInfo"] = new JObject { ["hasNextPage"] = more, ["endCursor"] = cursor },
+                },
+            },
+        }.ToString();
+
+    [Fact]
+    public async Task Tableau_signs_in_reads_rest_and_graphql_pages_and_writes_processed_entities()
+    {
+        var noMore = """{"hasNextPage":false}""";
+        var served = new Served((key, body) => key switch
+        {
+            "POST 203.0.113.50/api/3.8/auth/signin" => """{"credentials":{"site":{"id":"site-1"},"token":"tok-1","user":{"id":"user-1"}}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/projects?fields=_default_" =>
+                """{"pagination":{"pageNumber":"1","pageSize":"100","totalAvailable":"2"},"projects":{"project":[{"id":"p1","name":"Finance"},{"id":"p2","name":"Scratch"}]}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/workbooks?fields=_default_" =>
+                """{"pagination":{"pageNumber":"1","pageSize":"100","totalAvailable":"2"},"workbooks":{"workbook":[{"id":"wb1","name":"Sales","size":"3","project":{"id":"p1"}},{"id":"wb2","name":"Tmp","size":"1","project":{"id":"p2"}}]}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/datasources?fields=_default_" => """{"datasources":{"datasource":[]}}""",
+            "POST 203.0.113.50/api/metadata/graphql" => body switch
+            {
+                _ when body!.Contains("query users(") && body.Contains("\"Cursor\":\"u-2\"") =>
+                    Page("tableauUsersConnection", """[{"id":"u2","luid":"ul2","email":"b@example.org"}]"""),
+                _ when body.Contains("query users(") =>
+                    Page("tableauUsersConnection", """[{"id":"u1","luid":"ul1","email":"a@example.org"}]""", more: true, cursor: "u-2"),
+                _ when body.Contains("query databases(") =>
+                    Page("databasesConnection", """[{"id":"db1","luid":"dbl1","name":"warehouse","connectionType":"postgres"}]"""),
+                _ when body.Contains("query tables(") => Page("tablesConnection",
+                    $$$"""[{"__typename":"DatabaseTable","id":"t1","name":"orders","luid":"tl1","schema":"public","database":{"id":"db1"},"columnsConnection":{"nodes":[{"id":"c1","name":"amount","table":{"id":"t1"}}],"pageInfo":{{{noMore}}}}}]"""),
+                _ when body.Contains("query datasources(") => Page("datasourcesConnection",
+                    $$$"""[{"id":"ds1","name":"Orders","workbook":{"luid":"wb1"},"fieldsConnection":{"nodes":[{"__typename":"ColumnField","id":"f1","name":"Amount","datasource":{"id":"ds1","workbook":{"luid":"wb1"}},"upstreamColumnsConnection":{"nodes":[{"id":"c1"}]}}],"pageInfo":{{{noMore}}}}}]"""),
+                _ when body.Contains("query dashboards(") => Page("dashboardsConnection",
+                    """[{"id":"d1","luid":"dl1","name":"Overview","workbook":{"luid":"wb1"},"sheets":[{"id":"s1"}]}]"""),
+                _ when body.Contains("query worksheets(") => Page("sheetsConnection",
+                    $$$"""[{"id":"s1","luid":"sl1","name":"Trend","workbook":{"luid":"wb1"},"sheetFieldInstancesConnection":{"nodes":[{"id":"f1"}],"pageInfo":{{{noMore}}}}}]"""),
+                _ => null,
+            },
+            _ => null,
+        });
+        using var host = new LoopbackHost("203.0.113.50", served);
+        var provider = new TableauProvider(NullLoggerFactory.Instance,
+            new TableauConnectionOptions { Host = "http://203.0.113.50", SiteName = "acme", TokenName = "pat", TokenSecret = "secret" },
+            new TableauProviderSettings { IgnoredProjects = ["Scr*"] }, new EmptyIngestionLogger());
+
+        var files = await provider.FetchDataFromApis(_dir);
+        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+
+        Assert.Equal(["u.u1", "u.u2"], output["user"].Select(r => (string?)r[0]));
+        Assert.Equal("wb.wb1", output["core_tableau_workbook"].Single()[0]);
+        Assert.Equal("ws.s1", output["core_tableau_worksheet"].Single()[0]);
+        Assert.Equal("d.d1", output["core_tableau_dashboard"].Single()[0]);
+        Assert.Contains(output["core_tableau_embedded_datasource_table_datafield"], r => r.ToString().Contains("orders"));
+        Assert.NotEmpty(output["core_tableau_relations"]);
     }
 }
