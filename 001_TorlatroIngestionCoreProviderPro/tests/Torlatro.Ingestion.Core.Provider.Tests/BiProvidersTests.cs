@@ -1,12 +1,16 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.Security;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
@@ -16,6 +20,7 @@ using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Fetcher;
 using Torlatro.Ingestion.Core.Provider.Providers.Visehub;
 using Torlatro.Ingestion.Shared.Logging;
 using Torlatro.Ingestion.Shared.Security;
+using Torlatro.Ingestion.Shared.Services;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -27,7 +32,7 @@ public sealed class BiProvidersTests : IDisposable
 
     /// <summary>
     /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body,
-    /// and returns the JSON to send (null answers 404).
+    /// and returns the JSON to send (null answers 404). Requests keeps each request with its body.
     /// </summary>
     private sealed class Served(Func<string, string?, string?> route) : HttpMessageHandler
     {
@@ -37,7 +42,7 @@ public sealed class BiProvidersTests : IDisposable
         {
             var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
             var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
-            lock (Requests) Requests.Add(key);
+            lock (Requests) Requests.Add(body is null ? key : key + " " + body);
             var json = route(key, body);
             return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
             {
@@ -300,10 +305,11 @@ public sealed class BiProvidersTests : IDisposable
     }
 
     /// <summary>
-    /// For code that builds its client from ProxyHttpClientFactory's shared direct-connection
-    /// handler: while it lives, connections to the given documentation-range host go to a loopback
-    /// port where a plain HTTP/1.1 loop hands each request to the served routes. Connections to any
-    /// other host keep the guarded behaviour.
+    /// For code that builds its client from ProxyHttpClientFactory's shared handlers (the direct one,
+    /// or the one of a proxy that only the test names): while it lives, connections to the given
+    /// hosts go to a loopback port where an HTTP/1.1 loop hands each request to the served routes.
+    /// https is answered with a certificate made here, which only these connections accept.
+    /// Connections to any other host keep the guarded behaviour.
     /// </summary>
     private sealed class LoopbackHost : IDisposable
     {
@@ -313,11 +319,13 @@ public sealed class BiProvidersTests : IDisposable
 
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
         private readonly HttpMessageInvoker _served;
-        private readonly string _key = $"http|||False|{ProxyHttpClientFactory.SendDefaultProxyCredentials}";
+        private static readonly X509Certificate2 Certificate = MakeCertificate();
+        private readonly string _key;
         private readonly SocketsHttpHandler? _previous;
 
-        public LoopbackHost(string host, HttpMessageHandler served)
+        public LoopbackHost(HttpMessageHandler served, string? proxyHost, string? proxyPort, params string[] hosts)
         {
+            _key = $"http|{proxyHost}|{proxyPort}|False|{ProxyHttpClientFactory.SendDefaultProxyCredentials}";
             _served = new HttpMessageInvoker(served);
             _listener.Start();
             _ = AcceptAsync();
@@ -327,9 +335,14 @@ public sealed class BiProvidersTests : IDisposable
             Handlers[_key] = new SocketsHttpHandler
             {
                 UseCookies = false,
+                SslOptions = new SslClientAuthenticationOptions
+                {
+                    RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
+                        errors == SslPolicyErrors.None || certificate?.GetCertHashString() == Certificate.GetCertHashString(),
+                },
                 ConnectCallback = async (context, ct) =>
                 {
-                    if (context.DnsEndPoint.Host != host) return await guarded(context, ct);
+                    if (!hosts.Contains(context.DnsEndPoint.Host)) return await guarded(context, ct);
                     var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
                     await socket.ConnectAsync(IPAddress.Loopback, port, ct);
                     return new NetworkStream(socket, ownsSocket: true);
@@ -355,10 +368,26 @@ public sealed class BiProvidersTests : IDisposable
             }
         }
 
+        private static X509Certificate2 MakeCertificate()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=loopback-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+        }
+
         private async Task ServeAsync(TcpClient connection)
         {
             using var _ = connection;
-            var stream = connection.GetStream();
+            Stream stream = connection.GetStream();
+            var first = new byte[1];
+            // A TLS handshake starts with 0x16.
+            if (await connection.Client.ReceiveAsync(first, SocketFlags.Peek) == 1 && first[0] == 0x16)
+            {
+                var tls = new SslStream(stream);
+                await tls.AuthenticateAsServerAsync(Certificate);
+                stream = tls;
+            }
             while (await ReadHeadAsync(stream) is { } head)
             {
                 var lines = head.Split("\r\n");
@@ -439,7 +468,7 @@ public sealed class BiProvidersTests : IDisposable
             },
             _ => null,
         });
-        using var host = new LoopbackHost("203.0.113.50", served);
+        using var host = new LoopbackHost(served, null, null, "203.0.113.50");
         var provider = new TableauProvider(NullLoggerFactory.Instance,
             new TableauConnectionOptions { Host = "http://203.0.113.50", SiteName = "acme", TokenName = "pat", TokenSecret = "secret" },
             new TableauProviderSettings { IgnoredProjects = ["Scr*"] }, new EmptyIngestionLogger());
@@ -453,5 +482,59 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Equal("d.d1", output["core_tableau_dashboard"].Single()[0]);
         Assert.Contains(output["core_tableau_embedded_datasource_table_datafield"], r => r.ToString().Contains("orders"));
         Assert.NotEmpty(output["core_tableau_relations"]);
+    }
+
+    private sealed class ProxyClients(HttpMessageHandler handler) : IProxyHttpClientFactory
+    {
+        public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
+
+        public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
+    }
+
+    private const string SalesId = "11111111-0000-0000-0000-000000000001";
+    private const string ArchiveId = "11111111-0000-0000-0000-000000000002";
+    private const string ReportId = "22222222-0000-0000-0000-000000000001";
+
+    /// <summary>The Power BI admin API with two workspaces, Sales (one report, one dataset) and Archive.</summary>
+    private static string? PowerBiAdmin(string key) => key switch
+    {
+        _ when key.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/groups?") =>
+            $$$"""{"value":[{"id":"{{{SalesId}}}","name":"Sales","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[{"id":"{{{ReportId}}}","name":"Revenue","datasetId":"ds1"}],"dashboards":[],"datasets":[{"id":"ds1","name":"Orders"}],"dataflows":[],"workbooks":[]},{"id":"{{{ArchiveId}}}","name":"Archive","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[],"dashboards":[],"datasets":[],"dataflows":[],"workbooks":[]}]}""",
+        _ when key == $"GET api.powerbi.com/v1.0/myorg/admin/reports/{ReportId}/pages" => """{"value":[{"name":"ReportSection","displayName":"Overview"}]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/datasets/ds1/refreshSchedule" => """{"days":["Monday"],"enabled":true}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id":"{{SalesId}}"},{"id":"{{ArchiveId}}"}]""",
+        _ when key.StartsWith("POST api.powerbi.com/v1.0/myorg/admin/workspaces/getInfo") => """{"id":"scan-1","status":"NotStarted"}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanStatus/scan-1" => """{"id":"scan-1","status":"Succeeded"}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1" =>
+            $$"""{"workspaces":[{"id":"{{SalesId}}","name":"Sales","reports":[{"id":"{{ReportId}}","name":"Revenue"}],"datasets":[{"id":"ds1","name":"Orders","tables":[{"name":"orders"}]}]}]}""",
+        _ when key.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/apps?") => """{"value":[{"id":"33333333-0000-0000-0000-000000000001","name":"Sales App"}]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/apps/33333333-0000-0000-0000-000000000001/users" => """{"value":[]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/gateways" => """{"value":[]}""",
+        _ => null,
+    };
+
+    [Fact]
+    public async Task PowerBi_scan_result_joins_groups_scanner_apps_and_gateways_for_the_filtered_workspaces()
+    {
+        var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key));
+        using var signIn = new LoopbackHost(served, "proxy.test", "3128", "login.microsoftonline.com");
+        var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new PowerBiProviderConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3128" },
+            new PowerBiSettings { WorkspaceFilterExpression = "Sal%" }, new TimeService());
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchData()) results.Add(result);
+
+        var (type, scan) = Assert.Single(results);
+        Assert.Equal("core_power_bi_scan_result", type);
+        var workspace = Assert.Single(scan["workspaces"]!);
+        Assert.Equal("Sales", (string?)workspace["name"]);
+        Assert.Equal("Overview", (string?)workspace["reports"]![0]!["pages"]![0]!["displayName"]);
+        Assert.Contains("orders", workspace["datasets"]!.ToString());
+        Assert.Equal("Sales App", (string?)scan["applications"]![0]!["name"]);
+        // Only the workspace the name filter keeps is sent to the scanner.
+        Assert.Contains(served.Requests, r => r.Contains("getInfo") && r.Contains(SalesId));
+        Assert.DoesNotContain(served.Requests, r => r.Contains("getInfo") && r.Contains(ArchiveId));
     }
 }
