@@ -12,6 +12,7 @@ using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
 using Torlatro.Ingestion.Core.Provider.Providers.PowerBi;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
@@ -536,5 +537,42 @@ public sealed class BiProvidersTests : IDisposable
         // Only the workspace the name filter keeps is sent to the scanner.
         Assert.Contains(served.Requests, r => r.Contains("getInfo") && r.Contains(SalesId));
         Assert.DoesNotContain(served.Requests, r => r.Contains("getInfo") && r.Contains(ArchiveId));
+    }
+
+    [Fact]
+    public async Task Fabric_scan_lists_items_and_workspaces_and_reads_the_content_and_definitions_of_accessible_ones()
+    {
+        var fabric = "api.fabric.microsoft.com/v1";
+        var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key) ?? (key switch
+        {
+            _ when key == $"GET {fabric}/admin/items" => $$"""{"itemEntities":[{"id":"it1","type":"Notebook","name":"Load","workspaceId":"{{SalesId}}"}]}""",
+            _ when key == $"GET {fabric}/admin/workspaces" =>
+                $$"""{"workspaces":[{"id":"{{SalesId}}","name":"Sales","type":"Workspace"},{"id":"{{ArchiveId}}","name":"Archive","type":"Workspace"}]}""",
+            _ when key == $"GET {fabric}/workspaces" => $$"""{"value":[{"id":"{{SalesId}}"}]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/folders" => """{"value":[]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/items" => """{"value":[{"id":"it1","type":"Notebook","displayName":"Load"}]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/notebooks" => """{"value":[{"id":"it1","displayName":"Load"}]}""",
+            _ when key == $"POST {fabric}/workspaces/{SalesId}/items/it1/getDefinition" =>
+                """{"definition":{"parts":[{"path":"notebook-content.py","payload":"cHJpbnQoMSk=","payloadType":"InlineBase64"}]}}""",
+            _ => null,
+        }));
+        using var hosts = new LoopbackHost(served, "proxy.test", "3129", "login.microsoftonline.com", "api.fabric.microsoft.com");
+        var provider = new MicrosoftFabricProvider(NullLogger<MicrosoftFabricProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new MicrosoftFabricAnalyticServerProvider(NullLogger<MicrosoftFabricAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new MicrosoftFabricConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3129" },
+            new MicrosoftFabricSettings(), new TimeService());
+
+        var results = new List<(string Type, JToken Result)>();
+        await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
+
+        Assert.Equal(
+            ["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "core_microsoft_fabric_api_workspace_content"],
+            results.Select(r => r.Type));
+        Assert.Equal(2, results[2].Result.Count());
+        // Only the workspace the service principal can open has its content read.
+        var content = results[3].Result;
+        Assert.Equal(SalesId, (string?)content["id"]);
+        Assert.Equal("Load", (string?)content["notebooks"]![0]!["displayName"]);
+        Assert.Contains("print(1)", content["items"]![0]!["definition"]!.ToString());
     }
 }
