@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.AzureDataFactory;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
 using Torlatro.Ingestion.Core.Provider.Providers.PowerBi;
@@ -574,5 +575,77 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Equal(SalesId, (string?)content["id"]);
         Assert.Equal("Load", (string?)content["notebooks"]![0]!["displayName"]);
         Assert.Contains("print(1)", content["items"]![0]!["definition"]!.ToString());
+    }
+
+    /// <summary>
+    /// The Data Factory provider takes its token from the public sign-in service through a client
+    /// of its own that nothing can hand over, so this test starts behind the token: it drives the
+    /// factory listing and the per-factory reads the provider runs with its authorised client.
+    /// </summary>
+    [Fact]
+    public async Task DataFactory_lists_the_configured_factories_and_reads_their_pipelines_and_runs()
+    {
+        var factories = "management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories?api-version=2018-06-01";
+        var adf1 = "management.azure.com/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1";
+        var served = new Served((key, body) => key switch
+        {
+            _ when key == $"GET {factories}" =>
+                $$"""{"value":[{"name":"adf2","id":"/subscriptions/sub-1/resourceGroups/rg2/providers/Microsoft.DataFactory/factories/adf2"}],"nextLink":"https://{{factories}}&page=2"}""",
+            _ when key == $"GET {factories}&page=2" =>
+                """{"value":[{"name":"adf1","id":"/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1"}]}""",
+            _ when key == $"GET {adf1}/pipelines?api-version=2018-06-01" => """{"value":[{"name":"copy-orders"}]}""",
+            _ when key == $"POST {adf1}/queryPipelineRuns?api-version=2018-06-01" => body!.Contains("\"continuationToken\":\"c2\"")
+                ? """{"value":[{"runId":"r2"}]}"""
+                : """{"value":[{"runId":"r1"}],"continuationToken":"c2"}""",
+            _ when key.StartsWith($"GET {adf1}/") || key.StartsWith($"POST {adf1}/") => """{"value":[]}""",
+            _ => null,
+        });
+        var provider = new AzureDataFactoryProvider(
+            new AzureDataFactoryConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1", SubscriptionId = "sub-1" },
+            new AzureDataFactorySettings { Factories = [new AzureDataFactorySetting { Factory = "adf1" }] },
+            NullLogger<AzureDataFactoryProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served), new TimeService());
+        const BindingFlags privateMember = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(AzureDataFactoryProvider).GetField("_ingestionStartTime", privateMember)!.SetValue(provider, DateTime.UtcNow);
+        async Task<object?> Call(string method, params object[] arguments)
+        {
+            var task = (Task)typeof(AzureDataFactoryProvider).GetMethod(method, privateMember)!.Invoke(provider, arguments)!;
+            await task;
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+        using var client = new HttpClient(served);
+
+        var listed = ((System.Collections.IEnumerable)(await Call("GetFactories", client))!).Cast<object>().ToList();
+        var factory = Assert.Single(listed);
+        await Call("ProcessFactory", factory, client);
+
+        var json = JObject.FromObject(factory);
+        Assert.Equal("adf1", (string?)json["Name"]);
+        Assert.Equal("copy-orders", (string?)json["Pipelines"]![0]!["name"]);
+        Assert.Equal(["r1", "r2"], json["PipelineRuns"]!.Select(r => (string?)r["runId"]));
+    }
+
+    [Fact]
+    public async Task Fabric_listing_stops_when_the_server_sends_the_same_continuation_again()
+    {
+        var served = new Served((key, _) => key.StartsWith("GET api.fabric.microsoft.com/v1/workspaces")
+            ? """{"value":[{"id":"w1"}],"continuationToken":"same"}"""
+            : null);
+        var log = new ProviderIngestionLog(new EmptyIngestionLogger(), NullLogger.Instance, "Microsoft Fabric");
+
+        await Assert.ThrowsAsync<PaginationStoppedException>(() => MicrosoftFabricApiHelper.FetchArrayAsync(
+            new HttpClient(served), "https://api.fabric.microsoft.com/v1/workspaces", ["value"], NullLogger.Instance, log));
+        Assert.Equal(2, served.Requests.Count);
+    }
+
+    [Fact]
+    public async Task PowerBi_refuses_included_workspaces_together_with_another_name_filter()
+    {
+        var served = new Served((_, _) => null);
+        var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new PowerBiProviderConnectionOptions(), new PowerBiSettings { IncludedWorkspaces = ["Sales"], WorkspaceFilterExpression = "S%" }, new TimeService());
+
+        await Assert.ThrowsAsync<ArgumentException>(async () => { await foreach (var _ in provider.FetchData()) { } });
+        Assert.Empty(served.Requests);
     }
 }
