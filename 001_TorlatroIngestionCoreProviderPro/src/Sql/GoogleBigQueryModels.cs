@@ -19,7 +19,7 @@ internal static class GoogleBigQueryModels
 
 	internal const int MaxNameLength = 200;
 
-	internal static object[]? ToRow(string scopeProject, string scopeDataset, Model model)
+	internal static object[]? ToRow(string scopeProject, string scopeDataset, Google.Apis.Bigquery.v2.Data.Model model)
 	{
 		var modelId = model.ModelReference?.ModelId;
 		if (string.IsNullOrEmpty(modelId))
