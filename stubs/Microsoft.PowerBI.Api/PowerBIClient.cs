@@ -24,10 +24,8 @@ public class PowerBIClientOptions : ClientOptions
         V2021_04_30_Preview = 2,
     }
 
+    // The one call made here has the same form in both service versions.
     public PowerBIClientOptions(ServiceVersion version = ServiceVersion.V2021_04_30_Preview)
     {
-        Version = version;
     }
-
-    public ServiceVersion Version { get; }
 }
