@@ -1,10 +1,28 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
+using System.Net.Security;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Providers.AzureDataFactory;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
+using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 using Torlatro.Ingestion.Core.Provider.Providers.SsasTabular;
+using Torlatro.Ingestion.Core.Provider.Providers.Tableau;
+using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Fetcher;
+using Torlatro.Ingestion.Core.Provider.Providers.Visehub;
+using Torlatro.Ingestion.Shared.Logging;
+using Torlatro.Ingestion.Shared.Security;
+using Torlatro.Ingestion.Shared.Services;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -16,7 +34,7 @@ public sealed class BiProvidersTests : IDisposable
 
     /// <summary>
     /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body,
-    /// and returns the JSON to send (null answers 404).
+    /// and returns the JSON to send (null answers 404). Requests keeps each request with its body.
     /// </summary>
     private sealed class Served(Func<string, string?, string?> route) : HttpMessageHandler
     {
@@ -26,7 +44,7 @@ public sealed class BiProvidersTests : IDisposable
         {
             var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(ct);
             var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
-            lock (Requests) Requests.Add(key);
+            lock (Requests) Requests.Add(body is null ? key : key + " " + body);
             var json = route(key, body);
             return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
             {
@@ -172,5 +190,462 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Contains("u1", membership);
         Assert.Contains("app-1", membership);
         Assert.Contains("Reporting", membership);
+    }
+
+    private static QlikRestConnector Qlik(Served served) =>
+        new(NullLoggerFactory.Instance, new QlikConnectionOptions { Host = "203.0.113.20", Token = "key-1" }, QlikProviderSettings.Default,
+            null, new EmptyIngestionLogger(), new HttpClient(served));
+
+    [Fact]
+    public async Task Qlik_lists_spaces_over_every_page()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            "GET 203.0.113.20/api/v1/spaces?" => """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"/api/v1/spaces?next=p2"}}}""",
+            "GET 203.0.113.20/api/v1/spaces?next=p2" => """{"data":[{"id":"s2","name":"Sales"}],"links":{}}""",
+            _ => null,
+        });
+
+        var spaces = await Qlik(served).GetSpaces();
+
+        Assert.Equal(["Finance", "Sales"], spaces.Select(x => x.Name));
+    }
+
+    [Fact]
+    public async Task Qlik_does_not_follow_a_next_page_on_another_host()
+    {
+        var served = new Served((key, _) => key.StartsWith("GET 203.0.113.20/api/v1/spaces")
+            ? """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"https://198.51.100.7/api/v1/spaces?next=p2"}}}"""
+            : null);
+
+        await Assert.ThrowsAsync<PaginationStoppedException>(() => Qlik(served).GetSpaces());
+        Assert.DoesNotContain(served.Requests, r => r.Contains("198.51.100.7"));
+    }
+
+    private sealed class Clients(HttpMessageHandler handler) : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new(handler, false);
+    }
+
+    /// <summary>A Metabase with one database, one collection, one dashboard and two questions; card 7 is verified.</summary>
+    private static Served MetabaseServer() => new((key, _) => key switch
+    {
+        _ when key.StartsWith("GET 203.0.113.30/api/search?verified=true") => """{"data":[{"id":7,"model":"card"}],"total":1}""",
+        "GET 203.0.113.30/api/database" => """{"data":[{"id":1,"name":"Warehouse"}]}""",
+        "GET 203.0.113.30/api/database/1/metadata" =>
+            """{"id":1,"name":"Warehouse","engine":"postgres","tables":[{"id":10,"name":"orders","schema":"public","fields":[{"id":100,"name":"amount","base_type":"type/Decimal"}]}]}""",
+        "GET 203.0.113.30/api/collection" => """[{"id":5,"name":"Finance","location":"/"}]""",
+        "GET 203.0.113.30/api/dashboard" => """[{"id":3,"name":"Board","collection_id":5}]""",
+        "GET 203.0.113.30/api/dashboard/3" => """{"id":3,"name":"Board","collection_id":5,"dashcards":[{"id":30,"card_id":7,"card":{"id":7}}]}""",
+        "GET 203.0.113.30/api/card" =>
+            """[{"id":7,"name":"Revenue","type":"question","collection_id":5,"database_id":1,"table_id":10},{"id":8,"name":"Draft","type":"question","collection_id":5,"database_id":1}]""",
+        _ => "[]",
+    });
+
+    private async Task<Dictionary<string, JArray>> Metabase(MetabaseSettings settings)
+    {
+        var provider = new MetabaseProvider(NullLoggerFactory.Instance, new Clients(MetabaseServer()),
+            new MetabaseConnectionOptions { Hostname = "http://203.0.113.30", ApiKey = "key-1" }, settings);
+        var files = await provider.FetchDataFromApis(_dir);
+        return files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+    }
+
+    [Fact]
+    public async Task Metabase_writes_the_catalogue_it_is_served()
+    {
+        var output = await Metabase(MetabaseSettings.Default);
+
+        Assert.Equal("database|1", output["core_metabase_database"].Single()[0]);
+        Assert.Equal("table|10", output["core_metabase_table"].Single()[0]);
+        Assert.Equal("field|100", output["core_metabase_field"].Single()[0]);
+        Assert.Equal("dashboard|3", output["core_metabase_dashboard"].Single()[0]);
+        Assert.Equal(["collection_card|7", "collection_card|8"], output["core_metabase_collection_card"].Select(r => (string?)r[0]));
+        Assert.Contains(output["core_metabase_relation"], r => (string?)r[0] == "collection_card|7" && (string?)r[2] == "table|10");
+    }
+
+    [Fact]
+    public async Task Metabase_keeps_only_verified_questions_when_asked()
+    {
+        var output = await Metabase(new MetabaseSettings { OnlyVerifiedQuestions = true });
+
+        Assert.Equal("collection_card|7", output["core_metabase_collection_card"].Single()[0]);
+    }
+
+    /// <summary>A DMW site "main" with one client, the given visible SAP objects and no validations yet.</summary>
+    private static VisehubProvider Visehub(string sapObjects) => new(NullLoggerFactory.Instance, new Clients(new Served((key, _) => key switch
+        {
+            "POST 203.0.113.40/cas/token" => """{"access_token":"token-1","expires_in":300}""",
+            "GET 203.0.113.40/main/api/reports/sites/" => """[{"id":1,"domain":"main","name":"Main site","system":"S4"}]""",
+            "GET 203.0.113.40/main/api/reports/clients/" => """[{"id":9,"name":"Acme"}]""",
+            "GET 203.0.113.40/main/api/manager/sap_object_list/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/object_list/sap_object/" => sapObjects,
+            "GET 203.0.113.40/main/api/reports/scorecard/" => """{"objects":[],"meta":{"total_count":0}}""",
+            "GET 203.0.113.40/main/api/reports/validation_rules/catalog/" => """{"rules":[],"total":0}""",
+            "GET 203.0.113.40/main/api/reports/progress/" => """{"x_axis":[1700000000],"y_axis":[{"sap_object":11,"number_invalid_rows":[4]}]}""",
+            _ when key.StartsWith("GET 203.0.113.40/main/api/") => "[]",
+            _ => null,
+        })),
+        new VisehubConnectionOptions { Host = "http://203.0.113.40", ApiKey = "refresh-1" }, new VisehubSettings());
+
+    [Fact]
+    public async Task Visehub_writes_the_site_and_its_sap_objects()
+    {
+        var files = await Visehub("""[{"id":11,"name":"Material"},{"id":12,"name":"Customer"}]""").FetchDataFromApis(_dir);
+        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+
+        Assert.Equal("site:main", output["core_visehub_dmw_site"].Single()[0]);
+        var objects = output["core_visehub_dmw_sap_object"];
+        Assert.Equal(["sapobj:main|11", "sapobj:main|12"], objects.Select(r => (string?)r[0]));
+        // The invalid-row trend of the progress report lands on its SAP object.
+        Assert.Contains("2023-11-14", objects[0].ToString());
+    }
+
+    [Fact]
+    public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()
+    {
+        await Assert.ThrowsAsync<VisehubScanException>(() => Visehub("[]").FetchDataFromApis(_dir));
+    }
+
+    /// <summary>
+    /// For code that builds its client from ProxyHttpClientFactory's shared handlers (the direct one,
+    /// or the one of a proxy that only the test names): while it lives, connections to the given
+    /// hosts go to a loopback port where an HTTP/1.1 loop hands each request to the served routes.
+    /// https is answered with a certificate made here, which only these connections accept.
+    /// Connections to any other host keep the guarded behaviour.
+    /// </summary>
+    private sealed class LoopbackHost : IDisposable
+    {
+        private static readonly ConcurrentDictionary<string, SocketsHttpHandler> Handlers =
+            (ConcurrentDictionary<string, SocketsHttpHandler>)typeof(ProxyHttpClientFactory)
+                .GetField("Handlers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly HttpMessageInvoker _served;
+        private static readonly X509Certificate2 Certificate = MakeCertificate();
+        private readonly string _key;
+        private readonly SocketsHttpHandler? _previous;
+
+        public LoopbackHost(HttpMessageHandler served, string? proxyHost, string? proxyPort, params string[] hosts)
+        {
+            _key = $"http|{proxyHost}|{proxyPort}|False|{ProxyHttpClientFactory.SendDefaultProxyCredentials}";
+            _served = new HttpMessageInvoker(served);
+            _listener.Start();
+            _ = AcceptAsync();
+            var port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            var guarded = SsrfGuardedHttpHandler.Guard(new SocketsHttpHandler()).ConnectCallback!;
+            Handlers.TryGetValue(_key, out _previous);
+            Handlers[_key] = new SocketsHttpHandler
+            {
+                UseCookies = false,
+                SslOptions = new SslClientAuthenticationOptions
+                {
+                    RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
+                        errors == SslPolicyErrors.None || certificate?.GetCertHashString() == Certificate.GetCertHashString(),
+                },
+                ConnectCallback = async (context, ct) =>
+                {
+                    if (!hosts.Contains(context.DnsEndPoint.Host)) return await guarded(context, ct);
+                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(IPAddress.Loopback, port, ct);
+                    return new NetworkStream(socket, ownsSocket: true);
+                },
+            };
+        }
+
+        public void Dispose()
+        {
+            if (_previous is null) Handlers.TryRemove(_key, out _);
+            else Handlers[_key] = _previous;
+            _listener.Stop();
+        }
+
+        private async Task AcceptAsync()
+        {
+            while (true)
+            {
+                TcpClient connection;
+                try { connection = await _listener.AcceptTcpClientAsync(); }
+                catch (Exception) { return; }
+                _ = ServeAsync(connection);
+            }
+        }
+
+        private static X509Certificate2 MakeCertificate()
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=loopback-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+        }
+
+        private async Task ServeAsync(TcpClient connection)
+        {
+            using var _ = connection;
+            Stream stream = connection.GetStream();
+            var first = new byte[1];
+            // A TLS handshake starts with 0x16.
+            if (await connection.Client.ReceiveAsync(first, SocketFlags.Peek) == 1 && first[0] == 0x16)
+            {
+                var tls = new SslStream(stream);
+                await tls.AuthenticateAsServerAsync(Certificate);
+                stream = tls;
+            }
+            while (await ReadHeadAsync(stream) is { } head)
+            {
+                var lines = head.Split("\r\n");
+                var start = lines[0].Split(' ');
+                var headers = lines.Skip(1).Where(l => l.Contains(':'))
+                    .ToDictionary(l => l[..l.IndexOf(':')].Trim(), l => l[(l.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
+                var request = new HttpRequestMessage(new HttpMethod(start[0]), $"http://{headers["Host"]}{start[1]}");
+                if (headers.TryGetValue("Content-Length", out var length))
+                {
+                    var body = new byte[int.Parse(length)];
+                    await stream.ReadExactlyAsync(body);
+                    request.Content = new ByteArrayContent(body);
+                }
+
+                using var response = await _served.SendAsync(request, CancellationToken.None);
+                var content = await response.Content.ReadAsByteArrayAsync();
+                var status = $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\n\r\n";
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(status));
+                await stream.WriteAsync(content);
+            }
+        }
+
+        private static async Task<string?> ReadHeadAsync(Stream stream)
+        {
+            var head = new List<byte>();
+            var one = new byte[1];
+            while (!(head.Count >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n'))
+            {
+                if (await stream.ReadAsync(one) == 0) return null;
+                head.Add(one[0]);
+            }
+            return Encoding.ASCII.GetString(head.ToArray(), 0, head.Count - 4);
+        }
+    }
+
+    private static string Page(string connection, string nodes, bool more = false, string? cursor = null) =>
+        new JObject
+        {
+            ["data"] = new JObject
+            {
+                [connection] = new JObject
+                {
+                    ["nodes"] = JArray.Parse(nodes),
+                    ["pageInfo"] = new JObject { ["hasNextPage"] = more, ["endCursor"] = cursor },
+                },
+            },
+        }.ToString();
+
+    [Fact]
+    public async Task Tableau_signs_in_reads_rest_and_graphql_pages_and_writes_processed_entities()
+    {
+        var noMore = """{"hasNextPage":false}""";
+        var served = new Served((key, body) => key switch
+        {
+            "POST 203.0.113.50/api/3.8/auth/signin" => """{"credentials":{"site":{"id":"site-1"},"token":"tok-1","user":{"id":"user-1"}}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/projects?fields=_default_" =>
+                """{"pagination":{"pageNumber":"1","pageSize":"100","totalAvailable":"2"},"projects":{"project":[{"id":"p1","name":"Finance"},{"id":"p2","name":"Scratch"}]}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/workbooks?fields=_default_" =>
+                """{"pagination":{"pageNumber":"1","pageSize":"100","totalAvailable":"2"},"workbooks":{"workbook":[{"id":"wb1","name":"Sales","size":"3","project":{"id":"p1"}},{"id":"wb2","name":"Tmp","size":"1","project":{"id":"p2"}}]}}""",
+            "GET 203.0.113.50/api/3.7/sites/site-1/datasources?fields=_default_" => """{"datasources":{"datasource":[]}}""",
+            "POST 203.0.113.50/api/metadata/graphql" => body switch
+            {
+                _ when body!.Contains("query users(") && body.Contains("\"Cursor\":\"u-2\"") =>
+                    Page("tableauUsersConnection", """[{"id":"u2","luid":"ul2","email":"b@example.org"}]"""),
+                _ when body.Contains("query users(") =>
+                    Page("tableauUsersConnection", """[{"id":"u1","luid":"ul1","email":"a@example.org"}]""", more: true, cursor: "u-2"),
+                _ when body.Contains("query databases(") =>
+                    Page("databasesConnection", """[{"id":"db1","luid":"dbl1","name":"warehouse","connectionType":"postgres"}]"""),
+                _ when body.Contains("query tables(") => Page("tablesConnection",
+                    $$$"""[{"__typename":"DatabaseTable","id":"t1","name":"orders","luid":"tl1","schema":"public","database":{"id":"db1"},"columnsConnection":{"nodes":[{"id":"c1","name":"amount","table":{"id":"t1"}}],"pageInfo":{{{noMore}}}}}]"""),
+                _ when body.Contains("query datasources(") => Page("datasourcesConnection",
+                    $$$"""[{"id":"ds1","name":"Orders","workbook":{"luid":"wb1"},"fieldsConnection":{"nodes":[{"__typename":"ColumnField","id":"f1","name":"Amount","datasource":{"id":"ds1","workbook":{"luid":"wb1"}},"upstreamColumnsConnection":{"nodes":[{"id":"c1"}]}}],"pageInfo":{{{noMore}}}}}]"""),
+                _ when body.Contains("query dashboards(") => Page("dashboardsConnection",
+                    """[{"id":"d1","luid":"dl1","name":"Overview","workbook":{"luid":"wb1"},"sheets":[{"id":"s1"}]}]"""),
+                _ when body.Contains("query worksheets(") => Page("sheetsConnection",
+                    $$$"""[{"id":"s1","luid":"sl1","name":"Trend","workbook":{"luid":"wb1"},"sheetFieldInstancesConnection":{"nodes":[{"id":"f1"}],"pageInfo":{{{noMore}}}}}]"""),
+                _ => null,
+            },
+            _ => null,
+        });
+        using var host = new LoopbackHost(served, null, null, "203.0.113.50");
+        var provider = new TableauProvider(NullLoggerFactory.Instance,
+            new TableauConnectionOptions { Host = "http://203.0.113.50", SiteName = "acme", TokenName = "pat", TokenSecret = "secret" },
+            new TableauProviderSettings { IgnoredProjects = ["Scr*"] }, new EmptyIngestionLogger());
+
+        var files = await provider.FetchDataFromApis(_dir);
+        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+
+        Assert.Equal(["u.u1", "u.u2"], output["user"].Select(r => (string?)r[0]));
+        Assert.Equal("wb.wb1", output["core_tableau_workbook"].Single()[0]);
+        Assert.Equal("ws.s1", output["core_tableau_worksheet"].Single()[0]);
+        Assert.Equal("d.d1", output["core_tableau_dashboard"].Single()[0]);
+        Assert.Contains(output["core_tableau_embedded_datasource_table_datafield"], r => r.ToString().Contains("orders"));
+        Assert.NotEmpty(output["core_tableau_relations"]);
+    }
+
+    private sealed class ProxyClients(HttpMessageHandler handler) : IProxyHttpClientFactory
+    {
+        public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
+
+        public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
+    }
+
+    private const string SalesId = "11111111-0000-0000-0000-000000000001";
+    private const string ArchiveId = "11111111-0000-0000-0000-000000000002";
+    private const string ReportId = "22222222-0000-0000-0000-000000000001";
+
+    /// <summary>The Power BI admin API with two workspaces, Sales (one report, one dataset) and Archive.</summary>
+    private static string? PowerBiAdmin(string key) => key switch
+    {
+        _ when key.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/groups?") =>
+            $$$"""{"value":[{"id":"{{{SalesId}}}","name":"Sales","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[{"id":"{{{ReportId}}}","name":"Revenue","datasetId":"ds1"}],"dashboards":[],"datasets":[{"id":"ds1","name":"Orders"}],"dataflows":[],"workbooks":[]},{"id":"{{{ArchiveId}}}","name":"Archive","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[],"dashboards":[],"datasets":[],"dataflows":[],"workbooks":[]}]}""",
+        _ when key == $"GET api.powerbi.com/v1.0/myorg/admin/reports/{ReportId}/pages" => """{"value":[{"name":"ReportSection","displayName":"Overview"}]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/datasets/ds1/refreshSchedule" => """{"days":["Monday"],"enabled":true}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id":"{{SalesId}}"},{"id":"{{ArchiveId}}"}]""",
+        _ when key.StartsWith("POST api.powerbi.com/v1.0/myorg/admin/workspaces/getInfo") => """{"id":"scan-1","status":"NotStarted"}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanStatus/scan-1" => """{"id":"scan-1","status":"Succeeded"}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1" =>
+            $$"""{"workspaces":[{"id":"{{SalesId}}","name":"Sales","reports":[{"id":"{{ReportId}}","name":"Revenue"}],"datasets":[{"id":"ds1","name":"Orders","tables":[{"name":"orders"}]}]}]}""",
+        _ when key.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/apps?") => """{"value":[{"id":"33333333-0000-0000-0000-000000000001","name":"Sales App"}]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/apps/33333333-0000-0000-0000-000000000001/users" => """{"value":[]}""",
+        "GET api.powerbi.com/v1.0/myorg/admin/gateways" => """{"value":[]}""",
+        _ => null,
+    };
+
+    [Fact]
+    public async Task PowerBi_scan_result_joins_groups_scanner_apps_and_gateways_for_the_filtered_workspaces()
+    {
+        var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key));
+        using var signIn = new LoopbackHost(served, "proxy.test", "3128", "login.microsoftonline.com");
+        var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new PowerBiProviderConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3128" },
+            new PowerBiSettings { WorkspaceFilterExpression = "Sal%" }, new TimeService());
+
+        var results = new List<(string Key, JToken Data)>();
+        await foreach (var result in provider.FetchData()) results.Add(result);
+
+        var (type, scan) = Assert.Single(results);
+        Assert.Equal("core_power_bi_scan_result", type);
+        var workspace = Assert.Single(scan["workspaces"]!);
+        Assert.Equal("Sales", (string?)workspace["name"]);
+        Assert.Equal("Overview", (string?)workspace["reports"]![0]!["pages"]![0]!["displayName"]);
+        Assert.Contains("orders", workspace["datasets"]!.ToString());
+        Assert.Equal("Sales App", (string?)scan["applications"]![0]!["name"]);
+        // Only the workspace the name filter keeps is sent to the scanner.
+        Assert.Contains(served.Requests, r => r.Contains("getInfo") && r.Contains(SalesId));
+        Assert.DoesNotContain(served.Requests, r => r.Contains("getInfo") && r.Contains(ArchiveId));
+    }
+
+    [Fact]
+    public async Task Fabric_scan_lists_items_and_workspaces_and_reads_the_content_and_definitions_of_accessible_ones()
+    {
+        var fabric = "api.fabric.microsoft.com/v1";
+        var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key) ?? (key switch
+        {
+            _ when key == $"GET {fabric}/admin/items" => $$"""{"itemEntities":[{"id":"it1","type":"Notebook","name":"Load","workspaceId":"{{SalesId}}"}]}""",
+            _ when key == $"GET {fabric}/admin/workspaces" =>
+                $$"""{"workspaces":[{"id":"{{SalesId}}","name":"Sales","type":"Workspace"},{"id":"{{ArchiveId}}","name":"Archive","type":"Workspace"}]}""",
+            _ when key == $"GET {fabric}/workspaces" => $$"""{"value":[{"id":"{{SalesId}}"}]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/folders" => """{"value":[]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/items" => """{"value":[{"id":"it1","type":"Notebook","displayName":"Load"}]}""",
+            _ when key == $"GET {fabric}/workspaces/{SalesId}/notebooks" => """{"value":[{"id":"it1","displayName":"Load"}]}""",
+            _ when key == $"POST {fabric}/workspaces/{SalesId}/items/it1/getDefinition" =>
+                """{"definition":{"parts":[{"path":"notebook-content.py","payload":"cHJpbnQoMSk=","payloadType":"InlineBase64"}]}}""",
+            _ => null,
+        }));
+        using var hosts = new LoopbackHost(served, "proxy.test", "3129", "login.microsoftonline.com", "api.fabric.microsoft.com");
+        var provider = new MicrosoftFabricProvider(NullLogger<MicrosoftFabricProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new MicrosoftFabricAnalyticServerProvider(NullLogger<MicrosoftFabricAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new MicrosoftFabricConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3129" },
+            new MicrosoftFabricSettings(), new TimeService());
+
+        var results = new List<(string Type, JToken Result)>();
+        await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
+
+        Assert.Equal(
+            ["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "core_microsoft_fabric_api_workspace_content"],
+            results.Select(r => r.Type));
+        Assert.Equal(2, results[2].Result.Count());
+        // Only the workspace the service principal can open has its content read.
+        var content = results[3].Result;
+        Assert.Equal(SalesId, (string?)content["id"]);
+        Assert.Equal("Load", (string?)content["notebooks"]![0]!["displayName"]);
+        Assert.Contains("print(1)", content["items"]![0]!["definition"]!.ToString());
+    }
+
+    /// <summary>
+    /// The Data Factory provider takes its token from the public sign-in service through a client
+    /// of its own that nothing can hand over, so this test starts behind the token: it drives the
+    /// factory listing and the per-factory reads the provider runs with its authorised client.
+    /// </summary>
+    [Fact]
+    public async Task DataFactory_lists_the_configured_factories_and_reads_their_pipelines_and_runs()
+    {
+        var factories = "management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories?api-version=2018-06-01";
+        var adf1 = "management.azure.com/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1";
+        var served = new Served((key, body) => key switch
+        {
+            _ when key == $"GET {factories}" =>
+                $$"""{"value":[{"name":"adf2","id":"/subscriptions/sub-1/resourceGroups/rg2/providers/Microsoft.DataFactory/factories/adf2"}],"nextLink":"https://{{factories}}&page=2"}""",
+            _ when key == $"GET {factories}&page=2" =>
+                """{"value":[{"name":"adf1","id":"/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1"}]}""",
+            _ when key == $"GET {adf1}/pipelines?api-version=2018-06-01" => """{"value":[{"name":"copy-orders"}]}""",
+            _ when key == $"POST {adf1}/queryPipelineRuns?api-version=2018-06-01" => body!.Contains("\"continuationToken\":\"c2\"")
+                ? """{"value":[{"runId":"r2"}]}"""
+                : """{"value":[{"runId":"r1"}],"continuationToken":"c2"}""",
+            _ when key.StartsWith($"GET {adf1}/") || key.StartsWith($"POST {adf1}/") => """{"value":[]}""",
+            _ => null,
+        });
+        var provider = new AzureDataFactoryProvider(
+            new AzureDataFactoryConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1", SubscriptionId = "sub-1" },
+            new AzureDataFactorySettings { Factories = [new AzureDataFactorySetting { Factory = "adf1" }] },
+            NullLogger<AzureDataFactoryProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served), new TimeService());
+        const BindingFlags privateMember = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(AzureDataFactoryProvider).GetField("_ingestionStartTime", privateMember)!.SetValue(provider, DateTime.UtcNow);
+        async Task<object?> Call(string method, params object[] arguments)
+        {
+            var task = (Task)typeof(AzureDataFactoryProvider).GetMethod(method, privateMember)!.Invoke(provider, arguments)!;
+            await task;
+            return task.GetType().GetProperty("Result")?.GetValue(task);
+        }
+        using var client = new HttpClient(served);
+
+        var listed = ((System.Collections.IEnumerable)(await Call("GetFactories", client))!).Cast<object>().ToList();
+        var factory = Assert.Single(listed);
+        await Call("ProcessFactory", factory, client);
+
+        var json = JObject.FromObject(factory);
+        Assert.Equal("adf1", (string?)json["Name"]);
+        Assert.Equal("copy-orders", (string?)json["Pipelines"]![0]!["name"]);
+        Assert.Equal(["r1", "r2"], json["PipelineRuns"]!.Select(r => (string?)r["runId"]));
+    }
+
+    [Fact]
+    public async Task Fabric_listing_stops_when_the_server_sends_the_same_continuation_again()
+    {
+        var served = new Served((key, _) => key.StartsWith("GET api.fabric.microsoft.com/v1/workspaces")
+            ? """{"value":[{"id":"w1"}],"continuationToken":"same"}"""
+            : null);
+        var log = new ProviderIngestionLog(new EmptyIngestionLogger(), NullLogger.Instance, "Microsoft Fabric");
+
+        await Assert.ThrowsAsync<PaginationStoppedException>(() => MicrosoftFabricApiHelper.FetchArrayAsync(
+            new HttpClient(served), "https://api.fabric.microsoft.com/v1/workspaces", ["value"], NullLogger.Instance, log));
+        Assert.Equal(2, served.Requests.Count);
+    }
+
+    [Fact]
+    public async Task PowerBi_refuses_included_workspaces_together_with_another_name_filter()
+    {
+        var served = new Served((_, _) => null);
+        var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
+            new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
+            new PowerBiProviderConnectionOptions(), new PowerBiSettings { IncludedWorkspaces = ["Sales"], WorkspaceFilterExpression = "S%" }, new TimeService());
+
+        await Assert.ThrowsAsync<ArgumentException>(async () => { await foreach (var _ in provider.FetchData()) { } });
+        Assert.Empty(served.Requests);
     }
 }
