@@ -29,6 +29,9 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     private readonly List<Func<Task>> _cleanups = [];
     private readonly Guid _uuid = Guid.NewGuid();
     private int _runs;
+    // The config's DataSource.Format and General.ExtractOnly.
+    private string _format = "Full";
+    private bool _extractOnly = true;
 
     public void Dispose()
     {
@@ -38,17 +41,17 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     }
 
     private Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
-        params (string Key, string Query)[] messageTypes) => Ingest(providerKey, connection, settings, _ => { }, "Full", messageTypes);
+        params (string Key, string Query)[] messageTypes) => Ingest(providerKey, connection, settings, _ => { }, messageTypes);
 
     private async Task<List<QueryResult>> Ingest(string providerKey, object connection, object? settings,
-        Action<IServiceCollection> services, string format, params (string Key, string Query)[] messageTypes)
+        Action<IServiceCollection> services, params (string Key, string Query)[] messageTypes)
     {
         var configPath = Path.Combine(_folder, "config.json");
         // A message type named master_* carries the scanMasterOnly option.
         await File.WriteAllTextAsync(configPath, JsonConvert.SerializeObject(new
         {
-            General = new { WorkingFolder = Path.Combine(_folder, "work"), ExtractOnly = true },
-            DataSource = new { ProviderKey = providerKey, Uuid = _uuid, Format = format, Connection = connection, Settings = settings },
+            General = new { WorkingFolder = Path.Combine(_folder, "work"), ExtractOnly = _extractOnly },
+            DataSource = new { ProviderKey = providerKey, Uuid = _uuid, Format = _format, Connection = connection, Settings = settings },
             MessageTypes = messageTypes.Select(x => new { x.Key, x.Query, Options = x.Key.StartsWith("master") ? new Dictionary<string, object> { ["scanMasterOnly"] = true } : null }),
         }));
 
@@ -92,6 +95,22 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Assert.Equal("orders", result.MessageType);
         Assert.Equal(IngestionDataType.Added, result.Paths.First().DataType);
         Assert.Equal(rows, Rows(result));
+    }
+
+    [Fact]
+    public async Task FileKeysReportTheRowsAddedAndDeletedSinceTheLastConfirmedRun()
+    {
+        _extractOnly = false;
+        var source = Directory.CreateDirectory(Path.Combine(_folder, "source")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(source, "orders.csv"), "Id;Name\n1;Anna\n2;Ben\n");
+        var first = Assert.Single(await Ingest("core_csv", new { FolderPath = source }, new { HasHeader = true }, ("orders", "{Id}, {Name}")));
+        await File.WriteAllTextAsync(Path.Combine(source, "orders.csv"), "Id;Name\n2;Ben\n3;Cyril\n");
+
+        var second = Assert.Single(await Ingest("core_csv", new { FolderPath = source }, new { HasHeader = true }, ("orders", "{Id}, {Name}")));
+
+        Assert.Equal("""[["1","Anna"],["2","Ben"]]""", Rows(first, IngestionDataType.Added));
+        Assert.Equal("""[["3","Cyril"]]""", Rows(second, IngestionDataType.Added));
+        Assert.Equal("""[["1","Anna"]]""", Rows(second, IngestionDataType.Deleted));
     }
 
     private async Task<(NpgsqlConnectionStringBuilder Builder, string Schema)> CreatePgTable()
@@ -156,15 +175,16 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         var connection = new { Server = builder.Host, Port = builder.Port.ToString(), User = builder.Username, builder.Password, builder.Database };
         var settings = new { Databases = new[] { builder.Database } };
         (string, string) query = ("orders", $"SELECT id, name FROM {schema}.orders");
+        _format = "Diff";
 
-        var first = Assert.Single(await Ingest("core_postgresql", connection, settings, _ => { }, "Diff", query));
+        var first = Assert.Single(await Ingest("core_postgresql", connection, settings, query));
         await using (var change = new NpgsqlConnection(builder.ConnectionString))
         {
             await change.OpenAsync();
             await using var command = new NpgsqlCommand($"DELETE FROM {schema}.orders; INSERT INTO {schema}.orders VALUES (2, 'Ben')", change);
             await command.ExecuteNonQueryAsync();
         }
-        var second = Assert.Single(await Ingest("core_postgresql", connection, settings, _ => { }, "Diff", query));
+        var second = Assert.Single(await Ingest("core_postgresql", connection, settings, query));
 
         Assert.Equal("""[["1","Anna"]]""", Rows(first, IngestionDataType.Added));
         Assert.Equal("""[["2","Ben"]]""", Rows(second, IngestionDataType.Added));
@@ -263,7 +283,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
 
         var results = await Ingest("core_elasticsearch", new { Url = "https://203.0.113.10:9200", ApiKey = "k" },
             new { Databases = new[] { "orders" } },
-            services => services.AddSingleton<IRequestInvoker>(new HttpRequestInvoker((_, _) => handler)), "Full",
+            services => services.AddSingleton<IRequestInvoker>(new HttpRequestInvoker((_, _) => handler)),
             ("orders", "SELECT name, id WHERE id > 0"));
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
@@ -291,7 +311,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         });
 
         var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
-            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)), "Full",
+            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)),
             ("orders", "SELECT name, id FROM orders"));
 
         Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
