@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using BelnoNex.Services;
+using System.IO.Compression;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
@@ -9,7 +8,10 @@ using Torlatro.Ingestion.Shared.Services;
 
 namespace BelnoNex.Tests;
 
-/// <summary>The ingestion-cloud stand-in (stubs/IngestionCloud), started on 127.0.0.1 for the tests.</summary>
+/// <summary>
+/// The ingestion-cloud stand-in (stubs/IngestionCloud), started for the tests in the network namespace
+/// that .ci/run makes (TEST_CLOUD_NETNS), on its documentation-range address (TEST_CLOUD_ADDRESS).
+/// </summary>
 public sealed class CloudStandIn : IDisposable
 {
     public const string ApiToken = "test-api-token";
@@ -19,10 +21,7 @@ public sealed class CloudStandIn : IDisposable
     public CloudStandIn()
     {
         DataFolder = Harness.NewFolder();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        var address = Environment.GetEnvironmentVariable("TEST_CLOUD_ADDRESS") ?? "198.51.100.2";
 
         var bin = new DirectoryInfo(AppContext.BaseDirectory);
         var root = bin;
@@ -31,35 +30,37 @@ public sealed class CloudStandIn : IDisposable
             root = root.Parent!;
         }
 
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("ip") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var arg in new[]
                  {
+                     "netns", "exec", Environment.GetEnvironmentVariable("TEST_CLOUD_NETNS") ?? "ingestion-cloud", "dotnet",
                      Path.Combine(root.FullName, "stubs", "IngestionCloud", "bin", bin.Parent!.Name, bin.Name, "IngestionCloud.dll"),
-                     "--urls", Url, "--ApiToken", ApiToken, "--DataFolder", DataFolder
+                     "--urls", $"http://{address}:0", "--ApiToken", ApiToken, "--DataFolder", DataFolder
                  })
         {
             start.ArgumentList.Add(arg);
         }
 
+        // Kestrel reports the port it was given.
+        var listening = new TaskCompletionSource<string>();
+        var errors = new StringBuilder();
         _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
+        _process.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data?.IndexOf("Now listening on: ", StringComparison.Ordinal) is >= 0 and var at)
+            {
+                listening.TrySetResult(e.Data[(at + "Now listening on: ".Length)..].Trim());
+            }
+        };
+        _process.ErrorDataReceived += (_, e) => errors.AppendLine(e.Data);
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-
-        using var probe = new HttpClient();
-        for (var i = 0; ; i++)
+        if (!listening.Task.Wait(TimeSpan.FromSeconds(60)))
         {
-            try
-            {
-                probe.GetAsync(Url + "/packages/none").GetAwaiter().GetResult();
-                break;
-            }
-            catch (HttpRequestException) when (i < 100)
-            {
-                Thread.Sleep(100);
-            }
+            throw new InvalidOperationException("The ingestion-cloud stand-in did not start: " + errors);
         }
+
+        Url = listening.Task.Result;
     }
 
     public string Url { get; }
@@ -103,18 +104,6 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
         _cloud = cloud;
     }
 
-    /// <summary>
-    /// Every client of the program gets the SSRF-guarded handler, which refuses loopback; the stand-in
-    /// runs on loopback, so the test's own registration gives the two cloud clients a plain handler.
-    /// </summary>
-    private static void ReachLoopbackCloud(IServiceCollection services)
-    {
-        services.AddHttpClient<IIngestionCloudServiceClient, IngestionCloudServiceClient>()
-            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
-        services.AddHttpClient<IAccessTokenProvider, AccessTokenProvider>()
-            .ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
-    }
-
     private JObject CloudConfig(string folder, Guid uuid, string data)
     {
         var config = Harness.CsvConfig(folder, uuid, data, extractOnly: false);
@@ -124,13 +113,15 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
     }
 
     [Fact]
-    public async Task IngestTakesTheQueriesFromTheCloudAndSendsTheArchive()
+    public void IngestTakesTheQueriesFromTheCloudAndSendsTheArchive()
     {
         var folder = Harness.NewFolder();
         var uuid = Guid.NewGuid();
         _cloud.DataSource(uuid, new { queries = OrderQueries });
 
-        Assert.Equal(0, await Harness.Ingest(Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"))), services: ReachLoopbackCloud));
+        var (exitCode, output) = Harness.Run("ingest", "-c", Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"))));
+
+        Assert.True(exitCode == 0, output);
 
         var zip = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
         Assert.True(File.Exists(zip + ".uploaded"));
@@ -148,7 +139,7 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
         var uuid = Guid.NewGuid();
         _cloud.DataSource(uuid, new { queries = new[] { new { messageType = "orders", query = "{missing}", processingOrder = 0 } } });
 
-        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"))), services: ReachLoopbackCloud));
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a")))));
 
         var (path, input) = Assert.Single(_cloud.Received("run-failed", uuid));
         Assert.StartsWith("Extraction failed", (string?)input["Reason"]);
@@ -166,7 +157,7 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
         var config = CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a"));
         config["General"]!["CheckProviderVersion"] = true;
 
-        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config), services: ReachLoopbackCloud));
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config)));
 
         var (_, input) = Assert.Single(_cloud.Received("run-failed", uuid));
         Assert.StartsWith("Provider version mismatch: local 1.0.0", (string?)input["Reason"]);
@@ -183,7 +174,7 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
         config["MessageTypes"] = JArray.FromObject(new[] { new { Key = "orders", Query = "{id}, {name}" } });
         config["IngestionCloud"]!["ApiToken"] = "not-the-token";
 
-        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config), services: ReachLoopbackCloud));
+        Assert.Equal(1, await Harness.Ingest(Harness.Write(folder, config)));
 
         var zip = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
         Assert.Equal([["1", "a"]], Harness.Rows(zip, "#added"));
@@ -198,12 +189,12 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
         var uuid = Guid.NewGuid();
         _cloud.DataSource(uuid, new { queries = OrderQueries });
         var config = Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a")));
-        Assert.Equal(0, await Harness.Ingest(config, services: ReachLoopbackCloud));
+        Assert.Equal(0, await Harness.Ingest(config));
         var first = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
 
         _cloud.DataSource(uuid, new { queries = OrderQueries, restartRequestedAt = "2026-01-02T03:04:05.000Z" });
         await Task.Delay(1100);
-        Assert.Equal(0, await Harness.Ingest(config, services: ReachLoopbackCloud));
+        Assert.Equal(0, await Harness.Ingest(config));
 
         // The data-source folder was set aside, so the first archive went with it and all rows are new again.
         var second = Assert.Single(Harness.Zips(folder, "core_csv", uuid));
@@ -215,17 +206,27 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
     }
 
     [Fact]
-    public void UploadSendsNothingForAMissingFile()
+    public void UploadSendsTheArchiveAndNothingForAMissingFile()
     {
         var folder = Harness.NewFolder();
         var uuid = Guid.NewGuid();
-        var config = Harness.Write(folder, CloudConfig(folder, uuid, Harness.WriteOrders(folder, "1;a")));
+        var data = Harness.WriteOrders(folder, "1;a");
+        var config = Harness.Write(folder, CloudConfig(folder, uuid, data));
 
         var (exitCode, output) = Harness.Run("upload", "-c", config, "-p", Path.Combine(folder, "missing.zip"));
 
         Assert.Equal(1, exitCode);
         Assert.Contains("File not found", output);
         Assert.Empty(_cloud.Received("uploads", uuid));
+
+        var zip = Path.Combine(folder, "run.zip");
+        ZipFile.CreateFromDirectory(data, zip);
+        (exitCode, output) = Harness.Run("upload", "-c", config, "-p", zip);
+
+        Assert.True(exitCode == 0, output);
+        var (path, _) = Assert.Single(_cloud.Received("uploads", uuid));
+        Assert.EndsWith("-run.zip.input.json", path);
+        Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(path[..^".input.json".Length]));
     }
 
     [Fact]

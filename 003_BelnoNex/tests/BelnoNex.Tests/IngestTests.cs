@@ -76,10 +76,18 @@ internal static class Harness
     }
 
     /// <summary>The program as a user starts it: <c>dotnet BelnoNex.dll args</c>.</summary>
-    public static (int ExitCode, string Output) Run(params string[] args)
+    public static (int ExitCode, string Output) Run(params string[] args) => RunFrom(AppContext.BaseDirectory, args);
+
+    /// <summary>The program as a user starts it from an install folder, with the temp folder given.</summary>
+    public static (int ExitCode, string Output) RunFrom(string install, string[] args, string? temp = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BelnoNex.dll"));
+        if (temp is not null)
+        {
+            start.Environment["TMPDIR"] = temp;
+        }
+
+        start.ArgumentList.Add(Path.Combine(install, "BelnoNex.dll"));
         foreach (var arg in args)
         {
             start.ArgumentList.Add(arg);

@@ -1,8 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using BelnoNex.Services;
 using BelnoNex.Upgrade;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Serilog;
 
@@ -50,7 +48,7 @@ public sealed class UpgradeTests : IClassFixture<CloudStandIn>
     }
 
     [Fact]
-    public async Task UpgradeStagesHandsOverAppliesAndIsThenUpToDate()
+    public void UpgradeStagesHandsOverAppliesAndIsThenUpToDate()
     {
         var folder = Harness.NewFolder();
         var install = CopyOfBuild(Path.Combine(folder, "install"));
@@ -61,38 +59,24 @@ public sealed class UpgradeTests : IClassFixture<CloudStandIn>
 
         var config = Harness.CsvConfig(folder, Guid.NewGuid(), folder, extractOnly: false);
         config["IngestionCloud"] = JObject.FromObject(new { UrlAddress = _cloud.Url, ApiToken = CloudStandIn.ApiToken });
-        using var host = Harness.Build(Harness.Write(folder, config), services: s =>
-        {
-            s.AddHttpClient<IIngestionCloudServiceClient, IngestionCloudServiceClient>().ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
-            s.AddHttpClient<IAccessTokenProvider, AccessTokenProvider>().ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler());
-        });
-        using var scope = host.Services.CreateScope();
-        var source = new HttpPackageSource(new HttpClient(), new CloudPackageBaseUrlResolver(scope.ServiceProvider.GetRequiredService<IIngestionCloudServiceClient>()));
-        var context = new UpgradeContext(install, Directory.CreateDirectory(Path.Combine(folder, "tmp")).FullName, false, PlatformInfo.Detect(), "0.9");
+        string[] upgrade = ["upgrade", "-c", Harness.Write(folder, config), "--wait", "5"];
+        var temp = Directory.CreateDirectory(Path.Combine(folder, "tmp")).FullName;
 
-        var prepared = await new UpgradeWorkflow(context, source, Log.Logger).PrepareAsync(new UpgradeRequest(5, false, false), CancellationToken.None);
+        var (exitCode, output) = Harness.RunFrom(install, upgrade, temp);
 
-        var staged = Assert.IsType<StagedUpgrade>(prepared.Staged);
-        Assert.Equal(sha1, staged.Sha1);
-        var helper = UpgradeHandOver.Start(UpgradeHandOver.CreateStartInfo(
-            new HandOverRequest(staged, install, "0.9", Environment.ProcessId, 5, false, null, false, null), context.Platform));
-        var exitCode = -1;
-        UpgradeHandOver.Release(helper, staged.TempFolder, code => exitCode = code);
-
-        Assert.Equal(0, exitCode);
-        Assert.False(Directory.Exists(staged.TempFolder));
+        Assert.True(exitCode == 0, output);
+        // The staged copy is gone.
+        Assert.Empty(Directory.GetFileSystemEntries(temp, "dir-upgrade-*"));
         var manifest = InstalledPackage.TryRead(install, _ => { });
         Assert.NotNull(manifest);
         Assert.Equal(sha1, manifest.Sha1);
-        Assert.Equal(staged.NewBuild, manifest.Build);
         Assert.Contains("BelnoNex.dll", manifest.Files);
         Assert.Empty(Directory.GetFiles(install, "*.old*"));
 
-        var again = await new UpgradeWorkflow(context, source, Log.Logger).PrepareAsync(new UpgradeRequest(5, false, false), CancellationToken.None);
+        (exitCode, output) = Harness.RunFrom(install, upgrade, temp);
 
-        Assert.Null(again.Staged);
-        Assert.Equal(0, again.Finished!.ExitCode);
-        Assert.Contains(again.Finished.Messages, m => m.StartsWith("Already up to date"));
+        Assert.True(exitCode == 0, output);
+        Assert.Contains("Already up to date", output);
     }
 
     [Fact]
