@@ -1,0 +1,447 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+using BelnoNex.Commands;
+using BelnoNex.Configuration;
+using BelnoNex.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Linq;
+using Torlatro.Ingestion.Core.Provider.Operation;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
+using Torlatro.Ingestion.Shared.Enums;
+using Torlatro.Ingestion.Shared.Query;
+
+namespace BelnoNex.Tests;
+
+/// <summary>
+/// One ingest job per REST/API provider key, run as the program runs it: the operation comes from
+/// OperationFactory in the host IngestCommand builds, the input from the data-source config, and the
+/// source is answered in the test process.
+/// </summary>
+public sealed class ProviderJobsApiTests : IDisposable
+{
+    private const string Host = "203.0.113.10";
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("provider-jobs-api-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>
+    /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body and
+    /// returns the JSON to send (null answers 404).
+    /// </summary>
+    private sealed class Served(Func<string, string, string?> route) : HttpMessageHandler
+    {
+        public List<string> Requests { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
+            var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
+            lock (Requests) Requests.Add($"{key} {body}");
+            var json = route(key, body);
+            return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
+            {
+                Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json"),
+                RequestMessage = request,
+            };
+        }
+    }
+
+    /// <summary>The program's client seams, each handing out clients on the served handler.</summary>
+    private sealed class Clients(HttpMessageHandler handler) : IProxyHttpClientFactory, IEntraHttpClientFactory
+    {
+        public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
+        public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
+        public HttpClient Create(MicrosoftEntraConnectionOptions options) => new(handler, false);
+    }
+
+    private sealed record Job(List<QueryResult> Results, Exception? Error)
+    {
+        public IEnumerable<string> Types => Results.Select(r => r.MessageType);
+
+        /// <summary>The written rows (or document) of the given message type, decompressed.</summary>
+        public string Text(string messageType) => string.Join("\n", Results.Where(r => r.MessageType == messageType)
+            .SelectMany(r => r.Paths)
+            .Select(p => new StreamReader(new GZipStream(File.OpenRead(p.Path), CompressionMode.Decompress)).ReadToEnd()));
+    }
+
+    /// <summary>
+    /// Writes the data-source config a user would write, builds the ingest host from it, and runs the
+    /// key's operation the way ExternalLoadRunner does, reading the results back from the channel.
+    /// </summary>
+    private async Task<Job> Ingest(string key, object connection, object? settings = null,
+        (string Key, string? Query)[]? messageTypes = null, Served? served = null)
+    {
+        var config = Path.Combine(_dir, "config.json");
+        await File.WriteAllTextAsync(config, JObject.FromObject(new
+        {
+            General = new { WorkingFolder = Path.Combine(_dir, "work"), ExtractOnly = true },
+            DataSource = new { ProviderKey = key, Uuid = Guid.NewGuid(), Connection = connection, Settings = settings ?? new { } },
+            MessageTypes = (messageTypes ?? []).Select(m => new { m.Key, m.Query }),
+        }).ToString());
+        served ??= new Served((_, _) => null);
+
+        using var host = IngestCommand.CreateHostBuilder(new IngestOptions { DataSourceConfigurationPath = config },
+                new LogFormatSetting("text", "default"), _dir)
+            .ConfigureServices(services =>
+            {
+                services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => served));
+                services.AddScoped<IProxyHttpClientFactory>(_ => new Clients(served));
+                services.AddScoped<IEntraHttpClientFactory>(_ => new Clients(served));
+            })
+            .Build();
+        using var scope = host.Services.CreateScope();
+        var operation = scope.ServiceProvider.GetRequiredService<OperationFactory>().GetOperation(key);
+        var input = new ExternalLoadInput(scope.ServiceProvider.GetRequiredService<ExternalLoadConfiguration>(), IngestionFormatType.Full, "run-1");
+        var progress = new OperationProgressWriter(scope.ServiceProvider.GetRequiredService<RuntimeIngestionLogger>());
+
+        var run = operation.Run(input, progress);
+        var results = new List<QueryResult>();
+        await foreach (var result in progress.Channel.Reader.ReadAllAsync())
+            results.Add(result);
+        try
+        {
+            await run;
+            return new Job(results, null);
+        }
+        catch (Exception e)
+        {
+            return new Job(results, e);
+        }
+    }
+
+    // ── JsonRestQueryApiOperation ────────────────────────────────────────────
+
+    [Fact]
+    public async Task Dbt_lists_projects_environments_and_jobs_then_asks_the_users_graphql_per_job()
+    {
+        var served = new Served((key, body) => key switch
+        {
+            _ when key.StartsWith($"GET {Host}/api/v3/accounts/7/projects/?") =>
+                """{"data": [{"id": 1, "name": "sales"}], "extra": {"pagination": {"count": 1, "total_count": 1}}}""",
+            _ when key.StartsWith($"GET {Host}/api/v3/accounts/7/projects/1/environments/") => """{"data": [{"id": 10, "name": "prod"}]}""",
+            _ when key.StartsWith($"GET {Host}/api/v2/accounts/7/jobs/") => """{"data": [{"id": 100, "name": "nightly"}, {"id": 101, "name": "hourly"}]}""",
+            $"POST {Host}/graphql" => new JObject { ["data"] = JObject.Parse(body)["variables"] }.ToString(),
+            _ => null,
+        });
+
+        var job = await Ingest("core_dbt", new { ApiUrl = $"http://{Host}", GraphqlUrl = $"http://{Host}", AuthToken = "tok" },
+            new { AccountId = "7" }, [("dbt_job", "query Job($jobId: BigInt!) { job(id: $jobId) { id } }")], served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_dbt_api_projects", "core_dbt_api_environments", "core_dbt_api_jobs", "dbt_job", "dbt_job"], job.Types);
+        Assert.Contains("nightly", job.Text("core_dbt_api_jobs"));
+        Assert.Contains("\"jobId\":\"101\"", job.Text("dbt_job").Replace(" ", ""));
+    }
+
+    [Fact]
+    public async Task Keboola_lists_the_storage_of_each_configured_project()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            _ when key.StartsWith($"GET {Host}/v2/storage/dev-branches") => """[{"id": 1, "name": "main"}]""",
+            _ when key.StartsWith($"GET {Host}/v2/storage/buckets/in.c-crm/tables") => """[{"id": "in.c-crm.accounts"}]""",
+            _ when key.StartsWith($"GET {Host}/v2/storage/buckets") => """[{"id": "in.c-crm"}]""",
+            _ when key.StartsWith($"GET {Host}/v2/storage/branch/default/components/ex-db/configs/55/versions") => """[{"version": 1}]""",
+            _ when key.StartsWith($"GET {Host}/v2/storage/branch/default/components") => """[{"id": "ex-db", "configurations": [{"id": "55"}]}]""",
+            _ when key.StartsWith($"GET {Host}/search/jobs") => """[{"id": "900"}]""",
+            _ => null,
+        });
+
+        var job = await Ingest("core_keboola", new { ApiUrl = $"http://{Host}", Projects = new[] { new { Id = 3, Name = "crm", Token = "ptok" } } },
+            served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_keboola_branch", "core_keboola_bucket", "core_keboola_table", "core_keboola_component", "core_keboola_version", "core_keboola_job"],
+            job.Types);
+        Assert.Contains("in.c-crm.accounts", job.Text("core_keboola_table"));
+    }
+
+    [Fact]
+    public async Task Databricks_yields_the_named_catalog_and_its_schemas()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            _ when key.StartsWith($"GET {Host}/api/2.1/unity-catalog/catalogs/main") => """{"name": "main", "owner": "admins"}""",
+            _ when key.StartsWith($"GET {Host}/api/2.1/unity-catalog/catalogs") => """{"catalogs": [{"name": "main"}, {"name": "other"}]}""",
+            _ when key.StartsWith($"GET {Host}/api/2.1/unity-catalog/schemas") => """{"schemas": [{"name": "information_schema"}, {"name": "sales"}]}""",
+            _ when key.StartsWith($"GET {Host}/api/2.1/unity-catalog/tables") => """{"tables": [{"name": "orders", "table_type": "MANAGED"}]}""",
+            _ => "{}",
+        });
+
+        var job = await Ingest("core_databricks", new { ApiUrl = $"https://{Host}", AuthToken = "dapi-test" },
+            new { CatalogNames = new[] { "main" } }, served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_databricks_api_catalog", "core_databricks_api_schema"], job.Types);
+        Assert.Contains("orders", job.Text("core_databricks_api_schema"));
+        Assert.DoesNotContain(served.Requests, r => r.Contains("other"));
+    }
+
+    private static string? SignIn(string key) =>
+        key.Contains("/discovery/instance") ? """{"tenant_discovery_endpoint":"https://login.microsoftonline.com/tenant-1/v2.0/.well-known/openid-configuration","api-version":"1.1","metadata":[{"preferred_network":"login.microsoftonline.com","preferred_cache":"login.windows.net","aliases":["login.microsoftonline.com","login.windows.net"]}]}"""
+        : key.Contains("/oauth2/v2.0/token") || key.Contains("/oauth2/token") ? """{"token_type":"Bearer","expires_in":3600,"ext_expires_in":3600,"access_token":"token-1"}"""
+        : null;
+
+    [Fact]
+    public async Task MicrosoftEntra_signs_in_and_writes_groups_users_and_memberships()
+    {
+        var served = new Served((key, _) => SignIn(key) ?? (key switch
+        {
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members") =>
+                """{"value":[{"@odata.type":"#microsoft.graph.user","id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/") => """{"value":[]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") => """{"value":[{"id":"g1","displayName":"Analysts"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/users") => """{"value":[{"id":"u1","displayName":"Ann"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/") => """{"value":[]}""",
+            _ => null,
+        }));
+
+        var job = await Ingest("core_microsoft_entra", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" }, served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(
+            ["core_microsoft_entra_membership_api", "core_microsoft_entra_group_api", "core_microsoft_entra_user_api",
+             "core_microsoft_entra_application_api", "core_microsoft_entra_service_principal_api"], job.Types);
+        Assert.Contains("u1", job.Text("core_microsoft_entra_membership_api"));
+        Assert.Contains("Analysts", job.Text("core_microsoft_entra_group_api"));
+    }
+
+    // ── FileRestApiDataOperation ─────────────────────────────────────────────
+
+    [Fact]
+    public async Task Airflow_writes_the_connections_and_tasks_the_user_asks_for()
+    {
+        var served = new Served((key, _) => key.Split('?')[0] switch
+        {
+            $"GET {Host}/api/v2/version" => """{"version": "3.0.1"}""",
+            $"GET {Host}/api/v2/connections" => """{"connections": [{"connection_id": "pg", "conn_type": "postgres", "host": "db", "port": 5432}]}""",
+            $"GET {Host}/api/v2/dags" => """{"dags": [{"dag_id": "etl", "is_paused": false}]}""",
+            $"GET {Host}/api/v2/dags/etl/tasks" => """{"tasks": [{"task_id": "load", "downstream_task_ids": ["report"]}, {"task_id": "report"}]}""",
+            $"GET {Host}/api/v2/dagSources/etl" => """{"content": ""}""",
+            _ when key.StartsWith($"GET {Host}/api/v2/") => "{}",
+            _ => null,
+        });
+
+        var job = await Ingest("core_airflow", new { Hostname = $"http://{Host}", Username = "", Password = "", ApiToken = "secret" },
+            messageTypes: [("core_airflow_connection", null), ("core_airflow_task", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_airflow_connection", "core_airflow_task"], job.Types);
+        Assert.Contains($"connection|{Host}|pg", job.Text("core_airflow_connection"));
+        Assert.Equal(2, job.Results.Single(r => r.MessageType == "core_airflow_task").QueryStatistics.AddedRowCount);
+    }
+
+    [Fact]
+    public async Task Soda_writes_the_checks_of_the_datasets()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            _ when key.StartsWith($"GET {Host}/api/v1/test-login") => """{"organisationName": "Acme"}""",
+            _ when key.StartsWith($"GET {Host}/api/v1/datasources") => """{"content": [{"id": "s1", "name": "wh", "type": "postgres"}], "last": true}""",
+            _ when key.StartsWith($"GET {Host}/api/v1/datasets") =>
+                """{"content": [{"id": "d1", "name": "orders", "datasetQualifiedName": "wh/public/orders", "datasource": {"name": "wh"}, "checks": 1}], "last": true}""",
+            _ when key.StartsWith($"GET {Host}/api/v1/checks/c1/results") => """{"content": [], "last": true}""",
+            _ when key.StartsWith($"GET {Host}/api/v1/checks") =>
+                """{"content": [{"id": "c1", "name": "orders not empty", "definition": "checks for orders:\n  - row_count > 0", "evaluationStatus": "fail", "datasets": [{"id": "d1"}]}], "last": true}""",
+            _ when key.StartsWith($"GET {Host}/api/v1/") => """{"content": [], "last": true}""",
+            _ => null,
+        });
+
+        var job = await Ingest("core_soda", new { ApiKeyId = "id", ApiKeySecret = "secret", BaseUrl = $"http://{Host}", InstanceName = "acme" },
+            new { ScanColumns = "none" }, [("core_soda_check", null)], served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("chk|acme|c1", job.Text("core_soda_check"));
+    }
+
+    [Fact]
+    public async Task Metabase_writes_the_tables_of_its_databases()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            $"GET {Host}/api/database" => """{"data":[{"id":1,"name":"Warehouse"}]}""",
+            $"GET {Host}/api/database/1/metadata" =>
+                """{"id":1,"name":"Warehouse","engine":"postgres","tables":[{"id":10,"name":"orders","schema":"public","fields":[{"id":100,"name":"amount","base_type":"type/Decimal"}]}]}""",
+            _ when key.StartsWith($"GET {Host}/api/search") => """{"data":[],"total":0}""",
+            _ => "[]",
+        });
+
+        var job = await Ingest("core_metabase", new { Hostname = $"http://{Host}", ApiKey = "key-1" },
+            messageTypes: [("core_metabase_table", null), ("core_metabase_field", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("table|10", job.Text("core_metabase_table"));
+        Assert.Contains("field|100", job.Text("core_metabase_field"));
+    }
+
+    [Fact]
+    public async Task Visehub_signs_in_and_writes_the_sap_objects_of_the_site()
+    {
+        const string objects = """[{"id":11,"name":"Material"},{"id":12,"name":"Customer"}]""";
+        var served = new Served((key, _) => key switch
+        {
+            $"POST {Host}/cas/token" => """{"access_token":"token-1","expires_in":300}""",
+            $"GET {Host}/main/api/reports/sites/" => """[{"id":1,"domain":"main","name":"Main site","system":"S4"}]""",
+            $"GET {Host}/main/api/reports/clients/" => """[{"id":9,"name":"Acme"}]""",
+            $"GET {Host}/main/api/manager/sap_object_list/" => objects,
+            $"GET {Host}/main/api/reports/object_list/sap_object/" => objects,
+            $"GET {Host}/main/api/reports/scorecard/" => """{"objects":[],"meta":{"total_count":0}}""",
+            $"GET {Host}/main/api/reports/validation_rules/catalog/" => """{"rules":[],"total":0}""",
+            $"GET {Host}/main/api/reports/progress/" => """{"x_axis":[],"y_axis":[]}""",
+            _ when key.StartsWith($"GET {Host}/main/api/") => "[]",
+            _ => null,
+        });
+
+        var job = await Ingest("core_visehub_dmw", new { Host = $"http://{Host}", ApiKey = "refresh-1" },
+            messageTypes: [("core_visehub_dmw_sap_object", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(2, job.Results.Single().QueryStatistics.AddedRowCount);
+        Assert.Contains("sapobj:main|12", job.Text("core_visehub_dmw_sap_object"));
+    }
+
+    [Fact]
+    public async Task OpenApi_reads_the_served_document_into_operations_and_schemas()
+    {
+        const string spec = """
+            openapi: 3.0.3
+            info: { title: Pets, version: 1.0.0 }
+            components:
+              schemas:
+                Pet: { type: object, properties: { name: { type: string } } }
+            paths:
+              /pets:
+                get:
+                  operationId: listPets
+                  responses:
+                    '200':
+                      description: Pets
+                      content:
+                        application/json:
+                          schema: { type: array, items: { $ref: '#/components/schemas/Pet' } }
+            """;
+        var served = new Served((key, _) => key.EndsWith("/spec/openapi.yaml") ? spec : null);
+
+        var job = await Ingest("core_openapi", new { Url = $"http://{Host}/spec/openapi.yaml" },
+            messageTypes: [("core_openapi_schema", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("Pet", job.Text("core_openapi_schema"));
+    }
+
+    [Fact]
+    public async Task ConfluentKafka_writes_the_topics_of_the_cluster()
+    {
+        const string cluster = $"https {Host}/kafka/v3/clusters";
+        var served = new Served((key, _) => ("https " + key[4..]) switch
+        {
+            cluster => """{ "data": [ { "cluster_id": "lkc-1" } ], "metadata": { "next": null } }""",
+            $"{cluster}/lkc-1/topics" => """{ "data": [ { "topic_name": "orders", "partitions_count": 6, "replication_factor": 3 } ], "metadata": {} }""",
+            _ => """{ "data": [] }""",
+        });
+
+        var job = await Ingest("core_confluent_kafka", new { ClusterApi = Host, ClusterName = "prod", ClusterApiKey = "ck", ClusterApiSecret = "cs" },
+            messageTypes: [("core_confluent_kafka_topic", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("prod|orders|#|tp", job.Text("core_confluent_kafka_topic"));
+    }
+
+    [Fact]
+    public async Task ApacheKafka_builds_its_client_from_the_connection_and_refuses_a_missing_cluster_name()
+    {
+        // No broker here: the job is followed up to the admin client, built from the user's settings.
+        var job = await Ingest("core_apache_kafka", new { BootstrapServers = "127.0.0.1:9", SecurityProtocol = "plaintext" },
+            messageTypes: [("core_apache_kafka_topic", null)]);
+
+        Assert.Empty(job.Results);
+        Assert.Contains("Cluster Name is required", Assert.IsType<InvalidOperationException>(job.Error).Message);
+    }
+
+    private static void BwTable(string dir, string name, string[] fields, params string[][] rows) =>
+        File.WriteAllText(Path.Combine(dir, name + ".json"), new JObject
+        {
+            ["fields"] = new JArray(fields.Select(f => new JObject { ["name"] = f, ["length"] = 30 })),
+            ["rows"] = new JArray(rows.Select(r => new JArray(r.Cast<object>().ToArray()))),
+        }.ToString());
+
+    [Fact]
+    public async Task SapBw_in_fixture_mode_writes_the_info_areas_of_the_local_tables()
+    {
+        var fixtures = Directory.CreateDirectory(Path.Combine(_dir, "fixtures")).FullName;
+        BwTable(fixtures, "RSDAREA", ["INFOAREA", "INFOAREA_P", "OBJVERS"], ["ZSALES", "", "A"], ["ZSUB", "ZSALES", "A"], ["ZOLD", "", "M"]);
+        BwTable(fixtures, "RSDAREAT", ["INFOAREA", "TXTLG", "LANGU", "OBJVERS"], ["ZSALES", "Sales", "E", "A"]);
+        foreach (var table in ("RSDCUBE INFOCUBE CUBETYPE INFOAREA OBJVERS;RSDODSO ODSOBJECT INFOAREA OBJVERS;RSDIOBJ IOBJNM IOBJTP OBJVERS;" +
+                               "RSDCUBEIOBJ INFOCUBE IOBJNM OBJVERS;RSDODSOIOBJ ODSOBJECT IOBJNM OBJVERS;RSDS DATASOURCE LOGSYS OBJVERS;" +
+                               "RSTRAN TRANID SOURCETYPE SOURCENAME TARGETTYPE TARGETNAME OBJVERS;RSBKDTP DTP SRCTLOGO SRC TGTTLOGO TGT UPDMODE OBJVERS;" +
+                               "RSRREPDIR COMPID COMPUID INFOCUBE COMPTYPE OBJVERS").Split(';'))
+        {
+            var parts = table.Split(' ');
+            BwTable(fixtures, parts[0], parts[1..]);
+        }
+
+        var job = await Ingest("core_sap_bw", new { Mode = "fixture", FixturePath = fixtures }, messageTypes: [("core_sap_bw_infoarea", null)]);
+
+        Assert.Null(job.Error);
+        Assert.Equal(2, job.Results.Single().QueryStatistics.AddedRowCount);
+        Assert.Contains("ZSUB|#|ia", job.Text("core_sap_bw_infoarea"));
+    }
+
+    // ── JsonRestApiOperation ─────────────────────────────────────────────────
+
+    [Fact]
+    public async Task SsasTabular_scripts_each_database_of_the_server()
+    {
+        var server = new Microsoft.AnalysisServices.Tabular.Server();
+        server.Connect("Data Source=ssas-jobs");
+        server.Databases.Add(new Microsoft.AnalysisServices.Tabular.Database { Name = "Sales" });
+
+        var job = await Ingest("core_ssas_tabular", new { DataSource = "ssas-jobs" }, messageTypes: [("core_ssas_tabular_api_model", null)]);
+
+        Assert.Null(job.Error);
+        Assert.Contains("Sales", job.Text("core_ssas_tabular_api_model"));
+    }
+
+    // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
+
+    private static string Statement(string id, string[] columns, int rows, string link) => JObject.FromObject(new
+    {
+        statement_id = id,
+        status = new { state = "SUCCEEDED" },
+        manifest = new
+        {
+            total_row_count = rows,
+            total_chunk_count = 1,
+            schema = new { columns = columns.Select(c => new { name = c, type_name = "STRING" }) }
+        },
+        result = new { external_links = new[] { new { chunk_index = 0, external_link = link } } }
+    }).ToString();
+
+    [Fact]
+    public async Task DatabricksV2_runs_the_users_query_over_the_catalogs_left_by_the_exclude_list()
+    {
+        var served = new Served((key, body) => key switch
+        {
+            _ when key.StartsWith($"POST {Host}/api/2.0/sql/statements") && body.Contains("information_schema.catalogs") =>
+                Statement("s1", ["catalog_name"], 2, "http://203.0.113.20/links/catalogs"),
+            _ when key.StartsWith($"POST {Host}/api/2.0/sql/statements") => Statement("s2", ["table_name", "table_catalog"], 1, "http://203.0.113.20/links/tables"),
+            "GET 203.0.113.20/links/catalogs" => """[["main"], ["scratch"]]""",
+            "GET 203.0.113.20/links/tables" => """[["orders", "main"]]""",
+            _ => null,
+        });
+
+        var job = await Ingest("core_databricks_v2",
+            new { Hostname = $"http://{Host}", AuthMode = "pat", PersonalAccessToken = "dapi-test", WarehouseId = "wh1" },
+            new { ProviderMode = "custom", CatalogsExcludeList = new[] { "scratch" } },
+            [("dbx_tables", "SELECT table_name, table_catalog FROM system.information_schema.tables WHERE table_catalog IN (:catalogs)")], served);
+
+        Assert.Null(job.Error);
+        Assert.Equal("dbx_tables", job.Results.Single().MessageType);
+        Assert.Contains("orders", job.Text("dbx_tables"));
+        Assert.Contains("IN ('main')", Assert.Single(served.Requests, r => r.Contains("information_schema.tables")));
+    }
+}
