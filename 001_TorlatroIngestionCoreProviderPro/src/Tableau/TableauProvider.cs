@@ -13,7 +13,8 @@ public sealed class TableauProvider(
     ILoggerFactory loggerFactory,
     TableauConnectionOptions connectionOptions,
     TableauProviderSettings providerSettings,
-    IIngestionLogger ingestionLogger) : IJsonLiteProvider
+    IIngestionLogger ingestionLogger,
+    IProxyHttpClientFactory httpFactory) : IJsonLiteProvider
 {
     public const string Key = "core_tableau";
     public const string Version = "1.0.0";
@@ -45,7 +46,7 @@ public sealed class TableauProvider(
     private Task FetchData(string outputPath)
     {
         // A new fetcher is created for every call; none of its state carries over between runs.
-        var dataFetcher = new TableauDataFetcher(_loggerFactory, _connectionOptions, _providerSettings, outputPath, _ingestionLogger);
+        var dataFetcher = new TableauDataFetcher(_loggerFactory, _connectionOptions, _providerSettings, outputPath, _ingestionLogger, httpFactory);
         return dataFetcher.Fetch();
     }
 
@@ -71,7 +72,7 @@ public sealed class TableauProvider(
         await SsrfGuard.ValidateAsync(GetHostUrl(), cancellationToken);
         var fetcher = new TableauDataFetcher(
             _loggerFactory, _connectionOptions, _providerSettings,
-            outputPath: string.Empty, _ingestionLogger);
+            outputPath: string.Empty, _ingestionLogger, httpFactory);
         await fetcher.Login();
     }
 

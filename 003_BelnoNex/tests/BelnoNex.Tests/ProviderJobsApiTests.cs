@@ -352,6 +352,28 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
+    public async Task Tableau_signs_in_and_writes_the_databases_the_metadata_api_pages_through()
+    {
+        var served = new Served((key, body) => key switch
+        {
+            $"POST {Host}/api/3.8/auth/signin" => """{"credentials": {"site": {"id": "site-1"}, "token": "tab-token", "user": {"id": "user-1"}}}""",
+            $"POST {Host}/api/metadata/graphql" when body.Contains("databasesConnection") =>
+                """{"data": {"databasesConnection": {"nodes": [{"id": "db-1", "name": "warehouse", "connectionType": "postgres"}], "pageInfo": {"hasNextPage": false}}}}""",
+            $"POST {Host}/api/metadata/graphql" => """{"data": {}}""",
+            _ when key.StartsWith($"GET {Host}/api/3.7/") => """{"pagination": {"totalAvailable": 0, "pageSize": 100}}""",
+            _ => null,
+        });
+
+        var job = await Ingest("core_tableau", new { Host = $"http://{Host}", SiteName = "main", TokenName = "scanner", TokenSecret = "pat" },
+            messageTypes: [("database", null), ("core_tableau_site", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["database", "core_tableau_site"], job.Types);
+        Assert.Contains("warehouse", job.Text("database"));
+        Assert.Contains("site-1", job.Text("core_tableau_site"));
+    }
+
+    [Fact]
     public async Task ApacheKafka_builds_its_client_from_the_connection_and_refuses_a_missing_cluster_name()
     {
         // No broker here: the job is followed up to the admin client, built from the user's settings.

@@ -27,7 +27,7 @@ public sealed class TableauDataFetcher
 
     private readonly TableauProviderSettings _providerSettings;
 
-    private readonly ProxyHttpClientFactory _httpFactory;
+    private readonly IProxyHttpClientFactory _httpFactory;
 
     private readonly string _outputPath;
 
@@ -38,14 +38,15 @@ public sealed class TableauDataFetcher
         TableauConnectionOptions connectionOptions,
         TableauProviderSettings providerSettings,
         string outputPath,
-        IIngestionLogger ingestionLogger)
+        IIngestionLogger ingestionLogger,
+        IProxyHttpClientFactory httpFactory)
     {
         _loggerFactory = loggerFactory;
         _connectionOptions = connectionOptions;
         _providerSettings = providerSettings;
         _outputPath = outputPath;
         _ingestionLogger = ingestionLogger;
-        _httpFactory = new ProxyHttpClientFactory();
+        _httpFactory = httpFactory;
     }
 
     /// <summary>
