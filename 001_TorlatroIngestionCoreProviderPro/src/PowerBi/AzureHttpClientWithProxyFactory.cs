@@ -15,6 +15,11 @@ public sealed class AzureHttpClientWithProxyFactory : IMsalHttpClientFactory
         this._httpClient = Common.ProxyHttpClientFactory.Get(proxyHost, proxyPort);
     }
 
+    public AzureHttpClientWithProxyFactory(HttpClient httpClient)
+    {
+        this._httpClient = httpClient;
+    }
+
     public HttpClient GetHttpClient()
     {
         return this._httpClient;

@@ -115,7 +115,8 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
                 _connectionConfiguration.TenantId,
                 Resource,
                 _connectionConfiguration.ProxyHost,
-                _connectionConfiguration.ProxyPort);
+                _connectionConfiguration.ProxyPort,
+                new AzureHttpClientWithProxyFactory(_client));
 
             var powerBiClientCredentials = PowerBiClientFactory.Create(new Uri(BaseApiUrl), accessToken, _client);
             return (accessToken, powerBiClientCredentials);

@@ -428,6 +428,33 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Contains("Sales", job.Text("core_ssas_tabular_api_model"));
     }
 
+    [Fact]
+    public async Task PowerBi_signs_in_and_writes_the_scan_of_the_workspaces()
+    {
+        const string workspace = "11111111-1111-1111-1111-111111111111";
+        var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
+        {
+            "GET api.powerbi.com/v1.0/myorg/admin/groups" => $$"""
+                {"value": [{"id": "{{workspace}}", "name": "Finance", "type": "Workspace", "state": "Active",
+                  "reports": [{"id": "22222222-2222-2222-2222-222222222222", "name": "Revenue"}], "dashboards": [], "datasets": [], "dataflows": [], "workbooks": []}]}
+                """,
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id": "{{workspace}}"}]""",
+            "POST api.powerbi.com/v1.0/myorg/admin/workspaces/getInfo" => """{"id": "scan-1", "status": "NotStarted"}""",
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanStatus/scan-1" => """{"id": "scan-1", "status": "Succeeded"}""",
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1" =>
+                $$"""{"workspaces": [{"id": "{{workspace}}", "name": "Finance", "reports": [{"id": "r1", "name": "Revenue"}]}]}""",
+            _ => """{"value": []}""",
+        }));
+
+        var job = await Ingest("core_power_bi", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
+            messageTypes: [("core_power_bi_scan_result", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_power_bi_scan_result"], job.Types);
+        Assert.Contains("Revenue", job.Text("core_power_bi_scan_result"));
+        Assert.Contains(served.Requests, r => r.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1"));
+    }
+
     // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
 
     private static string Statement(string id, string[] columns, int rows, string link) => JObject.FromObject(new
