@@ -404,8 +404,8 @@ public sealed class AzureDataFactoryProvider : IJsonProvider
     /// </summary>
     private async Task<HttpClient> PrepareHttpClient()
     {
-        var token = await GetTokenWithServicePrincipal();
         var httpClient = _clientFactory.GetClient(_connectionOptions.ProxyHost, _connectionOptions.ProxyPort);
+        var token = await GetTokenWithServicePrincipal(httpClient);
 
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
@@ -416,12 +416,13 @@ public sealed class AzureDataFactoryProvider : IJsonProvider
     /// <summary>
     /// The client application is rebuilt on every call, so no token cache is shared between calls.
     /// </summary>
-    private async Task<string> GetTokenWithServicePrincipal()
+    private async Task<string> GetTokenWithServicePrincipal(HttpClient httpClient)
     {
         // Build app using the ConfidentialClientApplicationBuilder
         var authenticationResult = await ConfidentialClientApplicationBuilder.Create(_connectionOptions.ClientId)
             .WithClientSecret(_connectionOptions.ClientSecret)
             .WithAuthority(new Uri($"https://login.microsoftonline.com/{_connectionOptions.TenantId}"), true)
+            .WithHttpClientFactory(new PowerBi.AzureHttpClientWithProxyFactory(httpClient))
             .Build()
             .AcquireTokenForClient(AzureDataFactoryConnectionOptions.Scopes)
             .ExecuteAsync();

@@ -455,6 +455,26 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Contains(served.Requests, r => r.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1"));
     }
 
+    [Fact]
+    public async Task AzureDataFactory_signs_in_and_writes_each_factory_with_its_pipelines()
+    {
+        const string factories = "management.azure.com/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories";
+        var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
+        {
+            "GET management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories" =>
+                """{"value": [{"id": "/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1", "name": "adf1"}]}""",
+            $"GET {factories}/adf1/pipelines" => """{"value": [{"name": "load_orders", "properties": {"activities": []}}]}""",
+            _ => """{"value": []}""",
+        }));
+
+        var job = await Ingest("core_azure_data_factory", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1", SubscriptionId = "sub-1" },
+            messageTypes: [("core_azure_data_factory_factory_api", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_azure_data_factory_factory_api"], job.Types);
+        Assert.Contains("load_orders", job.Text("core_azure_data_factory_factory_api"));
+    }
+
     // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
 
     private static string Statement(string id, string[] columns, int rows, string link) => JObject.FromObject(new
