@@ -1,3 +1,4 @@
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik.Entity;
 using Torlatro.Ingestion.Core.Provider.Providers.Tableau.Processor;
 using Torlatro.Ingestion.Shared.Logging;
@@ -18,14 +19,17 @@ public class QlikProcessor
     private readonly QlikProviderSettings _providerSettings;
 
     private readonly IIngestionLogger _ingestionLogger;
+    private readonly IProxyHttpClientFactory _httpFactory;
     public QlikProcessor(
         string outPath,
         ILoggerFactory loggerFactory,
         QlikConnectionOptions co,
         QlikProviderSettings qps,
-        IIngestionLogger ingestionLogger)
+        IIngestionLogger ingestionLogger,
+        IProxyHttpClientFactory httpFactory)
     {
         _ingestionLogger = ingestionLogger;
+        _httpFactory = httpFactory;
         _logger = loggerFactory.CreateLogger<QlikRestConnector>();
         _loggerFactory = loggerFactory;
         _connectionOptions = co;
@@ -100,7 +104,7 @@ public class QlikProcessor
     /// </summary>
     private async Task<List<DataSet>> GetDatasets(List<Item> items, List<(string EntityName, string Path)> result)
     {
-        QlikRestConnector qrc = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger);
+        QlikRestConnector qrc = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger, httpFactory: _httpFactory);
         List<DataSet> datasets = new List<DataSet>();
         foreach (var item in items)
         {
@@ -216,7 +220,7 @@ public class QlikProcessor
        List<(string EntityName, string Path)> result = new();
 
         
-        QlikRestConnector qrc = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger);
+        QlikRestConnector qrc = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger, httpFactory: _httpFactory);
         List<Space> spaces = await qrc.GetSpaces();
 
         result.Add(SaveEntity(spaces.Select((x) => x.ToRow()).ToList(), QlikEntityKey.Space));

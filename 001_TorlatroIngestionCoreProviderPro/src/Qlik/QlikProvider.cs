@@ -15,6 +15,7 @@ public sealed class QlikProvider : IJsonLiteProvider
     private readonly QlikProviderSettings _providerSettings;
 
     private readonly IIngestionLogger _ingestionLogger;
+    private readonly IProxyHttpClientFactory _httpFactory;
 
     public const string Key = "core_qlik";
     public const string Version = "1.0.0";
@@ -23,9 +24,11 @@ public sealed class QlikProvider : IJsonLiteProvider
         ILoggerFactory loggerFactory,
         QlikConnectionOptions connectionOptions,
         QlikProviderSettings providerSettings,
-        IIngestionLogger ingestionLogger)
+        IIngestionLogger ingestionLogger,
+        IProxyHttpClientFactory httpFactory)
     {
         _ingestionLogger = ingestionLogger;
+        _httpFactory = httpFactory;
         _connectionOptions = connectionOptions;
         _loggerFactory = loggerFactory;
         _providerSettings = providerSettings;
@@ -41,7 +44,7 @@ public sealed class QlikProvider : IJsonLiteProvider
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);
 
-        QlikProcessor pipeline = new QlikProcessor(outPath, _loggerFactory, _connectionOptions, _providerSettings, _ingestionLogger);
+        QlikProcessor pipeline = new QlikProcessor(outPath, _loggerFactory, _connectionOptions, _providerSettings, _ingestionLogger, _httpFactory);
         return await pipeline.Process();
     }
 
@@ -51,7 +54,7 @@ public sealed class QlikProvider : IJsonLiteProvider
         // The same host check runs before a connection test, so a test cannot reach a host the
         // harvest would refuse.
         await SsrfGuard.ValidateAsync("https://" + _connectionOptions.Host, cancellationToken);
-        QlikRestConnector connector = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger);
+        QlikRestConnector connector = new QlikRestConnector(_loggerFactory, _connectionOptions, _providerSettings, string.Empty, _ingestionLogger, httpFactory: _httpFactory);
         await connector.TestConnection();
     }
 

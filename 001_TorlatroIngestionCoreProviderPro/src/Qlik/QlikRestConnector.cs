@@ -24,20 +24,20 @@ public sealed class QlikRestConnector
     private readonly ILogger _logger;
     private readonly QlikConnectionOptions _connectionOptions;
     private readonly QlikProviderSettings _providerSettings;
-    private readonly ProxyHttpClientFactory _httpFactory;
+    private readonly IProxyHttpClientFactory _httpFactory;
     private readonly string? _outputPath;
     private readonly string _apiUrl;
     private readonly HttpClient? _injectedClient;
     private readonly ProviderIngestionLog _ingestionLog;
 
-    public QlikRestConnector(ILoggerFactory loggerFactory, QlikConnectionOptions connectionOptions, QlikProviderSettings providerSettings, string? outputPath, IIngestionLogger ingestionLogger, HttpClient? httpClient = null)
+    public QlikRestConnector(ILoggerFactory loggerFactory, QlikConnectionOptions connectionOptions, QlikProviderSettings providerSettings, string? outputPath, IIngestionLogger ingestionLogger, HttpClient? httpClient = null, IProxyHttpClientFactory? httpFactory = null)
     {
         _logger = loggerFactory.CreateLogger<QlikRestConnector>();
         _ingestionLog = new ProviderIngestionLog(ingestionLogger, _logger, "Qlik Cloud");
         _connectionOptions = connectionOptions;
         _providerSettings = providerSettings;
         _outputPath = outputPath;
-        _httpFactory = new ProxyHttpClientFactory(null);
+        _httpFactory = httpFactory ?? new ProxyHttpClientFactory(null);
         _apiUrl = "https://" + connectionOptions.Host + "/api/v1";
         // An injected client gets the Bearer and Accept headers added once here, so it must not
         // already carry them and must not be passed to two connectors.

@@ -374,6 +374,24 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
+    public async Task Qlik_writes_the_spaces_of_the_tenant_over_every_page()
+    {
+        var served = new Served((key, _) => key switch
+        {
+            $"GET {Host}/api/v1/spaces?" => """{"data": [{"id": "s1", "name": "Finance"}], "links": {"next": {"href": "/api/v1/spaces?next=p2"}}}""",
+            $"GET {Host}/api/v1/spaces?next=p2" => """{"data": [{"id": "s2", "name": "Sales"}], "links": {}}""",
+            _ => """{"data": [], "links": {}}""",
+        });
+
+        var job = await Ingest("core_qlik", new { Host, Token = "key-1" }, messageTypes: [("core_qlik_space", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(2, job.Results.Single().QueryStatistics.AddedRowCount);
+        Assert.Contains("Sales", job.Text("core_qlik_space"));
+        Assert.All(served.Requests, r => Assert.StartsWith($"GET {Host}/api/v1/", r));
+    }
+
+    [Fact]
     public async Task ApacheKafka_builds_its_client_from_the_connection_and_refuses_a_missing_cluster_name()
     {
         // No broker here: the job is followed up to the admin client, built from the user's settings.
