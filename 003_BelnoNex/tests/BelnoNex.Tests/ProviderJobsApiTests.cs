@@ -1,6 +1,9 @@
+using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using Apache.Hive.Service.Rpc.Thrift;
 using BelnoNex.Commands;
 using BelnoNex.Configuration;
 using BelnoNex.Services;
@@ -12,6 +15,12 @@ using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Query;
+using Thrift;
+using Thrift.Protocol;
+using Thrift.Protocol.Entities;
+using Thrift.Protocol.Utilities;
+using Thrift.Transport;
+using Thrift.Transport.Client;
 
 namespace BelnoNex.Tests;
 
@@ -530,5 +539,152 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Equal("dbx_tables", job.Results.Single().MessageType);
         Assert.Contains("orders", job.Text("dbx_tables"));
         Assert.Contains("IN ('main')", Assert.Single(served.Requests, r => r.Contains("information_schema.tables")));
+    }
+
+    /// <summary>
+    /// A HiveServer2 on loopback speaking the binary Thrift protocol after SASL PLAIN: each statement is
+    /// answered from the test's table (unknown ones with an empty result), all rows on one page.
+    /// </summary>
+    private sealed class HiveServer2 : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly Dictionary<string, (string[] Columns, string[][] Rows)> _answers;
+        private readonly Dictionary<string, (string[] Columns, string[][] Rows)> _operations = [];
+        public List<string> Statements { get; } = [];
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public HiveServer2(Dictionary<string, (string[] Columns, string[][] Rows)> answers)
+        {
+            _answers = answers;
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true) _ = Serve(await _listener.AcceptTcpClientAsync());
+            });
+        }
+
+        public void Dispose() => _listener.Stop();
+
+        private async Task Serve(TcpClient tcp)
+        {
+            using var _ = tcp;
+            var stream = tcp.GetStream();
+            for (var i = 0; i < 2; i++) // SASL START PLAIN, then the credentials
+            {
+                var header = new byte[5];
+                await stream.ReadExactlyAsync(header);
+                await stream.ReadExactlyAsync(new byte[BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(1))]);
+            }
+            await stream.WriteAsync(new byte[] { 5, 0, 0, 0, 0 }); // COMPLETE
+            var protocol = new TBinaryProtocol(new TFramedTransport(new TStreamTransport(stream, stream, new TConfiguration())));
+            var ok = new TStatus { StatusCode = TStatusCode.SUCCESS_STATUS };
+            while (true)
+            {
+                TMessage message;
+                try { message = await protocol.ReadMessageBeginAsync(default); }
+                catch (Exception) { return; }
+                TBase reply;
+                switch (message.Name)
+                {
+                    case "OpenSession":
+                        await Args<TOpenSessionReq>(protocol);
+                        reply = new TOpenSessionResp { Status = ok, SessionHandle = new TSessionHandle { SessionId = Handle() } };
+                        break;
+                    case "GetInfo":
+                        var info = await Args<TGetInfoReq>(protocol);
+                        reply = new TGetInfoResp { Status = ok, InfoValue = new TGetInfoValue { StringValue = info.InfoType == TGetInfoType.CLI_DBMS_NAME ? "Apache Hive" : "3.1.3" } };
+                        break;
+                    case "ExecuteStatement":
+                        var statement = (await Args<TExecuteStatementReq>(protocol)).Statement;
+                        lock (Statements) Statements.Add(statement);
+                        var handle = new TOperationHandle { OperationId = Handle(), OperationType = TOperationType.EXECUTE_STATEMENT, HasResultSet = true };
+                        _operations[Convert.ToBase64String(handle.OperationId.Guid)] = _answers.GetValueOrDefault(statement, ([], []));
+                        reply = new TExecuteStatementResp { Status = ok, OperationHandle = handle };
+                        break;
+                    case "GetResultSetMetadata":
+                        var columns = Operation((await Args<TGetResultSetMetadataReq>(protocol)).OperationHandle).Columns;
+                        reply = new TGetResultSetMetadataResp { Status = ok, Schema = new TTableSchema { Columns = columns.Select(c => new TColumnDesc { ColumnName = c }).ToList() } };
+                        break;
+                    case "FetchResults":
+                        var id = Convert.ToBase64String((await Args<TFetchResultsReq>(protocol)).OperationHandle.OperationId.Guid);
+                        var operation = _operations[id];
+                        _operations[id] = (operation.Columns, []);
+                        reply = new TFetchResultsResp
+                        {
+                            Status = ok,
+                            HasMoreRows = false,
+                            Results = new TRowSet
+                            {
+                                Columns = operation.Columns.Select((_, i) => new TColumn
+                                {
+                                    StringVal = new TStringColumn { Values = operation.Rows.Select(r => r[i]).ToList(), Nulls = [0] }
+                                }).ToList()
+                            }
+                        };
+                        break;
+                    case "CloseOperation":
+                        await Args<TCloseOperationReq>(protocol);
+                        reply = new TCloseOperationResp { Status = ok };
+                        break;
+                    default:
+                        await Args<TCloseSessionReq>(protocol);
+                        reply = new TCloseSessionResp { Status = ok };
+                        break;
+                }
+
+                await protocol.WriteMessageBeginAsync(new TMessage(message.Name, TMessageType.Reply, message.SeqID), default);
+                await protocol.WriteStructBeginAsync(new TStruct("result"), default);
+                await protocol.WriteFieldBeginAsync(new TField("success", TType.Struct, 0), default);
+                await reply.WriteAsync(protocol, default);
+                await protocol.WriteFieldEndAsync(default);
+                await protocol.WriteFieldStopAsync(default);
+                await protocol.WriteStructEndAsync(default);
+                await protocol.WriteMessageEndAsync(default);
+                await protocol.Transport.FlushAsync(default);
+            }
+        }
+
+        private (string[] Columns, string[][] Rows) Operation(TOperationHandle handle) =>
+            _operations[Convert.ToBase64String(handle.OperationId.Guid)];
+
+        private static THandleIdentifier Handle() => new() { Guid = Guid.NewGuid().ToByteArray(), Secret = Guid.NewGuid().ToByteArray() };
+
+        private static async Task<T> Args<T>(TProtocol protocol) where T : TBase, new()
+        {
+            var args = new T();
+            await protocol.ReadStructBeginAsync(default);
+            while (true)
+            {
+                var field = await protocol.ReadFieldBeginAsync(default);
+                if (field.Type == TType.Stop) break;
+                if (field.ID == 1) await args.ReadAsync(protocol, default);
+                else await TProtocolUtil.SkipAsync(protocol, field.Type, default);
+                await protocol.ReadFieldEndAsync(default);
+            }
+            await protocol.ReadStructEndAsync(default);
+            await protocol.ReadMessageEndAsync(default);
+            return args;
+        }
+    }
+
+    [Fact]
+    public async Task ApacheHive_writes_the_databases_and_the_rows_of_the_users_query()
+    {
+        using var server = new HiveServer2(new()
+        {
+            ["SHOW DATABASES"] = (["database_name"], [["sales"]]),
+            ["SHOW TABLES IN `sales`"] = (["tab_name"], [["orders"]]),
+            ["DESCRIBE FORMATTED `sales`.`orders`"] = (["col_name", "data_type", "comment"],
+                [["# col_name", "data_type", "comment"], ["id", "int", ""], ["", "", ""], ["# Detailed Table Information", "", ""], ["Table Type:", "MANAGED_TABLE", ""]]),
+            ["SELECT id, note FROM sales.orders"] = (["id", "note"], [["1", "first"], ["2", "second"]]),
+        });
+
+        var job = await Ingest("core_apache_hive", new { Host = "127.0.0.1", server.Port, Username = "scanner", Password = "pw" },
+            messageTypes: [("core_apache_hive_table", null), ("hive_orders", "SELECT id, note FROM sales.orders")]);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_apache_hive_table", "hive_orders"], job.Types);
+        Assert.Contains("orders", job.Text("core_apache_hive_table"));
+        Assert.Contains("[\"2\",\"second\"]", job.Text("hive_orders").Replace(" ", ""));
     }
 }
