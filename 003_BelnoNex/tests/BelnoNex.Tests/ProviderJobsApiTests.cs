@@ -401,6 +401,62 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
+    public async Task AmazonS3_lists_the_buckets_and_files_of_the_configured_region()
+    {
+        // The connection has no endpoint option (ServiceUrl stays out of the JSON); the endpoint a user
+        // points the AWS SDK at through its environment is answered on loopback in this process.
+        const string ns = "http://s3.amazonaws.com/doc/2006-03-01/";
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                var (method, path, query) = (context.Request.HttpMethod, context.Request.Url!.AbsolutePath.TrimEnd('/'), context.Request.Url.Query);
+                var xml = (method, path) switch
+                {
+                    ("GET", "") => $"<ListAllMyBucketsResult xmlns=\"{ns}\"><Owner><ID>o</ID></Owner><Buckets>" +
+                                   "<Bucket><Name>east</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket></Buckets></ListAllMyBucketsResult>",
+                    ("GET", "/east") when query.Contains("location") => $"<LocationConstraint xmlns=\"{ns}\"/>",
+                    ("GET", "/east") when query.Contains("list-type=2") =>
+                        $"<ListBucketResult xmlns=\"{ns}\"><Name>east</Name><KeyCount>1</KeyCount><IsTruncated>false</IsTruncated>" +
+                        "<Contents><Key>docs/a.csv</Key><Size>12</Size><ETag>\"e2\"</ETag><StorageClass>STANDARD</StorageClass><LastModified>2024-01-02T03:04:05.000Z</LastModified></Contents>" +
+                        "</ListBucketResult>",
+                    ("HEAD", "/east/docs/a.csv") => "",
+                    _ => null,
+                };
+                context.Response.StatusCode = xml is null ? 404 : 200;
+                context.Response.ContentType = "application/xml";
+                var bytes = Encoding.UTF8.GetBytes(xml ?? "<Error><Code>NoSuchConfiguration</Code><Message>none</Message></Error>");
+                if (method != "HEAD") await context.Response.OutputStream.WriteAsync(bytes);
+                context.Response.Close();
+            }
+        });
+        Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", $"http://127.0.0.1:{port}");
+        try
+        {
+            var job = await Ingest("core_amazon_s3", new
+            {
+                ConnectionName = "prod", AuthMethod = "keys", AwsAccountId = "123456789012", AwsRegions = new[] { "us-east-1" },
+                AccessKeyId = "AKIDTEST", SecretAccessKey = "secret"
+            }, messageTypes: [("core_amazon_s3_bucket", null), ("core_amazon_s3_file_object", null)]);
+
+            Assert.Null(job.Error);
+            Assert.Contains("bucket:east:us-east-1", job.Text("core_amazon_s3_bucket"));
+            Assert.Contains("file:docs/a.csv", job.Text("core_amazon_s3_file_object"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", null);
+        }
+    }
+
+    [Fact]
     public async Task ApacheKafka_builds_its_client_from_the_connection_and_refuses_a_missing_cluster_name()
     {
         // No broker here: the job is followed up to the admin client, built from the user's settings.
