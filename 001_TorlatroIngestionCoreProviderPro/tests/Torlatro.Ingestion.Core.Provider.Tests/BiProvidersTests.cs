@@ -470,10 +470,9 @@ public sealed class BiProvidersTests : IDisposable
             },
             _ => null,
         });
-        using var host = new LoopbackHost(served, null, null, "203.0.113.50");
         var provider = new TableauProvider(NullLoggerFactory.Instance,
             new TableauConnectionOptions { Host = "http://203.0.113.50", SiteName = "acme", TokenName = "pat", TokenSecret = "secret" },
-            new TableauProviderSettings { IgnoredProjects = ["Scr*"] }, new EmptyIngestionLogger());
+            new TableauProviderSettings { IgnoredProjects = ["Scr*"] }, new EmptyIngestionLogger(), new ProxyClients(served));
 
         var files = await provider.FetchDataFromApis(_dir);
         var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
