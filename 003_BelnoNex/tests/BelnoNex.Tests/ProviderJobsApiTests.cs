@@ -74,7 +74,11 @@ public sealed class ProviderJobsApiTests : IDisposable
         /// <summary>The written rows (or document) of the given message type, decompressed.</summary>
         public string Text(string messageType) => string.Join("\n", Results.Where(r => r.MessageType == messageType)
             .SelectMany(r => r.Paths)
-            .Select(p => new StreamReader(new GZipStream(File.OpenRead(p.Path), CompressionMode.Decompress)).ReadToEnd()));
+            .Select(p =>
+            {
+                using var reader = new StreamReader(new GZipStream(File.OpenRead(p.Path), CompressionMode.Decompress));
+                return reader.ReadToEnd();
+            }));
     }
 
     /// <summary>
@@ -314,7 +318,7 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
-    public async Task OpenApi_reads_the_served_document_into_operations_and_schemas()
+    public async Task OpenApi_reads_the_served_document_into_its_schemas()
     {
         const string spec = """
             openapi: 3.0.3
@@ -724,7 +728,7 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
-    public async Task ApacheHive_writes_the_databases_and_the_rows_of_the_users_query()
+    public async Task ApacheHive_writes_the_tables_and_the_rows_of_the_users_query()
     {
         using var server = new HiveServer2(new()
         {
