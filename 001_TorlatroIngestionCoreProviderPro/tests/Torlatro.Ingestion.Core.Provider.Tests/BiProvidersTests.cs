@@ -518,7 +518,6 @@ public sealed class BiProvidersTests : IDisposable
     public async Task PowerBi_scan_result_joins_groups_scanner_apps_and_gateways_for_the_filtered_workspaces()
     {
         var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key));
-        using var signIn = new LoopbackHost(served, "proxy.test", "3128", "login.microsoftonline.com");
         var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
             new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
             new PowerBiProviderConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3128" },
@@ -577,9 +576,8 @@ public sealed class BiProvidersTests : IDisposable
     }
 
     /// <summary>
-    /// The Data Factory provider takes its token from the public sign-in service through a client
-    /// of its own that nothing can hand over, so this test starts behind the token: it drives the
-    /// factory listing and the per-factory reads the provider runs with its authorised client.
+    /// This test starts behind the token: it drives the factory listing and the per-factory reads
+    /// the provider runs with its authorised client.
     /// </summary>
     [Fact]
     public async Task DataFactory_lists_the_configured_factories_and_reads_their_pipelines_and_runs()
