@@ -349,8 +349,8 @@ public sealed class ProviderJobsApiTests : IDisposable
     [Fact]
     public async Task ConfluentKafka_writes_the_topics_of_the_cluster()
     {
-        const string cluster = $"https {Host}/kafka/v3/clusters";
-        var served = new Served((key, _) => ("https " + key[4..]) switch
+        const string cluster = $"GET {Host}/kafka/v3/clusters";
+        var served = new Served((key, _) => key switch
         {
             cluster => """{ "data": [ { "cluster_id": "lkc-1" } ], "metadata": { "next": null } }""",
             $"{cluster}/lkc-1/topics" => """{ "data": [ { "topic_name": "orders", "partitions_count": 6, "replication_factor": 3 } ], "metadata": {} }""",
