@@ -82,7 +82,7 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
 
     private static readonly TimeSpan ScanStatusPollInterval = TimeSpan.FromMilliseconds(200);
 
-    public async IAsyncEnumerable<(string messageType, JToken data)> FetchData()
+    public async IAsyncEnumerable<(string Key, JToken Data)> FetchData()
     {
         var workspaces = await GetWorkspaces(_setting);
 
@@ -115,7 +115,8 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
                 _connectionConfiguration.TenantId,
                 Resource,
                 _connectionConfiguration.ProxyHost,
-                _connectionConfiguration.ProxyPort);
+                _connectionConfiguration.ProxyPort,
+                new AzureHttpClientWithProxyFactory(_client));
 
             var powerBiClientCredentials = PowerBiClientFactory.Create(new Uri(BaseApiUrl), accessToken, _client);
             return (accessToken, powerBiClientCredentials);

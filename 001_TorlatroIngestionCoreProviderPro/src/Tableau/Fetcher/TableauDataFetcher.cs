@@ -27,7 +27,7 @@ public sealed class TableauDataFetcher
 
     private readonly TableauProviderSettings _providerSettings;
 
-    private readonly ProxyHttpClientFactory _httpFactory;
+    private readonly IProxyHttpClientFactory _httpFactory;
 
     private readonly string _outputPath;
 
@@ -38,14 +38,15 @@ public sealed class TableauDataFetcher
         TableauConnectionOptions connectionOptions,
         TableauProviderSettings providerSettings,
         string outputPath,
-        IIngestionLogger ingestionLogger)
+        IIngestionLogger ingestionLogger,
+        IProxyHttpClientFactory httpFactory)
     {
         _loggerFactory = loggerFactory;
         _connectionOptions = connectionOptions;
         _providerSettings = providerSettings;
         _outputPath = outputPath;
         _ingestionLogger = ingestionLogger;
-        _httpFactory = new ProxyHttpClientFactory();
+        _httpFactory = httpFactory;
     }
 
     /// <summary>
@@ -54,7 +55,7 @@ public sealed class TableauDataFetcher
     /// </summary>
     private HttpClient GetClient(TableauCredentials? tc)
     {
-        var httpClient = _httpFactory.GetClient();
+        var httpClient = _httpFactory.GetClient(null, null);
         if (tc != null)
         {
             httpClient.DefaultRequestHeaders.Add("X-Tableau-Auth", tc.Token);
