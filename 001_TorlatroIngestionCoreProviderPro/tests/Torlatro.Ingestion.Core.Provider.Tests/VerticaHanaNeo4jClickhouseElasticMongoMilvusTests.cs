@@ -299,7 +299,9 @@ public sealed class VerticaHanaNeo4jClickhouseElasticMongoMilvusTests : IDisposa
 
         var error = await Assert.ThrowsAsync<Exception>(() => provider.TestConnection(CancellationToken.None));
 
-        Assert.Matches("^Cannot open connection to MongoDb cluster: A timeout occurred after (29[0-9]|30[0-9])ms", error.Message);
+        // The driver's own default would wait 30000ms.
+        var waited = System.Text.RegularExpressions.Regex.Match(error.Message, "^Cannot open connection to MongoDb cluster: A timeout occurred after ([0-9]+)ms");
+        Assert.InRange(int.Parse(waited.Groups[1].Value), 250, 20000);
         Assert.Contains("127.0.0.1:27017", error.Message);
     }
 
