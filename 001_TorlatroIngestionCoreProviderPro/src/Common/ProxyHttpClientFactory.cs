@@ -23,6 +23,8 @@ public interface IProxyHttpClientFactory
         string proxyPort, 
         bool? bypassOnLocal = false
     );
+
+    HttpMessageHandler GetHandler(string proxyHost, string proxyPort);
 }
 
 public sealed class ProxyHttpClientFactory : IProxyHttpClientFactory
@@ -66,7 +68,7 @@ public sealed class ProxyHttpClientFactory : IProxyHttpClientFactory
         return Get(null, proxyHost, proxyPort, false, Microsoft.Extensions.Logging.Abstractions.NullLogger<LoggingRetryHttpHandler>.Instance);
     }
 
-    public static HttpMessageHandler GetHandler(string proxyHost, string proxyPort)
+    public HttpMessageHandler GetHandler(string proxyHost, string proxyPort)
     {
         return GetHandler(null, proxyHost, proxyPort, false);
     }

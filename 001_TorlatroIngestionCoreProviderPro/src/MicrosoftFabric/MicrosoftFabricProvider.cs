@@ -60,6 +60,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
     private readonly HashSet<string> _unsupportedDefinitionTypes = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly HttpClient _clientFabric;
+    private readonly HttpMessageHandler _proxyHandler;
 
     private const string PowerBiScope = "https://analysis.windows.net/powerbi/api/.default";
     private const string FabricScope = "https://api.fabric.microsoft.com/.default";
@@ -94,11 +95,10 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         _setting = setting;
         _timeService = timeService;
         _client = clientFactory.GetClient(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
-        _tokenProvider = new(_connectionConfiguration.ClientId, _connectionConfiguration.ClientSecret, _connectionConfiguration.TenantId,
-            _connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
+        _tokenProvider = new(_connectionConfiguration.ClientId, _connectionConfiguration.ClientSecret, _connectionConfiguration.TenantId, _client);
 
-        var proxyHandler = ProxyHttpClientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
-        _clientFabric = new HttpClient(new MicrosoftFabricAuthHandler(_tokenProvider, FabricScope, proxyHandler), false)
+        _proxyHandler = clientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
+        _clientFabric = new HttpClient(new MicrosoftFabricAuthHandler(_tokenProvider, FabricScope, _proxyHandler), false)
         {
             Timeout = ProviderHttpTimeouts.PerAttempt
         };

@@ -11,7 +11,7 @@ public sealed class MicrosoftFabricTokenProvider
 {
     private readonly Lazy<IConfidentialClientApplication> _application;
 
-    public MicrosoftFabricTokenProvider(string clientId, string clientSecret, string tenantId, string? proxyHost, string? proxyPort)
+    public MicrosoftFabricTokenProvider(string clientId, string clientSecret, string tenantId, HttpClient httpClient)
     {
         _application = new Lazy<IConfidentialClientApplication>(() =>
         {
@@ -20,12 +20,8 @@ public sealed class MicrosoftFabricTokenProvider
                 .WithClientSecret(clientSecret)
                 .WithAuthority(new Uri("https://login.microsoftonline.com/" + tenantId));
 
-            // As in AzureActiveDirectoryAuthentication, a proxy host routes the identity calls
-            // through the proxy.
-            if (!string.IsNullOrEmpty(proxyHost))
-            {
-                builder = builder.WithHttpClientFactory(new AzureHttpClientWithProxyFactory(proxyHost, proxyPort));
-            }
+            // As in Power BI, the identity calls go through the provider's proxy client.
+            builder = builder.WithHttpClientFactory(new PowerBi.AzureHttpClientWithProxyFactory(httpClient));
 
             return builder.Build();
         });

@@ -490,6 +490,8 @@ public sealed class BiProvidersTests : IDisposable
         public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
 
         public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
+
+        public HttpMessageHandler GetHandler(string proxyHost, string proxyPort) => handler;
     }
 
     private const string SalesId = "11111111-0000-0000-0000-000000000001";

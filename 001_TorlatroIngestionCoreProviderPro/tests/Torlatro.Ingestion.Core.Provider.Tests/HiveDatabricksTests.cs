@@ -247,6 +247,7 @@ public sealed class HiveDatabricksTests : IDisposable
         public HttpClient CreateClient(string name) => new(handler, false);
         public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
         public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
+        public HttpMessageHandler GetHandler(string proxyHost, string proxyPort) => handler;
     }
 
     // A SUCCEEDED statement whose rows lie behind one external link.

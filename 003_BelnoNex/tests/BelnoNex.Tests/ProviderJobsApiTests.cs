@@ -65,6 +65,7 @@ public sealed class ProviderJobsApiTests : IDisposable
         public HttpClient GetClient(string proxyHost, string proxyPort) => new(handler, false);
         public HttpClient GetClient(string proxyProtocol, string proxyHost, string proxyPort, bool? bypassOnLocal = false) => new(handler, false);
         public HttpClient Create(MicrosoftEntraConnectionOptions options) => new(handler, false);
+        public HttpMessageHandler GetHandler(string proxyHost, string proxyPort) => handler;
     }
 
     private sealed record Job(List<QueryResult> Results, Exception? Error)
@@ -560,6 +561,35 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Null(job.Error);
         Assert.Equal(["core_azure_data_factory_factory_api"], job.Types);
         Assert.Contains("load_orders", job.Text("core_azure_data_factory_factory_api"));
+    }
+
+    [Fact]
+    public async Task MicrosoftFabric_signs_in_and_writes_the_scan_and_the_items_of_the_tenant()
+    {
+        const string workspace = "11111111-1111-1111-1111-111111111111";
+        const string fabric = "api.fabric.microsoft.com/v1";
+        var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
+        {
+            "GET api.powerbi.com/v1.0/myorg/admin/groups" => $$"""
+                {"value": [{"id": "{{workspace}}", "name": "Finance", "type": "Workspace", "state": "Active",
+                  "reports": [], "dashboards": [], "datasets": [], "dataflows": [], "workbooks": []}]}
+                """,
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id": "{{workspace}}"}]""",
+            "POST api.powerbi.com/v1.0/myorg/admin/workspaces/getInfo" => """{"id": "scan-1", "status": "NotStarted"}""",
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanStatus/scan-1" => """{"id": "scan-1", "status": "Succeeded"}""",
+            "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1" => $$"""{"workspaces": [{"id": "{{workspace}}", "name": "Finance"}]}""",
+            $"GET {fabric}/admin/items" => $$"""{"itemEntities": [{"id": "it1", "type": "Notebook", "name": "Load", "workspaceId": "{{workspace}}"}]}""",
+            $"GET {fabric}/admin/workspaces" => $$"""{"workspaces": [{"id": "{{workspace}}", "name": "Finance", "type": "Workspace"}]}""",
+            _ => """{"value": []}""",
+        }));
+
+        var job = await Ingest("core_microsoft_fabric", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
+            messageTypes: [("core_microsoft_fabric_scan_result", null), ("core_microsoft_fabric_api_items", null)], served: served);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces"], job.Types);
+        Assert.Contains("Finance", job.Text("core_microsoft_fabric_scan_result"));
+        Assert.Contains("Load", job.Text("core_microsoft_fabric_api_items"));
     }
 
     // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
