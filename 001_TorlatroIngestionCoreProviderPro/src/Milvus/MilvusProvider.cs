@@ -26,9 +26,11 @@ public sealed class MilvusProvider : IJsonLiteProvider
         ILoggerFactory loggerFactory,
         MilvusConnectionOptions connectionOptions,
         MilvusSettings settings,
-        IIngestionLogger? ingestionLogger = null)
+        IIngestionLogger? ingestionLogger = null,
+        HttpMessageHandler? handlerOverride = null)
     {
         _loggerFactory = loggerFactory;
+        HandlerOverride = handlerOverride;
         _connectionOptions = connectionOptions;
         _settings = settings;
         _ingestionLogger = ingestionLogger ?? new EmptyIngestionLogger();
@@ -204,6 +206,6 @@ public sealed class MilvusProvider : IJsonLiteProvider
     /// <summary>The API client's wait between attempts, seamed for tests.</summary>
     internal Func<TimeSpan, CancellationToken, Task>? DelayOverride { get; init; }
 
-    /// <summary>Replaces the HTTP handler, for tests.</summary>
+    /// <summary>Replaces the HTTP handler, for tests: a handler registered in the services is taken.</summary>
     internal HttpMessageHandler? HandlerOverride { get; init; }
 }

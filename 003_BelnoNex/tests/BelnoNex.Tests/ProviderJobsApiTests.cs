@@ -105,6 +105,7 @@ public sealed class ProviderJobsApiTests : IDisposable
                 services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => served));
                 services.AddScoped<IProxyHttpClientFactory>(_ => new Clients(served));
                 services.AddScoped<IEntraHttpClientFactory>(_ => new Clients(served));
+                services.AddSingleton<HttpMessageHandler>(served);
             })
             .Build();
         using var scope = host.Services.CreateScope();
@@ -590,6 +591,23 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Equal(["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces"], job.Types);
         Assert.Contains("Finance", job.Text("core_microsoft_fabric_scan_result"));
         Assert.Contains("Load", job.Text("core_microsoft_fabric_api_items"));
+    }
+
+    [Fact]
+    public async Task Milvus_writes_the_databases_and_collections_it_sees()
+    {
+        var served = new Served((key, body) => key switch
+        {
+            $"POST {Host}/v2/vectordb/databases/list" => """{"code": 0, "data": ["default"]}""",
+            $"POST {Host}/v2/vectordb/collections/list" => """{"code": 0, "data": ["docs"]}""",
+            _ => """{"code": 0, "data": {}}""",
+        });
+
+        var job = await Ingest("core_milvus", new { Url = $"http://{Host}:19530", Token = "root:Milvus" }, served: served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("default", job.Text("core_milvus_database"));
+        Assert.Contains("docs", job.Text("core_milvus_collection"));
     }
 
     // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
