@@ -9,7 +9,8 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem
         ILoggerFactory loggerFactory,
         QlikSenseOnPremConnectionOptions connectionOptions,
         QlikSenseOnPremSettings settings,
-        IIngestionLogger? ingestionLogger = null) : IJsonLiteProvider
+        IIngestionLogger? ingestionLogger = null,
+        HttpMessageHandler? handlerOverride = null) : IJsonLiteProvider
     {
         public const string Key = "core_qlik_sense_enterprise";
         public const string Version = "1.0.0";
@@ -28,7 +29,12 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem
             var outFolder = Path.Combine(workingFolder, "out");
             Directory.CreateDirectory(outFolder);
 
-            var processor = new QlikSenseOnPremProcessor(outFolder, _loggerFactory, _connectionOptions, _settings, _ingestionLogger);
+            // A handler registered in the services (a test's) answers the QRS and engine REST calls.
+            var processor = new QlikSenseOnPremProcessor(outFolder, _loggerFactory, _connectionOptions, _settings, _ingestionLogger)
+            {
+                QrsConnector = handlerOverride is null ? null : () => new QrsRestClient(_loggerFactory, _connectionOptions, handlerOverride),
+                EngineRest = handlerOverride is null ? null : new QlikEngineRestClient(_connectionOptions, handlerOverride)
+            };
 
             return await processor.Process();
         }

@@ -610,6 +610,25 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Contains("docs", job.Text("core_milvus_collection"));
     }
 
+    [Fact]
+    public async Task QlikSenseEnterprise_writes_the_streams_and_data_connections_of_the_repository()
+    {
+        // No app: each app is read through an engine session over a websocket, which this test does not serve.
+        var served = new Served((key, _) => key.Split('?')[0] switch
+        {
+            $"GET {Host}/qrs/stream/full" => """[{"id": "s1", "name": "Finance"}]""",
+            $"GET {Host}/qrs/dataconnection/full" => """[{"id": "c1", "name": "Warehouse", "connectionstring": "Provider=PostgreSQL", "type": "OLEDB"}]""",
+            _ => "[]",
+        });
+
+        var job = await Ingest("core_qlik_sense_enterprise", new { Host, UserDirectory = "INTERNAL", UserId = "sa_repository" }, served: served);
+
+        Assert.Null(job.Error);
+        Assert.Contains("Finance", job.Text("core_qlik_sense_enterprise_stream"));
+        Assert.Contains("Warehouse", job.Text("core_qlik_sense_enterprise_data_connection"));
+        Assert.All(served.Requests, r => Assert.StartsWith($"GET {Host}/qrs/", r));
+    }
+
     // ── JsonLiteQueryApiOperation ────────────────────────────────────────────
 
     private static string Statement(string id, string[] columns, int rows, string link) => JObject.FromObject(new
