@@ -1,8 +1,10 @@
-// Stand-in for Google.Cloud.BigQuery.V2.BigQueryClient: the calls the BigQuery provider makes (query, projects.list,
-// datasets.get, models.list), done over the BigQuery REST API (v2) with the given Google credential.
+// Stand-in for Google.Cloud.BigQuery.V2.BigQueryClient and its builder: the calls the BigQuery provider makes (query,
+// projects.list, datasets.get, models.list), done over the BigQuery REST API (v2) with the given Google credential, on
+// the builder's HTTP client factory when one is given.
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Bigquery.v2;
 using Google.Apis.Bigquery.v2.Data;
+using Google.Apis.Http;
 using Newtonsoft.Json.Linq;
 
 namespace Google.Cloud.BigQuery.V2;
@@ -22,8 +24,8 @@ public class BigQueryClient : IDisposable
 
     public BigqueryService Service { get; }
 
-    public static Task<BigQueryClient> CreateAsync(string projectId, GoogleCredential credential) =>
-        Task.FromResult(new BigQueryClient(projectId, new BigqueryService(credential)));
+    internal static BigQueryClient Create(string projectId, GoogleCredential credential, IHttpClientFactory? httpClientFactory) =>
+        new(projectId, new BigqueryService(credential, httpClientFactory));
 
     /// <summary>
     /// Runs a GoogleSQL query in <see cref="ProjectId"/> (jobs.query), waits for it to finish and reads every
@@ -110,6 +112,19 @@ public class BigQueryClient : IDisposable
     private static string Escape(string value) => Uri.EscapeDataString(value);
 
     public void Dispose() => Service.Dispose();
+}
+
+/// <summary>Builds a client for a project with a credential and, when given, the factory of its HTTP clients.</summary>
+public sealed class BigQueryClientBuilder
+{
+    public string ProjectId { get; set; }
+
+    public GoogleCredential GoogleCredential { get; set; }
+
+    public IHttpClientFactory? HttpClientFactory { get; set; }
+
+    public Task<BigQueryClient> BuildAsync(CancellationToken cancellationToken = default) =>
+        Task.FromResult(BigQueryClient.Create(ProjectId, GoogleCredential, HttpClientFactory));
 }
 
 /// <summary>Options of a query; only the job creation mode is read.</summary>

@@ -27,7 +27,14 @@ public sealed partial class GoogleBigQueryProvider : IProvider
     {
         //https://googleapis.dev/dotnet/Google.Cloud.BigQuery.V2/latest/api/Google.Cloud.BigQuery.V2.BigQueryClient.html#Google_Cloud_BigQuery_V2_BigQueryClient_CreateAsync_System_String_Google_Apis_Auth_OAuth2_GoogleCredential_System_Nullable_Google_Cloud_BigQuery_V2_ClientCreationOptions__Google_Api_Gax_ApiSettings_System_String_
         var cs = _connectionOptions.GetConnectionStringProperties();
-        _client =await BigQueryClient.CreateAsync(DefaultProject, BuildCredential(cs["ServiceAccountKey"]));
+        // A factory registered in the services makes the HTTP clients of the API and of the token requests.
+        var credential = BuildCredential(cs["ServiceAccountKey"]);
+        _client = await new BigQueryClientBuilder
+        {
+            ProjectId = DefaultProject,
+            GoogleCredential = _httpClientFactory is null ? credential : credential.CreateWithHttpClientFactory(_httpClientFactory),
+            HttpClientFactory = _httpClientFactory
+        }.BuildAsync();
     }
 
     private static GoogleCredential BuildCredential(string serviceAccountJson)

@@ -118,6 +118,7 @@ public sealed partial class GoogleBigQueryProvider : IProvider
 
     private readonly GoogleBigQueryProviderConnectionOptions _connectionOptions;
     private BigQueryClient? _client;
+    private readonly Google.Apis.Http.IHttpClientFactory? _httpClientFactory;
     private string _dataSetPrefix;
     private string _regionWithPrefix;
     private string _regionBare;
@@ -166,9 +167,11 @@ public sealed partial class GoogleBigQueryProvider : IProvider
 
     internal TimeSpan DataformRetryDelay { get; set; } = TimeSpan.FromSeconds(1);
 
-    public GoogleBigQueryProvider(GoogleBigQueryProviderConnectionOptions connectionOptions, GoogleBigQueryProviderSettings settings)
+    public GoogleBigQueryProvider(GoogleBigQueryProviderConnectionOptions connectionOptions, GoogleBigQueryProviderSettings settings,
+        Google.Apis.Http.IHttpClientFactory? httpClientFactory = null)
     {
         _connectionOptions = connectionOptions;
+        _httpClientFactory = httpClientFactory;
         Settings = settings;
         _dataSetPrefix = "";
         _regionWithPrefix = "";

@@ -318,24 +318,43 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
     }
 
-    // The BigQuery client's REST base is the public service, which no test reaches: the run goes through the
-    // program's path up to the first call, the credential's token request, sent here to a closed loopback port.
+    // The BigQuery REST API and the token endpoint of the key are answered through the HTTP client factory of the
+    // services, which the provider hands to its client and credential.
     [Fact]
-    public async Task BigQueryRunsUpToTheTokenRequestOfItsClient()
+    public async Task BigQueryRunsTheQueryInEachDatasetOfTheProject()
     {
         using var key = RSA.Create(2048);
         var serviceAccountKey = new
         {
             type = "service_account", project_id = "job-p", private_key_id = "k1", client_email = "ingest@job-p.iam.gserviceaccount.com",
-            private_key = key.ExportPkcs8PrivateKeyPem(), token_uri = "http://127.0.0.1:1/token",
+            private_key = key.ExportPkcs8PrivateKeyPem(), token_uri = "https://203.0.113.10/token",
         };
+        var requests = new List<string>();
+        var handler = new ServedHandler(async request =>
+        {
+            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync();
+            var path = $"{request.Method} {request.RequestUri!.Host}{request.RequestUri.AbsolutePath}";
+            lock (requests) requests.Add($"{path} {body}");
+            var json = path switch
+            {
+                "POST 203.0.113.10/token" => """{"access_token": "token-1", "expires_in": 3600, "token_type": "Bearer"}""",
+                "POST bigquery.googleapis.com/bigquery/v2/projects/job-p/queries" when body.Contains("SCHEMATA") =>
+                    """{"jobComplete": true, "schema": {"fields": [{"name": "schema_name", "type": "STRING"}]}, "rows": [{"f": [{"v": "sales"}]}]}""",
+                "POST bigquery.googleapis.com/bigquery/v2/projects/job-p/queries" =>
+                    """{"jobComplete": true, "schema": {"fields": [{"name": "table_name", "type": "STRING"}]}, "rows": [{"f": [{"v": "orders"}]}]}""",
+                _ => "{}",
+            };
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+        });
 
-        var error = await Assert.ThrowsAnyAsync<Exception>(() => Ingest("core_google_bigquery",
-            new { ProjectId = "job-p", ServiceAccountKey = serviceAccountKey },
-            new { Region = "europe-west3", Projects = new[] { "job-p" } }, ("tables", "SELECT table_name FROM `_##DATASET##_`.INFORMATION_SCHEMA.TABLES")));
+        var results = await Ingest("core_google_bigquery", new { ProjectId = "job-p", ServiceAccountKey = serviceAccountKey },
+            new { Region = "europe-west3", Projects = new[] { "job-p" } },
+            services => services.AddSingleton<Google.Apis.Http.IHttpClientFactory>(
+                new Google.Apis.Http.HttpClientFromMessageHandlerFactory(_ => new(handler, false, false))),
+            ("tables", "SELECT table_name FROM `_##DATASET##_`.INFORMATION_SCHEMA.TABLES"));
 
-        Assert.StartsWith("Cannot open connection to Google BigQuery", error.Message);
-        Assert.Contains("(127.0.0.1:1)", error.Message);
+        Assert.Equal("""[["orders"]]""", Rows(Assert.Single(results)));
+        Assert.Contains(requests, r => r.Contains("SELECT table_name FROM `job-p.sales`.INFORMATION_SCHEMA.TABLES"));
     }
 
     // No server of these runs here: the run goes through the program's path and fails at the client's connection

@@ -19,10 +19,11 @@ public class BigqueryService : IDisposable
     private readonly HttpClient _http;
     private readonly ITokenAccess _token;
 
-    internal BigqueryService(GoogleCredential credential)
+    internal BigqueryService(GoogleCredential credential, Google.Apis.Http.IHttpClientFactory? httpClientFactory)
     {
         _token = credential.IsCreateScopedRequired ? credential.CreateScoped(Scope) : credential;
-        _http = new HttpClient() { BaseAddress = new Uri(BaseUri) };
+        _http = httpClientFactory?.CreateHttpClient(new Google.Apis.Http.CreateHttpClientArgs()) ?? new HttpClient();
+        _http.BaseAddress = new Uri(BaseUri);
         Datasets = new DatasetsResource(this);
     }
 
