@@ -261,6 +261,20 @@ public sealed partial class BigQueryOperation : IIngestionOperation
     }
 
     /// <summary>
+    /// Whether the error carries the <c>quotaExceeded</c> reason.
+    /// </summary>
+    internal static bool IsQuotaExceeded(Google.GoogleApiException e)
+        => e.Error?.Errors?.Any(x => string.Equals(x.Reason, "quotaExceeded", StringComparison.OrdinalIgnoreCase)) ?? false;
+
+    /// <summary>
+    /// Rate limits and server-side failures: HTTP 429, HTTP 5xx or one of the transient error reasons.
+    /// </summary>
+    internal static bool IsTransientApiError(Google.GoogleApiException e)
+        => e.HttpStatusCode is HttpStatusCode.TooManyRequests ||
+           (int)e.HttpStatusCode >= 500 ||
+           e.Error?.Errors?.Any(x => x.Reason is not null && TransientReasons.Contains(x.Reason)) is true;
+
+    /// <summary>
     /// When a dataset's models.list call fails transiently in a diff ingestion, the previous scan's diff file is
     /// carried over; when it could not be carried over, an empty diff is written instead.
     /// </summary>

@@ -162,6 +162,22 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         new HashSet<string>(StringComparer.Ordinal),
         new HashSet<string>(StringComparer.Ordinal));
 
+    /// <summary>
+    /// Error reason strings matched case-insensitively.
+    /// </summary>
+    private static readonly HashSet<string> TransientReasons = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "rateLimitExceeded",
+        "userRateLimitExceeded",
+        "quotaExceeded",
+        "backendError",
+        "jobBackendError",
+        "internalError",
+        "jobInternalError",
+        "jobRateLimitExceeded",
+        "tableUnavailable",
+    };
+
     private static readonly HashSet<string> JobProjectReasons = new(StringComparer.OrdinalIgnoreCase)
     {
         "accessNotConfigured",
