@@ -10,18 +10,16 @@ public sealed class EventData
         Type = type;
         Data = data;
         Metadata = metadata ?? ReadOnlyMemory<byte>.Empty;
-        ContentType = contentType;
     }
 
     public Uuid EventId { get; }
     public string Type { get; }
     public ReadOnlyMemory<byte> Data { get; }
     public ReadOnlyMemory<byte> Metadata { get; }
-    public string ContentType { get; }
 }
 
 /// <summary>
-/// A stored event. The system metadata holds "type", "content-type" and "created" (ticks since the Unix epoch, UTC).
+/// A stored event. The system metadata holds "type" and "created" (ticks since the Unix epoch, UTC).
 /// </summary>
 public sealed class EventRecord
 {
@@ -31,9 +29,7 @@ public sealed class EventRecord
         EventStreamId = eventStreamId;
         EventId = eventId;
         EventNumber = eventNumber;
-        Position = position;
         EventType = metadata["type"];
-        ContentType = metadata["content-type"];
         Created = DateTime.UnixEpoch.AddTicks(long.Parse(metadata["created"]));
         Data = data;
         Metadata = customMetadata;
@@ -42,9 +38,7 @@ public sealed class EventRecord
     public string EventStreamId { get; }
     public Uuid EventId { get; }
     public StreamPosition EventNumber { get; }
-    public Position Position { get; }
     public string EventType { get; }
-    public string ContentType { get; }
     public DateTime Created { get; }
     public ReadOnlyMemory<byte> Data { get; }
     public ReadOnlyMemory<byte> Metadata { get; }

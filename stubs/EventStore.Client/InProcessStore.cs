@@ -11,7 +11,6 @@ internal sealed class InProcessStore
     private readonly object _lock = new();
     private readonly Dictionary<string, StoredStream> _streams = new();
     private readonly Dictionary<string, List<ChannelWriter<StreamMessage>>> _subscribers = new();
-    private ulong _nextPosition;
 
     public static InProcessStore For(string address) => Stores.GetOrAdd(address, _ => new InProcessStore());
 
@@ -29,12 +28,10 @@ internal sealed class InProcessStore
                 var metadata = new Dictionary<string, string>
                 {
                     ["type"] = data.Type,
-                    ["content-type"] = data.ContentType,
                     ["created"] = (DateTime.UtcNow - DateTime.UnixEpoch).Ticks.ToString()
                 };
                 var record = new EventRecord(streamName, data.EventId, new StreamPosition(stream.NextNumber++),
-                    new Position(_nextPosition, _nextPosition), metadata, data.Data, data.Metadata);
-                _nextPosition++;
+                    default, metadata, data.Data, data.Metadata);
                 stream.Events.Add(record);
                 stream.Truncate();
 

@@ -50,9 +50,6 @@ public readonly record struct StreamRevision(ulong Value)
     public ulong ToUInt64() => Value;
 }
 
-/// <summary>
-/// Place of an event in the whole store, counted across all streams.
-/// </summary>
 public readonly record struct Position(ulong CommitPosition, ulong PreparePosition)
 {
     public static readonly Position Start = new(0, 0);

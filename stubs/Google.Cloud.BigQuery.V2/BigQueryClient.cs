@@ -44,8 +44,8 @@ public class BigQueryClient : IDisposable
             ["timeoutMs"] = QueryWaitMilliseconds,
             ["formatOptions"] = new JObject { ["useInt64Timestamp"] = true }
         };
-        if (queryOptions?.JobCreationMode is { } mode)
-            body["jobCreationMode"] = mode == JobCreationMode.JobCreationOptional ? "JOB_CREATION_OPTIONAL" : "JOB_CREATION_REQUIRED";
+        if (queryOptions?.JobCreationMode == JobCreationMode.JobCreationOptional)
+            body["jobCreationMode"] = "JOB_CREATION_OPTIONAL";
 
         var page = await Service.SendAsync(HttpMethod.Post, $"projects/{Escape(ProjectId)}/queries", body, cancellationToken);
         // An unfinished job, and each further page, is read through jobs.getQueryResults.
@@ -135,7 +135,6 @@ public sealed class QueryOptions
 
 public enum JobCreationMode
 {
-    JobCreationRequired,
     JobCreationOptional
 }
 

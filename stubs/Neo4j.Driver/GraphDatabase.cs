@@ -6,13 +6,13 @@ public interface IAuthToken
 {
 }
 
-internal sealed record AuthToken(string Scheme, string Principal, string Credentials) : IAuthToken;
+internal sealed class AuthToken : IAuthToken;
 
 public static class AuthTokens
 {
-    public static IAuthToken Basic(string username, string password) => new AuthToken("basic", username, password);
+    public static IAuthToken Basic(string username, string password) => new AuthToken();
 
-    public static IAuthToken Bearer(string token) => new AuthToken("bearer", null, token);
+    public static IAuthToken Bearer(string token) => new AuthToken();
 }
 
 public static class GraphDatabase

@@ -10,7 +10,7 @@ namespace Vertica.Data.VerticaClient;
 public sealed class VerticaCommand : DbCommand
 {
     private readonly NpgsqlCommand _inner;
-    private VerticaConnection? _connection;
+    private readonly VerticaConnection _connection;
     private VerticaTransaction? _transaction;
 
     internal VerticaCommand(VerticaConnection connection, NpgsqlCommand inner)
@@ -49,11 +49,7 @@ public sealed class VerticaCommand : DbCommand
     protected override DbConnection? DbConnection
     {
         get => _connection;
-        set
-        {
-            _connection = (VerticaConnection?)value;
-            _inner.Connection = _connection?.Inner;
-        }
+        set => throw new NotSupportedException("A command stays on the connection that created it.");
     }
 
     protected override DbParameterCollection DbParameterCollection => _inner.Parameters;
@@ -73,9 +69,6 @@ public sealed class VerticaCommand : DbCommand
     protected override DbParameter CreateDbParameter() => _inner.CreateParameter();
 
     public override int ExecuteNonQuery() => _inner.ExecuteNonQuery();
-
-    public override Task<int> ExecuteNonQueryAsync(CancellationToken cancellationToken) =>
-        _inner.ExecuteNonQueryAsync(cancellationToken);
 
     public override object? ExecuteScalar() => _inner.ExecuteScalar();
 

@@ -44,8 +44,6 @@ public sealed class VerticaConnection : DbConnection
         return npgsql.ConnectionString;
     }
 
-    internal NpgsqlConnection Inner => _inner;
-
     [AllowNull]
     public override string ConnectionString
     {
