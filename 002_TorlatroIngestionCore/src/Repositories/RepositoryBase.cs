@@ -54,10 +54,10 @@ public abstract class RepositoryBase<T, TContext>
     /// <summary>
     /// Query limited to rows in the Active state.
     /// </summary>
-    protected IQueryable<T> QueryActive(bool asNoTracking = false, bool useTenant = true)
+    protected IQueryable<T> QueryActive(bool asNoTracking = false)
     {
         var (column, active) = ActiveState!.Value;
-        return Query(asNoTracking, useTenant).Where(x => EF.Property<int>(x, column) == active);
+        return Query(asNoTracking).Where(x => EF.Property<int>(x, column) == active);
     }
 
     /// <summary>

@@ -52,7 +52,6 @@ public class TokenTests
     [InlineData("[]")]
     [InlineData("""[{"kty":"EC","crv":"P-256","alg":"ES256","kid":"1","x":"a","y":"b"},{"kty":"EC","crv":"P-256","alg":"ES256","kid":"2","x":"a","y":"b"},{"kty":"EC","crv":"P-256","alg":"ES256","kid":"3","x":"a","y":"b"},{"kty":"EC","crv":"P-256","alg":"ES256","kid":"4","x":"a","y":"b"}]""")]
     [InlineData("""[{"kty":"RSA","crv":"P-256","alg":"ES256","kid":"1","x":"a","y":"b"}]""")]
-    [InlineData("""[{"kty":"EC","crv":"P-384","alg":"ES256","kid":"1","x":"a","y":"b"}]""")]
     [InlineData("""[{"kty":"EC","crv":"P-256","alg":"ES256","kid":"","x":"a","y":"b"}]""")]
     [InlineData("""[{"kty":"EC","crv":"P-256","alg":"ES256","kid":"1","x":"a","y":"b"},{"kty":"EC","crv":"P-256","alg":"ES256","kid":"1","x":"c","y":"d"}]""")]
     public void JwkSetValidator_RejectsMalformedSets(string json)

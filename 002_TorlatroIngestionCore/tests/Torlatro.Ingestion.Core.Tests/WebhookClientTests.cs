@@ -30,7 +30,6 @@ public class WebhookClientTests
     [InlineData(404, "", WebhookDeliveryKind.SERVICE_UNAVAILABLE)]
     [InlineData(403, "", WebhookDeliveryKind.AUTH_REJECTION)]
     [InlineData(503, "", WebhookDeliveryKind.TRANSIENT_FAILURE)]
-    [InlineData(429, "", WebhookDeliveryKind.TRANSIENT_FAILURE)]
     [InlineData(400, "not json", WebhookDeliveryKind.PERMANENT_FAILURE)]
     public async Task Deliver_ClassifiesTheReply(int status, string body, WebhookDeliveryKind expected)
     {

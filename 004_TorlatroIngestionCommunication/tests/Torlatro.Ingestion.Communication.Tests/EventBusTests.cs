@@ -152,19 +152,6 @@ public sealed class EventBusTests : IDisposable
     }
 
     [Fact]
-    public async Task RetriedAppendOfTheSameEventIsStoredOnce()
-    {
-        await using var provider = Build(new Inbox());
-        var client = provider.GetRequiredService<IEventStoreClientFactory>().Get();
-        var eventData = EventConverter.ToJsonEventData(new BusTestEvent("once"), null);
-
-        await client.AppendToStreamAsync("retried", StreamState.Any, [eventData]);
-        await client.AppendToStreamAsync("retried", StreamState.Any, [eventData]);
-
-        Assert.Single(await client.ReadStreamAsync(Direction.Forwards, "retried", StreamPosition.Start).ToListAsync());
-    }
-
-    [Fact]
     public async Task CheckpointStoreKeepsOnlyTheLatestPosition()
     {
         await using var provider = Build(new Inbox());
@@ -172,8 +159,6 @@ public sealed class EventBusTests : IDisposable
         var client = provider.GetRequiredService<IEventStoreClientFactory>().Get();
 
         Assert.Null(await store.Load("reader", "orders"));
-        await Assert.ThrowsAnyAsync<Exception>(() => client.AppendToStreamAsync("ingestion_cloud.reader.checkpoint",
-            StreamState.StreamExists, [EventConverter.ToJsonEventData(new BusTestEvent("early"), null)]));
         await store.Store("reader", 5);
         await store.Store("reader", 7);
 

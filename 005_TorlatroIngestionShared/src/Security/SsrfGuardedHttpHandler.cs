@@ -18,7 +18,7 @@ public static class SsrfGuardedHttpHandler
         {
             var host = context.DnsEndPoint.Host;
             var addresses = resolve is null
-                ? await SsrfInspector.ValidateHostAsync(host, SsrfPolicy.LENIENT, SsrfAllowList.Empty, ct)
+                ? await SsrfInspector.ValidateHostAsync(host, ct)
                 : await resolve(host, ct);
             if (resolve is not null && addresses.FirstOrDefault(SsrfInspector.IsRefused) is { } refused)
             {

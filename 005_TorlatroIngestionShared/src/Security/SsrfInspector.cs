@@ -1,13 +1,13 @@
 using System.Net;
 using System.Net.Sockets;
+using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Shared.Security;
 
 /// <summary>
 /// Judges whether a URL or an address may be reached from the runtime. Loopback, private, link-local,
 /// CGNAT, unspecified, multicast and cloud-metadata targets are refused, and so are URLs that do not
-/// parse or hosts that do not resolve. A host on the allow list is exempt from the address check under
-/// <see cref="SsrfPolicy.LENIENT"/>; <see cref="SsrfPolicy.STRICT"/> has no exemptions and takes https only.
+/// parse or hosts that do not resolve.
 /// </summary>
 public static class SsrfInspector
 {
@@ -17,19 +17,14 @@ public static class SsrfInspector
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
-            throw new UnauthorizedAccessException($"The URL '{UriUserInfo.Scrub(url ?? string.Empty)}' is not an absolute http(s) URL.");
+            throw new UnauthorizedAccessException($"The URL '{LogSafeUri.Describe(url)}' is not an absolute http(s) URL.");
         }
 
-        if (policy == SsrfPolicy.STRICT && uri.Scheme != Uri.UriSchemeHttps)
-        {
-            throw new UnauthorizedAccessException($"The URL '{uri.Host}' must use https.");
-        }
-
-        await ValidateHostAsync(uri.IdnHost, policy, allowList, ct);
+        await ValidateHostAsync(uri.IdnHost, ct);
     }
 
     /// <summary>Resolves the host and returns its addresses when every one of them may be reached.</summary>
-    public static async Task<IPAddress[]> ValidateHostAsync(string host, SsrfPolicy policy, SsrfAllowList allowList, CancellationToken ct = default)
+    public static async Task<IPAddress[]> ValidateHostAsync(string host, CancellationToken ct = default)
     {
         var name = host.Trim('[', ']').TrimEnd('.');
         if (MetadataHosts.Contains(name, StringComparer.OrdinalIgnoreCase))
@@ -57,11 +52,6 @@ public static class SsrfInspector
         if (addresses.Length == 0)
         {
             throw new UnauthorizedAccessException($"The host '{name}' does not resolve.");
-        }
-
-        if (policy == SsrfPolicy.LENIENT && allowList.Contains(name))
-        {
-            return addresses;
         }
 
         foreach (var address in addresses)
@@ -108,17 +98,8 @@ public static class SsrfInspector
     }
 }
 
-/// <summary>Hosts a tenant may reach although their addresses would be refused.</summary>
+/// <summary>Per-tenant exceptions to the address check; callers pass only the empty list.</summary>
 public sealed class SsrfAllowList
 {
-    private readonly HashSet<string> _hosts;
-
-    public SsrfAllowList(IEnumerable<string> hosts)
-    {
-        _hosts = new HashSet<string>(hosts, StringComparer.OrdinalIgnoreCase);
-    }
-
-    public static SsrfAllowList Empty { get; } = new([]);
-
-    public bool Contains(string host) => _hosts.Contains(host);
+    public static SsrfAllowList Empty { get; } = new();
 }

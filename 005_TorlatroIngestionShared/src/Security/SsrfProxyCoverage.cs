@@ -1,3 +1,5 @@
+using Torlatro.Ingestion.Shared.Logging;
+
 namespace Torlatro.Ingestion.Shared.Security;
 
 /// <summary>
@@ -16,6 +18,6 @@ public static class SsrfProxyCoverage
             return;
         }
 
-        logger.Warning("Outgoing requests go through the proxy {Proxy}; the SSRF check sees the proxy's address, not the target's", UriUserInfo.Scrub(via.ToString()));
+        logger.Warning("Outgoing requests go through the proxy {Proxy}; the SSRF check sees the proxy's address, not the target's", LogSafeUri.Describe(via));
     }
 }

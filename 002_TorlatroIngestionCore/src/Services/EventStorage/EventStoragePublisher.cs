@@ -1,4 +1,3 @@
-using System.Text;
 using EventStore.Client;
 using Torlatro.Ingestion.Communication.Configuration;
 using Torlatro.Ingestion.Communication.Core;
@@ -6,7 +5,6 @@ using Torlatro.Ingestion.Communication.Core.Interfaces;
 using Torlatro.Ingestion.Communication.Core.Publisher.Storage;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Torlatro.Ingestion.Core.Services.EventStorage;
@@ -44,10 +42,7 @@ public sealed class EventStoragePublisher : IEventStoragePublisher
 			{
 				// The stored JSON is the batch as a list of payloads, all of the stored type.
 				var eventData = JArray.Parse(persistedEvent.JsonData)
-					.Select(x => new EventData(
-						Uuid.NewUuid(),
-						persistedEvent.EventType,
-						Encoding.UTF8.GetBytes(x.ToString(Formatting.None))))
+					.Select(x => EventConverter.ToJsonEventData(x, persistedEvent.EventType))
 					.ToList();
 
 				await EventStoreAppend.Run(
