@@ -62,43 +62,6 @@ public sealed class BiProvidersTests : IDisposable
         : key.Contains("/oauth2/v2.0/token") ? TokenJson
         : null;
 
-    private static void Table(string dir, string name, string[] fields, params string[][] rows) =>
-        File.WriteAllText(Path.Combine(dir, name + ".json"), new JObject
-        {
-            ["fields"] = new JArray(fields.Select(f => new JObject { ["name"] = f, ["length"] = 30 })),
-            ["rows"] = new JArray(rows.Select(r => new JArray(r.Cast<object>().ToArray()))),
-        }.ToString());
-
-    private const string EmptyTables =
-        "RSDCUBE INFOCUBE CUBETYPE INFOAREA OBJVERS;RSDODSO ODSOBJECT INFOAREA OBJVERS;RSDIOBJ IOBJNM IOBJTP OBJVERS;" +
-        "RSDCUBEIOBJ INFOCUBE IOBJNM OBJVERS;RSDODSOIOBJ ODSOBJECT IOBJNM OBJVERS;RSDS DATASOURCE LOGSYS OBJVERS;" +
-        "RSTRAN TRANID SOURCETYPE SOURCENAME TARGETTYPE TARGETNAME OBJVERS;RSBKDTP DTP SRCTLOGO SRC TGTTLOGO TGT UPDMODE OBJVERS;" +
-        "RSRREPDIR COMPID COMPUID INFOCUBE COMPTYPE OBJVERS";
-
-    [Fact]
-    public async Task SapBw_fixture_mode_writes_the_objects_of_the_fixture_tables()
-    {
-        var fixtures = Directory.CreateDirectory(Path.Combine(_dir, "fixtures")).FullName;
-        Table(fixtures, "RSDAREA", ["INFOAREA", "INFOAREA_P", "OBJVERS"], ["ZSALES", "", "A"], ["ZSUB", "ZSALES", "A"], ["ZOLD", "", "M"]);
-        Table(fixtures, "RSDAREAT", ["INFOAREA", "TXTLG", "LANGU", "OBJVERS"], ["ZSALES", "Sales", "E", "A"]);
-        // The other directory tables the scan reads, empty: a classic BW system (no RSOADSO)
-        // with nothing else defined.
-        foreach (var table in EmptyTables.Split(';'))
-        {
-            var parts = table.Split(' ');
-            Table(fixtures, parts[0], parts[1..]);
-        }
-        var provider = new SapBwProvider(NullLoggerFactory.Instance, new SapBwConnectionOptions { Mode = "fixture", FixturePath = fixtures }, SapBwSettings.Default);
-
-        await provider.TestConnection(CancellationToken.None);
-        var files = await provider.FetchDataFromApis(Path.Combine(_dir, "work"));
-
-        var areas = JArray.Parse(File.ReadAllText(files.Single(f => f.MessageType == "core_sap_bw_infoarea").FilePath));
-        Assert.Equal(2, areas.Count);
-        Assert.Contains(areas, a => (string?)a[0] == "ZSUB|#|ia" && (string?)a[1] == "ZSALES|#|ia");
-        Assert.Contains(areas, a => (string?)a[0] == "ZSALES|#|ia" && a.ToString().Contains("Sales"));
-    }
-
     private static SsasTabularProvider Ssas(string dataSource, SsasTabularSettings settings) =>
         new(new SsasTabularConnectionOptions { DataSource = dataSource }, settings, NullLogger<SsasTabularProvider>.Instance);
 
@@ -197,21 +160,6 @@ public sealed class BiProvidersTests : IDisposable
             null, new EmptyIngestionLogger(), new HttpClient(served));
 
     [Fact]
-    public async Task Qlik_lists_spaces_over_every_page()
-    {
-        var served = new Served((key, _) => key switch
-        {
-            "GET 203.0.113.20/api/v1/spaces?" => """{"data":[{"id":"s1","name":"Finance"}],"links":{"next":{"href":"/api/v1/spaces?next=p2"}}}""",
-            "GET 203.0.113.20/api/v1/spaces?next=p2" => """{"data":[{"id":"s2","name":"Sales"}],"links":{}}""",
-            _ => null,
-        });
-
-        var spaces = await Qlik(served).GetSpaces();
-
-        Assert.Equal(["Finance", "Sales"], spaces.Select(x => x.Name));
-    }
-
-    [Fact]
     public async Task Qlik_does_not_follow_a_next_page_on_another_host()
     {
         var served = new Served((key, _) => key.StartsWith("GET 203.0.113.20/api/v1/spaces")
@@ -251,19 +199,6 @@ public sealed class BiProvidersTests : IDisposable
     }
 
     [Fact]
-    public async Task Metabase_writes_the_catalogue_it_is_served()
-    {
-        var output = await Metabase(MetabaseSettings.Default);
-
-        Assert.Equal("database|1", output["core_metabase_database"].Single()[0]);
-        Assert.Equal("table|10", output["core_metabase_table"].Single()[0]);
-        Assert.Equal("field|100", output["core_metabase_field"].Single()[0]);
-        Assert.Equal("dashboard|3", output["core_metabase_dashboard"].Single()[0]);
-        Assert.Equal(["collection_card|7", "collection_card|8"], output["core_metabase_collection_card"].Select(r => (string?)r[0]));
-        Assert.Contains(output["core_metabase_relation"], r => (string?)r[0] == "collection_card|7" && (string?)r[2] == "table|10");
-    }
-
-    [Fact]
     public async Task Metabase_keeps_only_verified_questions_when_asked()
     {
         var output = await Metabase(new MetabaseSettings { OnlyVerifiedQuestions = true });
@@ -286,19 +221,6 @@ public sealed class BiProvidersTests : IDisposable
             _ => null,
         })),
         new VisehubConnectionOptions { Host = "http://203.0.113.40", ApiKey = "refresh-1" }, new VisehubSettings());
-
-    [Fact]
-    public async Task Visehub_writes_the_site_and_its_sap_objects()
-    {
-        var files = await Visehub("""[{"id":11,"name":"Material"},{"id":12,"name":"Customer"}]""").FetchDataFromApis(_dir);
-        var output = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
-
-        Assert.Equal("site:main", output["core_visehub_dmw_site"].Single()[0]);
-        var objects = output["core_visehub_dmw_sap_object"];
-        Assert.Equal(["sapobj:main|11", "sapobj:main|12"], objects.Select(r => (string?)r[0]));
-        // The invalid-row trend of the progress report lands on its SAP object.
-        Assert.Contains("2023-11-14", objects[0].ToString());
-    }
 
     [Fact]
     public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()

@@ -669,24 +669,30 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     /// <summary>
-    /// A HiveServer2 on loopback speaking the binary Thrift protocol after SASL PLAIN: each statement is
-    /// answered from the test's table (unknown ones with an empty result), all rows on one page.
+    /// Answers SASL PLAIN, then OpenSession, GetInfo, ExecuteStatement, GetResultSetMetadata, FetchResults
+    /// (one row per page) and the closes; a statement's result comes from the test's table, none gives an
+    /// empty result.
     /// </summary>
     private sealed class HiveServer2 : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly Dictionary<string, (string[] Columns, string[][] Rows)> _answers;
-        private readonly Dictionary<string, (string[] Columns, string[][] Rows)> _operations = [];
+        private readonly Func<string, (string[] Columns, string?[][] Rows)?> _answer;
+        private readonly Dictionary<string, (string[] Columns, Queue<string?[]> Rows)> _operations = [];
         public List<string> Statements { get; } = [];
+        public string? SaslUser { get; private set; }
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-        public HiveServer2(Dictionary<string, (string[] Columns, string[][] Rows)> answers)
+        public HiveServer2(Func<string, (string[], string?[][])?> answer)
         {
-            _answers = answers;
+            _answer = answer;
             _listener.Start();
             _ = Task.Run(async () =>
             {
-                while (true) _ = Serve(await _listener.AcceptTcpClientAsync());
+                while (true)
+                {
+                    var tcp = await _listener.AcceptTcpClientAsync();
+                    _ = Task.Run(() => Serve(tcp));
+                }
             });
         }
 
@@ -696,55 +702,63 @@ public sealed class ProviderJobsApiTests : IDisposable
         {
             using var _ = tcp;
             var stream = tcp.GetStream();
-            for (var i = 0; i < 2; i++) // SASL START PLAIN, then the credentials
-            {
-                var header = new byte[5];
-                await stream.ReadExactlyAsync(header);
-                await stream.ReadExactlyAsync(new byte[BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(1))]);
-            }
+            await ReadSasl(stream);                               // START PLAIN
+            SaslUser = Encoding.UTF8.GetString(await ReadSasl(stream)).Split('\0')[1];
             await stream.WriteAsync(new byte[] { 5, 0, 0, 0, 0 }); // COMPLETE
             var protocol = new TBinaryProtocol(new TFramedTransport(new TStreamTransport(stream, stream, new TConfiguration())));
-            var ok = new TStatus { StatusCode = TStatusCode.SUCCESS_STATUS };
+            var ct = CancellationToken.None;
             while (true)
             {
                 TMessage message;
-                try { message = await protocol.ReadMessageBeginAsync(default); }
+                try { message = await protocol.ReadMessageBeginAsync(ct); }
                 catch (Exception) { return; }
+                var ok = new TStatus { StatusCode = TStatusCode.SUCCESS_STATUS };
                 TBase reply;
                 switch (message.Name)
                 {
                     case "OpenSession":
-                        await Args<TOpenSessionReq>(protocol);
-                        reply = new TOpenSessionResp { Status = ok, SessionHandle = new TSessionHandle { SessionId = Handle() } };
+                        var open = await Args<TOpenSessionReq>(protocol);
+                        reply = open.Client_protocol == TProtocolVersion.HIVE_CLI_SERVICE_PROTOCOL_V10
+                            ? new TOpenSessionResp { Status = ok, SessionHandle = new TSessionHandle { SessionId = Handle() } }
+                            : new TOpenSessionResp { Status = new TStatus { StatusCode = TStatusCode.ERROR_STATUS, ErrorMessage = "client_protocol" } };
                         break;
                     case "GetInfo":
                         var info = await Args<TGetInfoReq>(protocol);
                         reply = new TGetInfoResp { Status = ok, InfoValue = new TGetInfoValue { StringValue = info.InfoType == TGetInfoType.CLI_DBMS_NAME ? "Apache Hive" : "3.1.3" } };
                         break;
                     case "ExecuteStatement":
-                        var statement = (await Args<TExecuteStatementReq>(protocol)).Statement;
-                        lock (Statements) Statements.Add(statement);
+                        var exec = await Args<TExecuteStatementReq>(protocol);
+                        lock (Statements) Statements.Add(exec.Statement);
+                        var (columns, rows) = _answer(exec.Statement) ?? ([], []);
                         var handle = new TOperationHandle { OperationId = Handle(), OperationType = TOperationType.EXECUTE_STATEMENT, HasResultSet = true };
-                        _operations[Convert.ToBase64String(handle.OperationId.Guid)] = _answers.GetValueOrDefault(statement, ([], []));
+                        _operations[Convert.ToBase64String(handle.OperationId.Guid)] = (columns, new Queue<string?[]>(rows));
                         reply = new TExecuteStatementResp { Status = ok, OperationHandle = handle };
                         break;
                     case "GetResultSetMetadata":
-                        var columns = Operation((await Args<TGetResultSetMetadataReq>(protocol)).OperationHandle).Columns;
-                        reply = new TGetResultSetMetadataResp { Status = ok, Schema = new TTableSchema { Columns = columns.Select(c => new TColumnDesc { ColumnName = c }).ToList() } };
+                        var meta = await Args<TGetResultSetMetadataReq>(protocol);
+                        reply = new TGetResultSetMetadataResp
+                        {
+                            Status = ok,
+                            Schema = new TTableSchema { Columns = Operation(meta.OperationHandle).Columns.Select(c => new TColumnDesc { ColumnName = c }).ToList() }
+                        };
                         break;
                     case "FetchResults":
-                        var id = Convert.ToBase64String((await Args<TFetchResultsReq>(protocol)).OperationHandle.OperationId.Guid);
-                        var operation = _operations[id];
-                        _operations[id] = (operation.Columns, []);
+                        var fetch = await Args<TFetchResultsReq>(protocol);
+                        var op = Operation(fetch.OperationHandle);
+                        var page = op.Rows.Count > 0 ? [op.Rows.Dequeue()] : System.Array.Empty<string?[]>();
                         reply = new TFetchResultsResp
                         {
                             Status = ok,
-                            HasMoreRows = false,
+                            HasMoreRows = op.Rows.Count > 0,
                             Results = new TRowSet
                             {
-                                Columns = operation.Columns.Select((_, i) => new TColumn
+                                Columns = op.Columns.Select((_, i) => new TColumn
                                 {
-                                    StringVal = new TStringColumn { Values = operation.Rows.Select(r => r[i]).ToList(), Nulls = [0] }
+                                    StringVal = new TStringColumn
+                                    {
+                                        Values = page.Select(r => r[i] ?? "").ToList(),
+                                        Nulls = [(byte)page.Select((r, n) => r[i] is null ? 1 << n : 0).Sum()]
+                                    }
                                 }).ToList()
                             }
                         };
@@ -759,59 +773,87 @@ public sealed class ProviderJobsApiTests : IDisposable
                         break;
                 }
 
-                await protocol.WriteMessageBeginAsync(new TMessage(message.Name, TMessageType.Reply, message.SeqID), default);
-                await protocol.WriteStructBeginAsync(new TStruct("result"), default);
-                await protocol.WriteFieldBeginAsync(new TField("success", TType.Struct, 0), default);
-                await reply.WriteAsync(protocol, default);
-                await protocol.WriteFieldEndAsync(default);
-                await protocol.WriteFieldStopAsync(default);
-                await protocol.WriteStructEndAsync(default);
-                await protocol.WriteMessageEndAsync(default);
-                await protocol.Transport.FlushAsync(default);
+                await protocol.WriteMessageBeginAsync(new TMessage(message.Name, TMessageType.Reply, message.SeqID), ct);
+                await protocol.WriteStructBeginAsync(new TStruct("result"), ct);
+                await protocol.WriteFieldBeginAsync(new TField("success", TType.Struct, 0), ct);
+                await reply.WriteAsync(protocol, ct);
+                await protocol.WriteFieldEndAsync(ct);
+                await protocol.WriteFieldStopAsync(ct);
+                await protocol.WriteStructEndAsync(ct);
+                await protocol.WriteMessageEndAsync(ct);
+                await protocol.Transport.FlushAsync(ct);
             }
         }
 
-        private (string[] Columns, string[][] Rows) Operation(TOperationHandle handle) =>
+        private (string[] Columns, Queue<string?[]> Rows) Operation(TOperationHandle handle) =>
             _operations[Convert.ToBase64String(handle.OperationId.Guid)];
 
         private static THandleIdentifier Handle() => new() { Guid = Guid.NewGuid().ToByteArray(), Secret = Guid.NewGuid().ToByteArray() };
 
         private static async Task<T> Args<T>(TProtocol protocol) where T : TBase, new()
         {
-            var args = new T();
+            var req = new T();
             await protocol.ReadStructBeginAsync(default);
             while (true)
             {
                 var field = await protocol.ReadFieldBeginAsync(default);
                 if (field.Type == TType.Stop) break;
-                if (field.ID == 1) await args.ReadAsync(protocol, default);
+                if (field.ID == 1) await req.ReadAsync(protocol, default);
                 else await TProtocolUtil.SkipAsync(protocol, field.Type, default);
                 await protocol.ReadFieldEndAsync(default);
             }
             await protocol.ReadStructEndAsync(default);
             await protocol.ReadMessageEndAsync(default);
-            return args;
+            return req;
+        }
+
+        private static async Task<byte[]> ReadSasl(NetworkStream stream)
+        {
+            var header = new byte[5];
+            await stream.ReadExactlyAsync(header);
+            var payload = new byte[BinaryPrimitives.ReadInt32BigEndian(header.AsSpan(1))];
+            await stream.ReadExactlyAsync(payload);
+            return payload;
         }
     }
 
-    [Fact]
-    public async Task ApacheHive_writes_the_tables_and_the_rows_of_the_users_query()
+    private static readonly string[] DescribeColumns = ["col_name", "data_type", "comment"];
+
+    private static (string[], string?[][])? HiveCatalog(string sql) => sql switch
     {
-        using var server = new HiveServer2(new()
-        {
-            ["SHOW DATABASES"] = (["database_name"], [["sales"]]),
-            ["SHOW TABLES IN `sales`"] = (["tab_name"], [["orders"]]),
-            ["DESCRIBE FORMATTED `sales`.`orders`"] = (["col_name", "data_type", "comment"],
-                [["# col_name", "data_type", "comment"], ["id", "int", ""], ["", "", ""], ["# Detailed Table Information", "", ""], ["Table Type:", "MANAGED_TABLE", ""]]),
-            ["SELECT id, note FROM sales.orders"] = (["id", "note"], [["1", "first"], ["2", "second"]]),
-        });
+        "SHOW DATABASES" => (["database_name"], [["sales"], ["tmp_scratch"]]),
+        "SHOW TABLES IN `sales`" => (["tab_name"], [["orders"], ["bak_orders"]]),
+        "DESCRIBE FORMATTED `sales`.`orders`" => (DescribeColumns,
+        [
+            ["# col_name", "data_type", "comment"],
+            ["id", "int", null],
+            ["amount", "decimal(10,2)", "order total"],
+            ["", null, null],
+            ["# Detailed Table Information", null, null],
+            ["Database:", "sales", null],
+            ["Owner:", "etl", null],
+            ["Table Type:", "MANAGED_TABLE", null],
+        ]),
+        "SELECT id, note FROM sales.orders" => (["id", "note"], [["1", "first"], ["2", null], ["3", "third"]]),
+        _ => null,
+    };
+
+    [Fact]
+    public async Task ApacheHive_writes_the_tables_in_scope_and_the_rows_of_the_users_query_paged_with_nulls()
+    {
+        using var server = new HiveServer2(HiveCatalog);
 
         var job = await Ingest("core_apache_hive", new { Host = "127.0.0.1", server.Port, Username = "scanner", Password = "pw" },
-            messageTypes: [("core_apache_hive_table", null), ("hive_orders", "SELECT id, note FROM sales.orders")]);
+            new { DatabaseExcludeRegexp = "^tmp_", TableExcludeRegexp = "^bak_" },
+            [("core_apache_hive_table", null), ("core_apache_hive_table_column", null), ("hive_orders", "SELECT id, note FROM sales.orders")]);
 
         Assert.Null(job.Error);
-        Assert.Equal(["core_apache_hive_table", "hive_orders"], job.Types);
+        Assert.Equal("scanner", server.SaslUser);
+        Assert.Equal(["core_apache_hive_table", "core_apache_hive_table_column", "hive_orders"], job.Types);
         Assert.Contains("orders", job.Text("core_apache_hive_table"));
-        Assert.Contains("[\"2\",\"second\"]", job.Text("hive_orders").Replace(" ", ""));
+        Assert.DoesNotContain("bak_orders", job.Text("core_apache_hive_table"));
+        Assert.Contains("order total", job.Text("core_apache_hive_table_column"));
+        Assert.DoesNotContain(server.Statements, s => s.Contains("tmp_scratch") || s.Contains("bak_orders"));
+        Assert.Equal("""[["1","first"],["2",null],["3","third"]]""", JArray.Parse(job.Text("hive_orders")).ToString(Newtonsoft.Json.Formatting.None));
     }
 }

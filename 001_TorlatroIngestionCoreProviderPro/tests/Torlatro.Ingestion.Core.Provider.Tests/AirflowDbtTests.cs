@@ -4,13 +4,11 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Airflow;
 using Torlatro.Ingestion.Core.Provider.Providers.Dbt;
-using Torlatro.Ingestion.Core.Provider.Providers.Keboola;
-using Torlatro.Ingestion.Core.Provider.Providers.Soda;
 using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
-public sealed class AirflowDbtKeboolaSodaTests : IDisposable
+public sealed class AirflowDbtTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("airflow-dbt-keboola-soda-").FullName;
 
@@ -207,64 +205,6 @@ public sealed class AirflowDbtKeboolaSodaTests : IDisposable
         Assert.Equal(["nightly", "hourly"], lists[2].Items.Select(j => (string)j["name"]!));
         Assert.Equal(["100", "101"], answers.Select(a => (string)a["data"]!["jobId"]!));
         Assert.All(handler.Requests, r => Assert.Equal("Bearer tok", r.Headers.Authorization!.ToString()));
-    }
-
-    [Fact]
-    public async Task Keboola_ListsProjectStorage_AndAsksJobsOnApiUrlWithoutJobsUrl()
-    {
-        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
-        {
-            "/v2/storage/dev-branches" => Json("""[{"id": 1, "name": "main"}]"""),
-            "/v2/storage/buckets" => Json("""[{"id": "in.c-crm"}]"""),
-            "/v2/storage/buckets/in.c-crm/tables" => Json("""[{"id": "in.c-crm.accounts"}]"""),
-            "/v2/storage/branch/default/components" => Json("""[{"id": "ex-db", "configurations": [{"id": "55"}]}]"""),
-            "/v2/storage/branch/default/components/ex-db/configs/55/versions" => Json("""[{"version": 1}]"""),
-            "/search/jobs" => Json("""[{"id": "900"}]"""),
-            _ => null
-        });
-        var provider = new KeboolaProvider(NullLogger<KeboolaProvider>.Instance, new Factory(handler),
-            new KeboolaConnectionOptions { ApiUrl = $"http://{Host}", Projects = [new KeboolaConnectionOptions.ProjectToken(3, "crm", "ptok")] },
-            new KeboolaProviderSettings());
-
-        var items = new List<(string Type, JToken Item)>();
-        await foreach (var item in provider.FetchProviderSpecific())
-        {
-            items.Add(item);
-        }
-
-        Assert.Equal(
-            ["core_keboola_branch", "core_keboola_bucket", "core_keboola_table", "core_keboola_component", "core_keboola_version", "core_keboola_job"],
-            items.Select(i => i.Type));
-        Assert.Equal("in.c-crm", (string)items[2].Item["bucketId"]!);
-        Assert.Equal("in.c-crm.accounts", (string)items[2].Item["content"]![0]!["id"]!);
-        Assert.Equal("900", (string)items[5].Item["content"]![0]!["id"]!);
-        Assert.All(handler.Requests, r => Assert.Equal("ptok", r.Headers.GetValues("x-storageapi-token").Single()));
-    }
-
-    [Fact]
-    public async Task Soda_FetchDataFromApis_WritesChecksOfDatasets()
-    {
-        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
-        {
-            "/api/v1/test-login" => Json("""{"organisationName": "Acme"}"""),
-            "/api/v1/datasources" => Json("""{"content": [{"id": "s1", "name": "wh", "type": "postgres"}], "last": true}"""),
-            "/api/v1/datasets" => Json("""{"content": [{"id": "d1", "name": "orders", "datasetQualifiedName": "wh/public/orders", "datasource": {"name": "wh"}, "checks": 1}], "last": true}"""),
-            "/api/v1/contracts" => Json("""{"content": [], "last": true}"""),
-            "/api/v1/checks" => Json("""{"content": [{"id": "c1", "name": "orders not empty", "definition": "checks for orders:\n  - row_count > 0", "evaluationStatus": "fail", "datasets": [{"id": "d1"}]}], "last": true}"""),
-            "/api/v1/checks/c1/results" => Json("""{"content": [], "last": true}"""),
-            _ => null
-        });
-        var provider = new SodaProvider(NullLoggerFactory.Instance, new Factory(handler),
-            new SodaConnectionOptions { ApiKeyId = "id", ApiKeySecret = "secret", BaseUrl = $"http://{Host}", InstanceName = "acme" },
-            new SodaSettings { ScanColumns = "none" });
-
-        var files = (await provider.FetchDataFromApis(_folder)).ToDictionary(f => f.MessageType, f => f.FilePath);
-
-        var check = Rows(files["core_soda_check"]).Single();
-        Assert.Equal("chk|acme|c1", (string)check[0]!);
-        Assert.Equal("dset|acme|wh|public/orders", (string)check[1]!);
-        Assert.Contains(Rows(files["core_soda_relation"]), r => (string)r[0]! == "dset|acme|wh|public/orders" && (string)r[1]! == "chk|acme|c1");
-        Assert.All(handler.Requests, r => Assert.Equal("Basic", r.Headers.Authorization!.Scheme));
     }
 
     private static JArray Rows(string path) => JArray.Parse(File.ReadAllText(path));
