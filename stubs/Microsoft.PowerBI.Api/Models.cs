@@ -11,7 +11,7 @@ public class AdminGroups
 
 public class AdminGroup
 {
-    [JsonProperty("id")] public Guid Id { get; set; }
+    [JsonProperty("id")] public Guid? Id { get; set; }
     [JsonProperty("name")] public string? Name { get; set; }
     [JsonProperty("isReadOnly")] public bool? IsReadOnly { get; set; }
     [JsonProperty("isOnDedicatedCapacity")] public bool? IsOnDedicatedCapacity { get; set; }

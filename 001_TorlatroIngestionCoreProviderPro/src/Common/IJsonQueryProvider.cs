@@ -14,5 +14,5 @@ public interface IJsonQueryProvider : IProvider
     /// <summary>
     /// The provider's built-in results, each under its own type.
     /// </summary>
-    IAsyncEnumerable<(string Type, JToken Result)> FetchProviderSpecific();
+    IAsyncEnumerable<(string key, JToken content)> FetchProviderSpecific();
 }

@@ -4,19 +4,24 @@ using System.Net.Http.Headers;
 using Azure;
 using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model;
 using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.AnalyticalServerData;
+using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.LineageData;
 using Torlatro.Ingestion.Core.Provider.Utils;
 using Torlatro.Ingestion.Shared;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Logging;
 using Torlatro.Ingestion.Shared.Security;
 using Torlatro.Ingestion.Shared.Services;
+using Google.Protobuf;
+using Google.Protobuf.WellKnownTypes;
 using Microsoft.Extensions.Logging;
 using Microsoft.PowerBI.Api;
 using Microsoft.PowerBI.Api.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using DatasetType = Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.LineageData.DatasetType;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 
@@ -61,6 +66,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
 
     private readonly HttpClient _clientFabric;
     private readonly HttpMessageHandler _proxyHandler;
+    private FabricLineageApi FabricLineageApi => new(_client);
 
     private const string PowerBiScope = "https://analysis.windows.net/powerbi/api/.default";
     private const string FabricScope = "https://api.fabric.microsoft.com/.default";
@@ -485,7 +491,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
     }
 
     // the ProviderSpecific part of the provider; This is where we call the FabricApi for other sources
-    public async IAsyncEnumerable<(string Type, JToken Result)> FetchProviderSpecific()
+    public async IAsyncEnumerable<(string key, JToken content)> FetchProviderSpecific()
     {
         // This might cause issues since this is not the actual workspace state in the provider
         // but as text in the definition
@@ -496,6 +502,87 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         await foreach (var result in GetQueryResult())
         {
             yield return result;
+        }
+
+        var workspaces = await GetWorkspaces(_setting);
+        var jtoken = await GetDataFromGroupsApi(workspaces);
+
+        // Keys follow list order: workspace-0, workspace-1, and so on.
+        var i = 0;
+        foreach (var jObject in jtoken["workspaces"]!)
+        {
+            yield return ("workspace-" + i++, jObject);
+        }
+
+        // A single lineage processor is created outside the loop and shared by every workspace.
+        var fabricLineageProcessor = new MicrosoftFabricLineage();
+        foreach (var workspace in workspaces)
+        {
+            // When lineage is off, the loop stops here. The workspace records have already been
+            // yielded.
+            if (!_setting.UseLineAge)
+            {
+                break;
+            }
+
+            if (workspace.Type is MicrosoftFabricWorkspaceType.AdminWorkspace or MicrosoftFabricWorkspaceType.AppWorkspace or not null)
+            {
+                continue;
+            }
+
+            _logger.Log(LogLevel.Warning, "Loading lineage items");
+            var lineageItems = await FabricLineageApi.GetLineageItemsInWorkspace(new Uri($"{FabricApi}/admin/workspaces/{workspace.Id}/items"), await GetPowerBiToken(), _logger);
+
+            foreach (var lineageItem in lineageItems)
+            {
+                _logger.Log(LogLevel.Warning, "Loading valid lineage item");
+                // Only items with an Id and one of these three types are processed.
+                if (lineageItem is not { Id: not null, Type: MicrosoftFabricLineageItemType.LineageTable or MicrosoftFabricLineageItemType.SqlEndpoint or MicrosoftFabricLineageItemType.MountedWarehouse } || lineageItem.Type is null)
+                {
+                    continue;
+                }
+
+                // Results are buffered because yield cannot appear inside a try that has a catch.
+                // A failure drops only this item's dataflows.
+                var dataflowResults = new List<(string key, JObject content)>();
+                try
+                {
+                    _logger.Log(LogLevel.Warning, "Begin dataflow fetch");
+                    var dataflows = await MicrosoftFabricToProtoDataLineage.GetDataflowsFromLineageItem(lineageItem, workspace.Id!.Value!, _client, _logger, fabricLineageProcessor);
+                    foreach (var (key, dataflow) in dataflows)
+                    {
+                        dataflowResults.Add((key, JObject.FromObject(dataflow)));
+                    }
+
+                    _logger.Log(LogLevel.Warning, "End dataflow fetch");
+                }
+                catch (Exception e)
+                {
+                    _logger.Log(LogLevel.Warning, "Receiving dataflow information threw error: [{ExceptionMessage}]", e.Message);
+                    _logger.Log(LogLevel.Warning, "Skipping ProtoDataFlow for this lineage item");
+                }
+
+                foreach (var (key, content) in dataflowResults)
+                {
+                    yield return (key, content);
+                }
+            }
+
+            var preProcessedItems = fabricLineageProcessor.Get();
+            foreach (var (nodeId, preProcessedItem) in preProcessedItems)
+            {
+                // Items that return no data are logged and skipped.
+                var dataPreProcessedItem = await MicrosoftFabricToProtoDataLineage.GetDataFromTwoPointBlob(preProcessedItem, workspace.Id!.Value!.ToString(), _client, _logger);
+                if (dataPreProcessedItem == null)
+                {
+                    _logger.Log(LogLevel.Warning, "Preprocessed item [{PreProcessedItemName}] at Lineage node [{NodeName}] has no data", preProcessedItem.Item.DisplayName, nodeId);
+                    continue;
+                }
+
+                dataPreProcessedItem!.NodeId = nodeId;
+                // The key is the node id followed by "-PreProcessedItem".
+                yield return (nodeId + "-PreProcessedItem", JObject.FromObject(dataPreProcessedItem));
+            }
         }
     }
 }

@@ -70,6 +70,12 @@ public class MicrosoftFabricSettings : ISetting<MicrosoftFabricSettings>
     public bool DownloadTablesForLakehouses { get; init; } = true;
 
     /// <summary>
+    /// Reads the lineage of the lakehouses, SQL endpoints and mirrored warehouses of each workspace
+    /// after the scan.
+    /// </summary>
+    public bool UseLineAge { get; init; } = false;
+
+    /// <summary>
     /// One shared default instance; its init-only properties cannot be changed after construction.
     /// </summary>
     public static MicrosoftFabricSettings Default { get; } = new();

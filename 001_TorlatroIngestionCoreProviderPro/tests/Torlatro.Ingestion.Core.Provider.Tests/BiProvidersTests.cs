@@ -489,7 +489,8 @@ public sealed class BiProvidersTests : IDisposable
         await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
 
         Assert.Equal(
-            ["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "core_microsoft_fabric_api_workspace_content"],
+            ["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "core_microsoft_fabric_api_workspace_content",
+                "workspace-0", "workspace-1"],
             results.Select(r => r.Type));
         Assert.Equal(2, results[2].Result.Count());
         // Only the workspace the service principal can open has its content read.

@@ -565,32 +565,55 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
-    public async Task MicrosoftFabric_signs_in_and_writes_the_scan_and_the_items_of_the_tenant()
+    public async Task MicrosoftFabric_signs_in_and_writes_the_scan_and_the_items_of_the_tenant_then_with_lineage_its_dataflows()
     {
         const string workspace = "11111111-1111-1111-1111-111111111111";
         const string fabric = "api.fabric.microsoft.com/v1";
+        static string Definition(params (string Path, string Text)[] parts) => new JObject { ["definition"] = new JObject { ["parts"] = new JArray(parts.Select(p =>
+            new JObject { ["path"] = p.Path, ["payloadType"] = "InlineBase64", ["payload"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(p.Text)) })) } }.ToString();
         var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
         {
             "GET api.powerbi.com/v1.0/myorg/admin/groups" => $$"""
-                {"value": [{"id": "{{workspace}}", "name": "Finance", "type": "Workspace", "state": "Active",
+                {"value": [{"id": "{{workspace}}", "name": "Finance", "state": "Active",
                   "reports": [], "dashboards": [], "datasets": [], "dataflows": [], "workbooks": []}]}
                 """,
             "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id": "{{workspace}}"}]""",
             "POST api.powerbi.com/v1.0/myorg/admin/workspaces/getInfo" => """{"id": "scan-1", "status": "NotStarted"}""",
             "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanStatus/scan-1" => """{"id": "scan-1", "status": "Succeeded"}""",
             "GET api.powerbi.com/v1.0/myorg/admin/workspaces/scanResult/scan-1" => $$"""{"workspaces": [{"id": "{{workspace}}", "name": "Finance"}]}""",
-            $"GET {fabric}/admin/items" => $$"""{"itemEntities": [{"id": "it1", "type": "Notebook", "name": "Load", "workspaceId": "{{workspace}}"}]}""",
+            $"GET {fabric}/admin/items" => $$"""
+                {"itemEntities": [{"id": "it1", "type": "Notebook", "name": "Load", "workspaceId": "{{workspace}}"},
+                  {"id": "lh1", "type": "Lakehouse", "name": "Sales lake"}, {"id": "se1", "type": "SQLEndpoint", "name": "Sales endpoint"}]}
+                """,
             $"GET {fabric}/admin/workspaces" => $$"""{"workspaces": [{"id": "{{workspace}}", "name": "Finance", "type": "Workspace"}]}""",
+            // The lineage: one dataflow writing to the lakehouse from a SQL database, and the lakehouse's tables.
+            $"GET {fabric}/workspaces/{workspace}/dataflows" => """{"value": [{"id": "df1", "type": "Dataflow", "displayName": "Orders flow"}]}""",
+            $"POST {fabric}/workspaces/{workspace}/dataflows/df1/getDefinition" => Definition(
+                ("queryMetadata.json", """{"connections": [{"path": "sql1;sales", "kind": "SQL"}]}"""),
+                ("mashup.pq", """shared Orders_DataDestination = Lakehouse.Contents(){[lakehouseId = "lh1"]}[Data];""")),
+            $"GET {fabric}/workspaces/{workspace}/lakehouses/lh1/tables" => """{"data": [{"type": "Managed", "name": "orders", "format": "delta"}]}""",
             _ => """{"value": []}""",
         }));
+        Task<Job> Run(bool lineage) => Ingest("core_microsoft_fabric", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
+            new { UseLineAge = lineage }, [("core_microsoft_fabric_scan_result", null), ("core_microsoft_fabric_api_items", null)], served);
 
-        var job = await Ingest("core_microsoft_fabric", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
-            messageTypes: [("core_microsoft_fabric_scan_result", null), ("core_microsoft_fabric_api_items", null)], served: served);
+        var job = await Run(false);
 
         Assert.Null(job.Error);
-        Assert.Equal(["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces"], job.Types);
+        Assert.Equal(["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "workspace-0"], job.Types);
         Assert.Contains("Finance", job.Text("core_microsoft_fabric_scan_result"));
         Assert.Contains("Load", job.Text("core_microsoft_fabric_api_items"));
+
+        // With lineage on, the untyped workspace's lakehouse and SQL endpoint are walked; only the lakehouse is fed.
+        job = await Run(true);
+
+        Assert.Null(job.Error);
+        Assert.Equal(["core_microsoft_fabric_scan_result", "core_microsoft_fabric_api_items", "core_microsoft_fabric_api_workspaces", "workspace-0",
+            "df1-Dataflow", "SQL:sql1;sales-PreProcessedItem"], job.Types);
+        Assert.Contains("\"TargetId\":\"lh1\"", job.Text("df1-Dataflow").Replace(" ", ""));
+        Assert.Contains("\"NodeId\":\"SQL:sql1;sales\"", job.Text("SQL:sql1;sales-PreProcessedItem").Replace(" ", ""));
+        Assert.Contains("orders", job.Text("SQL:sql1;sales-PreProcessedItem"));
+        Assert.Contains(served.Requests, r => r.StartsWith($"GET {fabric}/admin/items?workspaceId={workspace}"));
     }
 
     [Fact]

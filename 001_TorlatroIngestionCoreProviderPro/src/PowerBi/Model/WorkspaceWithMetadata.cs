@@ -31,7 +31,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model
 		}
 
 		[JsonProperty(PropertyName = "id")]
-		public Guid Id { get; set; }
+		public Guid? Id { get; set; }
 
 		[JsonProperty(PropertyName = "name")]
 		public string Name { get; set; }
