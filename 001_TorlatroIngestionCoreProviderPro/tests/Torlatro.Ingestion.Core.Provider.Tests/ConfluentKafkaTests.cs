@@ -34,6 +34,22 @@ public sealed class ConfluentKafkaTests : IDisposable
     [Fact]
     public async Task EveryApiIsReadThroughToRowsAndDependencyEdges()
     {
+        const string json = """{ "type": "object", "required": ["id"], "properties": { "id": { "type": "integer" }, "note": { "type": ["string", "null"], "description": "free text" }, "meta": { "type": "object", "required": ["at"], "properties": { "at": { "type": "string" } } } } }""";
+        const string proto = """
+            syntax = "proto3";
+            option java_package = "x";
+            message Order {
+              int64 id = 1;
+              optional string note = 2;
+              message Line {
+                string sku = 1;
+                repeated int32 qty = 2;
+              }
+              repeated Line lines = 3;
+              enum Kind { A = 0; }
+            }
+            message Other { bool flag = 1; }
+            """;
         const string avro = """{ "type": "record", "name": "Order", "fields": [ { "name": "id", "type": "long", "doc": "key" }, { "name": "address", "type": [ "null", { "type": "record", "name": "Address", "fields": [ { "name": "city", "type": "string", "default": "Prague" } ] } ] } ] }""";
         var auth = new HashSet<string>();
         var provider = Provider(new ConfluentKafkaConnectionOptions
@@ -50,7 +66,10 @@ public sealed class ConfluentKafkaTests : IDisposable
             var body = request.Content?.ReadAsStringAsync().Result ?? "";
             return ClusterPage(url) ?? url switch
             {
-                "https://203.0.113.21/subjects" => """[ "orders-value" ]""",
+                "https://203.0.113.21/subjects" => """[ "orders-value", "payments-value", "audit" ]""",
+                "https://203.0.113.21/subjects/payments-value/versions" or "https://203.0.113.21/subjects/audit/versions" => "[ 1 ]",
+                "https://203.0.113.21/subjects/payments-value/versions/1" => new JObject { ["subject"] = "payments-value", ["version"] = 1, ["id"] = 12, ["schemaType"] = "JSON", ["schema"] = json }.ToString(),
+                "https://203.0.113.21/subjects/audit/versions/1" => new JObject { ["subject"] = "audit", ["version"] = 1, ["id"] = 13, ["schemaType"] = "PROTOBUF", ["schema"] = proto }.ToString(),
                 "https://203.0.113.21/subjects/orders-value/versions" => "[ 1, 2 ]",
                 "https://203.0.113.21/subjects/orders-value/versions/1" => """{ "subject": "orders-value", "version": 1, "id": 10, "schema": "{\"type\":\"string\"}" }""",
                 "https://203.0.113.21/subjects/orders-value/versions/2" => new JObject { ["subject"] = "orders-value", ["version"] = 2, ["id"] = 11, ["schema"] = avro }.ToString(),
@@ -80,12 +99,20 @@ public sealed class ConfluentKafkaTests : IDisposable
         Assert.Equal(["prod|billing|#|cg", "prod|#|cl", "billing", "STABLE", "range", "2", "orders", "3"],
             rows["consumer_group"].Single().Select(v => (string)v!));
         Assert.Equal(["prod|orders-value|#|sch", "prod|#|cl", "orders-value", "AVRO", "BACKWARD", "2", "2", "orders"],
-            rows["schema"].Single().Select(v => (string)v!));
-        Assert.Equal(["prod|orders-value|1|#|sv", "prod|orders-value|2|#|sv"], rows["schema_version"].Select(r => (string)r[0]!));
+            rows["schema"][0].Select(v => (string)v!));
+        Assert.Equal(["JSON", "PROTOBUF"], rows["schema"].Skip(1).Select(r => (string)r[3]!));
+        Assert.Equal(["prod|orders-value|1|#|sv", "prod|orders-value|2|#|sv", "prod|payments-value|1|#|sv", "prod|audit|1|#|sv"],
+            rows["schema_version"].Select(r => (string)r[0]!));
+        var fields = rows["schema_field"].ToLookup(r => (string)r[1]!);
+        Assert.Equal(["prod|orders-value|2|#|sv", "prod|payments-value|1|#|sv", "prod|audit|1|#|sv"], fields.Select(g => g.Key));
         Assert.Equal([["id", "long", "False", "key"], ["address", "record", "True", null], ["address.city", "string", "False", null]],
-            rows["schema_field"].Select(r => new[] { (string?)r[3], (string?)r[4], (string?)r[5], (string?)r[7] }));
-        Assert.Equal("\"Prague\"", rows["schema_field"][2][6]);
-        Assert.Equal(["prod|orders-value|2|#|sv"], rows["schema_field"].Select(r => (string)r[1]!).Distinct());
+            fields["prod|orders-value|2|#|sv"].Select(r => new[] { (string?)r[3], (string?)r[4], (string?)r[5], (string?)r[7] }));
+        Assert.Equal("\"Prague\"", fields["prod|orders-value|2|#|sv"].ElementAt(2)[6]);
+        Assert.Equal([["id", "integer", "False", null], ["note", "string", "True", "free text"], ["meta", "object", "True", null], ["meta.at", "string", "False", null]],
+            fields["prod|payments-value|1|#|sv"].Select(r => new[] { (string?)r[3], (string?)r[4], (string?)r[5], (string?)r[7] }));
+        Assert.Equal([["Order.id", "int64", "False"], ["Order.note", "string", "True"], ["Order.Line.sku", "string", "False"],
+                ["Order.Line.qty", "int32", "False"], ["Order.lines", "Line", "False"], ["Other.flag", "bool", "False"]],
+            fields["prod|audit|1|#|sv"].Select(r => new[] { (string?)r[3], (string?)r[4], (string?)r[5] }));
         Assert.Equal([["pg-sink", "sink", "PostgresSink", "RUNNING", "orders, payments"], ["gen-source", "source", null, "PAUSED", "payments"]],
             rows["connector"].Select(r => r.Skip(2).Select(v => (string?)v).ToArray()));
         Assert.Equal(["ORDERS_S", "STREAM", "orders", "AVRO"], rows["ksqldb"].Single().Skip(2).Select(v => (string)v!));
@@ -97,6 +124,7 @@ public sealed class ConfluentKafkaTests : IDisposable
         [
             "prod|orders|#|tp > prod|billing|#|cg",
             "prod|orders-value|#|sch > prod|orders|#|tp",
+            "prod|payments-value|#|sch > prod|payments|#|tp",
             "prod|orders|#|tp > prod|pg-sink|#|cn",
             "prod|payments|#|tp > prod|pg-sink|#|cn",
             "prod|gen-source|#|cn > prod|payments|#|tp",
@@ -132,33 +160,6 @@ public sealed class ConfluentKafkaTests : IDisposable
         Assert.All(["consumer_group", "schema", "schema_version", "schema_field", "connector", "ksqldb", "flink_statement", "dependency"],
             key => Assert.Empty(rows[key]));
         Assert.All(requested, url => Assert.StartsWith(Cluster, url));
-    }
-
-    [Fact]
-    public void JsonAndProtobufSchemasFlattenIntoFieldPaths()
-    {
-        const string json = """{ "type": "object", "required": ["id"], "properties": { "id": { "type": "integer" }, "note": { "type": ["string", "null"], "description": "free text" }, "meta": { "type": "object", "required": ["at"], "properties": { "at": { "type": "string" } } } } }""";
-        const string proto = """
-            syntax = "proto3";
-            option java_package = "x";
-            message Order {
-              int64 id = 1;
-              optional string note = 2;
-              message Line {
-                string sku = 1;
-                repeated int32 qty = 2;
-              }
-              repeated Line lines = 3;
-              enum Kind { A = 0; }
-            }
-            message Other { bool flag = 1; }
-            """;
-
-        Assert.Equal([("id", "integer", false), ("note", "string", true), ("meta", "object", true), ("meta.at", "string", false)],
-            ConfluentKafkaProcessor.ParseFields("JSON", json).Select(f => (f.Path, f.Type, f.Nullable!.Value)));
-        Assert.Equal([("Order.id", "int64", false), ("Order.note", "string", true), ("Order.Line.sku", "string", false),
-                ("Order.Line.qty", "int32", false), ("Order.lines", "Line", false), ("Other.flag", "bool", false)],
-            ConfluentKafkaProcessor.ParseFields("PROTOBUF", proto).Select(f => (f.Path, f.Type, f.Nullable!.Value)));
     }
 
     private static ConfluentKafkaProvider Provider(ConfluentKafkaConnectionOptions options, Func<HttpRequestMessage, string?> answer) =>

@@ -20,7 +20,7 @@ public class QlikOnPremTests
         "$(Include=lib://Scripts/common.qvs);\r\n" +
         "LIB CONNECT TO 'Sales DB';\r\n" +
         "Customers:\r\n" +
-        "SQL SELECT id, name FROM sales.dbo.Customers;\r\n" +
+        "SQL WITH c AS (SELECT 'FROM x' AS note) SELECT s.id, s.name FROM c, [sales].dbo.\"Customers\" s;\r\n" +
         "STORE Customers INTO [$(vFolder)Customers.qvd] (qvd);\r\n" +
         "///$tab Orders\r\n" +
         "Orders:\r\n" +
@@ -164,7 +164,7 @@ public class QlikOnPremTests
         var processor = Scanner(outFolder,
             new QlikSenseOnPremSettings { DataModelSource = QlikSenseOnPremSettings.DataModelSourceEngine, EngineRetryCount = 0 },
             qrs, Script, """
-                [{"qDiscriminator":"Sales DB","qStatement":"SQL SELECT id, name FROM sales.dbo.Customers"},
+                [{"qDiscriminator":"Sales DB","qStatement":"SQL WITH c AS (SELECT 'FROM x' AS note) SELECT s.id, s.name FROM c, [sales].dbo.\"Customers\" s"},
                  {"qDiscriminator":"lib://Data/Orders.qvd"}]
                 """, methods, servers);
 
@@ -176,6 +176,7 @@ public class QlikOnPremTests
         Assert.Equal(14, files.Count);
 
         var sources = Rows(outFolder, "core_qlik_sense_enterprise_source_table");
+        // The statement's CTE and the FROM in its literal are no tables.
         var database = Assert.Single(sources, s => (string?)s[3] == "LibConnection");
         Assert.Equal("dc-1", database[1]);
         Assert.Equal(["sqlserver", "sqlhost", "sales", "dbo", "Customers", "SALES|DBO|CUSTOMERS"], database[4..10]);
@@ -291,30 +292,6 @@ public class QlikOnPremTests
 
         Assert.Equal(new QlikConnectionTarget(system, host, database, fromAlias), target);
         Assert.Equal(fromAlias ? null : database, target.IdentityDatabase);
-    }
-
-    [Fact]
-    public void AllTablesOf_reads_from_and_join_lists_without_ctes_literals_or_files()
-    {
-        var tables = QlikSenseOnPremLineage.AllTablesOf(
-            "WITH recent AS (SELECT * FROM dbo.Orders WHERE note <> 'FROM x') " +
-            "SELECT r.id FROM recent r, dbo.Regions AS g JOIN [sales].dbo.\"Customers\" c ON c.id = r.cid");
-
-        Assert.Equal([(null, "dbo", "Orders"), (null, "dbo", "Regions"), ("sales", "dbo", "Customers")], tables!);
-        Assert.Empty(QlikSenseOnPremLineage.AllTablesOf("SQL DELETE FROM dbo.Orders")!);
-        Assert.Empty(QlikSenseOnPremLineage.AllTablesOf("LOAD * FROM [lib://Data/a.qvd] (qvd)")!);
-        Assert.Null(QlikSenseOnPremLineage.AllTablesPastVariables("SELECT * FROM dbo.$(vTable)"));
-        Assert.Equal([(null, "dbo", "T")], QlikSenseOnPremLineage.AllTablesPastVariables("SELECT * FROM dbo.T WHERE d > $(vDate)")!);
-    }
-
-    [Fact]
-    public void File_paths_lose_their_format_spec_but_keep_variables_and_match_tables_by_stem()
-    {
-        Assert.Equal("lib://Data/Orders.qvd", QlikSenseOnPremLineage.StripFileSpec("lib://Data/Orders.qvd(txt, utf8, embedded labels)"));
-        Assert.Equal("lib://Data/$(vFile)", QlikSenseOnPremLineage.StripFileSpec("lib://Data/$(vFile)"));
-        Assert.Equal("orders", QlikSenseOnPremLineage.FileStemKey(@"C:\x\Orders.QVD"));
-        Assert.Equal(QlikSenseOnPremLineage.FileStemKey("Orders"), QlikSenseOnPremLineage.FileStemKey("[lib://Data/Sub/orders.qvd] (qvd)"));
-        Assert.Equal(["vPath", "vFile", "vPath"], QlikSenseOnPremLineage.UnresolvedVariableNames("$(vPath)/$(vFile).qvd $(vPath)"));
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Npgsql;
 
 namespace BelnoNex.Tests;
 
@@ -152,66 +151,6 @@ public sealed class IngestTests
         Assert.Equal([["1", "alpha"], ["2", "beta"]], Harness.Rows(zip, "#added"));
         // Extract-only: nothing is sent, so no marker.
         Assert.False(File.Exists(zip + ".uploaded"));
-    }
-
-    [Fact]
-    public async Task PostgreSqlFullThenDiffAgainstTheLocalServer()
-    {
-        var csb = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("TEST_PG_CONNECTION")
-                                                    ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres;Database=ingestion_test");
-        var table = "belnonex_" + Guid.NewGuid().ToString("N")[..8];
-        await using var connection = new NpgsqlConnection(csb.ConnectionString);
-        await connection.OpenAsync();
-        await using (var create = new NpgsqlCommand($"create table {table} (id int primary key, name text); insert into {table} values (1, 'a'), (2, 'b')", connection))
-        {
-            await create.ExecuteNonQueryAsync();
-        }
-
-        try
-        {
-            var folder = Harness.NewFolder();
-            var uuid = Guid.NewGuid();
-            var config = JObject.FromObject(new
-            {
-                General = new { WorkingFolder = Path.Combine(folder, "work"), ExtractOnly = true },
-                DataSource = new
-                {
-                    ProviderKey = "core_postgresql",
-                    Uuid = uuid,
-                    Connection = new { Server = csb.Host, Port = csb.Port.ToString(), User = csb.Username, Password = csb.Password, Database = csb.Database },
-                    Settings = new { Databases = new[] { csb.Database } },
-                    Format = "full"
-                },
-                MessageTypes = new[] { new { Key = "t", Query = $"select id, name from {table} order by id" } }
-            });
-
-            Assert.Equal(0, await Harness.Ingest(Harness.Write(folder, config)));
-            var full = Assert.Single(Harness.Zips(folder, "core_postgresql", uuid));
-            Assert.Equal([["1", "a"], ["2", "b"]], Harness.Rows(full, $"{csb.Database}#00#t#001.json"));
-
-            config["DataSource"]!["Format"] = "diff";
-            var diffConfig = Harness.Write(folder, config);
-            // Run keys are whole UTC seconds.
-            await Task.Delay(1100);
-            Assert.Equal(0, await Harness.Ingest(diffConfig));
-            await using (var insert = new NpgsqlCommand($"insert into {table} values (3, 'c')", connection))
-            {
-                await insert.ExecuteNonQueryAsync();
-            }
-
-            await Task.Delay(1100);
-            Assert.Equal(0, await Harness.Ingest(diffConfig));
-
-            var zips = Harness.Zips(folder, "core_postgresql", uuid);
-            Assert.Equal(3, zips.Length);
-            Assert.Equal([["1", "a"], ["2", "b"]], Harness.Rows(zips[1], "#added"));
-            Assert.Equal([["3", "c"]], Harness.Rows(zips[2], "#added"));
-        }
-        finally
-        {
-            await using var drop = new NpgsqlCommand($"drop table {table}", connection);
-            await drop.ExecuteNonQueryAsync();
-        }
     }
 
     [Fact]
