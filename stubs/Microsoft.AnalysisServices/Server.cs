@@ -1,17 +1,20 @@
-// Stand-in for Microsoft.AnalysisServices: no Analysis Services engine runs here, so a server is a
-// set of databases held in this process, one set per Data Source of the connection string.
-using System.Collections.Concurrent;
+// Stand-in for Microsoft.AnalysisServices: no Analysis Services engine runs here, so a server is a folder of
+// files under the root folder named by ANALYSIS_SERVICES_ROOT. A Data Source's folder is named as the Data Source
+// with each of \ / : * ? " < > | replaced by _ (powerbi://api.powerbi.com/v1.0/myorg/Sales is the folder
+// powerbi___api.powerbi.com_v1.0_myorg_Sales); each *.json file in it is one TMSL database (name, id,
+// compatibilityLevel, model with its tables and dataSources, ...), read on Connect.
 using System.Data.Common;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace Microsoft.AnalysisServices;
 
 public class Server
 {
-    private static readonly ConcurrentDictionary<string, Tabular.DatabaseCollection> Instances = new(StringComparer.OrdinalIgnoreCase);
-
     public bool Connected { get; private set; }
 
-    public Tabular.DatabaseCollection Databases { get; private set; } = new();
+    public Tabular.DatabaseCollection Databases { get; private set; } = new([]);
 
     public void Connect(string connectionString)
     {
@@ -21,7 +24,14 @@ public class Server
             throw new ArgumentException("The connection string names no Data Source.", nameof(connectionString));
         }
 
-        Databases = Instances.GetOrAdd(Convert.ToString(dataSource)!, _ => new Tabular.DatabaseCollection());
+        var folderName = Regex.Replace(Convert.ToString(dataSource)!, @"[\\/:*?""<>|]", "_");
+        var root = Environment.GetEnvironmentVariable("ANALYSIS_SERVICES_ROOT");
+        if (root is null || !Directory.Exists(Path.Combine(root, folderName)))
+        {
+            throw new ConnectionException($"A connection cannot be made to {dataSource}: there is no folder {folderName} under ANALYSIS_SERVICES_ROOT.");
+        }
+
+        Databases = new(Directory.GetFiles(Path.Combine(root, folderName), "*.json").Order(StringComparer.Ordinal).Select(Read));
         Connected = true;
     }
 
@@ -29,9 +39,26 @@ public class Server
     {
         Connected = false;
     }
+
+    private static Tabular.Database Read(string file)
+    {
+        try
+        {
+            var json = JObject.Parse(File.ReadAllText(file));
+            return json["name"]?.Type == JTokenType.String ? new Tabular.Database { Json = json } : throw new JsonException("it has no name.");
+        }
+        catch (JsonException e)
+        {
+            throw new InvalidDataException($"{file} is not a TMSL database JSON: {e.Message}", e);
+        }
+    }
 }
 
 public class Database
 {
-    public string Name { get; set; } = string.Empty;
+    internal JObject Json { get; init; } = new();
+
+    public string Name => (string)Json["name"]!;
 }
+
+public class ConnectionException(string message) : Exception(message);

@@ -1,5 +1,5 @@
-// Stand-in for Microsoft.AnalysisServices.Tabular: the tabular server, its databases and the TMSL
-// create script of a database held by the stand-in server.
+// Stand-in for Microsoft.AnalysisServices.Tabular: the tabular server, its databases (read from the
+// server's folder, see Server.cs) and the TMSL create script of a database.
 using System.Collections;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,24 +14,16 @@ public class Database : Microsoft.AnalysisServices.Database
 {
 }
 
-public class DatabaseCollection : IEnumerable<Database>
+public class DatabaseCollection(IEnumerable<Database> databases) : IEnumerable<Database>
 {
-    private readonly List<Database> _databases = new();
-
-    public void Add(Database database)
-    {
-        lock (_databases) _databases.Add(database);
-    }
+    private readonly List<Database> _databases = databases.ToList();
 
     public Database? FindByName(string name)
     {
-        lock (_databases) return _databases.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+        return _databases.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public IEnumerator<Database> GetEnumerator()
-    {
-        lock (_databases) return _databases.ToList().GetEnumerator();
-    }
+    public IEnumerator<Database> GetEnumerator() => _databases.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -44,7 +36,7 @@ public static class JsonScripter
         {
             ["create"] = new JObject
             {
-                ["database"] = Microsoft.AnalysisServices.JsonSerializer.ToJson(database),
+                ["database"] = database.Json.DeepClone(),
             },
         };
         return script.ToString(Formatting.Indented);

@@ -30,7 +30,11 @@ public sealed class BiProvidersTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("bi-tests-").FullName;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ANALYSIS_SERVICES_ROOT", null);
+        Directory.Delete(_dir, true);
+    }
 
     /// <summary>
     /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body,
@@ -65,13 +69,17 @@ public sealed class BiProvidersTests : IDisposable
     private static SsasTabularProvider Ssas(string dataSource, SsasTabularSettings settings) =>
         new(new SsasTabularConnectionOptions { DataSource = dataSource }, settings, NullLogger<SsasTabularProvider>.Instance);
 
-    private static void SsasDatabases(string dataSource, params string[] names)
+    /// <summary>Writes each database as a TMSL file in the stand-in server's folder for the Data Source.</summary>
+    private void SsasDatabases(string folder, params string[] names)
     {
-        var server = new Microsoft.AnalysisServices.Tabular.Server();
-        server.Connect($"Data Source={dataSource}");
+        Environment.SetEnvironmentVariable("ANALYSIS_SERVICES_ROOT", _dir);
+        Directory.CreateDirectory(Path.Combine(_dir, folder));
         foreach (var name in names)
         {
-            server.Databases.Add(new Microsoft.AnalysisServices.Tabular.Database { Name = name });
+            File.WriteAllText(Path.Combine(_dir, folder, name + ".json"), $$"""
+                {"name": "{{name}}", "id": "{{name}}", "compatibilityLevel": 1500,
+                 "model": {"tables": [{"name": "{{name}}_table"}], "dataSources": [{"name": "{{name}}_source", "connectionString": "Data Source=dw"}]} }
+                """);
         }
     }
 
@@ -85,19 +93,8 @@ public sealed class BiProvidersTests : IDisposable
         await foreach (var result in provider.FetchData()) results.Add(result);
 
         Assert.All(results, r => Assert.Equal("core_ssas_tabular_api_model", r.Key));
-        Assert.Equal(["Sales", "Finance"], results.Select(r => (string?)r.Data["database"]!["name"]));
-    }
-
-    [Fact]
-    public async Task SsasTabular_database_mode_skips_an_included_database_the_server_lacks()
-    {
-        SsasDatabases("ssas-server-b", "Sales");
-        var provider = Ssas("ssas-server-b", new SsasTabularSettings { PermissionLevel = "database", IncludedDatabases = ["Missing", "Sales"] });
-
-        var results = new List<(string Key, JToken Data)>();
-        await foreach (var result in provider.FetchData()) results.Add(result);
-
-        Assert.Equal("Sales", (string?)Assert.Single(results).Data["database"]!["name"]);
+        Assert.Equal(["Finance", "Sales"], results.Select(r => (string?)r.Data["database"]!["name"]));
+        Assert.Equal("Sales_table", (string?)results[1].Data["database"]!["model"]!["tables"]![0]!["name"]);
     }
 
     [Fact]
@@ -106,7 +103,8 @@ public sealed class BiProvidersTests : IDisposable
         SsasDatabases("ssas-server-c", "Sales");
         var provider = Ssas("ssas-server-c", new SsasTabularSettings { IncludedDatabases = ["Sales"], ExcludedDatabases = ["Other"] });
 
-        await Assert.ThrowsAsync<Exception>(async () => { await foreach (var _ in provider.FetchData()) { } });
+        var e = await Assert.ThrowsAsync<Exception>(async () => { await foreach (var _ in provider.FetchData()) { } });
+        Assert.Contains("included and excluded", e.Message);
     }
 
     private sealed class EntraClients(HttpMessageHandler handler) : IEntraHttpClientFactory
@@ -424,7 +422,7 @@ public sealed class BiProvidersTests : IDisposable
     private static string? PowerBiAdmin(string key) => key switch
     {
         _ when key.StartsWith("GET api.powerbi.com/v1.0/myorg/admin/groups?") =>
-            $$$"""{"value":[{"id":"{{{SalesId}}}","name":"Sales","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[{"id":"{{{ReportId}}}","name":"Revenue","datasetId":"ds1"}],"dashboards":[],"datasets":[{"id":"ds1","name":"Orders"}],"dataflows":[],"workbooks":[]},{"id":"{{{ArchiveId}}}","name":"Archive","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[],"dashboards":[],"datasets":[],"dataflows":[],"workbooks":[]}]}""",
+            $$$"""{"value":[{"id":"{{{SalesId}}}","name":"Sales","type":"Workspace","state":"Active","isOnDedicatedCapacity":true,"reports":[{"id":"{{{ReportId}}}","name":"Revenue","datasetId":"ds1"}],"dashboards":[],"datasets":[{"id":"ds1","name":"Orders"}],"dataflows":[],"workbooks":[]},{"id":"{{{ArchiveId}}}","name":"Archive","type":"Workspace","state":"Active","isOnDedicatedCapacity":false,"reports":[],"dashboards":[],"datasets":[],"dataflows":[],"workbooks":[]}]}""",
         _ when key == $"GET api.powerbi.com/v1.0/myorg/admin/reports/{ReportId}/pages" => """{"value":[{"name":"ReportSection","displayName":"Overview"}]}""",
         "GET api.powerbi.com/v1.0/myorg/admin/datasets/ds1/refreshSchedule" => """{"days":["Monday"],"enabled":true}""",
         "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id":"{{SalesId}}"},{"id":"{{ArchiveId}}"}]""",
@@ -439,13 +437,14 @@ public sealed class BiProvidersTests : IDisposable
     };
 
     [Fact]
-    public async Task PowerBi_scan_result_joins_groups_scanner_apps_and_gateways_for_the_filtered_workspaces()
+    public async Task PowerBi_scan_result_joins_groups_scanner_apps_gateways_and_the_analytic_server_models_for_the_filtered_workspaces()
     {
+        SsasDatabases("powerbi___api.powerbi.com_v1.0_myorg_Sales", "ds1");
         var served = new Served((key, _) => SignIn(key) ?? PowerBiAdmin(key));
         var provider = new PowerBiApiProvider(NullLogger<PowerBiApiProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
             new PowerBiAnalyticServerProvider(NullLogger<PowerBiAnalyticServerProvider>.Instance, new DecompressionLimits()),
             new PowerBiProviderConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3128" },
-            new PowerBiSettings { WorkspaceFilterExpression = "Sal%" }, new TimeService());
+            new PowerBiSettings { WorkspaceFilterExpression = "Sal%", UsePowerBiAnalyticServer = true }, new TimeService());
 
         var results = new List<(string Key, JToken Data)>();
         await foreach (var result in provider.FetchData()) results.Add(result);
@@ -456,6 +455,8 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Equal("Sales", (string?)workspace["name"]);
         Assert.Equal("Overview", (string?)workspace["reports"]![0]!["pages"]![0]!["displayName"]);
         Assert.Contains("orders", workspace["datasets"]!.ToString());
+        Assert.Equal("ds1_table", (string?)workspace["datasets"]![0]!["model"]!["tables"]![0]!["name"]);
+        Assert.Equal("ds1_source", (string?)workspace["datasets"]![0]!["model"]!["dataSources"]![0]!["name"]);
         Assert.Equal("Sales App", (string?)scan["applications"]![0]!["name"]);
         // Only the workspace the name filter keeps is sent to the scanner.
         Assert.Contains(served.Requests, r => r.Contains("getInfo") && r.Contains(SalesId));

@@ -505,16 +505,35 @@ public sealed class ProviderJobsApiTests : IDisposable
     // ── JsonRestApiOperation ─────────────────────────────────────────────────
 
     [Fact]
-    public async Task SsasTabular_scripts_each_database_of_the_server()
+    public async Task SsasTabular_scripts_each_database_of_the_server_or_the_named_ones_and_reports_a_server_that_does_not_answer()
     {
-        var server = new Microsoft.AnalysisServices.Tabular.Server();
-        server.Connect("Data Source=ssas-jobs");
-        server.Databases.Add(new Microsoft.AnalysisServices.Tabular.Database { Name = "Sales" });
+        var server = Directory.CreateDirectory(Path.Combine(_dir, "ssas", "asazure___westeurope.asazure.windows.net_jobs")).FullName;
+        foreach (var name in new[] { "Finance", "Sales" })
+            await File.WriteAllTextAsync(Path.Combine(server, name + ".json"), $$"""
+                {"name": "{{name}}", "compatibilityLevel": 1600,
+                 "model": {"tables": [{"name": "{{name}}_facts", "columns": [{"name": "amount"}]}], "dataSources": [{"name": "{{name}}_dw", "type": "structured"}]} }
+                """);
+        Environment.SetEnvironmentVariable("ANALYSIS_SERVICES_ROOT", Path.Combine(_dir, "ssas"));
+        try
+        {
+            var connection = new { DataSource = "asazure://westeurope.asazure.windows.net/jobs" };
+            var all = await Ingest("core_ssas_tabular", connection, messageTypes: [("core_ssas_tabular_api_model", null)]);
+            var named = await Ingest("core_ssas_tabular", connection, new { PermissionLevel = "database", IncludedDatabases = new[] { "Missing", "Sales" } },
+                [("core_ssas_tabular_api_model", null)]);
+            var absent = await Ingest("core_ssas_tabular", new { DataSource = "asazure://westeurope.asazure.windows.net/other" },
+                messageTypes: [("core_ssas_tabular_api_model", null)]);
 
-        var job = await Ingest("core_ssas_tabular", new { DataSource = "ssas-jobs" }, messageTypes: [("core_ssas_tabular_api_model", null)]);
-
-        Assert.Null(job.Error);
-        Assert.Contains("Sales", job.Text("core_ssas_tabular_api_model"));
+            Assert.Null(all.Error);
+            Assert.All(new[] { "Finance_facts", "Finance_dw", "Sales_facts", "Sales_dw" }, part => Assert.Contains(part, all.Text("core_ssas_tabular_api_model")));
+            Assert.Null(named.Error);
+            Assert.Contains("Sales_facts", named.Text("core_ssas_tabular_api_model"));
+            Assert.DoesNotContain("Finance", named.Text("core_ssas_tabular_api_model"));
+            Assert.Contains("Could not establish connection", absent.Error?.Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ANALYSIS_SERVICES_ROOT", null);
+        }
     }
 
     [Fact]
