@@ -1,5 +1,5 @@
 // Stand-in for the Data Lineage messages of Google.Cloud.DataCatalog.Lineage.V1: the requests the BigQuery provider
-// sends and the resources it reads from the pages.
+// sends and the pages it reads, filled from the REST API's JSON (the proto fields in lowerCamelCase).
 namespace Google.Cloud.DataCatalog.Lineage.V1;
 
 public sealed class EntityReference
@@ -61,16 +61,20 @@ public sealed class ListLineageEventsRequest
 
 public sealed class SearchLinksResponse
 {
+    public List<Link> Links { get; } = [];
 }
 
 public sealed class BatchSearchLinkProcessesResponse
 {
+    public List<ProcessLinks> ProcessLinks { get; } = [];
 }
 
 public sealed class ListRunsResponse
 {
+    public List<Run> Runs { get; } = [];
 }
 
 public sealed class ListLineageEventsResponse
 {
+    public List<LineageEvent> LineageEvents { get; } = [];
 }

@@ -23,7 +23,12 @@ public sealed partial class GoogleBigQueryProvider : IProvider
     {
         var credential = BuildCredential(_connectionOptions.GetConnectionStringProperties()["ServiceAccountKey"]!)
             .CreateScoped("https://www.googleapis.com/auth/cloud-platform");
-        var client = await new LineageClientBuilder { Endpoint = LineageEndpoint.ToString(), GoogleCredential = credential }.BuildAsync(ct);
+        var client = await new LineageClientBuilder
+        {
+            Endpoint = LineageEndpoint.ToString(),
+            GoogleCredential = _httpClientFactory is null ? credential : credential.CreateWithHttpClientFactory(_httpClientFactory),
+            HttpClientFactory = _httpClientFactory
+        }.BuildAsync(ct);
         return await CollectLineageEdges(new GrpcBigQueryLineageApi(client, LineageCallSettings), fqnToObjectKey, columnObjectKeys,
             LineageMaxConcurrency, LineageBreakerThreshold, ct, progress: progress);
     }

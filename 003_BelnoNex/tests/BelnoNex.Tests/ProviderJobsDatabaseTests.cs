@@ -318,10 +318,12 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
     }
 
-    // The BigQuery REST API and the token endpoint of the key are answered through the HTTP client factory of the
-    // services, which the provider hands to its client and credential.
+    // The BigQuery and Data Lineage REST APIs and the token endpoint of the key are answered through the HTTP client
+    // factory of the services, which the provider hands to its clients and credentials. With ScanLineage on, the
+    // served links (two pages) and the field links of their processes' runs come back as edges between the scanned
+    // objects; the events of one run answer 403, which the ingestion log reports.
     [Fact]
-    public async Task BigQueryRunsTheQueryInEachDatasetOfTheProject()
+    public async Task BigQueryRunsTheQueryInEachDatasetOfTheProjectAndReadsItsLineage()
     {
         using var key = RSA.Create(2048);
         var serviceAccountKey = new
@@ -329,32 +331,58 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
             type = "service_account", project_id = "job-p", private_key_id = "k1", client_email = "ingest@job-p.iam.gserviceaccount.com",
             private_key = key.ExportPkcs8PrivateKeyPem(), token_uri = "https://203.0.113.10/token",
         };
+        static string Key(string name, string type) => $"job-p|\\|sales|\\|{name}|#|{type}";
+        static object Entity(string table, params string[] field) => new { fullyQualifiedName = "bigquery:job-p.sales." + table, field };
+        const string parent = "projects/job-p/locations/europe-west3";
         var requests = new List<string>();
         var handler = new ServedHandler(async request =>
         {
             var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync();
             var path = $"{request.Method} {request.RequestUri!.Host}{request.RequestUri.AbsolutePath}";
-            lock (requests) requests.Add($"{path} {body}");
-            var json = path switch
+            lock (requests) requests.Add($"{path} {request.Headers.Authorization} {body}");
+            if (path.EndsWith("processes/p2/runs/r1/lineageEvents"))
+                return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent(
+                    """{"error": {"code": 403, "message": "Permission 'datalineage.events.list' denied", "status": "PERMISSION_DENIED"}}""") };
+            object answer = path switch
             {
-                "POST 203.0.113.10/token" => """{"access_token": "token-1", "expires_in": 3600, "token_type": "Bearer"}""",
+                "POST 203.0.113.10/token" => new { access_token = "token-1", expires_in = 3600, token_type = "Bearer" },
                 "POST bigquery.googleapis.com/bigquery/v2/projects/job-p/queries" when body.Contains("SCHEMATA") =>
-                    """{"jobComplete": true, "schema": {"fields": [{"name": "schema_name", "type": "STRING"}]}, "rows": [{"f": [{"v": "sales"}]}]}""",
-                "POST bigquery.googleapis.com/bigquery/v2/projects/job-p/queries" =>
-                    """{"jobComplete": true, "schema": {"fields": [{"name": "table_name", "type": "STRING"}]}, "rows": [{"f": [{"v": "orders"}]}]}""",
-                _ => "{}",
+                    new { jobComplete = true, schema = new { fields = new[] { new { name = "schema_name", type = "STRING" } } }, rows = new[] { new { f = new[] { new { v = "sales" } } } } },
+                "POST bigquery.googleapis.com/bigquery/v2/projects/job-p/queries" => new
+                {
+                    jobComplete = true, schema = new { fields = new[] { new { name = "object_key", type = "STRING" } } },
+                    rows = new[] { Key("orders", "t"), Key("totals", "v"), Key("report", "v"), Key("orders|\\|id", "tc"), Key("totals|\\|id", "vc") }
+                        .Select(x => new { f = new[] { new { v = x } } }),
+                },
+                $"POST datalineage.googleapis.com/v1/{parent}:searchLinks" => body.Contains("pageToken")
+                    ? new { links = new[] { new { name = $"{parent}/links/l2", source = Entity("totals"), target = Entity("report") } }, nextPageToken = "" }
+                    : new { links = new[] { new { name = $"{parent}/links/l1", source = Entity("orders"), target = Entity("totals") } }, nextPageToken = "2" },
+                $"POST datalineage.googleapis.com/v1/{parent}:batchSearchLinkProcesses" when body.Contains("links/l1") && body.Contains("links/l2") =>
+                    new { processLinks = new[] { new { process = $"{parent}/processes/p1" }, new { process = $"{parent}/processes/p2" } } },
+                _ when path.EndsWith("/runs") => new { runs = new[] { new { name = request.RequestUri.AbsolutePath["/v1/".Length..] + "/r1" } } },
+                _ when path.EndsWith("/lineageEvents") =>
+                    new { lineageEvents = new[] { new { links = new[] { new { source = Entity("orders", "id"), target = Entity("totals", "id") } } } } },
+                _ => new { },
             };
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(JsonConvert.SerializeObject(answer), System.Text.Encoding.UTF8, "application/json") };
         });
+        var log = Path.Combine(_folder, "ingestion.log");
 
-        var results = await Ingest("core_google_bigquery", new { ProjectId = "job-p", ServiceAccountKey = serviceAccountKey },
-            new { Region = "europe-west3", Projects = new[] { "job-p" } },
-            services => services.AddSingleton<Google.Apis.Http.IHttpClientFactory>(
-                new Google.Apis.Http.HttpClientFromMessageHandlerFactory(_ => new(handler, false, false))),
-            ("tables", "SELECT table_name FROM `_##DATASET##_`.INFORMATION_SCHEMA.TABLES"));
+        List<QueryResult> results;
+        using (Torlatro.Ingestion.Worker.Common.Logging.IngestionRuntimeLogger.FileLog(log))
+            results = await Ingest("core_google_bigquery", new { ProjectId = "job-p", ServiceAccountKey = serviceAccountKey },
+                new { Region = "europe-west3", Projects = new[] { "job-p" }, ScanLineage = true },
+                services => services.AddSingleton<Google.Apis.Http.IHttpClientFactory>(
+                    new Google.Apis.Http.HttpClientFromMessageHandlerFactory(_ => new(handler, false, false))),
+                ("tables", "SELECT object_key FROM `_##DATASET##_`.INFORMATION_SCHEMA.TABLES"), ("dependency", ""));
 
-        Assert.Equal("""[["orders"]]""", Rows(Assert.Single(results)));
-        Assert.Contains(requests, r => r.Contains("SELECT table_name FROM `job-p.sales`.INFORMATION_SCHEMA.TABLES"));
+        Assert.Contains(requests, r => r.Contains("SELECT object_key FROM `job-p.sales`.INFORMATION_SCHEMA.TABLES"));
+        Assert.All(requests.Where(r => r.Contains("datalineage")), r => Assert.Contains("Bearer token-1", r));
+        Assert.Equal(JsonConvert.SerializeObject(new[]
+            {
+                new[] { Key("orders", "t"), Key("totals", "v") }, [Key("totals", "v"), Key("report", "v")], [Key("orders|\\|id", "tc"), Key("totals|\\|id", "vc")],
+            }), Rows(Assert.Single(results, x => x.MessageType == "dependency")));
+        Assert.Contains("1 column-lineage call(s) failed (last status PermissionDenied)", File.ReadAllText(log));
     }
 
     // No server of these runs here: the run goes through the program's path and fails at the client's connection
