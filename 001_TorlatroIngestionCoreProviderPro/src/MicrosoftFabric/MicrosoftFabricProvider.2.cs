@@ -5,13 +5,13 @@ using Azure;
 using Torlatro.Ingestion.Core.Provider.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model;
+using Torlatro.Ingestion.Core.Provider.Providers.PowerBi.Model;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.AnalyticalServerData;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric.Model.LineageData;
 using Torlatro.Ingestion.Core.Provider.Utils;
 using Torlatro.Ingestion.Shared;
 using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Logging;
-using Torlatro.Ingestion.Shared.Models;
 using Torlatro.Ingestion.Shared.Security;
 using Torlatro.Ingestion.Shared.Services;
 using Google.Protobuf;
@@ -65,6 +65,8 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
     private readonly HashSet<string> _unsupportedDefinitionTypes = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly HttpClient _clientFabric;
+    private IProxyHttpClientFactory ProxyHttpClientFactory { get; }
+    private FabricLineageApi FabricLineageApi => new(_client);
 
     private const string PowerBiScope = "https://analysis.windows.net/powerbi/api/.default";
     private const string FabricScope = "https://api.fabric.microsoft.com/.default";
@@ -98,9 +100,11 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         _connectionConfiguration = connectionConfiguration;
         _setting = setting;
         _timeService = timeService;
+        ProxyHttpClientFactory = clientFactory;
         _client = clientFactory.GetClient(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
         _tokenProvider = new(_connectionConfiguration.ClientId, _connectionConfiguration.ClientSecret, _connectionConfiguration.TenantId,
             _connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
+        _tokenProvider.ClientFactory = clientFactory;
 
         var proxyHandler = ProxyHttpClientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
         _clientFabric = new HttpClient(new MicrosoftFabricAuthHandler(_tokenProvider, FabricScope, proxyHandler), false)
@@ -495,6 +499,13 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         // This might cause issues since this is not the actual workspace state in the provider
         // but as text in the definition
         _scannedItemsTypes.Clear();
+
+        // The full scan: the Power BI scan result, then the Fabric items, workspaces and the
+        // content of each workspace.
+        await foreach (var result in GetQueryResult())
+        {
+            yield return result;
+        }
 
         var workspaces = await GetWorkspaces(_setting);
         var jtoken = await GetDataFromGroupsApi(workspaces);

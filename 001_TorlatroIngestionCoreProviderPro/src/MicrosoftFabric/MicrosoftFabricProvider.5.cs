@@ -299,12 +299,12 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvideOptio
     private async Task<PowerBIClient> CreatePowerBiProbeClient()
     {
         var token = await GetPowerBiToken();
-        var httpClient = new HttpClient(_proxyHandler, false)
+        var httpClient = new HttpClient(ProxyHttpClientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort), false)
                          {
                              Timeout = ProviderHttpTimeouts.PerAttempt
                          };
         // The HttpClient is created with disposeHandler false, so the handler from
-        // the proxy client factory is not disposed together with this client.
+        // ProxyHttpClientFactory is not disposed together with this client.
         return MicrosoftFabricClientFactory.Create(new Uri(BaseApiUrl), token, httpClient, 0);
     }
 

@@ -65,7 +65,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
     private readonly HashSet<string> _unsupportedDefinitionTypes = new(StringComparer.OrdinalIgnoreCase);
 
     private readonly HttpClient _clientFabric;
-    private readonly HttpMessageHandler _proxyHandler;
+    private IProxyHttpClientFactory ProxyHttpClientFactory { get; }
     private FabricLineageApi FabricLineageApi => new(_client);
 
     private const string PowerBiScope = "https://analysis.windows.net/powerbi/api/.default";
@@ -100,11 +100,14 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         _connectionConfiguration = connectionConfiguration;
         _setting = setting;
         _timeService = timeService;
+        ProxyHttpClientFactory = clientFactory;
         _client = clientFactory.GetClient(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
-        _tokenProvider = new(_connectionConfiguration.ClientId, _connectionConfiguration.ClientSecret, _connectionConfiguration.TenantId, _client);
+        _tokenProvider = new(_connectionConfiguration.ClientId, _connectionConfiguration.ClientSecret, _connectionConfiguration.TenantId,
+            _connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
+        _tokenProvider.ClientFactory = clientFactory;
 
-        _proxyHandler = clientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
-        _clientFabric = new HttpClient(new MicrosoftFabricAuthHandler(_tokenProvider, FabricScope, _proxyHandler), false)
+        var proxyHandler = ProxyHttpClientFactory.GetHandler(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
+        _clientFabric = new HttpClient(new MicrosoftFabricAuthHandler(_tokenProvider, FabricScope, proxyHandler), false)
         {
             Timeout = ProviderHttpTimeouts.PerAttempt
         };

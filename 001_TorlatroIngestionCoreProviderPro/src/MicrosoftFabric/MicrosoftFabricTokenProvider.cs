@@ -1,4 +1,5 @@
 using Microsoft.Identity.Client;
+using Torlatro.Ingestion.Core.Provider.Providers.Common;
 
 namespace Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 
@@ -11,7 +12,7 @@ public sealed class MicrosoftFabricTokenProvider
 {
     private readonly Lazy<IConfidentialClientApplication> _application;
 
-    public MicrosoftFabricTokenProvider(string clientId, string clientSecret, string tenantId, HttpClient httpClient)
+    public MicrosoftFabricTokenProvider(string clientId, string clientSecret, string tenantId, string proxyHost, string proxyPort)
     {
         _application = new Lazy<IConfidentialClientApplication>(() =>
         {
@@ -20,12 +21,17 @@ public sealed class MicrosoftFabricTokenProvider
                 .WithClientSecret(clientSecret)
                 .WithAuthority(new Uri("https://login.microsoftonline.com/" + tenantId));
 
-            // As in Power BI, the identity calls go through the provider's proxy client.
-            builder = builder.WithHttpClientFactory(new PowerBi.AzureHttpClientWithProxyFactory(httpClient));
+            // As in Power BI, the identity calls go through a proxy client of the provider's factory.
+            builder = builder.WithHttpClientFactory(new PowerBi.AzureHttpClientWithProxyFactory(ClientFactory.GetClient(proxyHost, proxyPort)));
 
             return builder.Build();
         });
     }
+
+    /// <summary>
+    /// The provider's proxy client factory; set before the first token is asked for.
+    /// </summary>
+    public IProxyHttpClientFactory ClientFactory { get; set; } = null!;
 
     public async Task<string?> GetTokenAsync(string scope)
     {
