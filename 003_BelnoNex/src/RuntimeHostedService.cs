@@ -81,6 +81,12 @@ internal sealed partial class RuntimeHostedService : BackgroundService
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
         }
+        catch (FormatException ex)
+        {
+            // A Cron that does not parse ends as a failed load does: logged, exit code 1.
+            _logger.LogError(ex, "Invalid cron expression '{Cron}'", _runOptions.Cron);
+            Environment.ExitCode = 1;
+        }
         finally
         {
             // Without this, the host would keep running after a one-shot load had finished.

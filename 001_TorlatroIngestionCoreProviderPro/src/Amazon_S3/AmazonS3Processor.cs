@@ -30,7 +30,7 @@ public class AmazonS3Processor
     private readonly Dictionary<string, IAmazonS3> _clients;
 
     /// <summary>
-    /// Only the values of the client map are used. The keys play no part in the scan.
+    /// The client map is keyed by region name; a bucket is read only through the client of its region.
     /// </summary>
     public AmazonS3Processor(ILogger<AmazonS3Processor> logger, string outPath, AmazonS3ConnectionOptions connectionOptions, Dictionary<string, IAmazonS3> clients)
     {
@@ -88,9 +88,8 @@ public class AmazonS3Processor
     {
         var finalBuckets = new List<AmazonS3Bucket>();
 
-        // Every client runs ListBuckets on its own. The region filter below decides which of the
-        // returned buckets are kept.
-        foreach (IAmazonS3 client in clients.Values)
+        // Every client runs ListBuckets on its own and keeps only the buckets of its own region.
+        foreach (var (clientRegion, client) in clients)
         {
             var buckets = await client.ListBucketsAsync();
 
@@ -104,9 +103,9 @@ public class AmazonS3Processor
                 // S3 reports no location constraint for buckets in us-east-1 (the SDK gives an
                 // empty value), so a missing or empty value is read as that region.
                 string awsRegion = string.IsNullOrEmpty(location.Location?.Value) ? "us-east-1" : location.Location.Value;
-                // Buckets outside the configured regions are skipped before any metadata or object
-                // calls are made for them.
-                if (!_options.AwsRegions.Contains(awsRegion)) continue;
+                // Buckets of other regions are skipped before any metadata or object calls are made
+                // for them.
+                if (awsRegion != clientRegion) continue;
 
                 AmazonS3Bucket newBucket = await GetBucket(bucket, awsRegion, client, parentKey);
                 finalBuckets.Add(newBucket);

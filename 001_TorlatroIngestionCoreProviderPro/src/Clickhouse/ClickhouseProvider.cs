@@ -268,6 +268,8 @@ public class ClickhouseProvider(
             sb.Append($"Password={connectionOptions.Password};");
         }
 
+        // ClickHouse keeps a USE only within a session, so ChangeDatabase needs one.
+        sb.Append("UseSession=true;");
         return sb.ToString();
     }
 

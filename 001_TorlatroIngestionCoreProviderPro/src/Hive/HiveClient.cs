@@ -228,11 +228,14 @@ public sealed class HiveClient : IDisposable
         TConfiguration config, string mechanism, string user, string password)
     {
         // 30000 is the socket connect timeout in milliseconds; SslProtocols.None leaves the
-        // protocol choice to the operating system.
+        // protocol choice to the operating system. An IP address is taken as given (the string
+        // overloads would look it up by name), and the socket connects in OpenAsync.
         TTransport inner = _options.UseSsl
-            ? new TTlsSocketTransport(_options.Host, _options.Port, config, 30000,
-                null, null, null, SslProtocols.None)
-            : new TSocketTransport(_options.Host, _options.Port, config, 30000);
+            ? IPAddress.TryParse(_options.Host, out var address)
+                ? new TTlsSocketTransport(address, _options.Port, config, 30000, null, null, null, SslProtocols.None)
+                : new TTlsSocketTransport(_options.Host, _options.Port, config, 30000,
+                    null, null, null, SslProtocols.None)
+            : new TSocketTransport(_options.Host, _options.Port, false, config, 30000);
 
         if (mechanism == "nosasl")
             return new TBufferedTransport(inner);

@@ -20,6 +20,8 @@ public class QlikProcessor
 
     private readonly IIngestionLogger _ingestionLogger;
     private readonly IProxyHttpClientFactory _httpFactory;
+    /// <summary>Answers the apps' engine websockets in place of wss://Host (a test's handler).</summary>
+    internal HttpMessageHandler? EngineHandler { get; init; }
     public QlikProcessor(
         string outPath,
         ILoggerFactory loggerFactory,
@@ -75,14 +77,13 @@ public class QlikProcessor
     /// </summary>
     private async Task<List<AppMetadata>> GetApps(List<Item> items, List<(string EntityName, string Path)> result)
     {
-        var wsWrapper = new WebsocketWrapper(_connectionOptions, _loggerFactory);
+        var wsWrapper = new WebsocketWrapper(_connectionOptions, _loggerFactory, EngineHandler);
         List<AppMetadata> appMetadatas = new List<AppMetadata>();
 
         foreach (var item in items)
         {
-            // A null ApplicationIds list means every app is harvested; an empty list means none
-            // is.
-            if (_providerSettings.ApplicationIds == null
+            // A null or empty ApplicationIds list means every app is harvested.
+            if (_providerSettings.ApplicationIds is not { Count: > 0 }
                 || _providerSettings.ApplicationIds.Contains(item.ResourceId))
             {
                 AppMetadata? appmeta = await wsWrapper.GetApp(item.ResourceId);

@@ -16,6 +16,7 @@ public sealed class QlikProvider : IJsonLiteProvider
 
     private readonly IIngestionLogger _ingestionLogger;
     private readonly IProxyHttpClientFactory _httpFactory;
+    private readonly HttpMessageHandler? _handlerOverride;
 
     public const string Key = "core_qlik";
     public const string Version = "1.0.0";
@@ -25,8 +26,10 @@ public sealed class QlikProvider : IJsonLiteProvider
         QlikConnectionOptions connectionOptions,
         QlikProviderSettings providerSettings,
         IIngestionLogger ingestionLogger,
-        IProxyHttpClientFactory httpFactory)
+        IProxyHttpClientFactory httpFactory,
+        HttpMessageHandler? handlerOverride = null)
     {
+        _handlerOverride = handlerOverride;
         _ingestionLogger = ingestionLogger;
         _httpFactory = httpFactory;
         _connectionOptions = connectionOptions;
@@ -44,7 +47,11 @@ public sealed class QlikProvider : IJsonLiteProvider
         var outPath = Path.Combine(workingFolder, "out");
         Directory.CreateDirectory(outPath);
 
-        QlikProcessor pipeline = new QlikProcessor(outPath, _loggerFactory, _connectionOptions, _providerSettings, _ingestionLogger, _httpFactory);
+        // A handler registered in the services (a test's) answers the apps' engine websockets.
+        QlikProcessor pipeline = new QlikProcessor(outPath, _loggerFactory, _connectionOptions, _providerSettings, _ingestionLogger, _httpFactory)
+        {
+            EngineHandler = _handlerOverride
+        };
         return await pipeline.Process();
     }
 

@@ -34,13 +34,14 @@ public sealed class WebsocketConnection
     /// </summary>
     readonly List<int> handle = [-1];
 
-    public WebsocketConnection(string tenantHostname, string apiKey, string appId, TimeSpan? connectTimeout = null, TimeSpan? stallTimeout = null)
+    public WebsocketConnection(string tenantHostname, string apiKey, string appId, TimeSpan? connectTimeout = null, TimeSpan? stallTimeout = null,
+        HttpMessageHandler? handler = null)
         : this(CreateClient(apiKey), stallTimeout)
     {
         var websocketUri = new Uri("wss://" + tenantHostname + "/app/" + appId);
         var client = (ClientWebSocket)_client;
         // The URI and the socket are captured here, so ConnectAsync can only open this one app.
-        _connect = ct => client.ConnectAsync(websocketUri, ct);
+        _connect = ct => client.ConnectAsync(websocketUri, handler is null ? null : new HttpMessageInvoker(handler, false), ct);
         _connectTimeout = connectTimeout ?? DefaultConnectTimeout;
     }
 

@@ -14,9 +14,11 @@ public class WebsocketWrapper
 {
     private readonly ILogger _logger;
     private readonly QlikConnectionOptions _connectionOptions;
+    private readonly HttpMessageHandler? _handler;
 
-    public WebsocketWrapper(QlikConnectionOptions connectionOptions, ILoggerFactory loggerFactory)
+    public WebsocketWrapper(QlikConnectionOptions connectionOptions, ILoggerFactory loggerFactory, HttpMessageHandler? handler = null)
     {
+        _handler = handler;
         _connectionOptions = connectionOptions;
         _logger = loggerFactory.CreateLogger<WebsocketWrapper>();
     }
@@ -29,7 +31,7 @@ public class WebsocketWrapper
     {
         AppMetadata? appMetadata = null;
 
-        var websocketConnection = new WebsocketConnection(_connectionOptions.Host, _connectionOptions.Token, appId);
+        var websocketConnection = new WebsocketConnection(_connectionOptions.Host, _connectionOptions.Token, appId, handler: _handler);
         try
         {
             await websocketConnection.ConnectAsync();

@@ -230,7 +230,7 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
     }
 
     [Fact]
-    public async Task CronScheduleRunsImmediatelyThenAgainUntilCancelled()
+    public async Task CronScheduleRunsImmediatelyThenAgainUntilCancelledAndABadOneFailsTheRun()
     {
         var folder = Harness.NewFolder();
         var uuid = Guid.NewGuid();
@@ -250,6 +250,12 @@ public sealed class CloudTests : IClassFixture<CloudStandIn>
 
         await host.StopAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(0, Environment.ExitCode);
+
+        // An expression that does not parse ends the program as a failed run does.
+        config["General"]!["Cron"] = "*/5 * *";
+        var (exitCode, output) = Harness.Run("ingest", "-c", Harness.Write(folder, config));
+        Assert.Equal(1, exitCode);
+        Assert.Contains("Invalid cron expression '*/5 * *'", output);
     }
 
     /// <summary>A clock that moves ten minutes on at every reading, so the schedule's waits are already over.</summary>

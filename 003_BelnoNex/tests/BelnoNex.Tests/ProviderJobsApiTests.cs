@@ -2,6 +2,8 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using Apache.Hive.Service.Rpc.Thrift;
 using BelnoNex.Commands;
@@ -39,7 +41,8 @@ public sealed class ProviderJobsApiTests : IDisposable
 
     /// <summary>
     /// Answers requests in the test process: the route gets "METHOD host/path?query" and the body and
-    /// returns the JSON to send (null answers 404).
+    /// returns the JSON to send (null answers 404). A websocket's messages go to the route as
+    /// "WS host/path" and the message (empty on connect), a null answer sending nothing.
     /// </summary>
     private sealed class Served(Func<string, string, string?> route) : HttpMessageHandler
     {
@@ -47,6 +50,8 @@ public sealed class ProviderJobsApiTests : IDisposable
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
+            if (request.Headers.Upgrade.Count > 0)
+                return await Upgrade(request, $"WS {request.RequestUri!.Host}{request.RequestUri.AbsolutePath}", ct);
             var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
             var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
             lock (Requests) Requests.Add($"{key} {body}");
@@ -56,6 +61,45 @@ public sealed class ProviderJobsApiTests : IDisposable
                 Content = new StringContent(json ?? "{}", Encoding.UTF8, "application/json"),
                 RequestMessage = request,
             };
+        }
+
+        // The upgraded connection is one end of a loopback pair; the route answers on the other.
+        private async Task<HttpResponseMessage> Upgrade(HttpRequestMessage request, string key, CancellationToken ct)
+        {
+            using var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, ct);
+            var socket = WebSocket.CreateFromStream((await listener.AcceptTcpClientAsync(ct)).GetStream(), new WebSocketCreationOptions { IsServer = true });
+            _ = Task.Run(async () =>
+            {
+                var buffer = new byte[1 << 16];
+                for (var message = ""; ; )
+                {
+                    if (route(key, message) is { } reply)
+                        await socket.SendAsync(Encoding.UTF8.GetBytes(reply), WebSocketMessageType.Text, true, default);
+                    var received = await socket.ReceiveAsync(buffer, default);
+                    if (received.MessageType == WebSocketMessageType.Close)
+                    {
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
+                        return;
+                    }
+                    message = Encoding.UTF8.GetString(buffer, 0, received.Count);
+                }
+            });
+            var response = new HttpResponseMessage(HttpStatusCode.SwitchingProtocols) { Content = new Connection(client.GetStream()) };
+            response.Headers.Connection.Add("Upgrade");
+            response.Headers.Upgrade.Add(new("websocket"));
+            response.Headers.Add("Sec-WebSocket-Accept", Convert.ToBase64String(SHA1.HashData(
+                Encoding.ASCII.GetBytes(request.Headers.GetValues("Sec-WebSocket-Key").Single() + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))));
+            return response;
+        }
+
+        private sealed class Connection(Stream stream) : HttpContent
+        {
+            protected override Task SerializeToStreamAsync(Stream target, TransportContext? context) => stream.CopyToAsync(target);
+            protected override bool TryComputeLength(out long length) { length = 0; return false; }
+            protected override Stream CreateContentReadStream(CancellationToken ct) => stream;
         }
     }
 
@@ -389,25 +433,35 @@ public sealed class ProviderJobsApiTests : IDisposable
     }
 
     [Fact]
-    public async Task Qlik_writes_the_spaces_of_the_tenant_over_every_page()
+    public async Task Qlik_writes_the_spaces_of_the_tenant_over_every_page_and_by_default_every_app()
     {
-        var served = new Served((key, _) => key switch
+        // Each app's engine greets on connect, opens the app and lays it out without sheets or tables.
+        static string Engine(string app, string message) => message == "" ? """{"method": "OnConnected"}""" : JObject.Parse(message)["method"]!.ToString() switch
+        {
+            "OpenDoc" or "GetObject" => """{"result": {"qReturn": {"qHandle": 1}}}""",
+            "GetAppLayout" => JObject.FromObject(new { result = new { qLayout = new { id = app, qTitle = $"App {app}" } } }).ToString(),
+            _ => """{"result": {}}""",
+        };
+        var served = new Served((key, body) => key switch
         {
             $"GET {Host}/api/v1/spaces?" => """{"data": [{"id": "s1", "name": "Finance"}], "links": {"next": {"href": "/api/v1/spaces?next=p2"}}}""",
             $"GET {Host}/api/v1/spaces?next=p2" => """{"data": [{"id": "s2", "name": "Sales"}], "links": {}}""",
+            $"GET {Host}/api/v1/items?resourceType=app" => """{"data": [{"resourceId": "a1"}, {"resourceId": "a2"}], "links": {}}""",
+            _ when key.StartsWith($"WS {Host}/app/") => Engine(key[^2..], body),
             _ => """{"data": [], "links": {}}""",
         });
 
-        var job = await Ingest("core_qlik", new { Host, Token = "key-1" }, messageTypes: [("core_qlik_space", null)], served: served);
+        var job = await Ingest("core_qlik", new { Host, Token = "key-1" }, messageTypes: [("core_qlik_space", null), ("core_qlik_app", null)], served: served);
 
         Assert.Null(job.Error);
-        Assert.Equal(2, job.Results.Single().QueryStatistics.AddedRowCount);
+        Assert.Equal(2, job.Results.First(r => r.MessageType == "core_qlik_space").QueryStatistics.AddedRowCount);
         Assert.Contains("Sales", job.Text("core_qlik_space"));
+        Assert.Equal(["a1", "a2"], JArray.Parse(job.Text("core_qlik_app")).Select(r => (string)r[0]!));
         Assert.All(served.Requests, r => Assert.StartsWith($"GET {Host}/api/v1/", r));
     }
 
     [Fact]
-    public async Task AmazonS3_lists_the_buckets_and_files_of_the_configured_region()
+    public async Task AmazonS3_lists_the_buckets_and_files_of_each_configured_region_once()
     {
         // The connection has no endpoint option (ServiceUrl stays out of the JSON); the endpoint a user
         // points the AWS SDK at through its environment is answered on loopback in this process.
@@ -427,8 +481,12 @@ public sealed class ProviderJobsApiTests : IDisposable
                 var xml = (method, path) switch
                 {
                     ("GET", "") => $"<ListAllMyBucketsResult xmlns=\"{ns}\"><Owner><ID>o</ID></Owner><Buckets>" +
-                                   "<Bucket><Name>east</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket></Buckets></ListAllMyBucketsResult>",
+                                   "<Bucket><Name>east</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket>" +
+                                   "<Bucket><Name>west</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket></Buckets></ListAllMyBucketsResult>",
                     ("GET", "/east") when query.Contains("location") => $"<LocationConstraint xmlns=\"{ns}\"/>",
+                    ("GET", "/west") when query.Contains("location") => $"<LocationConstraint xmlns=\"{ns}\">eu-west-1</LocationConstraint>",
+                    ("GET", "/west") when query.Contains("list-type=2") =>
+                        $"<ListBucketResult xmlns=\"{ns}\"><Name>west</Name><KeyCount>0</KeyCount><IsTruncated>false</IsTruncated></ListBucketResult>",
                     ("GET", "/east") when query.Contains("list-type=2") =>
                         $"<ListBucketResult xmlns=\"{ns}\"><Name>east</Name><KeyCount>1</KeyCount><IsTruncated>false</IsTruncated>" +
                         "<Contents><Key>docs/a.csv</Key><Size>12</Size><ETag>\"e2\"</ETag><StorageClass>STANDARD</StorageClass><LastModified>2024-01-02T03:04:05.000Z</LastModified></Contents>" +
@@ -448,13 +506,14 @@ public sealed class ProviderJobsApiTests : IDisposable
         {
             var job = await Ingest("core_amazon_s3", new
             {
-                ConnectionName = "prod", AuthMethod = "keys", AwsAccountId = "123456789012", AwsRegions = new[] { "us-east-1" },
+                ConnectionName = "prod", AuthMethod = "keys", AwsAccountId = "123456789012", AwsRegions = new[] { "us-east-1", "eu-west-1" },
                 AccessKeyId = "AKIDTEST", SecretAccessKey = "secret"
             }, messageTypes: [("core_amazon_s3_bucket", null), ("core_amazon_s3_file_object", null)]);
 
             Assert.Null(job.Error);
-            Assert.Contains("bucket:east:us-east-1", job.Text("core_amazon_s3_bucket"));
-            Assert.Contains("file:docs/a.csv", job.Text("core_amazon_s3_file_object"));
+            // One row per bucket and file, whichever region's client listed it.
+            Assert.Equal(["bucket:west:eu-west-1", "bucket:east:us-east-1"], JArray.Parse(job.Text("core_amazon_s3_bucket")).Select(r => (string)r[0]!));
+            Assert.Equal("file:docs/a.csv", (string)JArray.Parse(job.Text("core_amazon_s3_file_object")).Single()[0]!);
         }
         finally
         {
@@ -675,7 +734,8 @@ public sealed class ProviderJobsApiTests : IDisposable
     /// </summary>
     private sealed class HiveServer2 : IDisposable
     {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        // A loopback address without a name: the client takes the host as given.
+        private readonly TcpListener _listener = new(IPAddress.Parse("127.0.0.2"), 0);
         private readonly Func<string, (string[] Columns, string?[][] Rows)?> _answer;
         private readonly Dictionary<string, (string[] Columns, Queue<string?[]> Rows)> _operations = [];
         public List<string> Statements { get; } = [];
@@ -843,7 +903,7 @@ public sealed class ProviderJobsApiTests : IDisposable
     {
         using var server = new HiveServer2(HiveCatalog);
 
-        var job = await Ingest("core_apache_hive", new { Host = "127.0.0.1", server.Port, Username = "scanner", Password = "pw" },
+        var job = await Ingest("core_apache_hive", new { Host = "127.0.0.2", server.Port, Username = "scanner", Password = "pw" },
             new { DatabaseExcludeRegexp = "^tmp_", TableExcludeRegexp = "^bak_" },
             [("core_apache_hive_table", null), ("core_apache_hive_table_column", null), ("hive_orders", "SELECT id, note FROM sales.orders")]);
 

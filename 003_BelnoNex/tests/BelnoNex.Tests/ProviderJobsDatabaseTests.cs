@@ -293,29 +293,37 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     [Fact]
     public async Task ClickHouseRunsTheQueriesInEachConfiguredDatabase()
     {
-        var statements = new List<string>();
+        // As ClickHouse does, the served server keeps a USE only within its session (the session_id parameter).
+        var orders = new Dictionary<string, (string Name, int Id)> { ["sales"] = ("Anna", 1), ["archive"] = ("Ben", 2) };
+        var sessions = new Dictionary<string, string>();
         var handler = new ServedHandler(async request =>
         {
-            using (var body = new StreamReader(new GZipStream(await request.Content!.ReadAsStreamAsync(), CompressionMode.Decompress)))
-                statements.Add(await body.ReadToEndAsync());
+            using var body = new StreamReader(new GZipStream(await request.Content!.ReadAsStreamAsync(), CompressionMode.Decompress));
+            var statement = await body.ReadToEndAsync();
+            // A request without a session_id is a session of its own.
+            var session = System.Web.HttpUtility.ParseQueryString(request.RequestUri!.Query)["session_id"] ?? Guid.NewGuid().ToString();
+            if (statement.StartsWith("USE"))
+                sessions[session] = statement[5..^1];
+            var database = sessions.GetValueOrDefault(session, "default");
+            if (statement.StartsWith("SELECT") && !orders.ContainsKey(database))
+                return new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent($"Table {database}.orders does not exist") };
             // Rows go back as RowBinaryWithNamesAndTypes: column count, names, types, then the values.
             var rows = new MemoryStream();
             await using (var writer = new BinaryWriter(rows, System.Text.Encoding.UTF8, true))
-                if (statements[^1].StartsWith("SELECT"))
+                if (statement.StartsWith("SELECT"))
                 {
                     writer.Write7BitEncodedInt(2);
                     writer.Write("name"); writer.Write("id"); writer.Write("String"); writer.Write("Int32");
-                    writer.Write("Anna"); writer.Write(1);
+                    writer.Write(orders[database].Name); writer.Write(orders[database].Id);
                 }
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(rows.ToArray()) };
         });
 
         var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
-            new { Databases = new[] { "sales" } }, services => services.AddSingleton(new HttpClient(handler)),
+            new { Databases = new[] { "sales", "archive" } }, services => services.AddSingleton(new HttpClient(handler)),
             ("orders", "SELECT name, id FROM orders"));
 
-        Assert.Equal("""[["Anna",1]]""", Rows(Assert.Single(results)));
-        Assert.Equal(["USE `sales`", "SELECT name, id FROM orders"], statements);
+        Assert.Equal(["""[["Anna",1]]""", """[["Ben",2]]"""], results.Select(r => Rows(r)));
     }
 
     // The BigQuery REST API and the token endpoint of the key are answered through the HTTP client factory of the
