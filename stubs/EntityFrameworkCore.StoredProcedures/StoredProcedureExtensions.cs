@@ -8,7 +8,7 @@ namespace Microsoft.EntityFrameworkCore;
 
 public static class StoredProcedureExtensions
 {
-    public static DbCommand LoadStoredProc(this DbContext context, string name, string schema = "dbo")
+    public static DbCommand LoadStoredProc(this DbContext context, string name, string schema)
     {
         var command = context.Database.GetDbConnection().CreateCommand();
         command.CommandText = $"{schema}.{name}";
@@ -20,7 +20,7 @@ public static class StoredProcedureExtensions
     public static DbCommand WithSqlParam(this DbCommand command, string name, object? value)
     {
         var parameter = command.CreateParameter();
-        parameter.ParameterName = name.StartsWith('@') ? name : "@" + name;
+        parameter.ParameterName = "@" + name;
         parameter.Value = value ?? DBNull.Value;
         command.Parameters.Add(parameter);
         return command;

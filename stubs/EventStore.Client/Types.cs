@@ -50,9 +50,9 @@ public readonly record struct StreamRevision(ulong Value)
     public ulong ToUInt64() => Value;
 }
 
-public readonly record struct Position(ulong CommitPosition, ulong PreparePosition)
+public readonly struct Position
 {
-    public static readonly Position Start = new(0, 0);
+    public static readonly Position Start = default;
 }
 
 public enum Direction

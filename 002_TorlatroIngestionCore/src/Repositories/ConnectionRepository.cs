@@ -22,6 +22,12 @@ public sealed class ConnectionRepository<TContext> : RepositoryBase<Connection, 
     /// </summary>
     private readonly StoredProcedureService _storedProcedureService;
 
+    /// <summary>
+    /// Query limited to rows in the Active state.
+    /// </summary>
+    private IQueryable<Connection> QueryActive(bool asNoTracking = false) =>
+        Query(asNoTracking).Where(x => x.ConnectionStateId == ConnectionStateEnum.Active.Value);
+
     public ConnectionRepository(
         StoredProcedureService storedProcedureService,
         TContext db,

@@ -19,6 +19,12 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
 {
     private readonly IStoredProcedureService _storedProcedureService;
 
+    /// <summary>
+    /// Query limited to rows in the Active state.
+    /// </summary>
+    private IQueryable<DataSource> QueryActive(bool asNoTracking = false) =>
+        Query(asNoTracking).Where(x => x.DataSourceStateId == DataSourceStateEnum.Active.Value);
+
     public DataSourceRepository(TContext db, IStoredProcedureService storedProcedureService, ITenantContext tenant) : base(db, tenant)
     {
         _storedProcedureService = storedProcedureService;

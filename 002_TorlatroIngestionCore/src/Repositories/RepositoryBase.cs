@@ -1,8 +1,6 @@
 using Torlatro.Ingestion.Core.Infrastructure;
 using Torlatro.Ingestion.Core.Model;
-using Torlatro.Ingestion.Core.Model.Meta;
 using Torlatro.Ingestion.Shared.Common;
-using Torlatro.Ingestion.Shared.Enums;
 using Torlatro.Ingestion.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 
@@ -25,14 +23,6 @@ public abstract class RepositoryBase<T, TContext>
     /// </summary>
     private static readonly bool IsTenantOwned = typeof(ITenantOwned).IsAssignableFrom(typeof(T));
 
-    /// <summary>
-    /// State column and its Active value for the entities QueryActive filters; null for others.
-    /// </summary>
-    private static readonly (string Column, int Active)? ActiveState =
-        typeof(T) == typeof(DataSource) ? (nameof(DataSource.DataSourceStateId), DataSourceStateEnum.Active.Value)
-        : typeof(T) == typeof(Connection) ? (nameof(Connection.ConnectionStateId), ConnectionStateEnum.Active.Value)
-        : null;
-
     protected DbSet<T> DbSet => Db.Set<T>();
 
     /// <summary>
@@ -49,15 +39,6 @@ public abstract class RepositoryBase<T, TContext>
         }
 
         return query;
-    }
-
-    /// <summary>
-    /// Query limited to rows in the Active state.
-    /// </summary>
-    protected IQueryable<T> QueryActive(bool asNoTracking = false)
-    {
-        var (column, active) = ActiveState!.Value;
-        return Query(asNoTracking).Where(x => EF.Property<int>(x, column) == active);
     }
 
     /// <summary>

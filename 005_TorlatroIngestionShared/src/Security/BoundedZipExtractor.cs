@@ -3,6 +3,11 @@ using System.IO.Compression;
 
 namespace Torlatro.Ingestion.Shared.Security;
 
+/// <summary>Outcome of a bounded <see cref="BoundedZipExtractor.ExtractAsync"/>.</summary>
+/// <param name="Entries">Extracted files, directories excluded.</param>
+/// <param name="TotalBytes">Cumulative inflated size of the extracted files.</param>
+public readonly record struct ExtractionSummary(int Entries, long TotalBytes);
+
 /// <summary>
 /// Inline-drain zip extractor. Iterates one central directory entry at a time, copies each through a
 /// size- and ratio-capped write stream into a root-contained destination, and then moves to the next
@@ -111,7 +116,7 @@ public static class BoundedZipExtractor
             string destination = PathContainment.Resolve(destinationDirectory, entry.FullName);
 
             // Directory entries only create their folder. Nothing is opened or metered for them,
-            // so they add nothing to Entries or Bytes.
+            // so they add nothing to Entries or TotalBytes.
             if (IsDirectory(entry))
             {
                 Directory.CreateDirectory(destination);

@@ -17,13 +17,7 @@ public static class SsrfGuardedHttpHandler
         handler.ConnectCallback = async (context, ct) =>
         {
             var host = context.DnsEndPoint.Host;
-            var addresses = resolve is null
-                ? await SsrfInspector.ValidateHostAsync(host, ct)
-                : await resolve(host, ct);
-            if (resolve is not null && addresses.FirstOrDefault(SsrfInspector.IsRefused) is { } refused)
-            {
-                throw new UnauthorizedAccessException($"The host '{host}' resolves to {refused}, an address that may not be reached.");
-            }
+            var addresses = await SsrfInspector.ValidateHostAsync(host, ct);
 
             var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
             try

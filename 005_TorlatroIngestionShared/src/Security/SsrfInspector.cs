@@ -65,7 +65,7 @@ public static class SsrfInspector
         return addresses;
     }
 
-    public static bool IsRefused(IPAddress address)
+    private static bool IsRefused(IPAddress address)
     {
         if (address.IsIPv4MappedToIPv6)
         {

@@ -32,9 +32,8 @@ public sealed class EventStoragePublisher : IEventStoragePublisher
 	/// Works through the storage until it is empty. A failed append throws and leaves that batch
 	/// and the ones after it stored.
 	/// </summary>
-	public async Task<int> Publish(CancellationToken cancellationToken)
+	public async Task Publish(CancellationToken cancellationToken)
 	{
-		var published = 0;
 		IReadOnlyCollection<PersistedEvent> events;
 		while ((events = await _eventStorageService.Load()).Count > 0)
 		{
@@ -54,14 +53,11 @@ public sealed class EventStoragePublisher : IEventStoragePublisher
 					cancellationToken);
 
 				await _eventStorageService.Delete(persistedEvent);
-				published++;
 				_logger.LogInformation(
 					"Published stored event {@EventType} to stream {@Stream}",
 					persistedEvent.EventType,
 					persistedEvent.StreamName);
 			}
 		}
-
-		return published;
 	}
 }

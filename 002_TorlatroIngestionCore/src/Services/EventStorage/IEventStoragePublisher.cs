@@ -6,7 +6,7 @@ namespace Torlatro.Ingestion.Core.Services.EventStorage;
 public interface IEventStoragePublisher
 {
 	/// <summary>
-	/// Returns the number of stored batches appended; each is deleted once appended.
+	/// Each stored batch is deleted once appended.
 	/// </summary>
-	Task<int> Publish(CancellationToken cancellationToken);
+	Task Publish(CancellationToken cancellationToken);
 }

@@ -172,7 +172,7 @@ public sealed class ExternalRuntimeOperation : IIngestionOperation
                 var extraction = await BoundedZipExtractor.ExtractAsync(tempArchive, ingestionDirectory, _limits);
 
                 _logger.LogInformation("External archive for run {IngestionRunKey} extracted: {Entries} entries, {Bytes} bytes",
-                    input.IngestionRunKey, extraction.Entries, extraction.Bytes);
+                    input.IngestionRunKey, extraction.Entries, extraction.TotalBytes);
 
                 var metadata = GetMetadata(ingestionDirectory);
                 return (ingestionDirectory, metadata);
