@@ -23,7 +23,6 @@ public sealed class LoggingRetryHttpHandler : DelegatingHandler
 
     private readonly ILogger<LoggingRetryHttpHandler> _logger;
     private readonly int _maxRetries;
-    private readonly Func<int, TimeSpan> _delayFunc;
     private readonly long _responseSizeLimitBytes;
     private readonly TimeSpan _perAttemptTimeout;
 
@@ -36,7 +35,6 @@ public sealed class LoggingRetryHttpHandler : DelegatingHandler
     {
         _logger = logger;
         _maxRetries = maxRetries;
-        _delayFunc = delayFunc ?? (attempt => TimeSpan.FromSeconds(Math.Pow(2, attempt)));
         _responseSizeLimitBytes = responseSizeLimitBytes;
         _perAttemptTimeout = perAttemptTimeout;
     }
@@ -61,7 +59,7 @@ public sealed class LoggingRetryHttpHandler : DelegatingHandler
                                       && e is HttpRequestException or OperationCanceledException)
             {
                 _logger.LogWarning(e, "HTTP {Method} {Uri} failed on attempt {Attempt}; retrying", request.Method, request.RequestUri, attempt + 1);
-                await Task.Delay(_delayFunc(attempt + 1), cancellationToken);
+                await Task.Delay(Backoff(attempt + 1), cancellationToken);
                 continue;
             }
 
@@ -85,19 +83,16 @@ public sealed class LoggingRetryHttpHandler : DelegatingHandler
                 return response;
             }
 
-            var delay = response.Headers.RetryAfter?.Delta ?? _delayFunc(attempt + 1);
+            var delay = response.Headers.RetryAfter?.Delta ?? Backoff(attempt + 1);
             response.Dispose();
             await Task.Delay(delay, cancellationToken);
         }
     }
 
+    private static TimeSpan Backoff(int attempt) => TimeSpan.FromSeconds(Math.Pow(2, attempt));
+
     private async Task BufferBoundedAsync(HttpResponseMessage response, CancellationToken ct)
     {
-        if (response.Content.Headers.ContentLength > _responseSizeLimitBytes)
-        {
-            throw new HttpRequestException($"The response is larger than {_responseSizeLimitBytes} bytes.");
-        }
-
         var buffer = new MemoryStream();
         await using (var body = await response.Content.ReadAsStreamAsync(ct))
         {

@@ -20,7 +20,7 @@ public sealed class ConfluentKafkaProcessor
     /// <summary>
     /// The Confluent Cloud control plane has one fixed address.
     /// </summary>
-    internal const string CloudApi = "https://api.confluent.cloud";
+    private const string CloudApi = "https://api.confluent.cloud";
 
     private readonly ILogger _logger;
     private readonly HttpClient _http;
@@ -296,7 +296,7 @@ public sealed class ConfluentKafkaProcessor
     /// Flattens a schema into (path, type, nullable, default, doc) per field; nested records and
     /// objects give dotted paths such as "address.city".
     /// </summary>
-    internal static List<(string Path, string? Type, bool? Nullable, string? Default, string? Doc)> ParseFields(string schemaType, string schema)
+    private static List<(string Path, string? Type, bool? Nullable, string? Default, string? Doc)> ParseFields(string schemaType, string schema)
     {
         var fields = new List<(string, string?, bool?, string?, string?)>();
         switch (schemaType)

@@ -41,10 +41,10 @@ public sealed class FabricLineageApi(HttpClient client)
 
     internal static async Task<JObject> Send(HttpClient client, HttpMethod method, Uri uri, string? token)
     {
-        using var request = new HttpRequestMessage(method, uri);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var response = await client.SendAsync(request);
-        response.EnsureSuccessStatusCode();
+        using var response = await MicrosoftFabricApiHelper.SendRequestAsync(client, () => new HttpRequestMessage(method, uri)
+        {
+            Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) }
+        }, new MicrosoftFabricRetryPolicy());
         return JObject.Parse(await response.Content.ReadAsStringAsync());
     }
 }

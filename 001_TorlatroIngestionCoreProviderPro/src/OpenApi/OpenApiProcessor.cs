@@ -254,7 +254,7 @@ public sealed class OpenApiProcessor(ILogger<OpenApiProcessor> logger, string ou
     /// Names of the schemas a schema points at through $ref. A component schema carries its own
     /// reference, so its walk starts at its children (<paramref name="walkRoot"/>).
     /// </summary>
-    internal static HashSet<string> References(OpenApiSchema schema, string objectKey, bool walkRoot = false)
+    private static HashSet<string> References(OpenApiSchema schema, string objectKey, bool walkRoot)
     {
         var found = new HashSet<string>(StringComparer.Ordinal);
         if (schema.Reference != null && !walkRoot)

@@ -12,15 +12,15 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.QlikOnPrem;
 
 public partial class QlikSenseOnPremProcessor
 {
+    // Test seam: the QRS client the run reads the repository through.
+    internal Func<QrsRestClient>? QrsConnector { get; init; }
+
     /// <summary>
     /// Runs one full scan and returns one (file name, JSON) pair per entity kind plus the relation
     /// file. Streams and apps are saved first, and their positions are kept so writer-app nodes can
     /// replace them later. The run throws when QRS returns apps but none survive parsing, so an
     /// empty snapshot is never returned.
     /// </summary>
-    // Test seam: the QRS client the run reads the repository through.
-    internal Func<QrsRestClient>? QrsConnector { get; init; }
-
     public async Task<IReadOnlyCollection<(string fileName, string jsonContent)>> Process(CancellationToken ct = default)
     {
         var result = new List<(string fileName, string jsonContent)>();

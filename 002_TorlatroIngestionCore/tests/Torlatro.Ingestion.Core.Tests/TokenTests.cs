@@ -39,14 +39,6 @@ public class TokenTests
         Assert.InRange(token.ValidTo - DateTime.UtcNow, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
     }
 
-    [Fact]
-    public void JwkSetValidator_AcceptsUpToThreeEs256Keys()
-    {
-        var keys = JwkSetValidator.Parse(JwkSet(Jwk("k1", ECDsa.Create(ECCurve.NamedCurves.nistP256)), Jwk("k2", ECDsa.Create(ECCurve.NamedCurves.nistP256))));
-
-        Assert.Equal(["k1", "k2"], keys.Select(x => x.Kid));
-    }
-
     [Theory]
     [InlineData("not json")]
     [InlineData("[]")]

@@ -18,7 +18,8 @@ internal interface IPackageSource
     /// </summary>
     Task<string?> GetRemoteSha1Async(string package, CancellationToken ct);
     /// <summary>
-    /// Returns the SHA-1 the server labels the download with, or null when it sends none.
+    /// Returns a string rather than void, so callers should take the returned value instead of
+    /// assuming destinationPath.
     /// </summary>
     Task<string?> DownloadAsync(string package, string destinationPath, CancellationToken ct);
 }

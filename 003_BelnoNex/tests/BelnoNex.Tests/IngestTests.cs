@@ -52,18 +52,18 @@ internal static class Harness
     }
 
     /// <summary>An ingest run through the program's own host; returns the exit code it set.</summary>
-    public static async Task<int> Ingest(string config, bool restart = false, Action<IServiceCollection>? services = null)
+    public static async Task<int> Ingest(string config)
     {
         Environment.ExitCode = 0;
-        using var host = Build(config, restart, services);
+        using var host = Build(config);
         await host.RunAsync();
         return Environment.ExitCode;
     }
 
-    public static IHost Build(string config, bool restart = false, Action<IServiceCollection>? services = null)
+    public static IHost Build(string config, Action<IServiceCollection>? services = null)
     {
         var builder = IngestCommand.CreateHostBuilder(
-            new IngestOptions { DataSourceConfigurationPath = config, Restart = restart },
+            new IngestOptions { DataSourceConfigurationPath = config },
             new LogFormatSetting(LogFormatSetting.Text, "default"),
             AppContext.BaseDirectory);
         if (services is not null)

@@ -77,13 +77,8 @@ public static class TenantPattern
     private static TimeSpan ReadMatchTimeout()
     {
         var raw = System.Environment.GetEnvironmentVariable(MatchTimeoutVariable);
-        if (TimeSpan.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, out var span) && span > TimeSpan.Zero && raw!.Contains(':'))
-        {
-            return span;
-        }
-
-        return double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var ms) && ms > 0
-            ? TimeSpan.FromMilliseconds(ms)
+        return TimeSpan.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture, out var span) && span > TimeSpan.Zero && raw!.Contains(':')
+            ? span
             : TimeSpan.FromSeconds(2);
     }
 }

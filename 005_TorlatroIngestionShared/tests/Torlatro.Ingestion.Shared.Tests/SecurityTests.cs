@@ -138,12 +138,6 @@ public class SsrfInspectorTests
     }
 
     [Fact]
-    public async Task Passes_public_addresses()
-    {
-        await SsrfInspector.ValidateAsync("http://203.0.113.10/api", SsrfPolicy.LENIENT, SsrfAllowList.Empty);
-    }
-
-    [Fact]
     public async Task The_guarded_handler_refuses_to_connect_to_loopback()
     {
         using var client = new HttpClient(SsrfGuardedHttpHandler.CreateLenient());

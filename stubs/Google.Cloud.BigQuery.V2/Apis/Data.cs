@@ -8,16 +8,10 @@ public class DatasetReference
 {
     [JsonProperty("datasetId")]
     public virtual string DatasetId { get; set; }
-
-    [JsonProperty("projectId")]
-    public virtual string ProjectId { get; set; }
 }
 
 public class Dataset
 {
-    [JsonProperty("datasetReference")]
-    public virtual DatasetReference DatasetReference { get; set; }
-
     [JsonProperty("location")]
     public virtual string Location { get; set; }
 }

@@ -13,15 +13,11 @@ public static class QueryTransformationSerializer
     private static readonly IReadOnlyDictionary<string, Type> Transformations =
         new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase) { ["replace"] = typeof(ReplaceFunction) };
 
-    private static readonly IReadOnlyDictionary<string, Type> SourceFunctions =
-        new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
-
     public static JsonSerializer Create() => JsonSerializer.Create(new JsonSerializerSettings
     {
         Converters =
         {
-            new TypeConverter<IQueryTransformation>(Transformations),
-            new TypeConverter<ISourceFunction>(SourceFunctions)
+            new TypeConverter<IQueryTransformation>(Transformations)
         }
     });
 

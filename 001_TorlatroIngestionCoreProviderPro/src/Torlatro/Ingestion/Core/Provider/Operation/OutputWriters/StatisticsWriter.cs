@@ -68,15 +68,11 @@ public sealed class StatisticsWriter
 
     public void AddDiffCounters(JsonLiteDiffRowOutputWriter.DiffCounters counters) => _diffCounters = counters;
 
-    public QueryStatistics Get() => Create(null);
-
     /// <summary>
     /// providerUnitBytes is the size of the largest unit the provider handed over, such as a raw
     /// file.
     /// </summary>
-    public QueryStatistics Get(long providerUnitBytes) => Create(providerUnitBytes);
-
-    private QueryStatistics Create(long? providerUnitBytes) => new()
+    public QueryStatistics Get(long? providerUnitBytes = null) => new()
     {
         StartTime = _startTime,
         EndTime = _endTime ?? DateTime.UtcNow,
