@@ -3,8 +3,6 @@ using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using Torlatro.Ingestion.Core.Provider.Providers.Airflow;
-using Torlatro.Ingestion.Core.Provider.Providers.Dbt;
-using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
@@ -162,49 +160,6 @@ public sealed class AirflowDbtTests : IDisposable
         Assert.Equal([$"task|{Host}|etl|load>{dataset}", $"{dataset}>task|{Host}|etl|report"], Edges(files["core_airflow_data_lineage"]));
         Assert.Equal([$"task|{Host}|etl|load>task|{Host}|etl|report"], Edges(files["core_airflow_task_dependency"]));
         Assert.Equal([$"task|{Host}|etl|go>dag|{Host}|next"], Edges(files["core_airflow_conditional_lineage"]));
-    }
-
-    [Fact]
-    public async Task Dbt_ListsPagedProjectsThenAsksGraphqlPerJob()
-    {
-        var handler = new RouteHandler(request =>
-        {
-            var query = request.RequestUri!.Query;
-            return request.RequestUri.AbsolutePath switch
-            {
-                "/api/v3/accounts/7/projects/" when query.Contains("offset=0") =>
-                    Json("""{"data": [{"id": 1, "name": "sales"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}"""),
-                "/api/v3/accounts/7/projects/" when query.Contains("offset=1") =>
-                    Json("""{"data": [{"id": 2, "name": "hr"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}"""),
-                "/api/v3/accounts/7/projects/1/environments/" when query.Contains("deployment_type=production") =>
-                    Json("""{"data": [{"id": 10, "name": "prod"}]}"""),
-                "/api/v2/accounts/7/jobs/" when query.Contains("environment_id=10") =>
-                    Json("""{"data": [{"id": 100, "name": "nightly"}, {"id": 101, "name": "hourly"}]}"""),
-                "/graphql" => Json(new JObject { ["data"] = JObject.Parse(request.Content!.ReadAsStringAsync().Result)["variables"] }.ToString()),
-                _ => null
-            };
-        });
-        var provider = new DbtProvider(new Factory(handler),
-            new DbtConnectionOptions { ApiUrl = $"http://{Host}", GraphqlUrl = $"http://{Host}", AuthToken = "tok" },
-            new DbtProviderSettings { AccountId = "7", ProjectFilterRegexp = "^sales$", ScanOnlyProductionDeploymentType = true },
-            new EmptyIngestionLogger());
-
-        var lists = new List<(string Type, JToken Items)>();
-        await foreach (var item in provider.FetchProviderSpecific())
-        {
-            lists.Add(item);
-        }
-        var answers = new List<JToken>();
-        await foreach (var answer in provider.FetchQuery("query Job($jobId: BigInt!) { job(id: $jobId) { id } }"))
-        {
-            answers.Add(answer);
-        }
-
-        Assert.Equal(["core_dbt_api_projects", "core_dbt_api_environments", "core_dbt_api_jobs"], lists.Select(l => l.Type));
-        Assert.Equal(["sales"], lists[0].Items.Select(p => (string)p["name"]!));
-        Assert.Equal(["nightly", "hourly"], lists[2].Items.Select(j => (string)j["name"]!));
-        Assert.Equal(["100", "101"], answers.Select(a => (string)a["data"]!["jobId"]!));
-        Assert.All(handler.Requests, r => Assert.Equal("Bearer tok", r.Headers.Authorization!.ToString()));
     }
 
     private static JArray Rows(string path) => JArray.Parse(File.ReadAllText(path));

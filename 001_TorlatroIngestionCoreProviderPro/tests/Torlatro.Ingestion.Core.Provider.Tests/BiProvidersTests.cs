@@ -1,18 +1,10 @@
-using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
-using System.Net.Security;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
-using Torlatro.Ingestion.Core.Provider.Providers.AzureDataFactory;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Core.Provider.Providers.Metabase;
 using Torlatro.Ingestion.Core.Provider.Providers.PowerBi;
-using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftEntra;
 using Torlatro.Ingestion.Core.Provider.Providers.MicrosoftFabric;
 using Torlatro.Ingestion.Core.Provider.Providers.Qlik;
 using Torlatro.Ingestion.Core.Provider.Providers.SapBw;
@@ -107,52 +99,6 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Contains("included and excluded", e.Message);
     }
 
-    private sealed class EntraClients(HttpMessageHandler handler) : IEntraHttpClientFactory
-    {
-        public HttpClient Create(MicrosoftEntraConnectionOptions options) => new(handler, false);
-    }
-
-    [Fact]
-    public async Task Entra_emits_memberships_groups_users_applications_and_service_principals()
-    {
-        var served = new Served((key, _) => SignIn(key) ?? (key switch
-        {
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members/graph.servicePrincipal") =>
-                """{"value":[{"id":"sp1","displayName":"Robot","appId":"app-1"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members") =>
-                """{"value":[{"@odata.type":"#microsoft.graph.user","id":"u1","displayName":"Ann"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/appRoleAssignments") =>
-                """{"value":[{"id":"ra1","resourceId":"22222222-2222-2222-2222-222222222222","appRoleId":"00000000-0000-0000-0000-000000000000"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals/22222222-2222-2222-2222-222222222222") =>
-                """{"id":"22222222-2222-2222-2222-222222222222","displayName":"Reporting","appId":"app-2","accountEnabled":true}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g2/") => """{"value":[]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups?$skiptoken=p2") => """{"value":[{"id":"g2","displayName":"Builders"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") =>
-                """{"value":[{"id":"g1","displayName":"Analysts"}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/groups?$skiptoken=p2"}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/users") => """{"value":[{"id":"u1","displayName":"Ann"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/applications") => """{"value":[{"id":"a1","displayName":"App"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/servicePrincipals") => """{"value":[{"id":"sp1","displayName":"Robot"}]}""",
-            _ => null,
-        }));
-        using var provider = new MicrosoftEntraProvider(
-            new MicrosoftEntraConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1" },
-            new MicrosoftEntraSettings(), NullLogger<MicrosoftEntraProvider>.Instance, new EntraClients(served));
-
-        var results = new List<(string Key, JToken Data)>();
-        await foreach (var result in provider.FetchProviderSpecific()) results.Add(result);
-
-        Assert.Equal(
-            ["core_microsoft_entra_membership_api", "core_microsoft_entra_group_api", "core_microsoft_entra_user_api",
-             "core_microsoft_entra_application_api", "core_microsoft_entra_service_principal_api"],
-            results.Select(r => r.Key));
-        // Both pages of groups are read; the first group's members and assigned application come along.
-        Assert.Equal(2, results[1].Data.Count());
-        var membership = results[0].Data.ToString();
-        Assert.Contains("u1", membership);
-        Assert.Contains("app-1", membership);
-        Assert.Contains("Reporting", membership);
-    }
-
     private static QlikRestConnector Qlik(Served served) =>
         new(NullLoggerFactory.Instance, new QlikConnectionOptions { Host = "203.0.113.20", Token = "key-1" }, QlikProviderSettings.Default,
             null, new EmptyIngestionLogger(), new HttpClient(served));
@@ -224,125 +170,6 @@ public sealed class BiProvidersTests : IDisposable
     public async Task Visehub_refuses_an_empty_list_of_visible_sap_objects()
     {
         await Assert.ThrowsAsync<VisehubScanException>(() => Visehub("[]").FetchDataFromApis(_dir));
-    }
-
-    /// <summary>
-    /// For code that builds its client from ProxyHttpClientFactory's shared handlers (the direct one,
-    /// or the one of a proxy that only the test names): while it lives, connections to the given
-    /// hosts go to a loopback port where an HTTP/1.1 loop hands each request to the served routes.
-    /// https is answered with a certificate made here, which only these connections accept.
-    /// Connections to any other host keep the guarded behaviour.
-    /// </summary>
-    private sealed class LoopbackHost : IDisposable
-    {
-        private static readonly ConcurrentDictionary<string, SocketsHttpHandler> Handlers =
-            (ConcurrentDictionary<string, SocketsHttpHandler>)typeof(ProxyHttpClientFactory)
-                .GetField("Handlers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        private readonly HttpMessageInvoker _served;
-        private static readonly X509Certificate2 Certificate = MakeCertificate();
-        private readonly string _key;
-        private readonly SocketsHttpHandler? _previous;
-
-        public LoopbackHost(HttpMessageHandler served, string? proxyHost, string? proxyPort, params string[] hosts)
-        {
-            _key = $"http|{proxyHost}|{proxyPort}|False|{ProxyHttpClientFactory.SendDefaultProxyCredentials}";
-            _served = new HttpMessageInvoker(served);
-            _listener.Start();
-            _ = AcceptAsync();
-            var port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            var guarded = SsrfGuardedHttpHandler.Guard(new SocketsHttpHandler()).ConnectCallback!;
-            Handlers.TryGetValue(_key, out _previous);
-            Handlers[_key] = new SocketsHttpHandler
-            {
-                UseCookies = false,
-                SslOptions = new SslClientAuthenticationOptions
-                {
-                    RemoteCertificateValidationCallback = (_, certificate, _, errors) =>
-                        errors == SslPolicyErrors.None || certificate?.GetCertHashString() == Certificate.GetCertHashString(),
-                },
-                ConnectCallback = async (context, ct) =>
-                {
-                    if (!hosts.Contains(context.DnsEndPoint.Host)) return await guarded(context, ct);
-                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-                    await socket.ConnectAsync(IPAddress.Loopback, port, ct);
-                    return new NetworkStream(socket, ownsSocket: true);
-                },
-            };
-        }
-
-        public void Dispose()
-        {
-            if (_previous is null) Handlers.TryRemove(_key, out _);
-            else Handlers[_key] = _previous;
-            _listener.Stop();
-        }
-
-        private async Task AcceptAsync()
-        {
-            while (true)
-            {
-                TcpClient connection;
-                try { connection = await _listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = ServeAsync(connection);
-            }
-        }
-
-        private static X509Certificate2 MakeCertificate()
-        {
-            using var key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=loopback-test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
-        }
-
-        private async Task ServeAsync(TcpClient connection)
-        {
-            using var _ = connection;
-            Stream stream = connection.GetStream();
-            var first = new byte[1];
-            // A TLS handshake starts with 0x16.
-            if (await connection.Client.ReceiveAsync(first, SocketFlags.Peek) == 1 && first[0] == 0x16)
-            {
-                var tls = new SslStream(stream);
-                await tls.AuthenticateAsServerAsync(Certificate);
-                stream = tls;
-            }
-            while (await ReadHeadAsync(stream) is { } head)
-            {
-                var lines = head.Split("\r\n");
-                var start = lines[0].Split(' ');
-                var headers = lines.Skip(1).Where(l => l.Contains(':'))
-                    .ToDictionary(l => l[..l.IndexOf(':')].Trim(), l => l[(l.IndexOf(':') + 1)..].Trim(), StringComparer.OrdinalIgnoreCase);
-                var request = new HttpRequestMessage(new HttpMethod(start[0]), $"http://{headers["Host"]}{start[1]}");
-                if (headers.TryGetValue("Content-Length", out var length))
-                {
-                    var body = new byte[int.Parse(length)];
-                    await stream.ReadExactlyAsync(body);
-                    request.Content = new ByteArrayContent(body);
-                }
-
-                using var response = await _served.SendAsync(request, CancellationToken.None);
-                var content = await response.Content.ReadAsByteArrayAsync();
-                var status = $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}\r\nContent-Type: application/json\r\nContent-Length: {content.Length}\r\n\r\n";
-                await stream.WriteAsync(Encoding.ASCII.GetBytes(status));
-                await stream.WriteAsync(content);
-            }
-        }
-
-        private static async Task<string?> ReadHeadAsync(Stream stream)
-        {
-            var head = new List<byte>();
-            var one = new byte[1];
-            while (!(head.Count >= 4 && head[^4] == '\r' && head[^3] == '\n' && head[^2] == '\r' && head[^1] == '\n'))
-            {
-                if (await stream.ReadAsync(one) == 0) return null;
-                head.Add(one[0]);
-            }
-            return Encoding.ASCII.GetString(head.ToArray(), 0, head.Count - 4);
-        }
     }
 
     private static string Page(string connection, string nodes, bool more = false, string? cursor = null) =>
@@ -480,10 +307,9 @@ public sealed class BiProvidersTests : IDisposable
                 """{"definition":{"parts":[{"path":"notebook-content.py","payload":"cHJpbnQoMSk=","payloadType":"InlineBase64"}]}}""",
             _ => null,
         }));
-        using var hosts = new LoopbackHost(served, "proxy.test", "3129", "login.microsoftonline.com", "api.fabric.microsoft.com");
         var provider = new MicrosoftFabricProvider(NullLogger<MicrosoftFabricProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served),
             new MicrosoftFabricAnalyticServerProvider(NullLogger<MicrosoftFabricAnalyticServerProvider>.Instance, new DecompressionLimits()),
-            new MicrosoftFabricConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1", ProxyHost = "proxy.test", ProxyPort = "3129" },
+            new MicrosoftFabricConnectionOptions { ClientId = "client-1", ClientSecret = "secret-1", TenantId = "tenant-1" },
             new MicrosoftFabricSettings(), new TimeService());
 
         var results = new List<(string Type, JToken Result)>();
@@ -499,52 +325,6 @@ public sealed class BiProvidersTests : IDisposable
         Assert.Equal(SalesId, (string?)content["id"]);
         Assert.Equal("Load", (string?)content["notebooks"]![0]!["displayName"]);
         Assert.Contains("print(1)", content["items"]![0]!["definition"]!.ToString());
-    }
-
-    /// <summary>
-    /// This test starts behind the token: it drives the factory listing and the per-factory reads
-    /// the provider runs with its authorised client.
-    /// </summary>
-    [Fact]
-    public async Task DataFactory_lists_the_configured_factories_and_reads_their_pipelines_and_runs()
-    {
-        var factories = "management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories?api-version=2018-06-01";
-        var adf1 = "management.azure.com/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1";
-        var served = new Served((key, body) => key switch
-        {
-            _ when key == $"GET {factories}" =>
-                $$"""{"value":[{"name":"adf2","id":"/subscriptions/sub-1/resourceGroups/rg2/providers/Microsoft.DataFactory/factories/adf2"}],"nextLink":"https://{{factories}}&page=2"}""",
-            _ when key == $"GET {factories}&page=2" =>
-                """{"value":[{"name":"adf1","id":"/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1"}]}""",
-            _ when key == $"GET {adf1}/pipelines?api-version=2018-06-01" => """{"value":[{"name":"copy-orders"}]}""",
-            _ when key == $"POST {adf1}/queryPipelineRuns?api-version=2018-06-01" => body!.Contains("\"continuationToken\":\"c2\"")
-                ? """{"value":[{"runId":"r2"}]}"""
-                : """{"value":[{"runId":"r1"}],"continuationToken":"c2"}""",
-            _ when key.StartsWith($"GET {adf1}/") || key.StartsWith($"POST {adf1}/") => """{"value":[]}""",
-            _ => null,
-        });
-        var provider = new AzureDataFactoryProvider(
-            new AzureDataFactoryConnectionOptions { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1", SubscriptionId = "sub-1" },
-            new AzureDataFactorySettings { Factories = [new AzureDataFactorySetting { Factory = "adf1" }] },
-            NullLogger<AzureDataFactoryProvider>.Instance, new EmptyIngestionLogger(), new ProxyClients(served), new TimeService());
-        const BindingFlags privateMember = BindingFlags.NonPublic | BindingFlags.Instance;
-        typeof(AzureDataFactoryProvider).GetField("_ingestionStartTime", privateMember)!.SetValue(provider, DateTime.UtcNow);
-        async Task<object?> Call(string method, params object[] arguments)
-        {
-            var task = (Task)typeof(AzureDataFactoryProvider).GetMethod(method, privateMember)!.Invoke(provider, arguments)!;
-            await task;
-            return task.GetType().GetProperty("Result")?.GetValue(task);
-        }
-        using var client = new HttpClient(served);
-
-        var listed = ((System.Collections.IEnumerable)(await Call("GetFactories", client))!).Cast<object>().ToList();
-        var factory = Assert.Single(listed);
-        await Call("ProcessFactory", factory, client);
-
-        var json = JObject.FromObject(factory);
-        Assert.Equal("adf1", (string?)json["Name"]);
-        Assert.Equal("copy-orders", (string?)json["Pipelines"]![0]!["name"]);
-        Assert.Equal(["r1", "r2"], json["PipelineRuns"]!.Select(r => (string?)r["runId"]));
     }
 
     [Fact]

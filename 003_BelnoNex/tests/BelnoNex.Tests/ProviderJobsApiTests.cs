@@ -179,8 +179,10 @@ public sealed class ProviderJobsApiTests : IDisposable
     {
         var served = new Served((key, body) => key switch
         {
+            _ when key.StartsWith($"GET {Host}/api/v3/accounts/7/projects/?offset=1") =>
+                """{"data": [{"id": 2, "name": "hr"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}""",
             _ when key.StartsWith($"GET {Host}/api/v3/accounts/7/projects/?") =>
-                """{"data": [{"id": 1, "name": "sales"}], "extra": {"pagination": {"count": 1, "total_count": 1}}}""",
+                """{"data": [{"id": 1, "name": "sales"}], "extra": {"pagination": {"count": 1, "total_count": 2}}}""",
             _ when key.StartsWith($"GET {Host}/api/v3/accounts/7/projects/1/environments/") => """{"data": [{"id": 10, "name": "prod"}]}""",
             _ when key.StartsWith($"GET {Host}/api/v2/accounts/7/jobs/") => """{"data": [{"id": 100, "name": "nightly"}, {"id": 101, "name": "hourly"}]}""",
             $"POST {Host}/graphql" => new JObject { ["data"] = JObject.Parse(body)["variables"] }.ToString(),
@@ -188,10 +190,14 @@ public sealed class ProviderJobsApiTests : IDisposable
         });
 
         var job = await Ingest("core_dbt", new { ApiUrl = $"http://{Host}", GraphqlUrl = $"http://{Host}", AuthToken = "tok" },
-            new { AccountId = "7" }, [("dbt_job", "query Job($jobId: BigInt!) { job(id: $jobId) { id } }")], served);
+            new { AccountId = "7", ProjectFilterRegexp = "^sales$", ScanOnlyProductionDeploymentType = true },
+            [("dbt_job", "query Job($jobId: BigInt!) { job(id: $jobId) { id } }")], served);
 
         Assert.Null(job.Error);
         Assert.Equal(["core_dbt_api_projects", "core_dbt_api_environments", "core_dbt_api_jobs", "dbt_job", "dbt_job"], job.Types);
+        // The second page of projects is read, but the filter keeps only sales: its production environments alone are asked for.
+        Assert.Contains(served.Requests, r => r.Contains("projects/?offset=1"));
+        Assert.Contains("deployment_type=production", Assert.Single(served.Requests, r => r.Contains("/environments/")));
         Assert.Contains("nightly", job.Text("core_dbt_api_jobs"));
         Assert.Contains("\"jobId\":\"101\"", job.Text("dbt_job").Replace(" ", ""));
     }
@@ -248,12 +254,21 @@ public sealed class ProviderJobsApiTests : IDisposable
     [Fact]
     public async Task MicrosoftEntra_signs_in_and_writes_groups_users_and_memberships()
     {
+        const string reporting = "22222222-2222-2222-2222-222222222222";
         var served = new Served((key, _) => SignIn(key) ?? (key switch
         {
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members/graph.servicePrincipal") =>
+                """{"value":[{"id":"sp1","displayName":"Robot","appId":"app-1"}]}""",
             _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/members") =>
                 """{"value":[{"@odata.type":"#microsoft.graph.user","id":"u1","displayName":"Ann"}]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/") => """{"value":[]}""",
-            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") => """{"value":[{"id":"g1","displayName":"Analysts"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/g1/appRoleAssignments") =>
+                $$"""{"value":[{"id":"ra1","resourceId":"{{reporting}}","appRoleId":"00000000-0000-0000-0000-000000000000"}]}""",
+            _ when key.StartsWith($"GET graph.microsoft.com/v1.0/servicePrincipals/{reporting}") =>
+                $$"""{"id":"{{reporting}}","displayName":"Reporting","appId":"app-2","accountEnabled":true}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups/") => """{"value":[]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups?$skiptoken=p2") => """{"value":[{"id":"g2","displayName":"Builders"}]}""",
+            _ when key.StartsWith("GET graph.microsoft.com/v1.0/groups") =>
+                """{"value":[{"id":"g1","displayName":"Analysts"}],"@odata.nextLink":"https://graph.microsoft.com/v1.0/groups?$skiptoken=p2"}""",
             _ when key.StartsWith("GET graph.microsoft.com/v1.0/users") => """{"value":[{"id":"u1","displayName":"Ann"}]}""",
             _ when key.StartsWith("GET graph.microsoft.com/v1.0/") => """{"value":[]}""",
             _ => null,
@@ -265,8 +280,9 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Equal(
             ["core_microsoft_entra_membership_api", "core_microsoft_entra_group_api", "core_microsoft_entra_user_api",
              "core_microsoft_entra_application_api", "core_microsoft_entra_service_principal_api"], job.Types);
-        Assert.Contains("u1", job.Text("core_microsoft_entra_membership_api"));
-        Assert.Contains("Analysts", job.Text("core_microsoft_entra_group_api"));
+        // Both pages of groups are read; the first group's user and service-principal members and assigned application come along.
+        Assert.All(new[] { "Analysts", "Builders" }, group => Assert.Contains(group, job.Text("core_microsoft_entra_group_api")));
+        Assert.All(new[] { "u1", "app-1", "Reporting" }, part => Assert.Contains(part, job.Text("core_microsoft_entra_membership_api")));
     }
 
     // ── FileRestApiDataOperation ─────────────────────────────────────────────
@@ -626,20 +642,30 @@ public sealed class ProviderJobsApiTests : IDisposable
     public async Task AzureDataFactory_signs_in_and_writes_each_factory_with_its_pipelines()
     {
         const string factories = "management.azure.com/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories";
-        var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
+        const string listing = "management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories";
+        // The listing's first page names adf2, which the settings leave out; adf1 comes on the nextLink page.
+        var served = new Served((key, body) => SignIn(key) ?? (key.Split('?')[0] switch
         {
-            "GET management.azure.com/subscriptions/sub-1/providers/Microsoft.DataFactory/factories" =>
+            $"GET {listing}" when key.EndsWith("&page=2") =>
                 """{"value": [{"id": "/subscriptions/sub-1/resourceGroups/rg1/providers/Microsoft.DataFactory/factories/adf1", "name": "adf1"}]}""",
+            $"GET {listing}" => $$"""
+                {"value": [{"id": "/subscriptions/sub-1/resourceGroups/rg2/providers/Microsoft.DataFactory/factories/adf2", "name": "adf2"}],
+                 "nextLink": "https://{{listing}}?api-version=2018-06-01&page=2"}
+                """,
             $"GET {factories}/adf1/pipelines" => """{"value": [{"name": "load_orders", "properties": {"activities": []}}]}""",
+            $"POST {factories}/adf1/queryPipelineRuns" => body.Contains("\"continuationToken\":\"c2\"")
+                ? """{"value": [{"runId": "run-2"}]}"""
+                : """{"value": [{"runId": "run-1"}], "continuationToken": "c2"}""",
             _ => """{"value": []}""",
         }));
 
         var job = await Ingest("core_azure_data_factory", new { TenantId = "tenant-1", ClientId = "client-1", ClientSecret = "secret-1", SubscriptionId = "sub-1" },
-            messageTypes: [("core_azure_data_factory_factory_api", null)], served: served);
+            new { Factories = new[] { new { Factory = "adf1" } } }, [("core_azure_data_factory_factory_api", null)], served);
 
         Assert.Null(job.Error);
         Assert.Equal(["core_azure_data_factory_factory_api"], job.Types);
-        Assert.Contains("load_orders", job.Text("core_azure_data_factory_factory_api"));
+        Assert.All(new[] { "load_orders", "run-1", "run-2" }, part => Assert.Contains(part, job.Text("core_azure_data_factory_factory_api")));
+        Assert.DoesNotContain(served.Requests, r => r.Contains("adf2/"));
     }
 
     [Fact]
