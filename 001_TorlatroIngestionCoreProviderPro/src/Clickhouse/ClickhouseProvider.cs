@@ -282,8 +282,8 @@ public class ClickhouseProvider(
         return Task.CompletedTask;
     }
 
-    /// <summary>Replaces the driver's HTTP client, for tests (also taken from the container that builds the provider).</summary>
-    internal HttpClient? HttpClientOverride { get; init; } = httpClient;
+    /// <summary>Replaces the driver's HTTP client: taken from the container that builds the provider.</summary>
+    internal HttpClient? HttpClientOverride { get; } = httpClient;
 
     public async ValueTask DisposeAsync()
     {

@@ -8,12 +8,8 @@ using Torlatro.Ingestion.Shared.Logging;
 
 namespace Torlatro.Ingestion.Core.Provider.Tests;
 
-public sealed class AirflowDbtTests : IDisposable
+public sealed class AirflowDbtTests
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("airflow-dbt-keboola-soda-").FullName;
-
-    public void Dispose() => Directory.Delete(_folder, true);
-
     // ── Airflow DAG source analysis ──────────────────────────────────────────
 
     private const string Host = "203.0.113.10";
@@ -124,47 +120,6 @@ public sealed class AirflowDbtTests : IDisposable
     // ── Providers over HTTP served in the test process ───────────────────────
 
     [Fact]
-    public async Task Airflow_FetchDataFromApis_WritesRestEntitiesAndSourceLineage()
-    {
-        var handler = new RouteHandler(request => request.RequestUri!.AbsolutePath switch
-        {
-            "/api/v2/version" => Json("""{"version": "3.0.1"}"""),
-            "/api/v2/connections" => Json("""{"connections": [{"connection_id": "pg", "conn_type": "postgres", "host": "db", "port": 5432}]}"""),
-            "/api/v2/variables" => Json("""{"variables": [{"key": "env", "is_encrypted": false}]}"""),
-            "/api/v2/pools" => Json("""{"pools": [{"name": "default_pool", "slots": 128}]}"""),
-            "/api/v2/datasets" => Json("""{"datasets": []}"""),
-            "/api/v2/assets" => Json("""{"assets": [{"uri": "s3://bucket/raw.csv", "producing_tasks": [{"dag_id": "etl", "task_id": "load"}]}]}"""),
-            "/api/v2/dags" => Json("""{"dags": [{"dag_id": "etl", "is_paused": false}]}"""),
-            "/api/v2/dags/etl/tasks" => Json("""{"tasks": [{"task_id": "load", "downstream_task_ids": ["report"]}, {"task_id": "report"}]}"""),
-            "/api/v2/dagSources/etl" => Json(new JObject
-            {
-                ["content"] = """
-                    with DAG("etl"):
-                        report = BashOperator(task_id="report", inlets=[Dataset("s3://bucket/raw.csv")])
-                        if True:
-                            go = TriggerDagRunOperator(task_id="go", trigger_dag_id="next")
-                    """
-            }.ToString()),
-            _ => null
-        });
-        var provider = new AirflowProvider(NullLoggerFactory.Instance, new Factory(handler),
-            new AirflowConnectionOptions { Hostname = $"http://{Host}", Username = "", Password = "", ApiToken = "secret" },
-            AirflowSettings.Default);
-
-        var files = (await provider.FetchDataFromApis(_folder)).ToDictionary(f => f.MessageType, f => f.FilePath);
-
-        Assert.All(handler.Requests, r => Assert.Equal("Bearer secret", r.Headers.Authorization!.ToString()));
-        Assert.Equal($"[\"airflow|{Host}\",\"{Host}\",\"{Host}\",\"3.0.1\"]", Rows(files["core_airflow_instance"])[0].ToString(Newtonsoft.Json.Formatting.None));
-        Assert.Equal($"connection|{Host}|pg", (string)Rows(files["core_airflow_connection"])[0][0]!);
-        Assert.Equal("postgres", (string)Rows(files["core_airflow_connection"])[0][4]!);
-        Assert.Equal(2, Rows(files["core_airflow_task"]).Count);
-        var dataset = DatasetKey("s3://bucket/raw.csv");
-        Assert.Equal([$"task|{Host}|etl|load>{dataset}", $"{dataset}>task|{Host}|etl|report"], Edges(files["core_airflow_data_lineage"]));
-        Assert.Equal([$"task|{Host}|etl|load>task|{Host}|etl|report"], Edges(files["core_airflow_task_dependency"]));
-        Assert.Equal([$"task|{Host}|etl|go>dag|{Host}|next"], Edges(files["core_airflow_conditional_lineage"]));
-    }
-
-    [Fact]
     public async Task Dbt_ListsPagedProjectsThenAsksGraphqlPerJob()
     {
         var handler = new RouteHandler(request =>
@@ -206,10 +161,6 @@ public sealed class AirflowDbtTests : IDisposable
         Assert.Equal(["100", "101"], answers.Select(a => (string)a["data"]!["jobId"]!));
         Assert.All(handler.Requests, r => Assert.Equal("Bearer tok", r.Headers.Authorization!.ToString()));
     }
-
-    private static JArray Rows(string path) => JArray.Parse(File.ReadAllText(path));
-
-    private static IEnumerable<string> Edges(string path) => Rows(path).Select(r => $"{r[0]}>{r[1]}");
 
     private static HttpResponseMessage Json(string body) =>
         new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };

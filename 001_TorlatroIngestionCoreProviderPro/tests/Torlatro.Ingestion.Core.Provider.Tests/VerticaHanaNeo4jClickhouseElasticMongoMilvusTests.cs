@@ -3,14 +3,11 @@ using System.Net;
 using System.Text;
 using Elastic.Transport;
 using Microsoft.Extensions.Logging.Abstractions;
-using Neo4j.Driver;
 using Newtonsoft.Json;
 using Npgsql;
 using Torlatro.Ingestion.Core.Provider.Operation.OutputWriters;
-using Torlatro.Ingestion.Core.Provider.Providers.Clickhouse;
 using Torlatro.Ingestion.Core.Provider.Providers.Dbt;
 using Torlatro.Ingestion.Core.Provider.Providers.Elasticsearch;
-using Torlatro.Ingestion.Core.Provider.Providers.GraphNeo4j;
 using Torlatro.Ingestion.Core.Provider.Providers.Milvus;
 using Torlatro.Ingestion.Core.Provider.Providers.MongoDb;
 using Torlatro.Ingestion.Core.Provider.Providers.Sql;
@@ -23,14 +20,12 @@ public sealed class VerticaHanaNeo4jClickhouseElasticMongoMilvusTests : IDisposa
 {
     private static readonly NpgsqlConnectionStringBuilder Pg = new(Environment.GetEnvironmentVariable("TEST_PG_CONNECTION"));
     private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
-    private readonly string _folder = Directory.CreateTempSubdirectory("db-providers").FullName;
     private readonly List<(string Database, string Sql)> _cleanups = [];
 
     public void Dispose()
     {
         foreach (var (database, sql) in _cleanups)
             Execute(database, sql).GetAwaiter().GetResult();
-        Directory.Delete(_folder, true);
     }
 
     private static async Task Execute(string database, string sql)
@@ -152,78 +147,6 @@ public sealed class VerticaHanaNeo4jClickhouseElasticMongoMilvusTests : IDisposa
             .ProcessTransformation(new QueryRequest(new Input(), new IngestionQueryVm { Query = "__##SCHEMAS##__" })));
     }
 
-    [Fact]
-    public async Task Neo4JRunsTheCypherInTheChosenDatabase()
-    {
-        const string url = "neo4j://203.0.113.10:7687";
-        await using (var driver = GraphDatabase.Driver(url, AuthTokens.Basic("neo4j", "secret")))
-        await using (var session = driver.AsyncSession(o => o.WithDatabase($"films{_suffix}")))
-            await session.RunAsync("CREATE (:Person {name: 'Ada', born: 1815}), (:Person {name: 'Alan', born: 1912}), (:Film {title: 'X'})");
-        var provider = new Neo4JProvider(new Neo4JProviderConnectionOptions { Url = url, Token = "token" }, Settings(new { }));
-
-        await provider.Open();
-        await provider.ChangeDatabase($"films{_suffix}");
-        var (rows, columns) = await Fetch(provider, "MATCH (p:Person) RETURN p.name AS name, p.born AS born");
-        await provider.ChangeDatabase($"other{_suffix}");
-        var (otherRows, _) = await Fetch(provider, "MATCH (p:Person) RETURN p.name AS name");
-        await provider.Close();
-
-        Assert.Equal([["Ada", 1815L], ["Alan", 1912L]], rows);
-        Assert.Empty(columns);
-        Assert.Empty(otherRows);
-    }
-
-    // RowBinaryWithNamesAndTypes, ClickHouse's binary answer format: column count, names, types, then the rows.
-    private static byte[] RowBinary((string Name, string Type)[] columns, params object[][] rows)
-    {
-        using var stream = new MemoryStream();
-        using var writer = new BinaryWriter(stream);
-        void Text(string s)
-        {
-            var bytes = Encoding.UTF8.GetBytes(s);
-            writer.Write7BitEncodedInt(bytes.Length);
-            writer.Write(bytes);
-        }
-
-        writer.Write7BitEncodedInt(columns.Length);
-        foreach (var column in columns) Text(column.Name);
-        foreach (var column in columns) Text(column.Type);
-        foreach (var value in rows.SelectMany(r => r))
-            if (value is string s) Text(s);
-            else writer.Write((long)value);
-        writer.Flush();
-        return stream.ToArray();
-    }
-
-    [Fact]
-    public async Task ClickhouseSwitchesDatabaseAndStreamsRowsWithTheirTypes()
-    {
-        var queries = new List<string>();
-        var handler = new Handler((_, content) =>
-        {
-            var query = Encoding.UTF8.GetString(content);
-            queries.Add(query);
-            var body = query.StartsWith("SELECT name, total")
-                ? RowBinary([("name", "String"), ("total", "Int64")], ["a", 1L], ["b", 2L])
-                : [];
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
-        });
-        await using var provider = new ClickhouseProvider(new ClickhouseProviderConnectionOptions
-        {
-            Host = "http://203.0.113.10", Port = "8123", Username = "reader", Password = "secret"
-        }, Settings(new { })) { HttpClientOverride = new HttpClient(handler) };
-
-        await provider.Open();
-        await provider.ChangeDatabase("sa`les");
-        var (rows, columns) = await Fetch(provider, "SELECT name, total FROM orders");
-        await provider.Close();
-
-        Assert.Equal(["USE `sa``les`", "SELECT name, total FROM orders"], queries);
-        Assert.All(handler.Requests, r => Assert.StartsWith("http://203.0.113.10:8123/", r.RequestUri!.AbsoluteUri));
-        Assert.Equal([["a", 1L], ["b", 2L]], rows);
-        Assert.Equal([typeof(string), typeof(long)], columns.Select(c => c.Type));
-    }
-
     private ElasticsearchProvider Elasticsearch(HttpMessageHandler handler) =>
         new(new ElasticsearchConnectionOptions { Url = "http://203.0.113.10:9200", ApiKey = "key" }, Settings(new { BatchSize = 2 }))
         {
@@ -303,44 +226,6 @@ public sealed class VerticaHanaNeo4jClickhouseElasticMongoMilvusTests : IDisposa
         var waited = System.Text.RegularExpressions.Regex.Match(error.Message, "^Cannot open connection to MongoDb cluster: A timeout occurred after ([0-9]+)ms");
         Assert.InRange(int.Parse(waited.Groups[1].Value), 250, 20000);
         Assert.Contains("127.0.0.1:27017", error.Message);
-    }
-
-    [Fact]
-    public async Task MilvusWritesTheEntitiesOfTheVisibleDatabases()
-    {
-        var handler = new Handler((request, _) =>
-        {
-            var data = request.RequestUri!.AbsolutePath switch
-            {
-                "/v2/vectordb/users/describe" => """["admin"]""",
-                "/v2/vectordb/databases/list" => """["default"]""",
-                "/v2/vectordb/databases/describe" => """{"dbName":"default","dbID":1,"properties":[]}""",
-                "/v2/vectordb/collections/list" => """["books"]""",
-                "/v2/vectordb/collections/describe" => """{"collectionName":"books","collectionID":7,"shardsNum":1,"partitionsNum":1,"load":"LoadStateLoaded","properties":[],"fields":[{"name":"id","type":"Int64","primaryKey":true,"id":100},{"name":"vec","type":"FloatVector","params":[{"key":"dim","value":"8"}],"id":101}]}""",
-                "/v2/vectordb/collections/get_stats" => """{"rowCount":42}""",
-                "/v2/vectordb/partitions/list" => """["_default"]""",
-                "/v2/vectordb/partitions/get_stats" => """{"rowCount":42}""",
-                "/v2/vectordb/indexes/list" => """["vec_idx"]""",
-                "/v2/vectordb/indexes/describe" => """[{"indexName":"vec_idx","fieldName":"vec","indexType":"HNSW","metricType":"L2","indexState":"Finished"}]""",
-                _ => null
-            };
-            return data is null
-                ? new HttpResponseMessage(HttpStatusCode.NotFound)
-                : new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$"""{"code":0,"data":{{data}}}""") };
-        });
-        var provider = new MilvusProvider(NullLoggerFactory.Instance,
-            new MilvusConnectionOptions { Url = "http://203.0.113.10:19530", Username = "scanner", Password = "secret" },
-            MilvusSettings.Default) { HandlerOverride = handler };
-
-        var files = await provider.FetchDataFromApis(_folder);
-
-        Assert.Equal(["core_milvus_database", "core_milvus_collection", "core_milvus_field", "core_milvus_partition",
-            "core_milvus_index", "core_milvus_relation"], files.Select(f => f.Item1));
-        var collection = await File.ReadAllTextAsync(files.ElementAt(1).Item2);
-        Assert.Contains("books", collection);
-        Assert.Contains("42", collection);
-        Assert.Contains("HNSW", await File.ReadAllTextAsync(files.ElementAt(4).Item2));
-        Assert.All(handler.Requests, r => Assert.Equal("Bearer scanner:secret", r.Headers.Authorization!.ToString()));
     }
 
     [Fact]

@@ -54,7 +54,7 @@ public sealed class ProviderJobsApiTests : IDisposable
                 return await Upgrade(request, $"WS {request.RequestUri!.Host}{request.RequestUri.AbsolutePath}", ct);
             var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
             var key = $"{request.Method} {request.RequestUri!.Host}{Uri.UnescapeDataString(request.RequestUri.PathAndQuery)}";
-            lock (Requests) Requests.Add($"{key} {body}");
+            lock (Requests) Requests.Add($"{key} {request.Headers.Authorization} {body}");
             var json = route(key, body);
             return new HttpResponseMessage(json is null ? HttpStatusCode.NotFound : HttpStatusCode.OK)
             {
@@ -278,20 +278,36 @@ public sealed class ProviderJobsApiTests : IDisposable
         {
             $"GET {Host}/api/v2/version" => """{"version": "3.0.1"}""",
             $"GET {Host}/api/v2/connections" => """{"connections": [{"connection_id": "pg", "conn_type": "postgres", "host": "db", "port": 5432}]}""",
+            $"GET {Host}/api/v2/assets" => """{"assets": [{"uri": "s3://bucket/raw.csv", "producing_tasks": [{"dag_id": "etl", "task_id": "load"}]}]}""",
             $"GET {Host}/api/v2/dags" => """{"dags": [{"dag_id": "etl", "is_paused": false}]}""",
             $"GET {Host}/api/v2/dags/etl/tasks" => """{"tasks": [{"task_id": "load", "downstream_task_ids": ["report"]}, {"task_id": "report"}]}""",
-            $"GET {Host}/api/v2/dagSources/etl" => """{"content": ""}""",
+            $"GET {Host}/api/v2/dagSources/etl" => new JObject { ["content"] = """
+                with DAG("etl"):
+                    report = BashOperator(task_id="report", inlets=[Dataset("s3://bucket/raw.csv")])
+                    if True:
+                        go = TriggerDagRunOperator(task_id="go", trigger_dag_id="next")
+                """ }.ToString(),
             _ when key.StartsWith($"GET {Host}/api/v2/") => "{}",
             _ => null,
         });
+        string[] types = ["core_airflow_instance", "core_airflow_connection", "core_airflow_task", "core_airflow_data_lineage",
+            "core_airflow_task_dependency", "core_airflow_conditional_lineage"];
+        string TaskKey(string name) => $"task|{Host}|etl|{name}";
+        var dataset = $"dataset|{Host}|" + Convert.ToHexString(MD5.HashData("s3://bucket/raw.csv"u8))[..12].ToLowerInvariant();
 
         var job = await Ingest("core_airflow", new { Hostname = $"http://{Host}", Username = "", Password = "", ApiToken = "secret" },
-            messageTypes: [("core_airflow_connection", null), ("core_airflow_task", null)], served: served);
+            messageTypes: types.Select(t => (t, (string?)null)).ToArray(), served: served);
+        IEnumerable<string> Edges(string type) => JArray.Parse(job.Text(type)).Select(r => $"{r[0]}>{r[1]}");
 
         Assert.Null(job.Error);
-        Assert.Equal(["core_airflow_connection", "core_airflow_task"], job.Types);
+        Assert.Equal(types, job.Types);
+        Assert.Contains("\"3.0.1\"", job.Text("core_airflow_instance"));
         Assert.Contains($"connection|{Host}|pg", job.Text("core_airflow_connection"));
         Assert.Equal(2, job.Results.Single(r => r.MessageType == "core_airflow_task").QueryStatistics.AddedRowCount);
+        Assert.Equal([$"{TaskKey("load")}>{dataset}", $"{dataset}>{TaskKey("report")}"], Edges("core_airflow_data_lineage"));
+        Assert.Equal([$"{TaskKey("load")}>{TaskKey("report")}"], Edges("core_airflow_task_dependency"));
+        Assert.Equal([$"{TaskKey("go")}>dag|{Host}|next"], Edges("core_airflow_conditional_lineage"));
+        Assert.All(served.Requests, r => Assert.Contains(" Bearer secret ", r));
     }
 
     [Fact]
@@ -697,18 +713,32 @@ public sealed class ProviderJobsApiTests : IDisposable
     [Fact]
     public async Task Milvus_writes_the_databases_and_collections_it_sees()
     {
-        var served = new Served((key, body) => key switch
+        var served = new Served((key, _) => "{\"code\": 0, \"data\": " + key[$"POST {Host}/v2/vectordb/".Length..] switch
         {
-            $"POST {Host}/v2/vectordb/databases/list" => """{"code": 0, "data": ["default"]}""",
-            $"POST {Host}/v2/vectordb/collections/list" => """{"code": 0, "data": ["docs"]}""",
-            _ => """{"code": 0, "data": {}}""",
-        });
+            "users/describe" => """["admin"]""",
+            "databases/list" => """["default"]""",
+            "collections/list" => """["docs"]""",
+            "collections/describe" => """
+                {"collectionName": "docs", "collectionID": 7, "fields": [{"name": "id", "type": "Int64", "primaryKey": true, "id": 100},
+                    {"name": "vec", "type": "FloatVector", "params": [{"key": "dim", "value": "8"}], "id": 101}]}
+                """,
+            "collections/get_stats" or "partitions/get_stats" => """{"rowCount": 42}""",
+            "partitions/list" => """["_default"]""",
+            "indexes/list" => """["vec_idx"]""",
+            "indexes/describe" => """[{"indexName": "vec_idx", "fieldName": "vec", "indexType": "HNSW", "metricType": "L2", "indexState": "Finished"}]""",
+            _ => "{}",
+        } + "}");
 
-        var job = await Ingest("core_milvus", new { Url = $"http://{Host}:19530", Token = "root:Milvus" }, served: served);
+        var job = await Ingest("core_milvus", new { Url = $"http://{Host}:19530", Username = "scanner", Password = "secret" }, served: served);
 
         Assert.Null(job.Error);
+        Assert.Equal(["core_milvus_database", "core_milvus_collection", "core_milvus_field", "core_milvus_partition", "core_milvus_index",
+            "core_milvus_relation"], job.Types);
         Assert.Contains("default", job.Text("core_milvus_database"));
         Assert.Contains("docs", job.Text("core_milvus_collection"));
+        Assert.Contains("42", job.Text("core_milvus_collection"));
+        Assert.Contains("HNSW", job.Text("core_milvus_index"));
+        Assert.All(served.Requests, r => Assert.Contains(" Bearer scanner:secret ", r));
     }
 
     [Fact]

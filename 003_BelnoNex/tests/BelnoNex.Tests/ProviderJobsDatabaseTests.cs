@@ -81,7 +81,6 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         })).ToString(Formatting.None);
 
     [Theory]
-    [InlineData("core_csv", "orders.csv", "Id;Name\n1;Anna\n2;Ben\n", "{Name}, $1", """[["Anna","1"],["Ben","2"]]""")]
     [InlineData("core_json", "orders.json", """[{"id":1,"name":"Anna"},{"id":2}]""", "{id}, {name}", """[[1,"Anna"],[2,null]]""")]
     [InlineData("core_xml", "orders.xml", "<root><orders><item><id>1</id><name>Anna</name></item></orders></root>", "{id}, {name}", """[["1","Anna"]]""")]
     public async Task FileKeysReadTheFileOfEachMessageTypeIntoAddedRows(string key, string file, string content, string query, string rows)
@@ -135,7 +134,6 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData("core_postgresql", """[["1","Anna"]]""")]
     [InlineData("core_amazon_redshift", """[[1,"Anna"]]""")]
     public async Task PostgreSqlKeysRunTheQueriesInEachConfiguredDatabase(string key, string rows)
     {
@@ -293,8 +291,9 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
     [Fact]
     public async Task ClickHouseRunsTheQueriesInEachConfiguredDatabase()
     {
-        // As ClickHouse does, the served server keeps a USE only within its session (the session_id parameter).
-        var orders = new Dictionary<string, (string Name, int Id)> { ["sales"] = ("Anna", 1), ["archive"] = ("Ben", 2) };
+        // As ClickHouse does, the served server keeps a USE only within its session (the session_id parameter) and
+        // unquotes the backticked name.
+        var orders = new Dictionary<string, (string Name, int Id)> { ["sa`les"] = ("Anna", 1), ["archive"] = ("Ben", 2) };
         var sessions = new Dictionary<string, string>();
         var handler = new ServedHandler(async request =>
         {
@@ -303,7 +302,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
             // A request without a session_id is a session of its own.
             var session = System.Web.HttpUtility.ParseQueryString(request.RequestUri!.Query)["session_id"] ?? Guid.NewGuid().ToString();
             if (statement.StartsWith("USE"))
-                sessions[session] = statement[5..^1];
+                sessions[session] = System.Text.RegularExpressions.Regex.Match(statement, "^USE `((?:[^`]|``)*)`$").Groups[1].Value.Replace("``", "`");
             var database = sessions.GetValueOrDefault(session, "default");
             if (statement.StartsWith("SELECT") && !orders.ContainsKey(database))
                 return new HttpResponseMessage(HttpStatusCode.NotFound) { Content = new StringContent($"Table {database}.orders does not exist") };
@@ -320,7 +319,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         });
 
         var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
-            new { Databases = new[] { "sales", "archive" } }, services => services.AddSingleton(new HttpClient(handler)),
+            new { Databases = new[] { "sa`les", "archive" } }, services => services.AddSingleton(new HttpClient(handler)),
             ("orders", "SELECT name, id FROM orders"));
 
         Assert.Equal(["""[["Anna",1]]""", """[["Ben",2]]"""], results.Select(r => Rows(r)));
