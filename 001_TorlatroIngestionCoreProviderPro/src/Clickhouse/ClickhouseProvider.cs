@@ -11,7 +11,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Clickhouse;
 public class ClickhouseProvider(
     ClickhouseProviderConnectionOptions connectionOptions,
     DatabaseProviderSettings settings,
-    HttpClient? httpClient = null)
+    HttpMessageHandler? handler = null)
     : IDbDataProvider, IProvideOptions, IAsyncDisposable
 {
     public const string Key = "core_clickhouse";
@@ -216,7 +216,7 @@ public class ClickhouseProvider(
         // options are not picked up by this instance.
         if (_dataSource == null)
         {
-            var settings = new ClickHouseClientSettings(SetConnectionString()) { HttpClient = HttpClientOverride };
+            var settings = new ClickHouseClientSettings(SetConnectionString()) { HttpClient = handler is null ? null : new HttpClient(handler, false) };
             _dataSource = new ClickHouseDataSource(settings);
         }
 
@@ -281,9 +281,6 @@ public class ClickhouseProvider(
         _connection = null;
         return Task.CompletedTask;
     }
-
-    /// <summary>Replaces the driver's HTTP client: taken from the container that builds the provider.</summary>
-    internal HttpClient? HttpClientOverride { get; } = httpClient;
 
     public async ValueTask DisposeAsync()
     {

@@ -28,6 +28,8 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
     private ElasticsearchClient _client;
     private string _currentIndex;
     private bool _disposed;
+    /// <summary>Replaces the transport's request invoker: taken from the container that builds the provider.</summary>
+    private readonly IRequestInvoker _requestInvoker;
 
     public bool IterateDatabases => true;
     public DatabaseProviderSettings Settings { get; }
@@ -39,7 +41,7 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
     {
         _connectionOptions = connectionOptions;
         Settings = settings;
-        RequestInvokerOverride = requestInvoker;
+        _requestInvoker = requestInvoker;
     }
 
     /// <summary>
@@ -347,9 +349,6 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
         };
     }
 
-    /// <summary>Replaces the transport's request invoker, for tests (also taken from the container that builds the provider).</summary>
-    internal IRequestInvoker RequestInvokerOverride { get; init; }
-
     /// <summary>
     /// Builds the endpoint URI from connection options.
     /// </summary>
@@ -374,9 +373,9 @@ public sealed class ElasticsearchProvider : IDbDataProvider, IDisposable
     /// </summary>
     private ElasticsearchClientSettings CreateClientSettings(Uri uri)
     {
-        var settings = RequestInvokerOverride is null
+        var settings = _requestInvoker is null
             ? new ElasticsearchClientSettings(uri)
-            : new ElasticsearchClientSettings(new SingleNodePool(uri), RequestInvokerOverride);
+            : new ElasticsearchClientSettings(new SingleNodePool(uri), _requestInvoker);
 
         if (!string.IsNullOrWhiteSpace(_connectionOptions.ApiKey))
         {

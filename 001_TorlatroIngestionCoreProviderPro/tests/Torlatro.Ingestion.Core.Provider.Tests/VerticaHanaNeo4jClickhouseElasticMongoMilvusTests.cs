@@ -148,10 +148,8 @@ public sealed class VerticaHanaNeo4jClickhouseElasticMongoMilvusTests : IDisposa
     }
 
     private ElasticsearchProvider Elasticsearch(HttpMessageHandler handler) =>
-        new(new ElasticsearchConnectionOptions { Url = "http://203.0.113.10:9200", ApiKey = "key" }, Settings(new { BatchSize = 2 }))
-        {
-            RequestInvokerOverride = new HttpRequestInvoker((_, _) => handler)
-        };
+        new(new ElasticsearchConnectionOptions { Url = "http://203.0.113.10:9200", ApiKey = "key" }, Settings(new { BatchSize = 2 }),
+            new HttpRequestInvoker((_, _) => handler));
 
     private static HttpResponseMessage ElasticAnswer(HttpStatusCode status, string json)
     {

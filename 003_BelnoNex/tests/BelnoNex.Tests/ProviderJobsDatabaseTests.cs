@@ -319,7 +319,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
         });
 
         var results = await Ingest("core_clickhouse", new { Host = "http://203.0.113.10", Port = "8123", Username = "u", Password = "p" },
-            new { Databases = new[] { "sa`les", "archive" } }, services => services.AddSingleton(new HttpClient(handler)),
+            new { Databases = new[] { "sa`les", "archive" } }, services => services.AddSingleton<HttpMessageHandler>(handler),
             ("orders", "SELECT name, id FROM orders"));
 
         Assert.Equal(["""[["Anna",1]]""", """[["Ben",2]]"""], results.Select(r => Rows(r)));
