@@ -60,36 +60,6 @@ public sealed class OpenApiS3KafkaTests : IDisposable
         """;
 
     [Fact]
-    public async Task OpenApi3YamlGivesRowsPerEntityAndReferenceRelationsThroughACycle()
-    {
-        var files = await new OpenApiProcessor(NullLogger<OpenApiProcessor>.Instance, _workingFolder, new EmptyIngestionLogger())
-            .Process(PetStoreYaml);
-
-        Assert.Equal(12, files.Count);
-        var rows = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
-        Assert.Equal("i:pet store", rows["core_openapi_information"][0][0]);
-        Assert.Equal("MIT", rows["core_openapi_information"][0][7]);
-        Assert.Equal(["s:pet", "s:owner"], rows["core_openapi_schema"].Select(r => (string)r[0]!));
-        Assert.Equal([["sec:apikey", "header"], ["sec:bearer", null]],
-            rows["core_openapi_security_schema"].Select(r => new[] { (string?)r[0], (string?)r[5] }));
-
-        var method = rows["core_openapi_method"].Single();
-        Assert.Equal(["m:get:/pets/{id}", "t:pets", "getPet", "/pets/{id}", "get"], method.Take(5).Select(v => (string)v!));
-        Assert.True((bool)method[7]!);
-        // The path-level parameter is taken into the operation.
-        var parameter = rows["core_openapi_parameter"].Single();
-        Assert.Equal(["path", "integer", "int64"], new[] { parameter[4], parameter[7], parameter[8] }.Select(v => (string)v!));
-        Assert.Equal(["200", "404"], rows["core_openapi_response"].Select(r => (string)r[2]!));
-        var content = rows["core_openapi_response_content"].Single();
-        Assert.Equal("Pet", content[4]);
-
-        Assert.Equal([["s:pet", "s:owner"], ["s:owner", "s:pet"]],
-            rows["core_openapi_is_referencing"].Select(r => r.Select(v => (string)v!).ToArray()));
-        Assert.Equal([["s:pet", (string)content[0]!]],
-            rows["core_openapi_used_in"].Select(r => r.Select(v => (string)v!).ToArray()));
-    }
-
-    [Fact]
     public async Task Swagger2JsonBodyParameterBecomesRequestBodyContentUsingItsSchema()
     {
         const string swagger = """
@@ -183,9 +153,29 @@ public sealed class OpenApiS3KafkaTests : IDisposable
         var files = await provider.FetchDataFromApis(_workingFolder);
 
         Assert.Equal([$"HEAD {url}", $"GET {url}", $"GET {url}"], requests);
-        var schemaFile = files.Single(f => f.MessageType == "core_openapi_schema").FilePath;
-        Assert.Equal(Path.Combine(_workingFolder, "out", "core_openapi_schema.json"), schemaFile);
-        Assert.Equal(2, JArray.Parse(File.ReadAllText(schemaFile)).Count);
+        Assert.Equal(Path.Combine(_workingFolder, "out", "core_openapi_schema.json"), files.Single(f => f.MessageType == "core_openapi_schema").FilePath);
+        Assert.Equal(12, files.Count);
+        var rows = files.ToDictionary(f => f.MessageType, f => JArray.Parse(File.ReadAllText(f.FilePath)));
+        Assert.Equal("i:pet store", rows["core_openapi_information"][0][0]);
+        Assert.Equal("MIT", rows["core_openapi_information"][0][7]);
+        Assert.Equal(["s:pet", "s:owner"], rows["core_openapi_schema"].Select(r => (string)r[0]!));
+        Assert.Equal([["sec:apikey", "header"], ["sec:bearer", null]],
+            rows["core_openapi_security_schema"].Select(r => new[] { (string?)r[0], (string?)r[5] }));
+
+        var method = rows["core_openapi_method"].Single();
+        Assert.Equal(["m:get:/pets/{id}", "t:pets", "getPet", "/pets/{id}", "get"], method.Take(5).Select(v => (string)v!));
+        Assert.True((bool)method[7]!);
+        // The path-level parameter is taken into the operation.
+        var parameter = rows["core_openapi_parameter"].Single();
+        Assert.Equal(["path", "integer", "int64"], new[] { parameter[4], parameter[7], parameter[8] }.Select(v => (string)v!));
+        Assert.Equal(["200", "404"], rows["core_openapi_response"].Select(r => (string)r[2]!));
+        var content = rows["core_openapi_response_content"].Single();
+        Assert.Equal("Pet", content[4]);
+
+        Assert.Equal([["s:pet", "s:owner"], ["s:owner", "s:pet"]],
+            rows["core_openapi_is_referencing"].Select(r => r.Select(v => (string)v!).ToArray()));
+        Assert.Equal([["s:pet", (string)content[0]!]],
+            rows["core_openapi_used_in"].Select(r => r.Select(v => (string)v!).ToArray()));
     }
 
     [Fact]
