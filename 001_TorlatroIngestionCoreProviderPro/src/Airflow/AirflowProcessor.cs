@@ -440,10 +440,17 @@ public sealed class AirflowProcessor
     {
         var datasets = new List<AirflowDataset>();
 
-        // Older servers list datasets under "datasets"; newer ones under "assets". Only an empty
-        // first result falls back, so a server that errors on the first endpoint throws instead of
-        // falling back.
-        var items = await PaginatedGet($"{_apiBase}/datasets", "datasets");
+        // Older servers list datasets under "datasets"; newer ones under "assets". An empty or
+        // not-found first result falls back; any other error on the first endpoint still throws.
+        List<JObject> items;
+        try
+        {
+            items = await PaginatedGet($"{_apiBase}/datasets", "datasets");
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            items = [];
+        }
 
         if (items.Count == 0)
         {
