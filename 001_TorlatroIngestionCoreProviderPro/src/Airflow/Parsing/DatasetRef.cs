@@ -28,11 +28,11 @@ internal sealed record DatasetRef(
             && nsObj is string ns
             && nameObj is string name)
         {
-            // The passed uri is discarded here; Uri is ns and name joined with no separator. Both
+            // The passed uri is discarded here; Uri is ns and name joined as the OpenLineage form. Both
             // extras must be strings, so a missing key or non-string value falls through to the
             // plain form.
             return new DatasetRef(
-                Uri: ns + name,
+                Uri: $"{ns}/{name}".Replace("//", "/").Replace(":/", "://"),
                 Namespace: ns,
                 Name: name,
                 Origin: "norravex_style_dataset");
