@@ -297,10 +297,7 @@ public class AmazonS3Processor
         try
         {
             var replication = await client.GetBucketReplicationAsync(new GetBucketReplicationRequest { BucketName = bucket.Name });
-            if (replication is null)
-            {
-                metadata["replication_rules"] = 0;
-            }
+            metadata["replication_rules"] = replication?.Configuration?.Rules?.Count ?? 0;
         }
         catch (Exception ex)
         {
