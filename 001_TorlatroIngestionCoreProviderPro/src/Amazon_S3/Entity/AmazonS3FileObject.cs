@@ -5,7 +5,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Amazon_S3.Entity;
 /// <summary>
 /// Adds file-only columns after the eleven shared folder columns.
 /// </summary>
-public class AmazonS3FileObject : AmazonS3FolderObject
+public class AmazonS3FileObject : AmazonS3FolderObject, IRowable
 {
     public string? ContentType { get; set; }
     public string? ServerSideEncryption { get; set; }
