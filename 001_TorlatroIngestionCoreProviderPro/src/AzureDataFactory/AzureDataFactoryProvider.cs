@@ -88,6 +88,7 @@ public sealed class AzureDataFactoryProvider : IJsonProvider
 
         if (factories.Count == 0)
         {
+            AssertFactories(factories, _setting.Factories);
             _logger.LogWarning("No factories found");
             yield break;
         }
@@ -304,9 +305,9 @@ public sealed class AzureDataFactoryProvider : IJsonProvider
 
             result.AddRange(list);
 
-            // A missing continuationToken property ends paging. Any other value is sent back in
-            // the next request.
-            if (j["continuationToken"] is null)
+            // A missing or null continuationToken property ends paging. Any other value is sent
+            // back in the next request.
+            if (j["continuationToken"] is null or { Type: JTokenType.Null })
             {
                 return result;
             }
