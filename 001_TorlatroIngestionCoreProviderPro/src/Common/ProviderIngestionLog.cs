@@ -40,7 +40,7 @@ public sealed class ProviderIngestionLog
     {
         // Written to the service log first, so the message survives even when the ingestion log
         // write is swallowed by Write.
-        _logger.LogError("{Tag}: {Message}", _tag, message);
+        _logger?.LogError("{Tag}: {Message}", _tag, message);
         await Error(message);
         // Always throws, so a caller that awaits FailPaging never continues past it.
         throw new PaginationStoppedException(message);
@@ -83,7 +83,7 @@ public sealed class ProviderIngestionLog
         }
         catch (Exception ex)
         {
-            _logger.LogWarning("{Tag}: could not write to the ingestion log ({Type}: {Message}) - the scan continues",
+            _logger?.LogWarning("{Tag}: could not write to the ingestion log ({Type}: {Message}) - the scan continues",
                 _tag, ex.GetType().Name, ex.Message);
         }
     }
