@@ -299,9 +299,12 @@ public sealed class DatabricksOldProvider : IJsonQueryProvider
                     {
                         // JObject keeps insertion order, so properties follow schema column order.
                         // The temp-file writer relies on this when it turns each object back into
-                        // a positional array. If two columns share a name, the later value
-                        // overwrites the earlier one.
-                        obj[columnNames[col]] = GetArrowValue(columns[col], row);
+                        // a positional array. If two columns share a name, the later one gets a
+                        // suffixed key so that both values are kept.
+                        var key = columnNames[col];
+                        while (obj.ContainsKey(key))
+                            key += "_" + col;
+                        obj[key] = GetArrowValue(columns[col], row);
                     }
 
                     result.Add(obj);
