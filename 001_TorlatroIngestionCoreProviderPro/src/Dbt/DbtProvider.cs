@@ -305,13 +305,13 @@ public sealed class DbtProvider : IJsonQueryProvider
     }
 
     /// <summary>
-    /// The reader is disposed when this method returns, while LoadAsync may still be pending.
+    /// The readers are disposed only after LoadAsync has completed.
     /// </summary>
-    private static Task<JToken> LoadFromStreamAsync(Stream s)
+    private static async Task<JToken> LoadFromStreamAsync(Stream s)
     {
         using var streamReader = new StreamReader(s);
         using var reader = new JsonTextReader(streamReader);
-        return JToken.LoadAsync(reader);
+        return await JToken.LoadAsync(reader);
     }
 
     private async Task<JToken> SendRequest(HttpClient httpClient, HttpRequestMessage request)
