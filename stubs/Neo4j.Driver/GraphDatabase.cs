@@ -13,6 +13,8 @@ public static class AuthTokens
     public static IAuthToken Basic(string username, string password) => new AuthToken();
 
     public static IAuthToken Bearer(string token) => new AuthToken();
+
+    public static IAuthToken Kerberos(string base64EncodedTicket) => new AuthToken();
 }
 
 public static class GraphDatabase

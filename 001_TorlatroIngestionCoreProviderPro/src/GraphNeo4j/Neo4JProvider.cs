@@ -92,7 +92,7 @@ public sealed class Neo4JProvider : IDbDataProvider
             // Note: Neo4j .NET driver has limited Kerberos support
             // For full Kerberos/Kinit support, you may need to use Basic auth with pre-established tickets
             // or use the native auth_ticket parameter in the connection URI
-            return AuthTokens.Bearer(_connectionOptions.KerberosToken);
+            return AuthTokens.Kerberos(_connectionOptions.KerberosToken);
         }
 
         return AuthTokens.Basic(_connectionOptions.User, _connectionOptions.Password);
