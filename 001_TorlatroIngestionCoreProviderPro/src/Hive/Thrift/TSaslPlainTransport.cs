@@ -183,6 +183,8 @@ public sealed class TSaslPlainTransport : TLayeredTransport
     {
         // Clearing the flag makes IsOpen false, and a later OpenAsync repeats the handshake.
         _handshakeDone = false;
+        _readFrame = [];
+        _readPos = 0;
         InnerTransport.Close();
     }
 
