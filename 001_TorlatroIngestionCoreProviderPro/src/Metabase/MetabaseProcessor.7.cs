@@ -27,7 +27,7 @@ public partial class MetabaseProcessor
         {
             var id = c["id"]?.ToString();
             if (string.IsNullOrEmpty(id)) continue;
-            if (c["is_personal"]?.Value<bool>() == true)
+            if (c["is_personal"]?.Value<bool?>() == true)
                 PersonalCollectionIds.Add(id);
         }
 
@@ -55,8 +55,8 @@ public partial class MetabaseProcessor
 
             // A missing or null is_personal or archived field counts as false, so such collections
             // pass both ignore settings.
-            var isPersonal = c["is_personal"]?.Value<bool>() ?? false;
-            var isArchived = c["archived"]?.Value<bool>() ?? false;
+            var isPersonal = c["is_personal"]?.Value<bool?>() ?? false;
+            var isArchived = c["archived"]?.Value<bool?>() ?? false;
 
             if ((_settings.IgnoreArchivedObjects && isArchived) ||
                 (_settings.IgnorePersonalCollections && isPersonal)) continue;
