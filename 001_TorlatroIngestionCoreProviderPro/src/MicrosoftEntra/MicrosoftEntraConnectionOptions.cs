@@ -17,7 +17,8 @@ public class MicrosoftEntraConnectionOptions : ConnectionOptionsBase
     public string ProxyUrl { get; set; }
     public string ProxyUserName { get; set; }
     /// <summary>
-    /// Not marked sensitive, unlike ClientSecret.
+    /// Marked sensitive, like ClientSecret.
     /// </summary>
+    [SensitiveInfo]
     public string ProxyPassword { get; set; }
 }
