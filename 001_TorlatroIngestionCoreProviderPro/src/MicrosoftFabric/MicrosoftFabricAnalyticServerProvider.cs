@@ -69,8 +69,7 @@ public sealed class MicrosoftFabricAnalyticServerProvider
     {
         _logger.LogInformation("Connecting to workspace {@WorkspaceName}", workspaceName);
         _server = new Server();
-        // A failed connect is only logged; the server object stays set but disconnected, and
-        // GetTomJsons meets that later.
+        // A failed connect is logged and rethrown to the caller.
         try
         {
             _server.Connect(connectionString);
@@ -78,6 +77,7 @@ public sealed class MicrosoftFabricAnalyticServerProvider
         catch (Exception exception)
         {
             _logger.LogWarning(exception, "Error in connection to Microsoft Fabric analytics server");
+            throw;
         }
     }
 
