@@ -528,7 +528,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
                 break;
             }
 
-            if (workspace.Type is MicrosoftFabricWorkspaceType.AdminWorkspace or MicrosoftFabricWorkspaceType.AppWorkspace or not null)
+            if (workspace.Type is not (MicrosoftFabricWorkspaceType.AdminWorkspace or MicrosoftFabricWorkspaceType.AppWorkspace or null))
             {
                 continue;
             }
