@@ -37,8 +37,7 @@ public sealed class PowerBiAnalyticServerProvider
     }
 
     /// <summary>
-    /// Any connection failure is only logged, not rethrown, so callers cannot tell from this method
-    /// whether the connection succeeded.
+    /// Any connection failure is logged and then rethrown to the caller.
     /// </summary>
     private void ConnectToWorkspace(string connectionString, string workspaceName)
     {
@@ -54,6 +53,7 @@ public sealed class PowerBiAnalyticServerProvider
         catch (Exception e)
         {
             this._logger.LogWarning(e, "Error in connection to PowerBi analytics server");
+            throw;
         }
     }
 
