@@ -43,6 +43,7 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
     private readonly HttpClient _client;
     private readonly ITimeService _timeService;
     private readonly Lazy<Task<(string token, PowerBIClient client)>> _connection;
+    private volatile string? _refreshedToken;
 
     public PowerBiApiProvider(
         ILogger<PowerBiApiProvider> logger,
@@ -62,8 +63,9 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
         _setting = setting;
         _timeService = timeService;
         _client = clientFactory.GetClient(_connectionConfiguration.ProxyHost, _connectionConfiguration.ProxyPort);
-        // The token and client are created once on first use and shared by every call; a failure
-        // is cached in the lazy task, so later awaits rethrow it.
+        // The token and client are created once on first use and shared by every call, until a
+        // request is rejected as unauthorized and a new token is fetched; a failure is cached in
+        // the lazy task, so later awaits rethrow it.
         _connection = new Lazy<Task<(string, PowerBIClient)>>(async () => await Initialize());
     }
 
@@ -244,7 +246,7 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
         _logger.LogDebug("Received {@GroupCount} groups (workspaces)", groups.Count);
         var connection = await _connection.Value;
         // The header is built once from the cached token and reused for every request in this
-        // pass.
+        // pass, unless a newer token has been fetched.
         var authHeader = new AuthenticationHeaderValue("Bearer", connection.token);
 
         var jsonResult = new { workspaces = new List<WorkspaceWithMetadata>() };
@@ -394,18 +396,32 @@ public sealed class PowerBiApiProvider : IJsonProvider, IProvideOptions
     private async Task<HttpResponseMessage> SendClientRequest(Func<HttpRequestMessage> request)
     {
         var incremental = 0;
+        var tokenRefreshed = false;
         var throttleElapsed = Stopwatch.StartNew();
         while (true)
         {
             // The request is rebuilt on every attempt because an HttpRequestMessage cannot be sent
             // twice.
             var uri = request();
+            var currentToken = _refreshedToken;
+            if (currentToken != null)
+            {
+                uri.Headers.Authorization = new AuthenticationHeaderValue("Bearer", currentToken);
+            }
 
             // The shared handler's own 429 retry is switched off so this loop alone owns
             // throttling and its time cap.
             uri.Options.Set(LoggingRetryHttpHandler.RetryTooManyRequestsOption, false);
             uri.Options.Set(LoggingRetryHttpHandler.NonSuccessLogLevelOption, LogLevel.Debug);
             var response = await _client.SendAsync(uri);
+
+            if (response.StatusCode == HttpStatusCode.Unauthorized && !tokenRefreshed)
+            {
+                tokenRefreshed = true;
+                response.Dispose();
+                _refreshedToken = (await Initialize()).token;
+                continue;
+            }
 
             if (response.StatusCode != HttpStatusCode.TooManyRequests)
             {
