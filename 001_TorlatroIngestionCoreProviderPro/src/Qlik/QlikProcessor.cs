@@ -65,7 +65,8 @@ public class QlikProcessor
         result.Add(SaveEntity(tables.Select((x)=>x.ToRow()).ToList(), QlikEntityKey.Table));
 
         result.Add(SaveEntity(tables
-            .SelectMany((x)=>x.Fields)
+            .Where((x)=>x.Fields!=null)
+            .SelectMany((x)=>x.Fields!)
             .Select((x)=>x.ToRow())
             .ToList(), QlikEntityKey.TableField));
 
