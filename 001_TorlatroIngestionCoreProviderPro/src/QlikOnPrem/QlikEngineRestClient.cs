@@ -52,8 +52,8 @@ public sealed class QlikEngineRestClient : IDisposable
             ? null
             : $"UserDirectory={options.UserDirectory}; UserId={options.UserId}";
         // Order matters: routes are tried first to last and the first one not answering 404 wins,
-        // so the proxy route is preferred on direct connections too.
-        _metadataPaths = _throughProxy ? ["/api/v1/apps/{0}/data/metadata"] : ["/api/v1/apps/{0}/data/metadata", "/v1/apps/{0}/data/metadata"];
+        // so the direct Engine route is preferred on direct connections.
+        _metadataPaths = _throughProxy ? ["/api/v1/apps/{0}/data/metadata"] : ["/v1/apps/{0}/data/metadata", "/api/v1/apps/{0}/data/metadata"];
         _healthPaths = _throughProxy ? ["/engine/healthcheck/"] : ["/healthcheck", "/engine/healthcheck/"];
 
         _client = new HttpClient(handler);
