@@ -443,6 +443,7 @@ internal static class QlikQvdHeaderReader
         {
             // Session drop: the headers read so far are still returned.
             stats.Failure = $"{method}: the engine session failed";
+            stats.FailureIsTransient = true;
         }
         return headers;
     }
