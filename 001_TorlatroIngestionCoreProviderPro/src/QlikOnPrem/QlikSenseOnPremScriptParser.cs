@@ -1991,6 +1991,7 @@ internal static class QlikSenseOnPremScriptParser
             // With no parentheses, or an empty list, the SUB has no parameters; a list containing
             // an empty entry such as `(a,)` fails the name check and is marked unreadable.
             var parameters = definition.Success && definition.Groups["parameters"].Success
+                && !string.IsNullOrWhiteSpace(definition.Groups["parameters"].Value)
                 ? definition.Groups["parameters"].Value.Split(',').Select(p => p.Trim()).ToList()
                 : new List<string>();
 
