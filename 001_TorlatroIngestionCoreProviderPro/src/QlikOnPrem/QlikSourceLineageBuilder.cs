@@ -1570,7 +1570,7 @@ internal sealed class QlikSourceLineageBuilder
                 SourceDatabase = source.Database ?? target.Database,
                 SourceSchema = source.Schema,
                 SourceTableName = source.Table,
-                CrosswalkKey = QlikSenseOnPremLineage.CrosswalkKey(source.Database, source.Schema, source.Table)
+                CrosswalkKey = QlikSenseOnPremLineage.CrosswalkKey(source.Database ?? target.IdentityDatabase, source.Schema, source.Table)
             };
             _sources[key] = node;
             _appsPerSource[key] = new HashSet<string>();
