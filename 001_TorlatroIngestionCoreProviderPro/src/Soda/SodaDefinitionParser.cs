@@ -147,12 +147,21 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Soda
 
         /// <summary>Depth-bounded recursive walk for a valid_reference_data mapping.</summary>
         private static YamlMappingNode? FindReference(YamlNode? node, int depth)
+            => FindReference(node, depth, new Dictionary<YamlNode, int>(ReferenceEqualityComparer.Instance));
+
+        private static YamlMappingNode? FindReference(YamlNode? node, int depth, Dictionary<YamlNode, int> visited)
         {
             // Depth above 64 stops the walk, bounding recursion on deeply nested input.
             if (node is null || depth > 64)
             {
                 return null;
             }
+            // Shared (aliased) nodes are walked again only when reached at a shallower depth.
+            if (visited.TryGetValue(node, out var seenDepth) && seenDepth <= depth)
+            {
+                return null;
+            }
+            visited[node] = depth;
             if (node is YamlMappingNode m)
             {
                 // A valid_reference_data mapping whose dataset is falsy (missing, empty, null,
@@ -163,7 +172,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Soda
                 }
                 foreach (var v in m.Children.Values)
                 {
-                    var hit = FindReference(v, depth + 1);
+                    var hit = FindReference(v, depth + 1, visited);
                     if (hit is not null)
                     {
                         return hit;
@@ -174,7 +183,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Soda
             {
                 foreach (var v in s.Children)
                 {
-                    var hit = FindReference(v, depth + 1);
+                    var hit = FindReference(v, depth + 1, visited);
                     if (hit is not null)
                     {
                         return hit;
