@@ -38,13 +38,28 @@ internal sealed class GoogleBigQueryRegionSetting
     public static GoogleBigQueryRegionSetting Parse(string? value)
     {
         var text = value ?? string.Empty;
-        // Without a separator the value is not validated; any text other than auto, even empty,
+        // Without a separator the value is auto or one validated location; an empty value
         // becomes Single with no locations.
         if (text.IndexOfAny(Separators) < 0)
         {
-            return text.Trim().Equals(AutoValue, StringComparison.OrdinalIgnoreCase)
-                ? new GoogleBigQueryRegionSetting(GoogleBigQueryRegionMode.Auto, Array.Empty<string>())
-                : new GoogleBigQueryRegionSetting(GoogleBigQueryRegionMode.Single, Array.Empty<string>());
+            var single = text.Trim();
+            if (single.Equals(AutoValue, StringComparison.OrdinalIgnoreCase))
+            {
+                return new GoogleBigQueryRegionSetting(GoogleBigQueryRegionMode.Auto, Array.Empty<string>());
+            }
+
+            if (single.Length == 0)
+            {
+                return new GoogleBigQueryRegionSetting(GoogleBigQueryRegionMode.Single, Array.Empty<string>());
+            }
+
+            var location = Normalize(single);
+            if (location is null)
+            {
+                throw new ArgumentException($"Google BigQuery: 'Region' is '{text}', and [{single}] is not a BigQuery location. Set one location (e.g. 'europe-west3'), several separated by ',' or ';' (e.g. 'europe-west3, EU'), or 'auto'.");
+            }
+
+            return new GoogleBigQueryRegionSetting(GoogleBigQueryRegionMode.Single, new[] { location });
         }
 
         // Empty entries are dropped, so "eu,,us;" lists two locations and ",;" lists none.
