@@ -40,7 +40,11 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             var connectionStringBuilder = new StringBuilder();
             var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
             foreach (var connectionStringProperty in connectionStringProperties)
-                connectionStringBuilder.Append($"{connectionStringProperty.Key} = {connectionStringProperty.Value};");
+            {
+                System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder,
+                    $"{connectionStringProperty.Key}", connectionStringProperty.Value?.ToString());
+                connectionStringBuilder.Append(';');
+            }
 
             // On Azure the database is chosen in the connection string, double quotes doubled,
             // because a connection there cannot switch databases.
