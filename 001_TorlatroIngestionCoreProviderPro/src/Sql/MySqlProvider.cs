@@ -37,15 +37,15 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             => GetNameOptions(source, "sql.databases", ListOptionsSql, ct);
 
         /// <summary>
-        /// Properties are joined as key=value; without escaping, so values holding ';' break the
-        /// connection string.
+        /// Properties are joined as key=value pairs, with values quoted as the connection string
+        /// format requires.
         /// </summary>
         protected override async Task<MySqlConnection> OpenConnection(CancellationToken ct)
         {
-            var connectionStringBuilder = new StringBuilder();
+            var connectionStringBuilder = new System.Data.Common.DbConnectionStringBuilder();
             var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
             foreach (var connectionStringProperty in connectionStringProperties)
-                connectionStringBuilder.Append($"{connectionStringProperty.Key}={connectionStringProperty.Value};");
+                connectionStringBuilder[connectionStringProperty.Key] = connectionStringProperty.Value;
 
             var connection = new MySqlConnection(connectionStringBuilder.ToString());
 
