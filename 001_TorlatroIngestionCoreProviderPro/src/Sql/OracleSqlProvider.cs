@@ -14,6 +14,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
         IProvideOptions
     {
         private readonly OracleProviderConnectionOptions _connectionOptions;
+        private string _currentSchema;
         public const string Key = "core_oracle";
         public const string Version = "1.0.0";
 
@@ -56,6 +57,14 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
                     $"Cannot open connection to Oracle: {innerException.Message} {innerException.InnerException?.Message} {innerException.InnerException?.InnerException?.Message}");
             }
 
+            if (_currentSchema != null)
+            {
+                using var schemaCommand = connection.CreateCommand();
+                schemaCommand.CommandText =
+                    $"ALTER SESSION SET CURRENT_SCHEMA = \"{_currentSchema.Replace("\"", "\"\"")}\"";
+                await schemaCommand.ExecuteNonQueryAsync(ct);
+            }
+
             return connection;
         }
 
@@ -71,14 +80,13 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
         }
 
         /// <summary>
-        /// Writes the name into the shared options object as ServiceName, then reconnects; this
-        /// only takes effect when DataSource is empty and SID is empty, because those win when the
-        /// connection string is built.
+        /// Remembers the name as the session's current schema, then reconnects; every connection
+        /// opened afterwards sets CURRENT_SCHEMA to it.
         /// </summary>
         public override async Task ChangeDatabase(string databaseName)
         {
             await Close();
-            _connectionOptions.ServiceName = databaseName;
+            _currentSchema = databaseName;
             await Open();
         }
     }
