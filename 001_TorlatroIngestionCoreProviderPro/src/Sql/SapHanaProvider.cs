@@ -39,9 +39,9 @@ public class SapHanaProvider : IProvider, IProvideOptions
 
         foreach (var property in filteredProperties)
         {
-            // Values are appended without quoting, so a value holding ';' would split the
-            // connection string.
-            builder.Append($"{property.Key}={property.Value};");
+            // Values are quoted as needed, so a value holding ';' or '=' stays within its
+            // property.
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, $"{property.Key}", $"{property.Value}");
         }
 
         var connectionString = builder.ToString();
