@@ -168,20 +168,26 @@ public abstract class SqlAbstractProvider<TConnection, TDataReader, TTransaction
 
         if (Transaction is not null)
         {
-            // Commit and dispose failures are swallowed so that closing carries on to the
-            // connection.
+            // Dispose failures are swallowed. A commit failure propagates after the transaction
+            // is released, and closing still carries on to the connection.
             try
             {
                 if (commit)
                     await Transaction.CommitAsync();
-                await Transaction.DisposeAsync();
             }
-            catch (Exception)
+            finally
             {
-                // Ignore
-            }
+                try
+                {
+                    await Transaction.DisposeAsync();
+                }
+                catch (Exception)
+                {
+                    // Ignore
+                }
 
-            Transaction = null!;
+                Transaction = null!;
+            }
         }
     }
 
@@ -189,11 +195,17 @@ public abstract class SqlAbstractProvider<TConnection, TDataReader, TTransaction
     {
         // commit defaults to true, so closing commits any open transaction before the connection
         // is disposed.
-        await CloseReader();
-        if (Connection is not null)
+        try
         {
-            await Connection.CloseAsync();
-            await Connection.DisposeAsync();
+            await CloseReader();
+        }
+        finally
+        {
+            if (Connection is not null)
+            {
+                await Connection.CloseAsync();
+                await Connection.DisposeAsync();
+            }
         }
     }
 
