@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System.Text;
 using Torlatro.Ingestion.Core.Provider.Providers.Common;
 using Torlatro.Ingestion.Shared;
@@ -40,12 +41,11 @@ public class TeradataSqlProvider(TeradataSqlProviderConnectionOptions connection
 
     protected override async Task<TdConnection> OpenConnection(CancellationToken ct)
     {
-        var builder = new StringBuilder();
+        var builder = new DbConnectionStringBuilder();
         foreach (var property in _connectionOptions.GetConnectionStringProperties())
         {
-            // Values are appended unescaped, so a value holding ';' or '=' would change the
-            // connection string.
-            builder.Append($"{property.Key} = {property.Value};");
+            // The builder quotes values where needed, so ';' or '=' inside a value is kept as data.
+            builder[property.Key] = property.Value;
         }
 
         var connection = new TdConnection
