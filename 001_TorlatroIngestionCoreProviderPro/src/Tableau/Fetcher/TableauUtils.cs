@@ -29,14 +29,14 @@ public static class TableauUtils
             }
             else if (item is int index)
             {
-                // The bounds check applies only to JArray; other items of other types are skipped
-                // without moving.
-                if (current is JArray jArray && (index < 0 || index >= jArray.Count))
+                // An index on anything but an array counts as a missing step, like one outside
+                // the array; items of other types are skipped without moving.
+                if (current is not JArray jArray || index < 0 || index >= jArray.Count)
                 {
                     return null;
                 }
 
-                current = current[index];
+                current = jArray[index];
             }
         }
 
