@@ -312,12 +312,12 @@ public sealed partial class BigQueryOperation : IIngestionOperation
     }
 
     // Maps a BigQuery field type name to its .NET type; any other name maps to object.
-    private static Type GetBigQueryType(string type) => type switch
+    private static Type GetBigQueryType(string type) => type?.ToLowerInvariant() switch
     {
         "string" => typeof(string),
-        "int64" => typeof(long),
-        "float64" => typeof(double),
-        "boolean" => typeof(bool),
+        "int64" or "integer" => typeof(long),
+        "float64" or "float" => typeof(double),
+        "boolean" or "bool" => typeof(bool),
         "bytes" => typeof(byte[]),
         "date" => typeof(DateTime),
         "timestamp" => typeof(DateTime),
