@@ -152,9 +152,10 @@ public sealed class JsonLiteQueryApiOperation : IIngestionOperation
             if (query == null)
                 continue;
 
-            // A saved file whose query was skipped for lack of a result would have no statistics
-            // entry, and this indexer would throw.
-            var statisticsInfo = statistics[query.MessageType];
+            // A saved file whose query was skipped for lack of a result has no statistics entry,
+            // so it is skipped here as well.
+            if (!statistics.TryGetValue(query.MessageType, out var statisticsInfo))
+                continue;
 
             var added = info.DiffAddedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Added));
             var deleted = info.DiffDeletedPaths.Select(x => (x.Item1, x.Item2, IngestionDataType.Deleted));
