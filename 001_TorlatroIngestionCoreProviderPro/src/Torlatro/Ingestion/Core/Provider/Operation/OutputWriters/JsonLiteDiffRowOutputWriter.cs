@@ -295,9 +295,9 @@ public sealed class JsonLiteDiffRowOutputWriter : IRowOutputWriter
         // counters.
         var lineCounter = 1;
 
-        while (previousRows.Peek() != -1)
+        string? row;
+        while ((row = await previousRows.ReadLineAsync()) is not null)
         {
-            var row = await previousRows.ReadLineAsync();
             // Blank lines do not advance lineCounter.
             if (string.IsNullOrEmpty(row))
             {
@@ -347,9 +347,9 @@ public sealed class JsonLiteDiffRowOutputWriter : IRowOutputWriter
         // file reads the same way.
         using var reader = OpenStreamReader(_hashFileInfo.LastHashPath);
 
-        while (reader.Peek() != -1)
+        string? line;
+        while ((line = reader.ReadLine()) is not null)
         {
-            var line = reader.ReadLine();
             if (string.IsNullOrWhiteSpace(line)) continue;
 
             // Each line is "rowCounter<TAB>hex". A line without a tab or with a non-numeric
