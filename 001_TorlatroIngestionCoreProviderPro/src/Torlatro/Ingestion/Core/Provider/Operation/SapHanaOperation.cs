@@ -75,24 +75,28 @@ public sealed class SapHanaOperation : IIngestionOperation
             };
 
             await provider.Open();
-
-            // "master" is passed as the third argument for every query.
-            var queries = input.Queries
-                .Select(x => new QueryRequest(input, x, "master"));
-
-            // Any supported format other than Diff or Full would run nothing yet still close the
-            // provider and complete the channel.
-            if (input.Format == IngestionFormatType.Diff)
+            try
             {
-                await RunDiff(provider, queries, input, ingestionOptions);
-            }
-            else if (input.Format == IngestionFormatType.Full)
-            {
-                await RunFull(provider, queries, input, ingestionOptions);
-            }
+                // "master" is passed as the third argument for every query.
+                var queries = input.Queries
+                    .Select(x => new QueryRequest(input, x, "master"));
 
-            // Close is skipped when a query throws, since it is outside the finally block.
-            provider.Close();
+                // Any supported format other than Diff or Full would run nothing yet still close the
+                // provider and complete the channel.
+                if (input.Format == IngestionFormatType.Diff)
+                {
+                    await RunDiff(provider, queries, input, ingestionOptions);
+                }
+                else if (input.Format == IngestionFormatType.Full)
+                {
+                    await RunFull(provider, queries, input, ingestionOptions);
+                }
+            }
+            finally
+            {
+                // Close runs even when a query throws.
+                provider.Close();
+            }
         }
         finally
         {
