@@ -19,16 +19,15 @@ public sealed class ReplaceFunction : IQueryTransformation
         var source = GetValue(Source, valueReader);
         var target = GetValue(Target, valueReader);
 
-        // Quotes are doubled only when no source functions are configured, since a function chain
+        var sourceValue = SourceFunctions.Aggregate(source, (current, sourceFunction) => sourceFunction.Handle(current));
+
+        // Quotes are doubled after any source functions have run, since a function chain
         // could reshape the value after escaping; e.g. O'Brien becomes O''Brien.
-        if (SourceFunctions.Length == 0
-            && string.Equals(Source, DatabaseSource, StringComparison.OrdinalIgnoreCase)
+        if (string.Equals(Source, DatabaseSource, StringComparison.OrdinalIgnoreCase)
             && Target == DatabaseLiteralTarget)
         {
-            source = source.Replace("'", "''");
+            sourceValue = sourceValue.Replace("'", "''");
         }
-
-        var sourceValue = SourceFunctions.Aggregate(source, (current, sourceFunction) => sourceFunction.Handle(current));
         // Replaces every occurrence of the target.
         return query.Replace(target, sourceValue);
     }
