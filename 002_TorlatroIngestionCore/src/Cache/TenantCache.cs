@@ -29,6 +29,7 @@ public sealed class TenantCache : ITenantCache
             {
                 // An absolute expiration in the past makes a null result expire at once. Unknown
                 // tenants are not cached, so a new tenant is found on the next call.
+                e.AbsoluteExpirationRelativeToNow = null;
                 e.SetAbsoluteExpiration(DateTimeOffset.MinValue);
             }
             return info;
