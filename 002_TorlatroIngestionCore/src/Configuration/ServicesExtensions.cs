@@ -6,7 +6,7 @@ namespace Torlatro.Ingestion.Core.Configuration;
 public static class ServicesExtensions
 {
     /// <summary>
-    /// Combined with the delay cap, one failing operation can keep retrying for a long time before
+    /// Combined with the delay cap, this bounds how long one failing operation keeps retrying before
     /// it surfaces.
     /// </summary>
     private const int MaxRetryCount = 10;
@@ -43,10 +43,10 @@ public static class ServicesExtensions
         options.UseSqlServer(connectionString, sqlServerOptions =>
         {
             // EF's execution strategy backs off exponentially up to maxRetryDelay. Here that cap
-            // is one hour, not one second.
+            // is one second.
             sqlServerOptions.EnableRetryOnFailure(
                 maxRetryCount: MaxRetryCount,
-                maxRetryDelay: TimeSpan.FromHours(MaxRetryTime),
+                maxRetryDelay: TimeSpan.FromSeconds(MaxRetryTime),
                 errorNumbersToAdd: null);
         })
         .EnableSensitiveDataLogging(enableSensitiveLogging);
