@@ -107,8 +107,11 @@ public static class MetadataIdentifierValidator
         foreach (var field in fields.OfType<JObject>())
         {
             // A missing "key" reads as null and goes to IsLooseKey like any other value.
-            var key = field.Value<string>("key");
-            if (!MetadataIdentifier.IsLooseKey(key))
+            var keyToken = field["key"];
+            var key = keyToken is JContainer
+                ? keyToken.ToString(Newtonsoft.Json.Formatting.None)
+                : field.Value<string>("key");
+            if (keyToken is JContainer || !MetadataIdentifier.IsLooseKey(key))
             {
                 errors.Add($"message version '{messageVersionName}' has field key '{key}' which is not a valid identifier");
             }
@@ -144,9 +147,12 @@ public static class MetadataIdentifierValidator
             return new[] { $"message version '{messageVersionName}' has optionsJson that is not a JSON object" };
         }
 
-        var key = options.Value<string>("relationTypeKey");
+        var keyToken = options["relationTypeKey"];
+        var key = keyToken is JContainer
+            ? keyToken.ToString(Newtonsoft.Json.Formatting.None)
+            : options.Value<string>("relationTypeKey");
         // A missing relationTypeKey is accepted; only a present one must be a loose key.
-        return key is null || MetadataIdentifier.IsLooseKey(key)
+        return keyToken is not JContainer && (key is null || MetadataIdentifier.IsLooseKey(key))
             ? Array.Empty<string>()
             : new[] { $"message version '{messageVersionName}' has relationTypeKey '{key}' " +
                       $"which is not a valid identifier" };
