@@ -102,7 +102,7 @@ public sealed class MigrationForwardingClient : IMigrationForwardingClient
 
     /// <summary>
     ///     Sends <paramref name="request"/> to the target, returning once the response headers
-    ///     are read. Requests HTTP/2 or higher. Makes up to 3 attempts (exponential backoff
+    ///     are read. Prefers HTTP/2, falling back to a lower version. Makes up to 3 attempts (exponential backoff
     ///     from the backoff base) on 5xx/408/429/connection-error for body-less (idempotent)
     ///     requests; requests with content get no retry — the content can't be replayed.
     /// </summary>
@@ -112,10 +112,10 @@ public sealed class MigrationForwardingClient : IMigrationForwardingClient
         // because a consumed content stream cannot be resent.
         var attempts = IsIdempotent(request.Method) && request.Content == null ? IdempotentAttempts : 1;
 
-        // Start requests at HTTP/2 and raise the policy to RequestVersionOrHigher so the
-        // request goes out at HTTP/2 or the highest version the handler permits.
+        // Start requests at HTTP/2 with the policy RequestVersionOrLower so the request
+        // goes out at HTTP/2 where the target supports it and falls back to HTTP/1.1 otherwise.
         request.Version       = HttpVersion.Version20;
-        request.VersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
+        request.VersionPolicy = HttpVersionPolicy.RequestVersionOrLower;
 
         // No loop condition: every path either returns, throws, or retries up to the attempts
         // limit.
