@@ -40,8 +40,8 @@ public sealed class DataSourceRepository<TContext> : RepositoryBase<DataSource, 
 
     public async Task<TResult> GetByUuid<TResult>(Guid uuid, Expression<Func<DataSource, TResult>> selector)
     {
-        // Not tenant scoped: the UUID alone must identify the source.
-        var dataSource = await QueryAllTenants()
+        // Scoped to the current tenant: the UUID identifies the source within it.
+        var dataSource = await Query()
             .Where(x => x.Uuid == uuid)
             .Select(selector)
             .FirstOrDefaultAsync();
