@@ -51,9 +51,10 @@ public sealed class TenantKeyRepository<TContext> :
             // the failed entity from being saved again by this context, then the update writes
             // over the other writer's row.
             Db.Entry(entity).State = EntityState.Detached;
-            // Assumes the failure came from that race; if the row still does not exist this
-            // updates nothing and the key is not stored.
-            await UpdateWrappedKey(tenantId, keyVersion, wrapped);
+            // Assumes the failure came from that race; if the row still does not exist the
+            // failure had another cause and is rethrown.
+            if (await UpdateWrappedKey(tenantId, keyVersion, wrapped) == 0)
+                throw;
         }
     }
 
