@@ -15,12 +15,12 @@ internal static class RuntimeConfiguration
         configurationBuilder
             .SetBasePath(basePath)
             .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
-            // Either variable selects a per-environment override; a missing variable falls back
-            // to Production. The ASPNETCORE_ENVIRONMENT file is added last and wins on
+            // Either variable selects a per-environment override; a missing ASPNETCORE_ENVIRONMENT falls
+            // back to Environment, then to Production. The ASPNETCORE_ENVIRONMENT file is added last and wins on
             // conflicting keys.
             .AddJsonFile($"appsettings.{System.Environment.GetEnvironmentVariable("Environment") ?? "Production"}.json",
                 optional: true)
-            .AddJsonFile($"appsettings.{System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ?? "Production"}.json",
+            .AddJsonFile($"appsettings.{System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ?? System.Environment.GetEnvironmentVariable("Environment") ?? "Production"}.json",
                 optional: true);
 
         // Must come after the JSON files and before the overrides, because both Resolve and For
