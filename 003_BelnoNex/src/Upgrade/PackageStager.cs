@@ -41,9 +41,10 @@ internal static class PackageStager
             // check on every platform.
             var name = entry.FullName.Replace('\\', '/');
             var destination = Path.GetFullPath(Path.Combine(rootFull, name));
-            // The check compares case-insensitively, so it is at least as strict as the file
-            // system on every platform.
-            if (!destination.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
+            // The check compares case-insensitively only on Windows and ordinally elsewhere, so it
+            // is at least as strict as the file system on every platform.
+            if (!destination.StartsWith(rootPrefix,
+                    OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                 throw new UpgradeException($"The package entry '{entry.FullName}' points outside the staging folder.");
 
             if (name.EndsWith('/'))
