@@ -93,7 +93,7 @@ public static class EventConfigExtensions
         // fully loaded.
         var messageHandlerTypes = AppDomain.CurrentDomain.GetAssemblies()
                                            .SelectMany(a => a.GetTypes())
-                                           .Where(x => !x.IsInterface)
+                                           .Where(x => !x.IsInterface && !x.IsAbstract && !x.IsGenericTypeDefinition)
                                            .Where(x => x.GetInterfaces()
                                                         .Any(
                                                             i => i.IsGenericType &&
@@ -105,7 +105,7 @@ public static class EventConfigExtensions
             services.AddScoped(type);
             // Only the first handler interface is registered, so a class handling several event
             // types is resolved for just one of them.
-            services.AddScoped(type.GetInterfaces().First(i => i.GetGenericTypeDefinition() == typeof(IEventHandler<>)),
+            services.AddScoped(type.GetInterfaces().First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEventHandler<>)),
                 s => s.GetRequiredService(type));
         }
 
