@@ -49,7 +49,7 @@ public sealed class EventStoreRepository : IEventStreamRepository
                 maxCount: options.MaxCount,
                 resolveLinkTos: options.ResolveLinkTos,
                 deadline: options.Deadline,
-                userCredentials: null,
+                userCredentials: options.Credentials,
                 cancellationToken: cancellationToken)
             .ToListAsync(cancellationToken);
 
