@@ -81,7 +81,7 @@ public sealed class EventStoreSubscriptionCheckpointStore : ISubscriptionCheckpo
         // write skips when nothing changes.
         if (!streamAlreadyExists)
         {
-            // Setting metadata creates the stream, which the StreamExists append below requires.
+            // Metadata is set before the first append; the append below creates the stream if missing.
             await SetCheckpointStreamMetadata(streamName, ct);
 
             lock (_existingStreamLock)
@@ -98,7 +98,7 @@ public sealed class EventStoreSubscriptionCheckpointStore : ISubscriptionCheckpo
             0,
             (client, token) => client.AppendToStreamAsync(
                 streamName,
-                StreamState.StreamExists,
+                StreamState.Any,
                 [eventData],
                 cancellationToken: token),
             _operationTimeout,
