@@ -79,18 +79,18 @@ public sealed class EventStoreSubscriptionManager(
             {
                 logger.LogWarning("Couldn't deserialize event with id: {EventId} and type: {EventType}",
                     resolvedEvent.Event.EventId, resolvedEvent.Event.EventType);
-                // An event that cannot be deserialized is skipped by moving LastEventNumber past
-                // it. Without this, the event would be redelivered on every resubscription.
-                eventStoreSubscription.LastEventNumber = resolvedEvent.Event.EventNumber;
+                // An event that cannot be deserialized is skipped by marking it handled. Without
+                // this, the event would be redelivered on every resubscription.
+                await MarkSkipped(eventStoreSubscription, resolvedEvent, ct);
                 return;
             }
 
             var handlers = eventStoreSubscription.GetHandlerTypes(streamEvent.GetType());
             if (handlers.Count == 0)
             {
-                // Events with no matching handlers still advance LastEventNumber, so the
-                // non-concurrent SaveCheckpoint path moves past them.
-                eventStoreSubscription.LastEventNumber = resolvedEvent.Event.EventNumber;
+                // Events with no matching handlers are still marked handled, so the
+                // checkpoint moves past them.
+                await MarkSkipped(eventStoreSubscription, resolvedEvent, ct);
                 return;
             }
 
@@ -101,6 +101,25 @@ public sealed class EventStoreSubscriptionManager(
             logger.LogError(e, "Error consuming message: {ExceptionMessage}", e.Message);
             await MoveToDeadLetter(eventStoreSubscription, resolvedEvent, e, ct);
         }
+    }
+
+    // Marks an event without handling work as done. Once events have been dispatched, it goes
+    // through the tracker so the checkpoint never passes earlier unfinished events.
+    private async Task MarkSkipped(EventStoreSubscription subscription, ResolvedEvent resolvedEvent, CancellationToken ct)
+    {
+        if (!_concurrency.TryGetValue(subscription.Key, out var concurrency))
+        {
+            subscription.LastEventNumber = resolvedEvent.Event.EventNumber;
+            return;
+        }
+
+        var eventNumber = resolvedEvent.Event.EventNumber.ToUInt64();
+        if (concurrency.Tracker.IsTracked(eventNumber))
+            return;
+
+        concurrency.Tracker.Start(eventNumber);
+        concurrency.Tracker.Complete(eventNumber);
+        await StoreCheckpoint(subscription, concurrency.Tracker, ct);
     }
 
     /// <summary>
