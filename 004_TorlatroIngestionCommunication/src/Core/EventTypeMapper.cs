@@ -66,7 +66,7 @@ public sealed class EventTypeMapper
                 // The null return is still cached, so a name that is unresolved now stays null
                 // even if a matching assembly loads later.
                 if (type == null) return null!;
-                Instance._typeNameMap.AddOrUpdate(type, eventTypeName, (_, __) => eventTypeName);
+                Instance._typeNameMap.TryAdd(type, eventTypeName);
                 return type;
             }
         );
