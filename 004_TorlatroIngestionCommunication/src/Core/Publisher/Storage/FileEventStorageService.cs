@@ -147,7 +147,16 @@ public sealed class FileEventStorageService : IEventStorageService, IAsyncDispos
         }
         catch (Exception)
         {
-            // Corrupt/unreadable file: start empty rather than refusing to run.
+            // Corrupt/unreadable file: keep it aside under a unique name, then start empty rather
+            // than refusing to run. A failed move does not stop the start either, so new events
+            // are still accepted.
+            try
+            {
+                File.Move(_path, _path + "." + Guid.NewGuid().ToString("N") + ".bad");
+            }
+            catch (Exception)
+            {
+            }
             _events.Clear();
             _nextEventId = 1;
         }
