@@ -150,6 +150,11 @@ namespace Torlatro.Ingestion.Shared.Logging
                 break;
                 case JsonValue value when value.TryGetValue<string>(out var text) && !string.IsNullOrWhiteSpace(text):
                 AddSecretPairs(text, secrets);
+                if (secretKey is not null && Uri.TryCreate(text, UriKind.Absolute, out var uri) && uri.UserInfo.Contains(':'))
+                {
+                    secrets.Add(uri.UserInfo[(uri.UserInfo.IndexOf(':') + 1)..]);
+                }
+
                 // A connection-string value holding key/value pairs adds only its secret pairs
                 // from AddSecretPairs, leaving hosts and database names unmasked.
                 if (secretKey is not null && (!IsConnectionStringKey(secretKey)
