@@ -452,15 +452,14 @@ public sealed class KeboolaProvider(
         });
     }
 
-    private static Task<JToken> LoadFromStreamAsync(Stream s)
+    private static async Task<JToken> LoadFromStreamAsync(Stream s)
     {
-        // Disposing the readers after the load also disposes the response stream. LoadAsync
-        // returns before that only if it completes synchronously; otherwise the stream is disposed
-        // while still being read.
+        // Disposing the readers after the load also disposes the response stream. The load is
+        // awaited first, so the stream is never disposed while still being read.
         using var sr = new StreamReader(s);
         using var jsonTextReader = new JsonTextReader(sr);
 
-        return JToken.LoadAsync(jsonTextReader);
+        return await JToken.LoadAsync(jsonTextReader);
     }
 
     // Validates first the api endpoint, then the distinct jobs endpoint when it was supplied.
