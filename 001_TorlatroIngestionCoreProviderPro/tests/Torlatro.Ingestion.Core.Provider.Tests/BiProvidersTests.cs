@@ -126,7 +126,7 @@ public sealed class BiProvidersTests : IDisposable
         "GET 203.0.113.30/api/database" => """{"data":[{"id":1,"name":"Warehouse"}]}""",
         "GET 203.0.113.30/api/database/1/metadata" =>
             """{"id":1,"name":"Warehouse","engine":"postgres","tables":[{"id":10,"name":"orders","schema":"public","fields":[{"id":100,"name":"amount","base_type":"type/Decimal"}]}]}""",
-        "GET 203.0.113.30/api/collection" => """[{"id":5,"name":"Finance","location":"/"}]""",
+        "GET 203.0.113.30/api/collection" => """[{"id":5,"name":"Finance","location":"/","is_personal":null,"archived":null}]""",
         "GET 203.0.113.30/api/dashboard" => """[{"id":3,"name":"Board","collection_id":5}]""",
         "GET 203.0.113.30/api/dashboard/3" => """{"id":3,"name":"Board","collection_id":5,"dashcards":[{"id":30,"card_id":7,"card":{"id":7}}]}""",
         "GET 203.0.113.30/api/card" =>
