@@ -294,6 +294,7 @@ public sealed class ProviderJobsApiTests : IDisposable
         {
             $"GET {Host}/api/v2/version" => """{"version": "3.0.1"}""",
             $"GET {Host}/api/v2/connections" => """{"connections": [{"connection_id": "pg", "conn_type": "postgres", "host": "db", "port": 5432}]}""",
+            $"GET {Host}/api/v2/datasets" => null,
             $"GET {Host}/api/v2/assets" => """{"assets": [{"uri": "s3://bucket/raw.csv", "producing_tasks": [{"dag_id": "etl", "task_id": "load"}]}]}""",
             $"GET {Host}/api/v2/dags" => """{"dags": [{"dag_id": "etl", "is_paused": false}]}""",
             $"GET {Host}/api/v2/dags/etl/tasks" => """{"tasks": [{"task_id": "load", "downstream_task_ids": ["report"]}, {"task_id": "report"}]}""",
