@@ -671,7 +671,7 @@ public sealed class ProviderJobsApiTests : IDisposable
                 """,
             $"GET {factories}/adf1/pipelines" => """{"value": [{"name": "load_orders", "properties": {"activities": []}}]}""",
             $"POST {factories}/adf1/queryPipelineRuns" => body.Contains("\"continuationToken\":\"c2\"")
-                ? """{"value": [{"runId": "run-2"}]}"""
+                ? """{"value": [{"runId": "run-2"}], "continuationToken": null}"""
                 : """{"value": [{"runId": "run-1"}], "continuationToken": "c2"}""",
             _ => """{"value": []}""",
         }));
