@@ -186,9 +186,9 @@ public static class MicrosoftFabricApiHelper {
     """;
 
     /// <summary>
-    /// The two NOT IN filters on joined schema names drop any row where either side resolves to
-    /// NULL schema, because NOT IN against NULL is never true. This includes references to objects
-    /// outside the database.
+    /// The NOT IN filter on the referencing schema drops a row whose referencing side resolves to
+    /// NULL schema, because NOT IN against NULL is never true. A referenced side with NULL schema,
+    /// such as an object outside the database, is kept with a null to_object.
     /// </summary>
     public const string SqlDependenciesQuery = """
 
@@ -220,7 +220,7 @@ public static class MicrosoftFabricApiHelper {
             LEFT JOIN sys.schemas [rs]
                 ON [rs].[schema_id] = [ro].[schema_id]
             WHERE [s].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')
-              AND [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')
+              AND ([rs].[name] IS NULL OR [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter'))
     """;
 
     public static async Task<JArray> QueryRowsAsync(string connectionString, string sql) {
