@@ -263,9 +263,8 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
                     """);
 
                 // from_object and to_object are three-part quoted names built from the current
-                // database. Because the schema filters sit in WHERE, a reference whose target does
-                // not resolve to a local object has a null schema name, fails NOT IN, and is
-                // dropped, even though the joins are LEFT.
+                // database. A reference whose target does not resolve to a local object has a null
+                // schema name and is kept with a null to_object.
                 database["dependencies"] = await MicrosoftFabricApiHelper.QueryRowsAsync(connectionString, """
 
                     SELECT
@@ -296,7 +295,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
                     LEFT JOIN sys.schemas [rs]
                         ON [rs].[schema_id] = [ro].[schema_id]
                     WHERE [s].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')
-                      AND [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')
+                      AND ([rs].[name] IS NULL OR [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter'))
                     """);
 
                 warehouse["objects"] = new JArray { database };
