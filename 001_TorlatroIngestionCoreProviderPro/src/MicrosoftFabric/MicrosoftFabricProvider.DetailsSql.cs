@@ -249,8 +249,8 @@ public partial class MicrosoftFabricProvider
 
                 // The names are built as [db].[schema].[object] with QUOTENAME, so a ']' inside a
                 // name is doubled. When a reference does not resolve to a row in sys.objects, its
-                // schema name is NULL and NOT IN on NULL is not true, so that dependency row is
-                // left out. The same holds for an unresolved referencing side. The raw
+                // schema name is NULL and the row is kept with a null to_object. An unresolved
+                // referencing side fails NOT IN on NULL, so that row is left out. The raw
                 // referenced_* name columns are returned alongside the built names.
                 databaseObject["dependencies"] = await MicrosoftFabricApiHelper.QueryRowsAsync(dbConnStr, @"
         SELECT
@@ -281,7 +281,7 @@ public partial class MicrosoftFabricProvider
         LEFT JOIN sys.schemas [rs]
             ON [rs].[schema_id] = [ro].[schema_id]
         WHERE [s].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')
-          AND [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter')");
+          AND ([rs].[name] IS NULL OR [rs].[name] NOT IN ('guest', 'INFORMATION_SCHEMA', 'sys', '_rsc', 'queryinsights', 'db_owner', 'db_accessadmin', 'db_securityadmin', 'db_ddladmin', 'db_backupoperator', 'db_datareader', 'db_datawriter', 'db_denydatareader', 'db_denydatawriter'))");
 
                 // "objects" always holds exactly one element here: the database the connection
                 // points at.
@@ -624,8 +624,9 @@ AND [s].[name] NOT IN (
     'db_denydatawriter'
 )");
 
-                // Both name filters drop dependency rows whose referenced or referencing object
-                // has no sys.objects row, because NOT IN on NULL is not true.
+                // The referencing name filter drops dependency rows whose referencing object has
+                // no sys.objects row, because NOT IN on NULL is not true; rows whose referenced
+                // object has none are kept with a null to_object.
                 warehouseObject["dependencies"] = await MicrosoftFabricApiHelper.QueryRowsAsync(serverConnStr, @"
 SELECT
     QUOTENAME(DB_NAME()) + '.' + QUOTENAME([s].[name]) + '.' + QUOTENAME([o].[name]) AS [from_object],
@@ -670,7 +671,7 @@ WHERE [s].[name] NOT IN (
     'db_denydatareader',
     'db_denydatawriter'
 )
-AND [rs].[name] NOT IN (
+AND ([rs].[name] IS NULL OR [rs].[name] NOT IN (
     'guest',
     'INFORMATION_SCHEMA',
     'sys',
@@ -685,7 +686,7 @@ AND [rs].[name] NOT IN (
     'db_datawriter',
     'db_denydatareader',
     'db_denydatawriter'
-)");
+))");
             }
             catch (Exception e)
             {
