@@ -84,7 +84,7 @@ public class WebsocketWrapper
             table.AppId = appId;
             // Each field is stamped with its table's UniqueId, so this must run after AppId is
             // set; otherwise the id would start with an empty app part.
-            foreach (var field in table.Fields)
+            foreach (var field in table.Fields ?? new List<Field>())
             {
                 field.TableId = table.UniqueId;
             }
