@@ -692,10 +692,11 @@ public sealed class ProviderJobsApiTests : IDisposable
         const string fabric = "api.fabric.microsoft.com/v1";
         static string Definition(params (string Path, string Text)[] parts) => new JObject { ["definition"] = new JObject { ["parts"] = new JArray(parts.Select(p =>
             new JObject { ["path"] = p.Path, ["payloadType"] = "InlineBase64", ["payload"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(p.Text)) })) } }.ToString();
+        var type = "";
         var served = new Served((key, _) => SignIn(key) ?? (key.Split('?')[0] switch
         {
             "GET api.powerbi.com/v1.0/myorg/admin/groups" => $$"""
-                {"value": [{"id": "{{workspace}}", "name": "Finance", "state": "Active",
+                {"value": [{"id": "{{workspace}}", "name": "Finance", {{type}}"state": "Active",
                   "reports": [], "dashboards": [], "datasets": [], "dataflows": [], "workbooks": []}]}
                 """,
             "GET api.powerbi.com/v1.0/myorg/admin/workspaces/modified" => $$"""[{"id": "{{workspace}}"}]""",
@@ -735,6 +736,13 @@ public sealed class ProviderJobsApiTests : IDisposable
         Assert.Contains("\"NodeId\":\"SQL:sql1;sales\"", job.Text("SQL:sql1;sales-PreProcessedItem").Replace(" ", ""));
         Assert.Contains("orders", job.Text("SQL:sql1;sales-PreProcessedItem"));
         Assert.Contains(served.Requests, r => r.StartsWith($"GET {fabric}/admin/items?workspaceId={workspace}"));
+
+        // A workspace the listing types as shared, as the type filter asks for, is walked the same way.
+        type = "\"type\": \"Workspace\", ";
+        job = await Run(true);
+
+        Assert.Null(job.Error);
+        Assert.Contains("df1-Dataflow", job.Types);
     }
 
     [Fact]
