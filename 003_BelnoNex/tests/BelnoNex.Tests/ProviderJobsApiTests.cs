@@ -468,11 +468,12 @@ public sealed class ProviderJobsApiTests : IDisposable
     [Fact]
     public async Task Qlik_writes_the_spaces_of_the_tenant_over_every_page_and_by_default_every_app()
     {
-        // Each app's engine greets on connect, opens the app and lays it out without sheets or tables.
+        // Each app's engine greets on connect, opens the app and lays it out without sheets, with one table listing no fields.
         static string Engine(string app, string message) => message == "" ? """{"method": "OnConnected"}""" : JObject.Parse(message)["method"]!.ToString() switch
         {
             "OpenDoc" or "GetObject" => """{"result": {"qReturn": {"qHandle": 1}}}""",
             "GetAppLayout" => JObject.FromObject(new { result = new { qLayout = new { id = app, qTitle = $"App {app}" } } }).ToString(),
+            "GetLayout" => """{"result": {"qLayout": {"tables": [{"tableName": "orders", "connectionInfo": {"name": "dw"}}]}}}""",
             _ => """{"result": {}}""",
         };
         var served = new Served((key, body) => key switch
