@@ -187,7 +187,11 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             var connectionStringBuilder = new StringBuilder();
             var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
             foreach (var connectionStringProperty in connectionStringProperties)
-                connectionStringBuilder.Append($"{connectionStringProperty.Key} = {connectionStringProperty.Value};");
+            {
+                DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder,
+                    connectionStringProperty.Key, connectionStringProperty.Value);
+                connectionStringBuilder.Append(';');
+            }
 
             // Appended after every other property, so it overrides an Initial Catalog set in the
             // options.
