@@ -119,11 +119,8 @@ public sealed class PostgreSqlProvider : SqlAbstractProvider<NpgsqlConnection, N
 
         foreach (var property in filteredProperties)
         {
-            // Always double-quote the Database value.
-            string value = string.Equals(property.Key, "Database", StringComparison.OrdinalIgnoreCase)
-                ? $"\"{property.Value?.ToString()?.Replace("\"", "\"\"")}\""
-                : property.Value;
-            builder.Append($"{property.Key} = {value};");
+            // Every value is quoted where needed, so ';', '=' or quotes stay within it.
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, property.Key, property.Value);
         }
 
         return builder.ToString();
