@@ -37,15 +37,15 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             => GetNameOptions(source, "sql.databases", ListOptionsSql, ct);
 
         /// <summary>
-        /// Joins every property as key=value; with no quoting, so a value holding ';' or '='
-        /// changes what the driver reads.
+        /// Joins every property as key=value, with values quoted where needed, so a value holding
+        /// ';' or '=' stays one value.
         /// </summary>
         protected override async Task<MySqlConnection> OpenConnection(CancellationToken ct)
         {
-            var connectionStringBuilder = new StringBuilder();
+            var connectionStringBuilder = new System.Data.Common.DbConnectionStringBuilder();
             var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
             foreach (var connectionStringProperty in connectionStringProperties)
-                connectionStringBuilder.Append($"{connectionStringProperty.Key}={connectionStringProperty.Value};");
+                connectionStringBuilder[connectionStringProperty.Key] = connectionStringProperty.Value;
 
             var connection = new MySqlConnection(connectionStringBuilder.ToString());
 
