@@ -28,16 +28,15 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             var connStr = new StringBuilder();
             foreach (var keyValue in _connectionOptions.GetConnectionStringProperties())
             {
-                // Values are inserted unescaped, so a value containing ';' would split into extra
-                // keywords.
-                connStr.Append($"{keyValue.Key} = {keyValue.Value};");
+                // Values are quoted where needed, so a value containing ';' stays one value.
+                DbConnectionStringBuilder.AppendKeyValuePair(connStr, keyValue.Key, keyValue.Value);
             }
 
             if (!string.IsNullOrWhiteSpace(_databaseName))
             {
-                // Appended last so it wins over any Database keyword from the options; no trailing
-                // ';' is needed since nothing follows.
-                connStr.Append($"Database = {_databaseName}");
+                // Appended last so it wins over any Database keyword from the options; the
+                // separator before it is added as needed.
+                DbConnectionStringBuilder.AppendKeyValuePair(connStr, "Database", _databaseName);
             }
 
             var connection = new SqlConnection(connStr.ToString());
