@@ -132,10 +132,10 @@ public sealed class VerticaProvider : SqlAbstractProvider<VerticaConnection, Ver
     {
         var connectionBuilder = new StringBuilder();
 
-        // Each property is written as "key=value;"; values are appended as given, without quoting
-        // or escaping.
+        // Each property is written as "key=value", the value quoted where needed, so ';' or '='
+        // inside a value is kept as data.
         foreach (var (key, value) in _connectionOptions.GetConnectionStringProperties())
-            connectionBuilder.Append($"{key}={value};");
+            DbConnectionStringBuilder.AppendKeyValuePair(connectionBuilder, key, value);
 
         var connection = new VerticaConnection(connectionBuilder.ToString());
 
