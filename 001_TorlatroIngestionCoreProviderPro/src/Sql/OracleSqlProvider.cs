@@ -43,7 +43,8 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             var connectionStringBuilder = new StringBuilder();
             var connectionStringProperties = _connectionOptions.GetConnectionStringProperties();
             foreach (var connectionStringProperty in connectionStringProperties)
-                connectionStringBuilder.Append($"{connectionStringProperty.Key} = {connectionStringProperty.Value};");
+                DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder,
+                    connectionStringProperty.Key, connectionStringProperty.Value);
 
             var connection = new OracleConnection(connectionStringBuilder.ToString());
 
