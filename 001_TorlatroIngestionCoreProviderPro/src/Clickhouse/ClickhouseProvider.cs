@@ -260,12 +260,15 @@ public class ClickhouseProvider(
 
         if (!string.IsNullOrWhiteSpace(connectionOptions.Username))
         {
-            sb.Append($"Username={connectionOptions.Username};");
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, "Username", connectionOptions.Username);
+            sb.Append(';');
         }
 
         if (!string.IsNullOrWhiteSpace(connectionOptions.Password))
         {
-            sb.Append($"Password={connectionOptions.Password};");
+            // Quoted where needed, so a password holding ';' or '=' stays one value.
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", connectionOptions.Password);
+            sb.Append(';');
         }
 
         // ClickHouse keeps a USE only within a session, so ChangeDatabase needs one.
