@@ -287,7 +287,7 @@ public sealed class CsvJsonXmlSqlTests : IDisposable
     public async Task SqlServerOnAzureSwitchesDatabaseThroughTheConnectionString()
     {
         var provider = new MsSqlProvider(
-            Options<MsSqlProviderConnectionOptions>(new { Server = "db1", Port = "1433", User = "u", Password = "p", InitialCatalog = "master", Encrypt = true }),
+            Options<MsSqlProviderConnectionOptions>(new { Server = "db1", Port = "1433", User = "u", Password = "p;w", InitialCatalog = "master", Encrypt = true }),
             Settings())
         {
             OpenOverride = _ => Task.CompletedTask,
@@ -297,7 +297,7 @@ public sealed class CsvJsonXmlSqlTests : IDisposable
         await provider.ChangeDatabase("my\"db");
         var builder = new SqlConnectionStringBuilder(provider.BuildConnectionString());
 
-        Assert.Equal(("db1,1433", "u", "my\"db"), (builder.DataSource, builder.UserID, builder.InitialCatalog));
+        Assert.Equal(("db1,1433", "u", "p;w", "my\"db"), (builder.DataSource, builder.UserID, builder.Password, builder.InitialCatalog));
     }
 
     [Fact]
