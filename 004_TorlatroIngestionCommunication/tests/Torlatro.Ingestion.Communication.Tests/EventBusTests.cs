@@ -139,11 +139,17 @@ public sealed class EventBusTests : IDisposable
     [Fact]
     public async Task FailedAppendIsKeptInThePersistedEventsFile()
     {
+        // A damaged events file from an earlier run is kept aside, not overwritten by the next save.
+        var damaged = """[{"EventId":1,"StreamName":"ingestion_cloud.orders","EventType":"bus_test_event","JsonData":"[\"earlier\"]"}""";
+        Directory.CreateDirectory(Path.Combine(_workingFolder, "Events"));
+        await File.WriteAllTextAsync(Path.Combine(_workingFolder, "Events", "events.json"), damaged);
         await using var provider = Build(new Inbox());
         provider.GetRequiredService<IEventStoreClientFactory>().Get().Dispose();
 
         await provider.GetRequiredService<IEventPublisher>().Publish("orders", new BusTestEvent("offline"));
 
+        var keptAside = Assert.Single(Directory.GetFiles(Path.Combine(_workingFolder, "Events"), "events.json.*.bad"));
+        Assert.Equal(damaged, await File.ReadAllTextAsync(keptAside));
         var persisted = JArray.Parse(await File.ReadAllTextAsync(Path.Combine(_workingFolder, "Events", "events.json")));
         var stored = Assert.Single(persisted);
         Assert.Equal("ingestion_cloud.orders", stored["StreamName"]!.ToString());
