@@ -93,6 +93,8 @@ public class SecretMaskingTests
     public void Text_masker_hides_known_secrets_and_uri_scrub_hides_user_info()
     {
         Assert.DoesNotContain("S3cr3tValue", SecretTextMasker.Mask("login failed with S3cr3tValue", ["S3cr3tValue"]));
+        Assert.DoesNotContain("hunter22", SecretTextMasker.Mask("cannot reach postgres://bob:hunter22@db/app",
+            SecretTextMasker.SecretsIn("""{"connectionString": "postgres://bob:hunter22@db/app"}""")));
         Assert.Equal("see https://***@host/x", UriUserInfo.Scrub("see https://bob:pw@host/x"));
     }
 }
