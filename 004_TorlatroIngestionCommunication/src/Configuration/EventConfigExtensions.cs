@@ -127,12 +127,13 @@ public static class EventConfigExtensions
                 throw new ApplicationException("Missing primary event type attribute: " + eventType.FullName);
             }
 
-            EventTypeMapper.AddCustomMap(eventType, primaryType.Type);
-
             foreach (var alias in eventAttributes[false])
             {
                 EventTypeMapper.AddCustomMap(eventType, alias.Type);
             }
+
+            // The primary name is mapped last, so it is the name the type is written under.
+            EventTypeMapper.AddCustomMap(eventType, primaryType.Type);
         }
     }
 }
