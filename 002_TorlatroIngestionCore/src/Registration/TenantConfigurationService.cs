@@ -24,9 +24,9 @@ namespace Torlatro.Ingestion.Core.Registration;
 
 public sealed class TenantConfigurationService : ITenantConfigurationService
 {
-    /// <summary>Default lifetime of an unconsumed invite minted by an operator (SEC-20).</summary>
+    /// <summary>Default lifetime of an unconsumed invite minted by an operator.</summary>
     private const int DefaultInviteTtlMinutes = 60;
-    /// <summary>Allowed TTL range for a minted invite (SEC-20); the upper bound is exactly one day.</summary>
+    /// <summary>Allowed TTL range for a minted invite; the upper bound is exactly one day.</summary>
     private const int MinEnrollmentTtlMinutes = 1;
     private const int MaxEnrollmentTtlMinutes = 1440;
 
@@ -34,12 +34,12 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     private static readonly TimeSpan TenantTokenLifetime = TimeSpan.FromDays(30);
 
     /// <summary>
-    /// Idempotent-retry window for a consumed enrollment token (SEC-20): a crashed agent may re-present the token within 24 h and receive a rotated token.
+    /// Idempotent-retry window for a consumed enrollment token: a crashed agent may re-present the token within 24 h and receive a rotated token.
     /// </summary>
     private static readonly TimeSpan EnrollmentRetryWindow = TimeSpan.FromHours(24);
 
     /// <summary>
-    /// How long a rotated-out bearer token keeps working after <see cref="RotateToken"/> (SEC-14): the agent picks the new token up on its next response.
+    /// How long a rotated-out bearer token keeps working after <see cref="RotateToken"/>: the agent picks the new token up on its next response.
     /// </summary>
     private static readonly TimeSpan RotateTokenGraceWindow = TimeSpan.FromHours(48);
 
@@ -90,7 +90,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     }
 
     /// <summary>
-    /// A tenant name is used in control messages, log lines, on-disk paths and interpolated metadata IDs (HARD-07), so the client-supplied register path must not accept a name the sync-message parser would later reject.
+    /// A tenant name is used in control messages, log lines, on-disk paths and interpolated metadata IDs, so the client-supplied register path must not accept a name the sync-message parser would later reject.
     /// </summary>
     private static void EnsureValidTenantName(string name)
     {
@@ -111,7 +111,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
         EnsureValidTenantName(input.Name);
         EnsureWebhookCredential(input.WebhookToken, input.JwkSet);
 
-        // Signed-only enrollment has no bearer credential to probe the endpoint with, so the probe is skipped for it (SEC-12.1).
+        // Signed-only enrollment has no bearer credential to probe the endpoint with, so the probe is skipped for it.
         if (input.JwkSet == null)
         {
             // Probing happens before the transaction, so an unreachable endpoint leaves no tenant
@@ -137,7 +137,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
                 await _tenantRepository.Invalidate(tenantExists.TenantId);
                 await _apiTokenRepository.InvalidateAll(tenantExists.TenantId);
 
-                // Remove from the cache so the overridden tenant can never resolve under its old — now inactive — identity (CAR-12).
+                // Remove from the cache so the overridden tenant can never resolve under its old — now inactive — identity.
                 _tenantCache.Remove(tenantExists.Uuid);
                 await _ingestionEventPublisher.PublishTenantDeleted(new TenantId(tenantExists.Uuid, tenantExists.Identifier));
             }
@@ -155,7 +155,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     }
 
     /// <summary>
-    /// Mints a one-time enrollment token bound to no tenant (or an optional expected name), storing only its hash, with a short TTL (SEC-20).
+    /// Mints a one-time enrollment token bound to no tenant (or an optional expected name), storing only its hash, with a short TTL.
     /// </summary>
     public async Task<ResultVm<InviteResultVm>> CreateInvite(InviteIM input)
     {
@@ -199,7 +199,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     }
 
     /// <summary>
-    /// Creates the named tenant by consuming a one-time enrollment token (SEC-20).
+    /// Creates the named tenant by consuming a one-time enrollment token.
     /// The enrollment token is single-use and atomically consumed; the returned API token is shown exactly once and persisted by the agent.
     /// </summary>
     public async Task<ResultVm<SelfRegisterResultVm>> SelfRegister(SelfRegisterIM input)
@@ -222,7 +222,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
 
         EnrollmentTokenEntity? candidate = await _enrollmentTokenRepository.GetByHash(tokenHash);
 
-        // Every reason a token cannot be used collapses to one indistinguishable response (SEC-20).
+        // Every reason a token cannot be used collapses to one indistinguishable response.
         if (candidate == null)
         {
             throw new AuthenticationException("Enrollment token cannot be used.");
@@ -248,7 +248,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
             }
 
             // Verify the webhook is reachable before a tenant and token come into existence.
-            // Signed-only enrollment has no bearer credential to probe the endpoint with, so the probe is skipped for it (SEC-12.1).
+            // Signed-only enrollment has no bearer credential to probe the endpoint with, so the probe is skipped for it.
             if (input.JwkSet == null)
             {
                 ResultVm webhookVerificationResult = await _webhookClient.TryProbe(input.WebhookUrl, input.WebhookToken);
@@ -267,7 +267,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
             // use this value, not the earlier one taken before the probe.
             DateTime consumeNow = _timeService.GetUtcNow();
 
-            // Single-use enforcement lives in one database statement (SEC-20): whoever flips Consumed from NULL wins. A concurrent
+            // Single-use enforcement lives in one database statement: whoever flips Consumed from NULL wins. A concurrent
             // second use sees Consumed already set, and either wins the idempotent-retry path below or is rejected.
             if (await _enrollmentTokenRepository.TryConsume(tokenHash, consumeNow) == 0)
             {
@@ -275,7 +275,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
                 // competing consume and lack its tenant and nonce.
                 EnrollmentTokenEntity? consumed = await _enrollmentTokenRepository.GetByHash(tokenHash);
 
-                // Idempotent re-create for crashed-mid-run agents (SEC-20): the same token is accepted again within 24 h, but only
+                // Idempotent re-create for crashed-mid-run agents: the same token is accepted again within 24 h, but only
                 // from a request that still carries the nonce of the original consume, and only if the tenant it created still exists.
                 if (consumed is { Consumed: not null, CreatedTenantUuid: not null, NonceHash: not null }
                     && consumed.Consumed.Value + EnrollmentRetryWindow >= consumeNow)
@@ -350,7 +350,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     }
 
     /// <summary>
-    /// Issues a fresh bearer token for the calling tenant and keeps every existing one alive for a short grace window so the agent can pick up the new value on its next response (SEC-14).
+    /// Issues a fresh bearer token for the calling tenant and keeps every existing one alive for a short grace window so the agent can pick up the new value on its next response.
     /// </summary>
     public async Task<ResultVm<RotateTokenResultVm>> RotateToken()
     {
@@ -419,7 +419,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
                     await _tenantRepository.Invalidate(tenant.TenantId);
                     await _apiTokenRepository.InvalidateAll(tenant.TenantId);
 
-                    // Drop the cached Tenant so it cannot serve its old identity past deletion (CAR-12).
+                    // Drop the cached Tenant so it cannot serve its old identity past deletion.
                     _tenantCache.Remove(tenant.Uuid);
                     await _ingestionEventPublisher.PublishTenantDeleted(new TenantId(tenant.Uuid, tenant.Identifier));
                 }
@@ -454,7 +454,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
         "Error while reactivating tenant");
 
     /// <summary>
-    /// Flips a tenant between the two activation states inside one transaction, and publishes the change only when the guarded write actually performed the transition (CAR-18).
+    /// Flips a tenant between the two activation states inside one transaction, and publishes the change only when the guarded write actually performed the transition.
     /// </summary>
     private async Task<ResultVm> SetActivation(
         string tenantName,
@@ -557,7 +557,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
 
         if (!verification.Probe.IsSuccess)
         {
-            // The update is honoured — the stored credential is the agent's recovery path — but the endpoint is failing right now, which the operator must see (HARD-32).
+            // The update is honoured — the stored credential is the agent's recovery path — but the endpoint is failing right now, which the operator must see.
             _logger.LogWarning(
                 "Tenant '{Tenant}' published a key set while its webhook '{Url}' is failing ({Status}); the key is stored unverified and deliveries keep using the stored credential until a signed probe is accepted.",
                 tenant.Identifier,
@@ -613,7 +613,7 @@ public sealed class TenantConfigurationService : ITenantConfigurationService
     }
 
     /// <summary>
-    /// Requires either a legacy bearer webhook token or a signed-only JWK set (SEC-12.1).
+    /// Requires either a legacy bearer webhook token or a signed-only JWK set.
     /// </summary>
     private static void EnsureWebhookCredential(string? webhookToken, string? jwkSet)
     {
