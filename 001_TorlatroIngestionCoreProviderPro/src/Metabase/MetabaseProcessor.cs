@@ -30,7 +30,7 @@ public partial class MetabaseProcessor
         _sensitiveLogging = sensitiveLogging;
     }
 
-    // CRAWLER-40: connect-phase log lines are mirrored into the shared ingestion log.
+    // Connect-phase log lines are mirrored into the shared ingestion log.
     // Logging is best-effort: a failing log sink must never abort ingestion.
     private Task IngestionLogInfo(string message)
         => IngestionLogWrite(SeverityEnum.Information, message);
@@ -182,7 +182,7 @@ public partial class MetabaseProcessor
         return result;
     }
 
-    // CRAWLER-37: top-level version probe.
+    // Top-level version probe.
     private async Task<string?> ProbeMetabaseVersion()
     {
         try
@@ -200,7 +200,7 @@ public partial class MetabaseProcessor
         }
     }
 
-    // CRAWLER-37: verification is probed through the Search endpoint's `verified=true`.
+    // Verification is probed through the Search endpoint's `verified=true`.
     // Paginated.
     private const int SearchProbePageSize = 100;
     // The filter treats a failed probe as a fail-open scan, so the multi-page walk needs a hard
@@ -291,7 +291,7 @@ public partial class MetabaseProcessor
         }
     }
 
-    // CRAWLER-37 forensic probe: records the `moderated_status` value distribution across all
+    // Forensic probe: records the `moderated_status` value distribution across all
     // fetched cards. No behaviour change; one log line.
     private async Task LogModerationProbe(List<JObject> rawCards)
     {
