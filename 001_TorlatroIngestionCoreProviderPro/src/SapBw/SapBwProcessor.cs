@@ -7,7 +7,7 @@ using Torlatro.Ingestion.Shared.Common;
 namespace Torlatro.Ingestion.Core.Provider.Providers.SapBw;
 
 /// <summary>
-/// Phase 2 scanner for SAP BW (classic 7.x and BW/4HANA).
+/// Scanner for SAP BW (classic 7.x and BW/4HANA).
 ///
 /// It reads the ABAP data dictionary tables exposed through RFC_READ_TABLE rather than the
 /// BW application server. Read-only.
@@ -117,7 +117,7 @@ public sealed class SapBwProcessor
         var dtps = ScanDtp();
         var queries = ScanQuery();
 
-        // Phase 3 — reusable components are told apart from the named queries by their element uid,
+        // Reusable components are told apart from the named queries by their element uid,
         // so the named queries must be scanned first.
         var reusables = ScanReusableComponents();
         var calculatedKeyFigures = reusables.CalculatedKeyFigures;
@@ -125,7 +125,7 @@ public sealed class SapBwProcessor
         var queryVariables = reusables.Variables;
         var (queryFields, queryFilters) = ScanQueryAttributes();
 
-        // Phase 3 — the data-flow endpoint types: their directory tables plus every name the
+        // The data-flow endpoint types: their directory tables plus every name the
         // transformations, DTPs and cross-references point at.
         var derived = ScanDerivedTypes();
         var sourceSystems = derived.SourceSystems;
@@ -198,9 +198,9 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// Cached per (table,key,textField). Prefers $LANGU, then E, then D, then anything non-empty —
-    /// since the LANGU option is exactly what was disabled to avoid hangs (gotcha #23), silently
+    /// since the LANGU option is exactly what was disabled to avoid hangs, silently
     /// taking the first row can return a Czech name on an English system.
-    /// Values are kept exactly as read, including leading and trailing whitespace (gotcha #40).
+    /// Values are kept exactly as read, including leading and trailing whitespace.
     /// </summary>
     private Dictionary<string, string> LoadTexts(string textTable, string keyField, string textField = "TXTLG")
     {
@@ -222,7 +222,7 @@ public sealed class SapBwProcessor
         {
             foreach (var row in _reader.ReadTable(textTable, wanted, options: options))
             {
-                var text = row.GetValueOrDefault(textField) ?? "";   // no trimming — gotcha #40
+                var text = row.GetValueOrDefault(textField) ?? "";   // no trimming
                 // A row whose text is only blanks is skipped instead of stored. This lets PickLang
                 // fall through to another language rather than return blanks.
                 if (text.Trim().Length == 0) continue;               // untranslated rows carry no text
@@ -272,7 +272,7 @@ public sealed class SapBwProcessor
 
     // ---- name disambiguation --------------------------------------------------------------
 
-    /// <summary>The host column is VARCHAR(200); the row is dropped if Name is longer (gotcha #7). Never exceed it.</summary>
+    /// <summary>The host column is VARCHAR(200); the row is dropped if Name is longer. Never exceed it.</summary>
     private const int MaxNameLength = 200;
 
     /// <summary>How a dataflow name reads: "RSDS ZDS_REGION -> ADSO ZREGION".</summary>
@@ -281,7 +281,7 @@ public sealed class SapBwProcessor
     /// <summary>Field 0 of a row — the object key.</summary>
     private const int ObjectKeyPosition = 0;
 
-    /// <summary>Field 2 — the display name, which the host's asset grid reads (gotcha #21).</summary>
+    /// <summary>Field 2 — the display name, which the host's asset grid reads.</summary>
     private const int NamePosition = 2;
 
     /// <summary>
@@ -301,7 +301,7 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// Dataflow objects without a text of their own fall back to "SOURCE -> TARGET", and many of
-    /// them fan out of one provider, so they share a display name the import rejects (gotcha #21).
+    /// them fan out of one provider, so they share a display name the import rejects.
     /// Every name that occurs more than once is qualified with the technical id.
     /// </summary>
     private void DisambiguateDisplayNames(List<object[]> rows, SapBwEntityKey entityKey)
@@ -455,7 +455,7 @@ public sealed class SapBwProcessor
         else { dirTable = "RSDODSO"; textTable = "RSDODSOT"; nameField = "ODSOBJECT"; variant = "DSO"; }
 
         // On BW/4 RSOADSOT is a flat text view whose per-language rows hang the RFC driver,
-        // so its text read is skipped (gotcha #36).
+        // so its text read is skipped.
         var texts = _isBw4 ? new Dictionary<string, string>(StringComparer.Ordinal)
                            : LoadTexts(textTable, nameField, "TXTLG");
 
@@ -472,7 +472,7 @@ public sealed class SapBwProcessor
                 ParentKey = string.IsNullOrEmpty(area) ? null : $"{area}{Suf}ia",
                 Name = id,
                 Description = texts.GetValueOrDefault(id, ""),
-                // RSOADSO.GENTP is a generation-template id, NOT a model type (gotcha #8) —
+                // RSOADSO.GENTP is a generation-template id, NOT a model type —
                 // which is why it is not selected at all.
                 ModelType = null,
                 Variant = variant,
@@ -500,7 +500,7 @@ public sealed class SapBwProcessor
                 ParentKey = string.IsNullOrEmpty(area) ? null : $"{area}{Suf}ia",
                 Name = id,
                 Description = "",
-                CombinationType = null,   // attribute name unverified — see gotcha #29
+                CombinationType = null,   // attribute name unverified
                 ObjectVersion = row.GetValueOrDefault("OBJVERS"),
                 WebUrl = null,
             });
@@ -573,8 +573,7 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// Fields are keyed under their provider only. An InfoObject → Field edge is deliberately NOT
-    /// emitted: a field row carries no related object type, so the edge would have to be guessed
-    /// (gotcha #26).
+    /// emitted: a field row carries no related object type, so the edge would have to be guessed.
     /// </summary>
     private List<SapBwField> ScanField()
     {
@@ -593,7 +592,7 @@ public sealed class SapBwProcessor
         if (_isBw4)
         {
             // BW/4: RSOADSOFIELDMAP must not inherit the OBJVERS filter or many real ADSOs scan
-            // as empty (gotcha #25), so it is deliberately not filtered.
+            // as empty, so it is deliberately not filtered.
             foreach (var row in _reader.ReadTable("RSOADSOFIELDMAP", new[] { "ADSONM", "FIELDNM", "IOBJNM" }))
             {
                 // A field with no InfoObject gets an empty description rather than a lookup with
@@ -604,7 +603,7 @@ public sealed class SapBwProcessor
         }
         else
         {
-            // Classic BW: RSDODSOIOBJ — no label columns on the join, so fieldnm = iobjnm (gotcha #27).
+            // Classic BW: RSDODSOIOBJ — no label columns on the join, so fieldnm = iobjnm.
             foreach (var row in _reader.ReadTable("RSDODSOIOBJ", new[] { "ODSOBJECT", "IOBJNM", "OBJVERS" },
                                                   options: ActiveVersionOption))
             {
@@ -1292,7 +1291,7 @@ public sealed class SapBwProcessor
         }
     }
 
-    // ---- Phase 3: entities -------------------------------------------------------------
+    // ---- Entities -------------------------------------------------------------
 
     /// <summary>
     /// The data-flow endpoint types. Source systems are derived from the DataSources' LOGSYS and
@@ -1365,7 +1364,7 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// Merge the real directory rows with the names referenced by the data flow. Keyed on the name
-    /// alone (gotcha #34): one InfoSource can read from many source systems, and keying on
+    /// alone: one InfoSource can read from many source systems, and keying on
     /// "NAME|#|LOGSYS" emitted one row per hop with colliding object keys.
     /// </summary>
     private List<T> MergeRealAndDerived<T>(string label, SortedDictionary<string, T> real, IEnumerable<string> derivedNames,
@@ -1390,8 +1389,8 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// RSBOHDEST allows several OHDEST rows per OBJVERS, which would otherwise post one row per
-    /// version with an identical UniqueId (and hang the polymorphic import — gotcha #11).
-    /// The text is read from its own language table: the directory carries no TXTLG column (gotcha #32).
+    /// version with an identical UniqueId (and hang the polymorphic import).
+    /// The text is read from its own language table: the directory carries no TXTLG column.
     /// </summary>
     private SortedDictionary<string, SapBwOpenHub> ReadOpenHubs()
     {
@@ -1417,7 +1416,7 @@ public sealed class SapBwProcessor
         return rows;
     }
 
-    /// <summary>FBPNAME allows several rows per OBJVERS — same de-dupe rule as Open Hub (gotcha #11).</summary>
+    /// <summary>FBPNAME allows several rows per OBJVERS — same de-dupe rule as Open Hub.</summary>
     private SortedDictionary<string, SapBwOpenOdsView> ReadOpenOdsViews()
     {
         var texts = LoadTexts("RSFBPT", "FBPNAME", "TXTLG");
@@ -1474,12 +1473,12 @@ public sealed class SapBwProcessor
         return list;
     }
 
-    // ---- Phase 4: process chains --------------------------------------------------------
+    // ---- Process chains --------------------------------------------------------
 
     /// <summary>
     /// ONE row per REAL CHAIN, keyed on CHAIN_ID. RSPCCHAIN stores one row per process step, so its
     /// chain ids are collected into a set; duplicate object names would make the registry import
-    /// reject the whole batch (gotcha #11). When RSPCCHAIN yields nothing, the chains of
+    /// reject the whole batch. When RSPCCHAIN yields nothing, the chains of
     /// RSPCCHAINATTR are used instead.
     /// </summary>
     private List<SapBwProcessChain> ScanProcessChains()
@@ -1651,7 +1650,7 @@ public sealed class SapBwProcessor
     }
 
     /// <summary>
-    /// Data-flow lineage, hop by hop (the host's star schema — gotcha #18):
+    /// Data-flow lineage, hop by hop (the host's star schema):
     ///   source provider → transformation → target provider → query (FLOW)
     /// plus DataSource → transformation, DataSource → DTP → target (the load path) and
     /// SOURCE_SYSTEM → DataSource (ownership). Every endpoint is alias-checked.
@@ -1922,8 +1921,8 @@ public sealed class SapBwProcessor
 
     /// <summary>
     /// A DataSource reference is the 30-char name, optionally followed by its source system
-    /// ("name + connection"). Rebuild the DataSource's own key <c>CONNECTION|\|NAME|#|dsrc</c> first
-    /// (gotcha #17), then fall back to any DataSource key that ends with the bare name.
+    /// ("name + connection"). Rebuild the DataSource's own key <c>CONNECTION|\|NAME|#|dsrc</c> first,
+    /// then fall back to any DataSource key that ends with the bare name.
     /// </summary>
     private string? DataSourceKey(string name)
     {
@@ -1973,7 +1972,7 @@ public sealed class SapBwProcessor
             System.Globalization.CultureInfo.InvariantCulture, out var d) ? (negative ? -d : d) : null;
     }
 
-    /// <summary>An ABAP date can arrive padded with non-digits (gotcha #35); only the leading eight digits are read.</summary>
+    /// <summary>An ABAP date can arrive padded with non-digits; only the leading eight digits are read.</summary>
     private static string? FormatSapDate(string? v)
     {
         if (string.IsNullOrWhiteSpace(v)) return null;
@@ -1992,7 +1991,7 @@ public sealed class SapBwProcessor
         if (entityKey.Name != SapBwEntityKey.Dependencies.Name)
         {
             // The same technical name can occur under two objvers rows, which makes the key
-            // byte-identical. One colliding key voids the whole polymorphic relation (gotcha #11).
+            // byte-identical. One colliding key voids the whole polymorphic relation.
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var unique = new List<object[]>(rows.Count);
             foreach (var row in rows)
