@@ -90,7 +90,7 @@ public class Chart
 
     public string? Title { get; set; }
     public string? Subtitle { get; set; }
-    public HyberCube? QHyperCube { get; set; }
+    public HyperCube? QHyperCube { get; set; }
 
     public HashSet<string> UsedFields()
     {
@@ -98,7 +98,7 @@ public class Chart
     }
 }
 
-public class HyberCube
+public class HyperCube
 {
     public List<WithTitle>? QDimensionInfo { get; set; }
     public List<WithTitle>? QMeasureInfo { get; set; }
