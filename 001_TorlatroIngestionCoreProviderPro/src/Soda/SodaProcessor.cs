@@ -149,8 +149,8 @@ internal sealed class SodaProcessor
             var perDs = new List<(string, int)>();
             // Dataset ids already kept; a dataset returned under two datasource names is added
             // only once.
-            var meisen = new HashSet<string>(StringComparer.Ordinal);
-            var novel_bad = new List<string>();
+            var seenDatasetIds = new HashSet<string>(StringComparer.Ordinal);
+            var mismatched = new List<string>();
             foreach (var datasourceName in fetch)
             {
                 var fetched = await _client.GetPagedAsync("/api/v1/datasets",
@@ -160,22 +160,22 @@ internal sealed class SodaProcessor
                 {
                     if (!string.Equals(DatasetDatasource(dataset), datasourceName, StringComparison.OrdinalIgnoreCase))
                     {
-                        novel_bad.Add($"{AsText(Or(dataset["datasetQualifiedName"], dataset["id"]))} " +
+                        mismatched.Add($"{AsText(Or(dataset["datasetQualifiedName"], dataset["id"]))} " +
                             $"(asked {datasourceName}, derived {DatasetDatasource(dataset)})");
                         continue;
                     }
                     kept++;
                     // A dataset without an id counts under "", so only the first id-less dataset
                     // is kept.
-                    if (meisen.Add(AsText(dataset["id"]) ?? "")) allDatasets.Add(dataset);
+                    if (seenDatasetIds.Add(AsText(dataset["id"]) ?? "")) allDatasets.Add(dataset);
                 }
                 perDs.Add((datasourceName, kept));
             }
             scopeText = scopeText + "datasets per datasource " + string.Join(", ", perDs.Select(p => $"{p.Item1} {p.Item2}")) + "; ";
-            if (novel_bad.Count > 0)
+            if (mismatched.Count > 0)
                 throw new SodaScanException(
-                    $"datasources filter: /datasets?datasourceName= returned {novel_bad.Count} dataset(s) of another " +
-                    $"datasource, e.g. {string.Join("; ", novel_bad.Take(5))}. Refusing to drop them silently: the " +
+                    $"datasources filter: /datasets?datasourceName= returned {mismatched.Count} dataset(s) of another " +
+                    $"datasource, e.g. {string.Join("; ", mismatched.Take(5))}. Refusing to drop them silently: the " +
                     $"API filter or the dataset's datasource name changed, and a dropped dataset would be deleted on a diff run.");
 
             // Only names given explicitly can fail this check; a datasource matched only by the
