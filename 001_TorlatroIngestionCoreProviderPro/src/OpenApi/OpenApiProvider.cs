@@ -104,8 +104,7 @@ public sealed class OpenApiProvider(
             Directory.CreateDirectory(outputPath);
 
             var processor = new OpenApiProcessor(_loggerFactory.CreateLogger<OpenApiProcessor>(), outputPath, _ingestionLogger);
-            var result = await processor.Process(response);
-            return result;
+            return await processor.Process(response);
         }
         finally
         {
