@@ -179,7 +179,7 @@ public sealed partial class DatabricksProcessor
                     // The first column is the metric view key; a missing key or definition appends
                     // null, so every row gains exactly one extra column.
                     var defn = r.Length > 0 && r[0]?.ToString() is { } key && _metricViewDefinitions.TryGetValue(key, out var d) ? d : null;
-                    return r.Append((object?)defn).ToArray();
+                    return r.Append(defn).ToArray();
                 })
                 .ToList();
             result.Add(SaveEntity(mvRows, DatabricksEntityKey.MetricView));

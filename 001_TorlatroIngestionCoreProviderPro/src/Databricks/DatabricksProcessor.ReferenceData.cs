@@ -390,7 +390,7 @@ public sealed partial class DatabricksProcessor
         {
             "BYTE" or "LONG" or "SHORT" or "INT" or "INTEGER" or "BIGINT"
                 => long.TryParse(raw, System.Globalization.NumberStyles.Integer,
-                       System.Globalization.CultureInfo.InvariantCulture, out var l) ? (object)l : raw,
+                       System.Globalization.CultureInfo.InvariantCulture, out var l) ? l : raw,
             "REAL" or "FLOAT" or "DOUBLE"
                 => double.TryParse(raw, System.Globalization.NumberStyles.Float,
                        System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : raw,
