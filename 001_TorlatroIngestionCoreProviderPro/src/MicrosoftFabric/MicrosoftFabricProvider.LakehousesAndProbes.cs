@@ -218,7 +218,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvideOptio
             // Each page reports the raw count of its "paths" entries, directories and skipped
             // files included, together with the continuation; paging stops once the continuation
             // comes back empty.
-            return ((int count, string? more))(count, continuationHeader);
+            return (count, continuationHeader);
         }, _fabricLog);
         return result;
     }

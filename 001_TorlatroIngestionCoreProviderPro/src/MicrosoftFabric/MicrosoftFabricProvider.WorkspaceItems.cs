@@ -32,7 +32,7 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider
         // The name falls back from displayName to name to an empty string, so an option is made
         // for every entry, even one without a name.
         return WorkspaceOptionSources.ToOptions(workspaces.Select(
-            w => (name: (string?)w.Value<string>("displayName") ?? w.Value<string>("name") ?? string.Empty,
+            w => (name: w.Value<string>("displayName") ?? w.Value<string>("name") ?? string.Empty,
                 type: w.Value<string>("type"), status: w.Value<string>("state"))));
     }
 
