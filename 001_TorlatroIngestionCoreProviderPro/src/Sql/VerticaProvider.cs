@@ -156,7 +156,7 @@ public sealed class VerticaProvider : SqlAbstractProvider<VerticaConnection, Ver
 
     protected override DbCommand CreateCommand()
     {
-        var command = (DbCommand)Connection.CreateCommand();
+        var command = Connection.CreateCommand();
         // Every command, including the EXPORT_OBJECTS calls, gets the configured timeout.
         command.CommandTimeout = _connectionOptions.CommandTimeout;
 
@@ -176,7 +176,7 @@ public sealed class VerticaProvider : SqlAbstractProvider<VerticaConnection, Ver
 
         await using (var command = CreateCommand())
         {
-            command.Transaction = (DbTransaction)Transaction!;
+            command.Transaction = Transaction!;
             command.CommandText = query;
 
             await using var reader = await command.ExecuteReaderAsync();
@@ -497,7 +497,7 @@ public sealed class VerticaProvider : SqlAbstractProvider<VerticaConnection, Ver
 
         try
         {
-            command.Transaction = (DbTransaction)Transaction!;
+            command.Transaction = Transaction!;
             command.CommandText = sql;
 
             var scalar = await command.ExecuteScalarAsync();
