@@ -203,9 +203,9 @@ public sealed class TableauRestClient
 
         // Page count comes from the first response: 120 available at page size 100 gives 2 pages.
         // Missing pagination gives 0 and stops after page one.
-        var totalAvailable = ((JToken)parsedResp).SelectToken("pagination.totalAvailable")?.Val<int>() ?? 0;
+        var totalAvailable = parsedResp.SelectToken("pagination.totalAvailable")?.Val<int>() ?? 0;
         // Page size is at least 1 to avoid division by zero.
-        float pageSize = Math.Max(((JToken)parsedResp).SelectToken("pagination.pageSize")?.Val<float>() ?? 1, 1);
+        float pageSize = Math.Max(parsedResp.SelectToken("pagination.pageSize")?.Val<float>() ?? 1, 1);
         int pageCount = (int)Math.Ceiling(totalAvailable / pageSize);
 
         // Page-based, so the guard tracks page numbers starting at 1 instead of cursors.

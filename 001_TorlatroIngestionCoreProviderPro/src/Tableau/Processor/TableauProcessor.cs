@@ -218,7 +218,7 @@ public sealed class TableauProcessor
         var files = Directory.GetFiles(absPath, "*.json", SearchOption.AllDirectories);
         foreach (var file in files)
         {
-            var obj = (JObject)JObject.Parse(File.ReadAllText(file));
+            var obj = JObject.Parse(File.ReadAllText(file));
             var targetValue = obj.ApplyJsonPath(arrPath);
             if (targetValue is JArray array)
             {
