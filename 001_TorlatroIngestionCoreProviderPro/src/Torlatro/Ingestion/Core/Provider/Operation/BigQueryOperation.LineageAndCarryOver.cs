@@ -183,7 +183,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
             using var row = new JsonTextReader(new StringReader(trimmed)) { DateParseHandling = DateParseHandling.None };
             var array = JArray.Load(row);
             // A JValue is handed over as its primitive value, any other token as its text.
-            rows.Add(array.Select(token => token is JValue v ? v.Value : (object)token.ToString()).ToArray());
+            rows.Add(array.Select(token => token is JValue v ? v.Value : token.ToString()).ToArray());
         }
 
         return rows;
