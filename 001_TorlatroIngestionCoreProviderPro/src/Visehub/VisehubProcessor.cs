@@ -309,7 +309,7 @@ internal sealed class VisehubProcessor
             }
         }
 
-        return Dimensions.Select(k => (object)((dimensions as JObject)?[k] is JObject d ? d["score"].Num() : null))
+        return Dimensions.Select(k => (dimensions as JObject)?[k] is JObject d ? d["score"].Num() : null)
             .ToArray();
     }
 
