@@ -22,7 +22,7 @@ public sealed class ApplicationVersionRepository<TContext>(
             .FirstOrDefaultAsync();
         // With throwIfNotFound false, a missing version returns null, so callers must handle it.
         if (throwIfNotFound)
-            ThrowIfNotFound($"Application version '{version.Major}.{version.Minor}' does not exists", (object)entity);
+            ThrowIfNotFound($"Application version '{version.Major}.{version.Minor}' does not exists", entity);
         return entity;
     }
 }
