@@ -159,7 +159,7 @@ internal sealed class ExternalLoadRunner
         var uploaded = false;
         // With ExtractOnly set, the archive is built but never uploaded, and no failure is
         // reported to the cloud.
-        var uploadTarget = _externalLoadConfiguration.General.ExtractOnly ? (Guid?)null : input.DataSourceUuid;
+        var uploadTarget = _externalLoadConfiguration.General.ExtractOnly ? null : input.DataSourceUuid;
 
         try
         {
