@@ -37,7 +37,7 @@ public sealed class EventBus(IServiceScopeFactory serviceScopeFactory) : IEventB
         var middlewares = scope.ServiceProvider.GetServices<IEventHandlerMiddleware>()
             .ToList();
 
-        var eventContext = new EventContext((IEvent)@event, eventHandler.GetType());
+        var eventContext = new EventContext(@event, eventHandler.GetType());
 
         IEventHandlerMiddleware.InputDelegate middlewarePipeline = _ => eventHandler.Handle(@event, ct);
         // Each middleware wraps the pipeline built so far, so the last one registered runs

@@ -80,7 +80,7 @@ public sealed class InFlightTracker
         var overall = _inFlight.Min;
         // When event 0 is in flight there is no event below it that could be saved, so the result
         // is null rather than wrapping around.
-        return overall > 0 ? overall - 1 : (ulong?)null;
+        return overall > 0 ? overall - 1 : null;
     }
 
     /// <summary>

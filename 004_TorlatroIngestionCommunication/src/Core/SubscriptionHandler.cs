@@ -51,7 +51,7 @@ public sealed class SubscriptionHandler
                     // log only the 1st and then each 5th to minimize logging volume
                     if (retry == 1 || retry % 5 == 0)
                     {
-                        LogFailedSubscription((int)retry, time, ex);
+                        LogFailedSubscription(retry, time, ex);
                     }
                 }
             );
