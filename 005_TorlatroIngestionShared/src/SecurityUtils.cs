@@ -26,7 +26,7 @@ public static class SecurityUtils {
 	}
 
 	public static byte[] GenerateSecretByte(string secret) {
-		byte[] derived = DeriveKey(secret, 64);
+		byte[] derived = DeriveKey(secret, Ingestion.KeySize);
 		return Encoding.ASCII.GetBytes(Convert.ToBase64String(derived));
 	}
 
@@ -39,7 +39,7 @@ public static class SecurityUtils {
 		byte[] salt = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
 		byte[] buffer = Convert.FromBase64String(value);
 		using Aes aes = Aes.Create();
-		byte[] key = Rfc2898DeriveBytes.Pbkdf2(secret, salt, 100, Tenant.HashAlgorithm, 32);
+		byte[] key = Rfc2898DeriveBytes.Pbkdf2(secret, salt, Tenant.Iterations, Tenant.HashAlgorithm, Tenant.KeySize);
 		aes.Mode = CipherMode.CBC;
 		using ICryptoTransform transform = aes.CreateDecryptor(key, bytes);
 		using MemoryStream stream = new MemoryStream(buffer);
@@ -56,7 +56,7 @@ public static class SecurityUtils {
 		byte[] bytes = Encoding.ASCII.GetBytes("mwr523n228nqjys6");
 		byte[] salt = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
 		byte[] bytesUn = Encoding.UTF8.GetBytes(value);
-		byte[] key = Rfc2898DeriveBytes.Pbkdf2(secret, salt, 100, Tenant.HashAlgorithm, 32);
+		byte[] key = Rfc2898DeriveBytes.Pbkdf2(secret, salt, Tenant.Iterations, Tenant.HashAlgorithm, Tenant.KeySize);
 		using Aes aes = Aes.Create();
 		aes.Mode = CipherMode.CBC;
 		using ICryptoTransform specialTransform = aes.CreateEncryptor(key, bytes);
@@ -68,7 +68,7 @@ public static class SecurityUtils {
 	}
 
 	private static byte[] DeriveKey(string secret, int desiredKeySizeBytes) {
-		return Rfc2898DeriveBytes.Pbkdf2(secret, Ingestion.Salt, 1000, HashAlgorithmName.SHA512, desiredKeySizeBytes);
+		return Rfc2898DeriveBytes.Pbkdf2(secret, Ingestion.Salt, Ingestion.Iterations, HashAlgorithmName.SHA512, desiredKeySizeBytes);
 	}
 
 	private static byte[] ReadAllBytes(Stream instream) {
