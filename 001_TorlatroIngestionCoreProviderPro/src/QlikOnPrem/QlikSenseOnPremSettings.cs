@@ -112,7 +112,7 @@ public sealed class QlikSenseOnPremSettings : ISetting<QlikSenseOnPremSettings>
 
     /// <summary>Engine retry backoff in milliseconds (fixed delay between attempts). Default 2000.</summary>
     [JsonConverter(typeof(PlaceholderTolerantConverter<int>))]
-    public int EngineRetryDelayMs { get; init; } = 2000;
+    public int EngineRetryDelayMs { get; init; } = DefaultEngineRetryDelayMs;
 
     /// <summary>Default value of <see cref="EngineRetryDelayMs"/>.</summary>
     public const int DefaultEngineRetryDelayMs = 2000;
