@@ -18,7 +18,7 @@ public partial class MetabaseProcessor
     /// </summary>
     private static readonly Regex ModerationStatusToken = new(@"^[A-Za-z0-9._-]{1,24}$", RegexOptions.Compiled);
     private static readonly string[] VerificationKeyMarkers = ["moderat", "verif", "official"];
-    private static readonly Regex DiscoveryLoggableValue = new($@"^[a-z0-9._-]{{1,{24}}}$", RegexOptions.Compiled);
+    private static readonly Regex DiscoveryLoggableValue = new($@"^[a-z0-9._-]{{1,{DiscoveryMaxValueLength}}}$", RegexOptions.Compiled);
 
     /// <summary>Request [4]: verified search across cards, datasets, metrics and dashboards.
     /// Returns a carrier label when the verified search returned any item, otherwise null.</summary>
