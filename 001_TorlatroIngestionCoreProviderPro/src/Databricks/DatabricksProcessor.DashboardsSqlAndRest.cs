@@ -457,7 +457,7 @@ public sealed partial class DatabricksProcessor
             if (resp != null && !RestRetryStatuses.Contains((int)resp.StatusCode))
                 return resp;
 
-            if (attempt >= 5)
+            if (attempt >= RestMaxAttempts)
             {
                 // Hand a non-transient answer to the caller: 403 -> AccessDenied,
                 // 501 -> FeatureNotAvailable. Only raise when there was no answer at all.

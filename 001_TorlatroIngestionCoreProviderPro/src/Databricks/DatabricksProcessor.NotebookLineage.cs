@@ -511,7 +511,7 @@ LEFT JOIN jobs ON jobs.workspace_id = runs.workspace_id AND jobs.job_id = runs.j
         var wanted = ids.ToHashSet();
         // Chunks of 500 keep the IN list bounded. Ids are deduplicated across workspaces, so the
         // result can hold a matching id from another workspace; wanted filters those rows out.
-        foreach (var chunk in ids.Select(i => i.NotebookId).Distinct().Chunk(500))
+        foreach (var chunk in ids.Select(i => i.NotebookId).Distinct().Chunk(NotebookIdsPerStatement))
         {
             var sqlAudit = $@"{NotebookAuditSql(chunk)}";
 

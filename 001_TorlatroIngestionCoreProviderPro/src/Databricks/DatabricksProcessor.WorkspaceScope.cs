@@ -33,7 +33,7 @@ public sealed partial class DatabricksProcessor
         {
             var jobIds = new SortedSet<string>(StringComparer.Ordinal);
             // Ids go to SQL in chunks of 500 so each IN list stays bounded.
-            foreach (var chunk in unnamed.Chunk(500))
+            foreach (var chunk in unnamed.Chunk(NotebookIdsPerStatement))
                 foreach (var r in await ExecuteSqlAsync(
                     NotebookJobsSql(_tableLineageSource.SqlOrThrow(), _workspaceId!, _settings.LineageDays, chunk),
                     "notebook names: jobs of notebooks"))
@@ -41,10 +41,10 @@ public sealed partial class DatabricksProcessor
                     var jid = Cell(r, "job_id");
                     if (!string.IsNullOrEmpty(jid)) jobIds.Add(jid);
                 }
-            if (jobIds.Count > 500) _logger.LogInformation("Notebook names: {Count} jobs ran unnamed notebooks; reading the first {Max}.", jobIds.Count, 500);
+            if (jobIds.Count > MaxNotebookJobLookups) _logger.LogInformation("Notebook names: {Count} jobs ran unnamed notebooks; reading the first {Max}.", jobIds.Count, MaxNotebookJobLookups);
             // The SortedSet makes the first 500 job ids the same on every run: ordinal order, not
             // discovery order.
-            foreach (var jobId in jobIds.Take(500))
+            foreach (var jobId in jobIds.Take(MaxNotebookJobLookups))
             {
                 string? pageToken = null;
                 // Paging stops at MaxJobTaskPages, an empty next token or the first non-200
@@ -124,7 +124,7 @@ public sealed partial class DatabricksProcessor
     {
         var wanted = ids.ToHashSet();
         var byNotebook = new Dictionary<(string WorkspaceId, string NotebookId), SortedDictionary<string, (string? JobName, HashSet<string> Tasks)>>();
-        foreach (var chunk in ids.Select(k => k.NotebookId).Distinct().Chunk(500))
+        foreach (var chunk in ids.Select(k => k.NotebookId).Distinct().Chunk(NotebookIdsPerStatement))
             foreach (var r in await ExecuteSqlAsync(NotebookTaskSql(_settings.LineageDays, chunk), "notebook names: system.query.history"))
             {
                 // Missing ids become empty strings, which never match a wanted key, so such rows
