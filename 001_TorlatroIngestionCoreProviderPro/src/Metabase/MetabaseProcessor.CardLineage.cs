@@ -774,7 +774,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Metabase
         {
             // The depth cap stops metric chains from recursing without end. With the top-level
             // call at depth 0, at most five metric cards are entered in sequence.
-            if (metricDepth >= 5)
+            if (metricDepth >= MetricResolutionMaxDepth)
             {
                 return;
             }

@@ -587,7 +587,7 @@ public partial class MetabaseProcessor
         var cards = list.OfType<JObject>().ToList();
         // The card list is kept so the detail probe can sample real ids without another request.
         _discoveredRawCards = cards;
-        var sample = cards.Take(5).ToList();
+        var sample = cards.Take(DiscoverySampleSize).ToList();
         var classification = ClassifyProperty(cards, ModeratedStatusProperty);
 
         await DiscoveryLog(
@@ -604,13 +604,13 @@ public partial class MetabaseProcessor
         var ids = (_discoveredRawCards ?? new List<JObject>())
             .Select(c => c["id"]?.ToString())
             .Where(IsId)
-            .Take(5)
+            .Take(DiscoverySampleSize)
             .Select(id => id!)
             .ToList();
 
         if (ids.Count == 0)
         {
-            ids = SearchIds((await DiscoveryGet("search?models=card&limit=5")).Body, "card", 5);
+            ids = SearchIds((await DiscoveryGet("search?models=card&limit=5")).Body, "card", DiscoverySampleSize);
         }
 
         if (ids.Count == 0)

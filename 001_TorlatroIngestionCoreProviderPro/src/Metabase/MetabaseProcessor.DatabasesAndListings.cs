@@ -417,7 +417,7 @@ public partial class MetabaseProcessor
                 .Select(RedactStatusToken)
                 .ToList();
             // At most five tags are listed; e.g. eight tags shows five and "+3 more".
-            List<string> shown = tags.Take(5).ToList();
+            List<string> shown = tags.Take(DriftTagsLoggedMax).ToList();
             string tagList = string.Join(", ", shown)
                 + (tags.Count > shown.Count ? $", … (+{tags.Count - shown.Count} more)" : "");
             string tagWarning = "Metabase card columns: unrecognised field_ref tag(s) [" + tagList

@@ -107,7 +107,7 @@ public partial class MetabaseProcessor
         var search = await DiscoveryGet("search?models=dashboard&limit=5");
         // Ids are filtered to the dashboard model and deduplicated, so at most five distinct
         // dashboards are fetched.
-        var ids    = SearchIds(search.Body, "dashboard", 5);
+        var ids    = SearchIds(search.Body, "dashboard", DiscoverySampleSize);
         var source = $"search?models=dashboard ({search.Status})";
 
         // The deprecated list is tried only when search produced no usable id, and the source
@@ -119,7 +119,7 @@ public partial class MetabaseProcessor
                 .OfType<JObject>()
                 .Select(d => d["id"]?.ToString())
                 .Where(IsId)
-                .Take(5)
+                .Take(DiscoverySampleSize)
                 .ToList();
             source = $"deprecated GET /api/dashboard list ({list.Status})";
         }
@@ -404,7 +404,7 @@ public partial class MetabaseProcessor
         }
 
         var summary = $"{property}: present={present} null={nulls} absent={absent} " +
-                      $"values=[{string.Join(", ", values.Take(8))}]";
+                      $"values=[{string.Join(", ", values.Take(DiscoveryMaxKeyValues))}]";
 
         return (present, nulls, absent, summary);
     }
@@ -444,7 +444,7 @@ public partial class MetabaseProcessor
 
         var summary = $"{ModerationReviewsProperty}: present={present} absent={absent} reviews={reviews} " +
                       $"lengths=[{string.Join(", ", lengths)}] " +
-                      $"statuses=[{string.Join(", ", statuses.Take(8))}]";
+                      $"statuses=[{string.Join(", ", statuses.Take(DiscoveryMaxKeyValues))}]";
 
         return (reviews, summary);
     }
@@ -468,7 +468,7 @@ public partial class MetabaseProcessor
         {
             // Depth over 8 or more than DiscoveryMaxWalkNodes visited nodes ends the walk; the
             // node budget is shared across all roots, so later roots may be skipped entirely.
-            if (depth > 8 || ++visited > DiscoveryMaxWalkNodes)
+            if (depth > DiscoveryMaxWalkDepth || ++visited > DiscoveryMaxWalkNodes)
             {
                 return; // bounded discovery walk
             }
@@ -518,7 +518,7 @@ public partial class MetabaseProcessor
         }
 
         var summary = string.Join("; ", hits.Select(
-            kv => $"{kv.Key} x{kv.Value.Count} values=[{string.Join(", ", kv.Value.ValueTypes.Take(8))}]"));
+            kv => $"{kv.Key} x{kv.Value.Count} values=[{string.Join(", ", kv.Value.ValueTypes.Take(DiscoveryMaxKeyValues))}]"));
 
         return (summary, anySignal);
     }
