@@ -82,10 +82,10 @@ public partial class QlikSenseOnPremProcessor
                 // run and has just answered 404 three times in a row. A single 200 resets the
                 // streak and sets _metadataEndpointAnswered, so later 404s only make that one app
                 // fall back.
-                if (!_metadataEndpointAnswered && _metadataNotFoundInARow >= 3)
+                if (!_metadataEndpointAnswered && _metadataNotFoundInARow >= MetadataEndpointProbeApps)
                 {
                     _metadataEndpointUnsupported = true;
-                    await SummaryLine($"data model: the app metadata endpoint answered 404 for the first {3} " +
+                    await SummaryLine($"data model: the app metadata endpoint answered 404 for the first {MetadataEndpointProbeApps} " +
                         "apps and never answered; this connection mode (" + _connectionOptions.AuthMethod.Name + ") does not " +
                         "reach it, so every remaining app is opened WITH its data as before dataModelSource existed",
                         warning: true).ConfigureAwait(false);
@@ -375,7 +375,7 @@ public partial class QlikSenseOnPremProcessor
     /// How many apps to examine. Bounds the cost of the pass on a large estate; a sample keeps the
     /// classification stable between runs.
     /// </summary>
-    private int DiscoverySampleSize => _settings.DiagnoseSampleSize > 0 ? _settings.DiagnoseSampleSize : 25;
+    private int DiscoverySampleSize => _settings.DiagnoseSampleSize > 0 ? _settings.DiagnoseSampleSize : DefaultDiscoverySampleSize;
 
     /// <summary>
     /// Records the shape of one app's <c>GetLineage</c> answer. Runs for every app, authored or not: the
@@ -519,7 +519,7 @@ public partial class QlikSenseOnPremProcessor
 
             await DiscoveryLog("[2] discriminator kinds - " + Distribution(d.Kinds, d.Entries), true).ConfigureAwait(false);
 
-            await DiscoveryLog($"[3] discriminator shapes (top {8}, redacted) - {TopShapes(d)}", true).ConfigureAwait(false);
+            await DiscoveryLog($"[3] discriminator shapes (top {DiscoveryMaxShapes}, redacted) - {TopShapes(d)}", true).ConfigureAwait(false);
 
             await DiscoveryLog(
                 $"[4] statements: present={d.StatementsPresent} absent={d.StatementsAbsent} " +

@@ -209,7 +209,7 @@ public partial class QlikSenseOnPremProcessor
     /// Shows at most 25 names; 30 names give the first 25 then ", … (+5 more)".
     /// </summary>
     private static string Listed(IReadOnlyCollection<string> names) =>
-        string.Join(", ", names.Take(25)) + (names.Count > 25 ? $", … (+{names.Count - 25} more)" : "");
+        string.Join(", ", names.Take(UpstreamNamesLogged)) + (names.Count > UpstreamNamesLogged ? $", … (+{names.Count - UpstreamNamesLogged} more)" : "");
 
     private static string Verdict(QlikLineageDiagnostics d, int matchedConnections)
     {
@@ -332,7 +332,7 @@ public partial class QlikSenseOnPremProcessor
     {
         // Keeps the eight most frequent shapes; ties keep no defined order beyond that of the
         // dictionary.
-        var top = d.DiscriminatorShapes.OrderByDescending(kv => kv.Value).Take(8).ToList();
+        var top = d.DiscriminatorShapes.OrderByDescending(kv => kv.Value).Take(DiscoveryMaxShapes).ToList();
         var listed = string.Join("; ", top.Select(kv => $"\"{kv.Key}\" x{kv.Value}"));
         var hidden = d.DiscriminatorShapes.Count - top.Count;
 

@@ -122,7 +122,7 @@ public partial class QlikSenseOnPremProcessor
         var requested = new HashSet<string>(StringComparer.Ordinal);
         // At most four rounds run. Each round asks only for files not yet in the requested set,
         // which is how later rounds reach files named in earlier headers.
-        while (stats.Rounds < 4)
+        while (stats.Rounds < MaxQvdHeaderRounds)
         {
             var requests = sourceLineage.QvdHeaderRequests(dataConnections, requested, stats);
             // The cap counts requests over all rounds. For example, with a cap of 500, 480 already
@@ -226,7 +226,7 @@ public partial class QlikSenseOnPremProcessor
             $"path | {stats.CreatorInScope} written by a scanned app" +
             (withProducers ? $", {stats.WithoutCreator} without a CreatorDoc" : "") +
             $" | long statements and discriminators: {stats.LongTexts} read back whole in pieces (longest " +
-            $"{stats.LongestText} characters), {stats.TextsLeftCut} left cut at {255}, " +
+            $"{stats.LongestText} characters), {stats.TextsLeftCut} left cut at {QlikQvdHeaderReader.CellCut}, " +
             $"{stats.PieceLoadErrors} piece loads failed" +
             (stats.Failure == null ? "" : " | STOPPED: " + stats.Failure);
     }
