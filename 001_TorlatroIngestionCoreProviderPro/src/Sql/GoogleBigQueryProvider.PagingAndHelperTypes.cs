@@ -93,7 +93,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
                 var failure = DataformHttpException.From(response.StatusCode, url, body);
                 // Only retryable failures are tried again, and never past the third attempt, so at
                 // most two waits happen per call.
-                if (!failure.Retryable || attempt >= 3)
+                if (!failure.Retryable || attempt >= DataformMaxAttempts)
                 {
                     throw failure;
                 }
@@ -279,7 +279,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
                         p.Value.Links.Count,
                         p.Value.Edges.Count,
                         p.Value.Orphans.Count,
-                        [.. p.Value.Foreign.Take(3)]))
+                        [.. p.Value.Foreign.Take(LineageForeignSampleCount)]))
                     .ToList();
 
             public IReadOnlyList<GoogleBigQueryLineageForeignProject> ForeignProjects()
