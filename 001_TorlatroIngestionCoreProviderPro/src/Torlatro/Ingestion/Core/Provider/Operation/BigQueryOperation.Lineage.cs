@@ -91,7 +91,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         {
             await LogIngestion(SeverityEnum.Information, IngestionLog.Info(
                 $"Lineage: probing the Data Lineage API for {keys.FqnToObjectKey.Count} table(s)/view(s), " +
-                $"up to {8} at a time.", "Google BigQuery"));
+                $"up to {GoogleBigQueryProvider.LineageMaxConcurrency} at a time.", "Google BigQuery"));
 
             var result = await provider.GetLineageEdges(keys.FqnToObjectKey, keys.ColumnObjectKeys, LogLineageProgress);
 
@@ -282,7 +282,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         {
             var projects = string.Join(", ", result.ProjectBreakers.Keys.Order(StringComparer.Ordinal));
             var stopStatus = string.Join("/", result.ProjectBreakers.Values.Distinct().Order());
-            problems.Add($"Lineage was skipped for project(s) [{projects}] after {5} {stopStatus} failures in a row; " +
+            problems.Add($"Lineage was skipped for project(s) [{projects}] after {GoogleBigQueryProvider.LineageBreakerThreshold} {stopStatus} failures in a row; " +
                 "their column lineage was skipped too.");
             // The project breakers are reported first, so their status chooses the advice. The
             // later `??=` lines only fill it when no earlier problem set one.
@@ -349,7 +349,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
         // The summary names at most 5 endpoint projects. The rest are counted in an "and N more"
         // tail.
         var foreign = result.ForeignProjects
-            .Take(5)
+            .Take(LineageTopForeignProjects)
             .Select(f => $"{f.Project} {f.DroppedLinks}" + (f.Scanned ? " (a scanned project: objects outside the scan scope)" : ""))
             .ToList();
 

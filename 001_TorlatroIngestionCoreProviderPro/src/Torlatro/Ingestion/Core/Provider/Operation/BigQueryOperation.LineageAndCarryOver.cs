@@ -248,7 +248,7 @@ public sealed partial class BigQueryOperation : IIngestionOperation
     {
         var generation = ReadCarryGeneration(info.LastOutputPath);
         // Generations 0, 1 and 2 allow carrying; the fourth scan in a row of failures does not.
-        if (generation < 3) { return true; }
+        if (generation < MaxCarryGenerations) { return true; }
 
         await WarnNotCarriedOver($"{what}: the last {generation} scans in a row each kept {unit} from an earlier scan because of a "
                 + "transient failure, and this scan failed again. They are no longer kept: this scan removes what it could not re-read, and the next scan that reads it adds it back. A failure that repeats on every scan is not transient; see the warnings above.");
