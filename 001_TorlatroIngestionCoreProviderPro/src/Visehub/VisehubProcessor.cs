@@ -1149,8 +1149,8 @@ internal sealed class VisehubProcessor
                 var parent = t[1] as string;
                 var name = t[2] as string;
                 if (string.IsNullOrWhiteSpace(name)) { problems.Add($"{entity} {key}: empty name"); }
-                else if (name.Length > 200) { problems.Add($"{entity} {key}: name over {200}"); }
-                if (key.Length > 850 || parent != null && parent.Length > 850) { problems.Add($"{entity} {key}: key over {850}"); }
+                else if (name.Length > VisehubValues.NameLimit) { problems.Add($"{entity} {key}: name over {VisehubValues.NameLimit}"); }
+                if (key.Length > VisehubValues.KeyLimit || parent != null && parent.Length > VisehubValues.KeyLimit) { problems.Add($"{entity} {key}: key over {VisehubValues.KeyLimit}"); }
                 if (parents == null && parent != null) { problems.Add($"{entity} {key}: root with a parent key"); }
                 if (parents != null && (parent == null || !parents.Contains(parent))) { problems.Add($"{entity} {key}: parent {parent} not among the parent keys"); }
             }
