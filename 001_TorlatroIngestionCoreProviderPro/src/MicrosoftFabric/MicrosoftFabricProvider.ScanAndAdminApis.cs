@@ -311,10 +311,10 @@ public partial class MicrosoftFabricProvider : IJsonQueryProvider, IProvideOptio
         // the helper, or pages overlap or leave gaps.
         var applications = await MicrosoftFabricApiHelper.FetchSkipPagedAsync<ApplicationInstance>(
             "apps",
-            5000,
+            MaxApplicationsCount,
             async skip =>
             {
-                var uri = new Uri($"{AdminApiUrl}/apps?$top={5000}&$skip={skip}");
+                var uri = new Uri($"{AdminApiUrl}/apps?$top={MaxApplicationsCount}&$skip={skip}");
                 List<ApplicationInstance>? page = null;
                 try
                 {
