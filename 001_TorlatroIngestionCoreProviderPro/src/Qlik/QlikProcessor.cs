@@ -165,7 +165,7 @@ public class QlikProcessor
             // Maps each field name to the distinct UniqueIds of fields with that name across all
             // tables of this app. Sheets reference fields by name only, so a name shared by
             // several tables links the sheet to every one of them.
-            var fieldu = qa.Tables
+            var fieldIdsByName = qa.Tables
                 .Where((tbl)=> tbl.Fields!=null)
                 .SelectMany((tbl)=>tbl.Fields!)
                 .Where((f) => f.Name!=null)
@@ -180,7 +180,7 @@ public class QlikProcessor
                 {
                     
                     // Names a sheet uses that match no table field produce no relation.
-                    if (fieldu.TryGetValue(fieldName, out var list))
+                    if (fieldIdsByName.TryGetValue(fieldName, out var list))
                     {
                         foreach (var uniqueId in list)
                         {
