@@ -875,7 +875,7 @@ internal static class QlikSenseOnPremScriptParser
                     '\'' => '\'',
                     '"' => '"',
                     '[' => ']',
-                    _ => (char?)null,
+                    _ => null,
                 };
             }
         }
