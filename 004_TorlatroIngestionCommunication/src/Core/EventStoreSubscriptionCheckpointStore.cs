@@ -57,7 +57,7 @@ public sealed class EventStoreSubscriptionCheckpointStore : ISubscriptionCheckpo
         // Null means no usable checkpoint, whether the stream is missing, empty or holds an event
         // that does not convert.
         return !EventConverter.TryToStreamEvent<SubscriptionMetadataEvent>(lastEvent, out var subscriptionMetadataEvent)
-            ? (ulong?)null
+            ? null
             : subscriptionMetadataEvent!.EventNumber;
     }
 
