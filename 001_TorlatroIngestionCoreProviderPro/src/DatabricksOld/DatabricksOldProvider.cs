@@ -73,9 +73,9 @@ public sealed class DatabricksOldProvider : IJsonQueryProvider
             _connectionOptions.ProxyPort, _connectionOptions.ProxyBypassOnLocal);
 
         client.BaseAddress = new Uri(_connectionOptions.ApiUrl);
-        var timeoutSeconds = _providerSettings.HttpTimeoutInSeconds ?? 300;
+        var timeoutSeconds = _providerSettings.HttpTimeoutInSeconds ?? DatabricksOldProviderSettings.DefaultHttpTimeoutInSeconds;
         // Zero or negative timeouts fall back to 300 s, the same as an unset value.
-        client.Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : 300);
+        client.Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : DatabricksOldProviderSettings.DefaultHttpTimeoutInSeconds);
 
         return client;
     }
@@ -85,10 +85,10 @@ public sealed class DatabricksOldProvider : IJsonQueryProvider
         var client = _clientFactory.GetClient(_connectionOptions.ProxyProtocol, _connectionOptions.ProxyHost,
             _connectionOptions.ProxyPort, _connectionOptions.ProxyBypassOnLocal);
 
-        var timeoutSeconds = _providerSettings.ExternalLinkTimeoutInSeconds ?? 600;
+        var timeoutSeconds = _providerSettings.ExternalLinkTimeoutInSeconds ?? DatabricksOldProviderSettings.DefaultExternalLinkTimeoutInSeconds;
         // External link downloads get their own, longer default of 600 s, with the same fallback
         // for zero or negative values.
-        client.Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : 600);
+        client.Timeout = TimeSpan.FromSeconds(timeoutSeconds > 0 ? timeoutSeconds : DatabricksOldProviderSettings.DefaultExternalLinkTimeoutInSeconds);
 
         return client;
     }
