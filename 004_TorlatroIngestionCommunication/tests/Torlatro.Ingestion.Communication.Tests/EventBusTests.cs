@@ -169,7 +169,9 @@ public sealed class EventBusTests : IDisposable
         await store.Store("reader", 7);
 
         Assert.Equal(7ul, await store.Load("reader", "orders"));
-        Assert.Single(await client.ReadStreamAsync(Direction.Forwards, "ingestion_cloud.reader.checkpoint", StreamPosition.Start).ToListAsync());
+        var checkpoint = Assert.Single(await client.ReadStreamAsync(Direction.Forwards, "ingestion_cloud.reader.checkpoint", StreamPosition.Start).ToListAsync());
+        // Written under the primary name, not the alias the old name is read by.
+        Assert.Equal("subscription_metadata_event", checkpoint.Event.EventType);
     }
 
     [Fact]
