@@ -42,7 +42,7 @@ namespace Torlatro.Ingestion.Core.Provider.Providers.Sql
             foreach (var connectionStringProperty in connectionStringProperties)
             {
                 System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(connectionStringBuilder,
-                    $"{connectionStringProperty.Key}", connectionStringProperty.Value?.ToString());
+                    connectionStringProperty.Key, connectionStringProperty.Value);
                 connectionStringBuilder.Append(';');
             }
 

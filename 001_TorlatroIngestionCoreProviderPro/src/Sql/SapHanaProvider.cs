@@ -41,7 +41,7 @@ public class SapHanaProvider : IProvider, IProvideOptions
         {
             // Values are quoted as needed, so a value holding ';' or '=' stays within its
             // property.
-            DbConnectionStringBuilder.AppendKeyValuePair(builder, $"{property.Key}", $"{property.Value}");
+            DbConnectionStringBuilder.AppendKeyValuePair(builder, property.Key, property.Value);
         }
 
         var connectionString = builder.ToString();
