@@ -423,17 +423,17 @@ public class AmazonS3Processor
     private AmazonS3FolderObject GetFolderObject(S3Object s3Object, AmazonS3Bucket bucket)
     {
         string key = s3Object.Key;
-        string uniqueId = $"{AmazonS3EntityKey.FolderObject.ShortName}:{key}";
+        string uniqueId = $"{AmazonS3EntityKey.FolderObject.ShortName}:{bucket.Name}:{key}";
 
         // Trimming first keeps a folder key's trailing slash from adding an empty last segment.
         // For example, "a/b/" gives ["a","b"], so Name is "b" and the potential parent is "<folder
-        // short name>:a/".
+        // short name>:<bucket>:a/".
         string[] parts = key.Trim('/').Split('/');
         return new AmazonS3FolderObject
         {
             UniqueId = uniqueId,
             ParentKey = bucket.UniqueId,
-            PotentialParentKey = GetPotentialParentKey(parts, bucket.UniqueId),
+            PotentialParentKey = GetPotentialParentKey(parts, bucket),
             Name = parts[^1],
             Path = key,
             AwsAccountId = _options.AwsAccountId,
@@ -449,15 +449,15 @@ public class AmazonS3Processor
     private async Task<AmazonS3FileObject> GetFileObject(S3Object s3Object, AmazonS3Bucket bucket, IAmazonS3 client)
     {
         string key = s3Object.Key;
-        // File ids hold only the key, without the bucket or region, unlike bucket ids.
-        string uniqueId = $"{AmazonS3EntityKey.FileObject.ShortName}:{s3Object.Key}";
+        // File ids hold the bucket name and the key, without the region, unlike bucket ids.
+        string uniqueId = $"{AmazonS3EntityKey.FileObject.ShortName}:{bucket.Name}:{s3Object.Key}";
 
         string[] parts = key.Trim('/').Split('/');
         var obj = new AmazonS3FileObject
         {
             UniqueId = uniqueId,
             ParentKey = bucket.UniqueId,
-            PotentialParentKey = GetPotentialParentKey(parts, bucket.UniqueId),
+            PotentialParentKey = GetPotentialParentKey(parts, bucket),
             Name = parts[^1],
             Path = key,
             AwsAccountId = _options.AwsAccountId,
@@ -520,21 +520,21 @@ public class AmazonS3Processor
     }
 
     /// <summary>
-    /// For keys with no folder segment this returns the second argument unchanged, which callers
-    /// pass as the bucket's UniqueId. For "a/b/c.txt" it returns "&lt;folder short name&gt;:a/b/",
-    /// the id a folder marker "a/b/" would get.
+    /// For keys with no folder segment this returns the bucket's UniqueId. For "a/b/c.txt" it
+    /// returns "&lt;folder short name&gt;:&lt;bucket&gt;:a/b/", the id a folder marker "a/b/" in
+    /// the same bucket would get.
     /// </summary>
-    private static string GetPotentialParentKey(string[] parts, string bucketName)
+    private static string GetPotentialParentKey(string[] parts, AmazonS3Bucket bucket)
     {
         if (parts.Length > 1)
         {
             // The trailing slash is added back so the result matches folder ids, which keep the
             // marker key's slash.
             string parentKey = string.Join("/", parts.Take(parts.Length - 1)) + "/";
-            return $"{AmazonS3EntityKey.FolderObject.ShortName}:{parentKey}";
+            return $"{AmazonS3EntityKey.FolderObject.ShortName}:{bucket.Name}:{parentKey}";
         }
 
-        return bucketName;
+        return bucket.UniqueId;
     }
 
     /// <summary>

@@ -191,15 +191,21 @@ public sealed class OpenApiS3KafkaTests : IDisposable
                 ("GET", "", _) => $"<ListAllMyBucketsResult xmlns=\"{ns}\"><Owner><ID>o</ID></Owner><Buckets>" +
                                    "<Bucket><Name>east</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket>" +
                                    "<Bucket><Name>west</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket>" +
+                                   "<Bucket><Name>north</Name><CreationDate>2024-01-02T03:04:05.000Z</CreationDate></Bucket>" +
                                    "</Buckets></ListAllMyBucketsResult>",
                 // us-east-1 answers an empty location constraint.
-                ("GET", "/east", "?location") => $"<LocationConstraint xmlns=\"{ns}\"/>",
+                ("GET", "/east" or "/north", "?location") => $"<LocationConstraint xmlns=\"{ns}\"/>",
                 ("GET", "/west", "?location") => $"<LocationConstraint xmlns=\"{ns}\">eu-west-1</LocationConstraint>",
                 ("GET", "/east", "?versioning") => $"<VersioningConfiguration xmlns=\"{ns}\"><Status>Enabled</Status></VersioningConfiguration>",
                 ("GET", "/east", _) when query.Contains("list-type=2") =>
                     $"<ListBucketResult xmlns=\"{ns}\"><Name>east</Name><KeyCount>2</KeyCount><IsTruncated>false</IsTruncated>" +
                     "<Contents><Key>docs/</Key><Size>0</Size><ETag>\"e1\"</ETag><StorageClass>STANDARD</StorageClass><LastModified>2024-01-02T03:04:05.000Z</LastModified></Contents>" +
                     "<Contents><Key>docs/a.csv</Key><Size>12</Size><ETag>\"e2\"</ETag><StorageClass>STANDARD</StorageClass><LastModified>2024-01-02T03:04:05.000Z</LastModified></Contents>" +
+                    "</ListBucketResult>",
+                // A folder of the same name in another bucket of the region.
+                ("GET", "/north", _) when query.Contains("list-type=2") =>
+                    $"<ListBucketResult xmlns=\"{ns}\"><Name>north</Name><KeyCount>1</KeyCount><IsTruncated>false</IsTruncated>" +
+                    "<Contents><Key>docs/</Key><Size>0</Size><ETag>\"e3\"</ETag><StorageClass>STANDARD</StorageClass><LastModified>2024-01-02T03:04:05.000Z</LastModified></Contents>" +
                     "</ListBucketResult>",
                 _ => null
             };
@@ -234,14 +240,13 @@ public sealed class OpenApiS3KafkaTests : IDisposable
             new() { ["us-east-1"] = client }).Process();
 
         var rows = files.ToDictionary(f => f.key, f => JArray.Parse(File.ReadAllText(f.path)));
-        var bucket = rows["core_amazon_s3_bucket"].Single();
+        var bucket = rows["core_amazon_s3_bucket"][0];
         Assert.Equal(["bucket:east:us-east-1", "account:123456789012"], bucket.Take(2).Select(v => (string)v!));
         Assert.Contains("\"versioning_status\":\"Enabled\"", bucket.Select(v => v.ToString()).Single(v => v.Contains("versioning")));
-        var folder = rows["core_amazon_s3_folder_object"].Single();
-        Assert.Equal("folder:docs/", folder[0]);
+        Assert.Equal(["folder:east:docs/", "folder:north:docs/"], rows["core_amazon_s3_folder_object"].Select(f => (string)f[0]!));
         var file = rows["core_amazon_s3_file_object"].Single();
-        // The file hangs under its folder marker; HEAD gives content type and user metadata.
-        Assert.Equal(["file:docs/a.csv", "folder:docs/", "a.csv"], file.Take(3).Select(v => (string)v!));
+        // The file hangs under the folder marker of its own bucket; HEAD gives content type and user metadata.
+        Assert.Equal(["file:east:docs/a.csv", "folder:east:docs/", "a.csv"], file.Take(3).Select(v => (string)v!));
         Assert.Equal("text/csv", file[11]);
         Assert.Equal("{\"x-amz-meta-owner\":\"finance\"}", file[14]);
     }

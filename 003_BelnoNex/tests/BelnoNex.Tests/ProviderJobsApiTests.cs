@@ -547,7 +547,7 @@ public sealed class ProviderJobsApiTests : IDisposable
             Assert.Null(job.Error);
             // One row per bucket and file, whichever region's client listed it.
             Assert.Equal(["bucket:west:eu-west-1", "bucket:east:us-east-1"], JArray.Parse(job.Text("core_amazon_s3_bucket")).Select(r => (string)r[0]!));
-            Assert.Equal("file:docs/a.csv", (string)JArray.Parse(job.Text("core_amazon_s3_file_object")).Single()[0]!);
+            Assert.Equal("file:east:docs/a.csv", (string)JArray.Parse(job.Text("core_amazon_s3_file_object")).Single()[0]!);
         }
         finally
         {
