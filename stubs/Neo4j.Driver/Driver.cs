@@ -15,6 +15,7 @@ public interface IAsyncSession : IAsyncDisposable
 
 public interface IResultCursor : IAsyncEnumerable<IRecord>
 {
+    Task<string[]> KeysAsync();
 }
 
 public interface IRecord
@@ -62,14 +63,19 @@ internal sealed class InProcessDriver(string host) : IDriver
 
 internal sealed class InProcessSession(InProcessGraph graph) : IAsyncSession
 {
-    public Task<IResultCursor> RunAsync(string query) =>
-        Task.FromResult<IResultCursor>(new ResultCursor(graph.Run(query)));
+    public Task<IResultCursor> RunAsync(string query)
+    {
+        var (keys, records) = graph.Run(query);
+        return Task.FromResult<IResultCursor>(new ResultCursor(keys, records));
+    }
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }
 
-internal sealed class ResultCursor(IReadOnlyList<IRecord> records) : IResultCursor
+internal sealed class ResultCursor(string[] keys, IReadOnlyList<IRecord> records) : IResultCursor
 {
+    public Task<string[]> KeysAsync() => Task.FromResult(keys);
+
     public async IAsyncEnumerator<IRecord> GetAsyncEnumerator(CancellationToken cancellationToken = default)
     {
         foreach (var record in records)

@@ -14,7 +14,7 @@ internal sealed partial class InProcessGraph
 
     public static InProcessGraph For(string host, string database) => Graphs.GetOrAdd($"{host}/{database}", _ => new InProcessGraph());
 
-    public IReadOnlyList<IRecord> Run(string query)
+    public (string[] Keys, IReadOnlyList<IRecord> Records) Run(string query)
     {
         var create = CreateStatement().Match(query);
         if (create.Success)
@@ -22,7 +22,7 @@ internal sealed partial class InProcessGraph
             lock (_nodes)
                 foreach (Match node in NodePattern().Matches(create.Groups[1].Value))
                     _nodes.Add((node.Groups["label"].Value, ParseProperties(node.Groups["props"].Value)));
-            return [];
+            return ([], []);
         }
 
         var match = MatchStatement().Match(query);
@@ -41,10 +41,10 @@ internal sealed partial class InProcessGraph
         }).ToList();
 
         lock (_nodes)
-            return _nodes.Where(n => label.Length == 0 || n.Label == label)
+            return ([.. columns.Select(c => c.Alias)], _nodes.Where(n => label.Length == 0 || n.Label == label)
                 .Select(n => (IRecord)new Record(columns.ToDictionary(c => c.Alias,
                     c => n.Properties.GetValueOrDefault(c.Key))))
-                .ToList();
+                .ToList());
     }
 
     private static Dictionary<string, object> ParseProperties(string text)

@@ -67,6 +67,7 @@ public sealed class Neo4JProvider : IDbDataProvider
 
         // Execute the Cypher query
         var result = await session.RunAsync(query);
+        setMetadata?.Invoke((await result.KeysAsync()).Select((key, i) => new JsonMetadataColumn { ColumnId = i, ColumnName = key }).ToList());
 
         // Iterate through each record in the result
         await foreach (var record in result)

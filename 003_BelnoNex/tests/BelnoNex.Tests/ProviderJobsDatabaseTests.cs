@@ -254,6 +254,7 @@ public sealed class ProviderJobsDatabaseTests : IDisposable
             new { Databases = new[] { database } }, ("people", "MATCH (p:Person) RETURN p.name, p.age"));
 
         Assert.Equal("""[["Anna",30]]""", Rows(Assert.Single(results)));
+        Assert.Equal(["p.name", "p.age"], results[0].QueryStatistics.Columns!.Select(c => c.ColumnName));
     }
 
     private sealed class ServedHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
